@@ -1,0 +1,10 @@
+using Rhino.Geometry;
+using Normero.Core.Domain.Climate;
+
+namespace Normero.Features.Climate.Core
+{
+    /// <summary>
+    /// Members are ordered from lowest to highest quality.
+    /// </summary>
+    public enum RadiationQuality { Preview, Standard, High }
+}
