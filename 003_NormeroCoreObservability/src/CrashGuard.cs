@@ -243,9 +243,9 @@ namespace Normero.Core.Observability
                 var payload = new CrashPayload(
                     Fault: faultType,
                     Module: ex.Source,
-                    Hresult: ex.HResult != 0 ? ex.HResult.ToString("X8") : null,
-                    Dump: dumpRel,
-                    Stack: stackRel,
+                    HResult: ex.HResult != 0 ? ex.HResult.ToString("X8") : null,
+                    DumpRelativePath: dumpRel,
+                    StackTextRelativePath: stackRel,
                     PrecedingSignals: precedingCount);
                 var componentCrash = "crash." + source.ToLowerInvariant();
                 Runtime.Emit(Runtime.BuildSignal(SignalKind.Crash, componentCrash, payload));

@@ -121,15 +121,15 @@ namespace Normero.Core.Observability
                 UserHash: userHash,
                 Build: build,
                 Kind: SignalKind.Crash,
-                Span: null,
+                Ids: null,
                 Component: componentCrash,
-                SchemaVersion: 0,
+                ThreadId: 0,
                 Payload: new CrashPayload(
                     Fault: exitReason,
                     Module: null,
-                    Hresult: null,
-                    Dump: nativeDump,
-                    Stack: null,
+                    HResult: null,
+                    DumpRelativePath: nativeDump,
+                    StackTextRelativePath: null,
                     PrecedingSignals: 0));
 
             try

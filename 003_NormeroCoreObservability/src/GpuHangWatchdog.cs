@@ -115,17 +115,17 @@ namespace Normero.Core.Observability
                 ["stuck_ms"] = elapsedMs,
             };
             Runtime.Emit(Signals.Log(
-                level: LogLevel.Warning,
+                level: LogLevel.WARN,
                 component: "gpu.hang",
                 message: $"GPU hang suspected in '{entry.Operation}' — no progress for {elapsedMs:F0} ms",
-                props: props));
+                attrs: props));
 
             var payload = new CrashPayload(
                 Fault: "GpuHang",
                 Module: entry.Operation,
-                Hresult: null,
-                Dump: null,
-                Stack: null,
+                HResult: null,
+                DumpRelativePath: null,
+                StackTextRelativePath: null,
                 PrecedingSignals: Runtime.SnapshotRecentSignals().Count);
             Runtime.Emit(Runtime.BuildSignal(SignalKind.Crash, "gpu.hang", payload));
         }

@@ -77,10 +77,10 @@ namespace Normero.Core.Observability
                     ["gen2_collections"] = gen2,
                 };
                 Runtime.Emit(Signals.Log(
-                    level: LogLevel.Information,
+                    level: LogLevel.INFO,
                     component: Component,
                     message: $"heartbeat tick={tick} uptime={uptimeSec:F0}s ws={workingSetMb}MB gc={gcMb}MB",
-                    props: props));
+                    attrs: props));
             }
             catch
             {

@@ -108,7 +108,7 @@ public static class MetricListener
                 Type: type,
                 Value: value,
                 Unit: instrument.Unit ?? string.Empty,
-                Tags: tagDict);
+                Attrs: tagDict);
 
             Observability.Runtime.Emit(Observability.Runtime.BuildSignal(
                 kind: SignalKind.Metric,

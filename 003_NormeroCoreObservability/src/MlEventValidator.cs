@@ -67,8 +67,8 @@ public static class MlEventValidator
         var logPayload = new LogPayload(
             LogLevel.WARN,
             message,
-            ExceptionType: null,
-            Stacktrace: null,
+            Op: null,
+            Phase: null,
             DurationMs: null,
             Attrs: new Dictionary<string, object?>
             {

@@ -108,8 +108,8 @@ public static class Runtime
         var payload = new SpanPayload(
             Name: a.OperationName,
             Status: status,
-            StartNs: ToUnixNs(a.StartTimeUtc),
-            EndNs: ToUnixNs(a.StartTimeUtc + a.Duration),
+            StartUnixNs: ToUnixNs(a.StartTimeUtc),
+            EndUnixNs: ToUnixNs(a.StartTimeUtc + a.Duration),
             Attrs: attrs,
             Events: null);
 
@@ -133,14 +133,14 @@ public static class Runtime
         }
 
         return new Signal(
-            TsUtc: DateTime.UtcNow,
+            TimestampUtc: DateTime.UtcNow,
             SessionId: ctx.SessionId,
             UserHash: ctx.UserHash,
             Build: ctx.Build,
             Kind: kind,
             Ids: ids,
             Component: component,
-            Thread: System.Threading.Thread.CurrentThread.ManagedThreadId,
+            ThreadId: System.Threading.Thread.CurrentThread.ManagedThreadId,
             Payload: payload);
     }
 

@@ -1,0 +1,1 @@
+namespace Microsoft.Web.WebView2.Core { }
