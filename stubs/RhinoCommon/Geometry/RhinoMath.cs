@@ -1,0 +1,44 @@
+// Part of the stand-in for the Rhino host (RhinoCommon): unit systems and numeric helpers.
+namespace Rhino
+{
+    public enum UnitSystem
+    {
+        None = 0,
+        Millimeters = 2,
+        Centimeters = 3,
+        Meters = 4,
+        Kilometers = 5,
+        Inches = 8,
+        Feet = 9,
+    }
+
+    public static class RhinoMath
+    {
+        public const double UnsetValue = -1.23432101234321e+308;
+        public const double ZeroTolerance = 2.3283064365386962890625e-10;
+        public const double SqrtEpsilon = 1.490116119385000000e-8;
+
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
+
+        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+
+        static double MetersPerUnit(UnitSystem u) => u switch
+        {
+            UnitSystem.Millimeters => 0.001,
+            UnitSystem.Centimeters => 0.01,
+            UnitSystem.Meters => 1.0,
+            UnitSystem.Kilometers => 1000.0,
+            UnitSystem.Inches => 0.0254,
+            UnitSystem.Feet => 0.3048,
+            _ => 1.0,
+        };
+
+        /// <summary>Factor that turns a length in <paramref name="from"/> units into <paramref name="to"/> units.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to)
+        {
+            if (from == to || from == UnitSystem.None || to == UnitSystem.None) return 1.0;
+            return MetersPerUnit(from) / MetersPerUnit(to);
+        }
+    }
+}
