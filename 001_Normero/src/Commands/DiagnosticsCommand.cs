@@ -4,7 +4,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Normero.Core.Core;
 using Normero.Features.Area.Services;
 
 namespace Normero.Commands

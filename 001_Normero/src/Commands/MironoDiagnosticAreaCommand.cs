@@ -61,7 +61,7 @@ public class MironoDiagnosticAreaCommand : Command
                     selected.Id,
                     tolerance,
                     (ContextFeatures?)null,
-                    debugMode: true);
+                    forceDebugMode: true);
 
                 writer.WriteLine("--- AREAS ---");
                 writer.WriteLine($"Floor:   {result.FloorArea:F4}");

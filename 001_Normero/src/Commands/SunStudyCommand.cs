@@ -104,24 +104,24 @@ namespace Normero.Commands
                 case 1: // Single day
                     sunPositions = TimePeriodGenerator.GenerateDay(
                         currentDate, latitude, longitude,
-                        timezoneOffsetHours: 0, minutesPerStep: 60,
-                        filterDaylightOnly: true, startHour: 0, endHour: 24);
+                        timezoneOffset: 0, intervalMinutes: 60,
+                        onlyDaytime: true, startHour: 0, endHour: 24);
                     RhinoApp.WriteLine($"  Single day: {currentDate:yyyy-MM-dd}");
                     break;
 
                 case 2: // Cardinal days
                     sunPositions = TimePeriodGenerator.GenerateCardinalDays(
                         currentDate.Year, latitude, longitude,
-                        timezoneOffsetHours: 0, minutesPerStep: 60,
-                        filterDaylightOnly: true, startHour: 0, endHour: 24);
+                        timezoneOffset: 0, timeIntervalMinutes: 60,
+                        onlyDaytime: true, startHour: 0, endHour: 24);
                     RhinoApp.WriteLine($"  Cardinal days: {currentDate.Year}");
                     break;
 
                 case 3: // Full year
                     sunPositions = TimePeriodGenerator.GenerateYear(
                         currentDate.Year, latitude, longitude,
-                        timezoneOffsetHours: 0, minutesPerStep: 60,
-                        filterDaylightOnly: true, startHour: 0, endHour: 24);
+                        timezoneOffset: 0, timeIntervalMinutes: 60,
+                        onlyDaytime: true, startHour: 0, endHour: 24);
                     RhinoApp.WriteLine($"  Full year: {currentDate.Year}");
                     break;
             }

@@ -4,32 +4,22 @@ namespace Rhino
     public enum UnitSystem
     {
         None = 0,
-        Millimeters = 2,
-        Centimeters = 3,
         Meters = 4,
-        Kilometers = 5,
-        Inches = 8,
         Feet = 9,
     }
 
     public static class RhinoMath
     {
-        public const double UnsetValue = -1.23432101234321e+308;
-        public const double ZeroTolerance = 2.3283064365386962890625e-10;
-        public const double SqrtEpsilon = 1.490116119385000000e-8;
+        internal const double UnsetValue = -1.23432101234321e+308;
+        internal const double ZeroTolerance = 2.3283064365386962890625e-10;
 
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
 
-        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+        internal static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
 
         static double MetersPerUnit(UnitSystem u) => u switch
         {
-            UnitSystem.Millimeters => 0.001,
-            UnitSystem.Centimeters => 0.01,
             UnitSystem.Meters => 1.0,
-            UnitSystem.Kilometers => 1000.0,
-            UnitSystem.Inches => 0.0254,
             UnitSystem.Feet => 0.3048,
             _ => 1.0,
         };

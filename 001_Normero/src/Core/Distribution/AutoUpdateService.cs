@@ -132,7 +132,7 @@ internal static class AutoUpdateService
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
-            using var resp = await client.GetAsync(YakPackageUrl).ConfigureAwait(false);
+            using var resp = await client.GetAsync(state.PackageUrl ?? YakPackageUrl).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
                 return new FetchResult { Error = $"HTTP {(int)resp.StatusCode}" };
 

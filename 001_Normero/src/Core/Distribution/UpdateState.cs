@@ -18,6 +18,8 @@ public sealed class UpdateState
     [JsonPropertyName("lastUpdateAttemptUtc")] public DateTime? LastUpdateAttemptUtc { get; set; }
     [JsonPropertyName("lastUpdateAttemptVersion")] public string? LastUpdateAttemptVersion { get; set; }
     [JsonPropertyName("lastUpdateError")] public string? LastUpdateError { get; set; }
+    /// <summary>Package query address; unset means the public package server.</summary>
+    [JsonPropertyName("packageUrl")] public string? PackageUrl { get; set; }
 }
 
 internal static class UpdateStateStore

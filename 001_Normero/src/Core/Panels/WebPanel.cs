@@ -627,7 +627,7 @@ namespace Normero.Core.Panels
                     // A consent change is emitted as an info signal only after every present field
                     // has been applied.
                     Core.Observability.Runtime.Emit(Core.Observability.Signals.Log(
-                        Core.Observability.LogLevel.Info, "consent",
+                        Core.Observability.LogLevel.INFO, "consent",
                         "Consent updated mid-session via bridge", "updateConsent"));
 
                     return Task.FromResult<object>(new { ok = true });
@@ -917,10 +917,10 @@ namespace Normero.Core.Panels
             // Register Acoustics handler commands
             if (_acousticsHandler != null)
             {
-                // run_acoustics wraps the handler with isAsync false. run_acoustics_episode takes
-                // the same request type but goes to the episode handler.
+                // run_acoustics wraps the handler with suppressVisualization false, so the map is drawn.
+                // run_acoustics_episode takes the same request type but goes to the episode handler.
                 _router.Register<RunAcousticsRequest, RunAcousticsResponse>(
-                    "run_acoustics", (req) => _acousticsHandler.HandleRunAcousticsAsync(req, isAsync: false));
+                    "run_acoustics", (req) => _acousticsHandler.HandleRunAcousticsAsync(req, suppressVisualization: false));
                 _router.Register<RunAcousticsRequest, RunAcousticsResponse>(
                     "run_acoustics_episode", _acousticsHandler.HandleRunEpisodeAsync);
                 _router.Register<GetAcousticSourcesRequest, GetAcousticSourcesResponse>(
@@ -1824,7 +1824,7 @@ namespace Normero.Core.Panels
                     client.Timeout = TimeSpan.FromSeconds(10);
                     client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
                     
-                    using var response = await client.GetAsync(YakPackageUrl).ConfigureAwait(false);
+                    using var response = await client.GetAsync(UpdateStateStore.Load().PackageUrl ?? YakPackageUrl).ConfigureAwait(false);
                     // A non-success status returns Success false with the numeric code, for
                     // example "HTTP 404", without reading the body.
                     if (!response.IsSuccessStatusCode)

@@ -226,7 +226,7 @@ public class NormeRoPlugIn : PlugIn
                 ["os"] = RuntimeInformation.OSDescription,
                 ["uiServerStarted"] = true
             }, durationMs: startupMs,
-               component: "Plugin",
+               feature: "Plugin",
                operation: "PluginLoaded");
 
             DiagnosticsLog.PluginLoaded(PluginVersion, startupMs);
@@ -283,7 +283,7 @@ public class NormeRoPlugIn : PlugIn
             
             
             // The event is tracked before the blocking flush, so it is included in what gets sent.
-            TelemetryService.Instance.TrackEvent("PluginShutdown", component: "Plugin", operation: "PluginShutdown");
+            TelemetryService.Instance.TrackEvent("PluginShutdown", feature: "Plugin", operation: "PluginShutdown");
 
             // Blocking flush.
             TelemetryService.Instance.FlushSync();

@@ -10,6 +10,8 @@ namespace Normero.Core.Domain.Climate
     public class EPWDownloadMetadata
     {
         public List<EPWDownloadEntry> Downloads { get; set; } = new List<EPWDownloadEntry>();
+        /// <summary>Weather-file site to download from; unset means climate.onebuilding.org.</summary>
+        public string? BaseUrl { get; set; }
     }
 
     public class EPWDownloadEntry

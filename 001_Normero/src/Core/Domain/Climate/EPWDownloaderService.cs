@@ -141,6 +141,7 @@ namespace Normero.Core.Domain.Climate
             PanelLogger.LogInfo($"EPWDownloaderService: Downloading EPW for {station.DisplayName}...");
             
             string url;
+            var site = _metadata.BaseUrl ?? "https://climate.onebuilding.org";
             // Prefer the exact relative path from the station database. Otherwise build the path
             // from the country, state and file name.
             if (!string.IsNullOrEmpty(station.OneBuildingRelPath))
@@ -152,7 +153,7 @@ namespace Normero.Core.Domain.Climate
                     // the download handler below.
                     throw new Exception($"Unknown WMO region: {station.WmoRegion}");
                 }
-                url = $"https://climate.onebuilding.org/WMO_Region_{station.WmoRegion}_{regionName}/{station.OneBuildingRelPath}";
+                url = $"{site}/WMO_Region_{station.WmoRegion}_{regionName}/{station.OneBuildingRelPath}";
             }
             else
             {
@@ -161,7 +162,7 @@ namespace Normero.Core.Domain.Climate
                 {
                     throw new Exception($"Unknown WMO region: {station.WmoRegion}");
                 }
-                url = $"https://climate.onebuilding.org/WMO_Region_{station.WmoRegion}_{regionName}/{station.CountryCode}_{station.StateCode}/{station.FileName}.zip";
+                url = $"{site}/WMO_Region_{station.WmoRegion}_{regionName}/{station.CountryCode}_{station.StateCode}/{station.FileName}.zip";
             }
 
             try

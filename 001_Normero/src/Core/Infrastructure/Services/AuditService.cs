@@ -275,10 +275,10 @@ namespace Normero.Core.Infrastructure.Services
             try
             {
                 // Before the session context exists, consent is treated as refused.
-                if (!Observability.SessionContext.IsInitialized)
+                if (!Core.Observability.SessionContext.IsInitialized)
                     return false;
-                return Observability.RuntimeConsentOverride.ResolveTelemetry(
-                    Observability.SessionContext.Current.Consent.Telemetry);
+                return Core.Observability.RuntimeConsentOverride.ResolveTelemetry(
+                    Core.Observability.SessionContext.Current.Consent.Telemetry);
             }
             catch { return false; }
         }

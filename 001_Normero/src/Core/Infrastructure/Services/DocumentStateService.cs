@@ -9,7 +9,6 @@ using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Services;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 
 namespace Normero.Core.Infrastructure.Services
@@ -316,7 +315,7 @@ namespace Normero.Core.Infrastructure.Services
                 {
                     ObjectId = e.ObjectId,
                     Semantics = semantics,
-                    ChangeType = Domain.Events.ChangeType.Baked,
+                    ChangeType = Domain.Events.ChangeType.Both,
                     Timestamp = DateTime.UtcNow
                 });
             }
@@ -447,7 +446,7 @@ namespace Normero.Core.Infrastructure.Services
                     {
                         ObjectId = objectId,
                         Semantics = semantics,
-                        ChangeType = Domain.Events.ChangeType.Modified,
+                        ChangeType = Domain.Events.ChangeType.Both,
                         Timestamp = DateTime.UtcNow
                     };
 
@@ -490,7 +489,7 @@ namespace Normero.Core.Infrastructure.Services
                 {
                     ObjectId = e.ObjectId,
                     Semantics = semantics,
-                    ChangeType = e.IsTransition ? Domain.Events.ChangeType.Baked : Domain.Events.ChangeType.Updated,
+                    ChangeType = e.IsTransition ? Domain.Events.ChangeType.Both : Domain.Events.ChangeType.Semantics,
                     Timestamp = DateTime.UtcNow
                 });
             }
@@ -647,9 +646,9 @@ namespace Normero.Core.Infrastructure.Services
 
                         // Semantics are applied after the add because ApplyPreset needs the new
                         // object's id.
-                        if (!result.Success)
+                        if (!result.success)
                         {
-                            throw new InvalidOperationException($"Failed to apply semantics: {result.Error}");
+                            throw new InvalidOperationException($"Failed to apply semantics: {result.errorMessage}");
                         }
 
                         // Stamp Meta directly on the RhinoObject.
@@ -886,9 +885,9 @@ namespace Normero.Core.Infrastructure.Services
                         semantics.SubCategory
                     );
 
-                    if (!result.Success)
+                    if (!result.success)
                     {
-                        throw new InvalidOperationException($"Failed to update semantics: {result.Error}");
+                        throw new InvalidOperationException($"Failed to update semantics: {result.errorMessage}");
                     }
 
                     PanelLogger.LogDebug($"DocumentStateService: Updated semantics for {objectId}", null);
@@ -902,7 +901,7 @@ namespace Normero.Core.Infrastructure.Services
                     {
                         ObjectId = objectId,
                         Semantics = updatedSemantics,
-                        ChangeType = Domain.Events.ChangeType.Updated,
+                        ChangeType = Domain.Events.ChangeType.Semantics,
                         Timestamp = DateTime.UtcNow
                     });
                 }

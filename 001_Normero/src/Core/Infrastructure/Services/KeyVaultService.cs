@@ -83,6 +83,10 @@ public sealed class KeyVaultService : IKeyVaultService
             return null;
         }
 
+        // Without a token from the caller, the signed-in user's token is used.
+        if (string.IsNullOrEmpty(kvToken))
+            kvToken = TokenValidationService.Instance.GetAccessToken();
+
         if (string.IsNullOrEmpty(kvToken))
         {
             _lastError = "Sign in required — Key Vault token not available";

@@ -332,6 +332,10 @@ public class RateLimitService : IRateLimitService
 
     private async Task<UserLimits> GetUserLimitsAsync(string userId)
     {
+        // The tables connect once Key Vault can be read, i.e. after sign-in.
+        if (_creditsTableClient == null)
+            await InitializeAzureTablesAsync();
+
         // Check cache first
         if (_limitsCache.TryGetValue(userId, out var cached))
         {
@@ -534,10 +538,10 @@ public class RateLimitService : IRateLimitService
             }
             catch (RequestFailedException ex) when (ex.Status == 412)
             {
-                Runtime.Emit(Signals.Log(LogLevel.Warning, "ratelimit.credits", $"ETag 412 conflict deducting credits for user={userId?.GetHashCode():x8} attempt={attempt+1}/{maxAttempts}", "DeductCredits", null, null, null));
+                Runtime.Emit(Signals.Log(LogLevel.WARN, "ratelimit.credits", $"ETag 412 conflict deducting credits for user={userId?.GetHashCode():x8} attempt={attempt+1}/{maxAttempts}", "DeductCredits", null, null, null));
                 if (attempt == maxAttempts - 1)
                 {
-                    Runtime.Emit(Signals.Log(LogLevel.Error, "ratelimit.credits", $"Credit deduction abandoned after {maxAttempts} ETag conflicts — tokens may double-spend", "DeductCredits", null, null, null));
+                    Runtime.Emit(Signals.Log(LogLevel.ERROR, "ratelimit.credits", $"Credit deduction abandoned after {maxAttempts} ETag conflicts — tokens may double-spend", "DeductCredits", null, null, null));
                     return;
                 }
                 await Task.Delay(100 * (int)Math.Pow(3, attempt));

@@ -15,7 +15,6 @@ using Normero.Features.Area.Services;
 using Normero.Features.Semantic.Services;
 using Normero.Core.Domain.Interfaces;
 using Normero.Core.Infrastructure.Bridge;
-using Normero.Core.Infrastructure.Utilities;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -1006,10 +1005,9 @@ public class SelectionEventCoordinator : ISelectionCoordinator
         AreaHandler.Instance.SendAreaCalculationUpdate(
             count: count,
             breakdown: breakdown,
-            unitSystem: unitSystem,
+            documentUnitSystem: unitSystem,
             metersPerUnit: metersPerUnit,
-            objectIds: objectIds,
-            processingTimeMs: 0
+            objectIds: objectIds
         );
 
         // Also update the overlay display
@@ -1161,7 +1159,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
                             doc: null,
                             objectId: item.ObjectId,
                             tolerance: snapshot.Tolerance,
-                            features: null);
+                            contextFeatures: null);
 
                         // A near-zero classified split falls back to the plain scalar area divided
                         // into equal thirds. For example, 90 becomes 30 floor, 30 facade and 30
@@ -1197,7 +1195,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
                     // LevelCount is the maximum across objects, not a sum. Volume and the areas
                     // are summed.
                     if (result.LevelCount > maxLevels) maxLevels = result.LevelCount;
-                    if (result.GeometryType != AreaGeometryType.None)
+                    if (result.GeometryType != AreaGeometryType.Unknown)
                     {
                         geometryTypes.Add(result.GeometryType);
                     }
@@ -1232,7 +1230,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
                         Volume = accumulatedBreakdown.Volume,
                         LevelCount = maxLevels > 0 ? maxLevels : 1,
                         GeometryType = geometryTypes.Count > 1 ? AreaGeometryType.Mixed :
-                                       geometryTypes.Count == 1 ? geometryTypes.First() : AreaGeometryType.None
+                                       geometryTypes.Count == 1 ? geometryTypes.First() : AreaGeometryType.Unknown
                     };
                     
                     SendAreaUpdate(count, intermediateBreakdown, snapshot.UnitSystem, snapshot.MetersPerUnit, snapshot.ObjectIds);
@@ -1247,7 +1245,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
             // Mixed is reported when more than one non-None geometry type was seen. None is
             // reported when no type was seen.
             accumulatedBreakdown.GeometryType = geometryTypes.Count > 1 ? AreaGeometryType.Mixed :
-                                                geometryTypes.Count == 1 ? geometryTypes.First() : AreaGeometryType.None;
+                                                geometryTypes.Count == 1 ? geometryTypes.First() : AreaGeometryType.Unknown;
 
             // Store in selection cache before dispatching
             SelectionAreaService.Instance?.SetCachedBreakdown(cacheKey, accumulatedBreakdown);

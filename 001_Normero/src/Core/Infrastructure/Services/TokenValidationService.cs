@@ -30,6 +30,7 @@ namespace Normero.Core.Infrastructure.Services
         private ConfigurationManager<OpenIdConnectConfiguration>? _configManager;
         private string? _tenantId;
         private string? _clientId;
+        private string? _instanceUrl;
 
         private string? _currentToken;
         private UserContext? _currentUser;
@@ -63,20 +64,23 @@ namespace Normero.Core.Infrastructure.Services
         /// tenant, client or configuration manager is unset. Calling it again replaces the
         /// configuration manager and its cached keys.
         /// </summary>
-        public void Initialize(string tenantId, string clientId)
+        public void Initialize(string tenantId, string clientId, string instanceUrl)
         {
             _tenantId = tenantId;
             _clientId = clientId;
+            _instanceUrl = instanceUrl.TrimEnd('/');
             // Microsoft Entra ID configuration endpoint
-            var configEndpoint = $"https://login.microsoftonline.com/{tenantId}/v2.0/.well-known/openid-configuration";
+            var configEndpoint = $"{_instanceUrl}/{tenantId}/v2.0/.well-known/openid-configuration";
 
             // Initialize configuration manager with explicit document retriever
             var documentRetriever = new OpenIdConnectConfigurationRetriever();
             // The manager caches the discovery document and signing keys, so after the first fetch
             // later validations do not have to go to the network.
+            // HTTPS stays required for the metadata and keys, except from a sign-in server on this machine.
             _configManager = new ConfigurationManager<OpenIdConnectConfiguration>(
                 configEndpoint,
-                documentRetriever);
+                documentRetriever,
+                new HttpDocumentRetriever { RequireHttps = !new Uri(configEndpoint).IsLoopback });
 
             RhinoApp.WriteLine("TokenValidationService: Initialized for browser-based auth");
 
@@ -101,7 +105,7 @@ namespace Normero.Core.Infrastructure.Services
         /// Validate Microsoft Entra ID token from browser
         /// Token must be provided by browser after OAuth flow
         /// </summary>
-        public async Task<(bool success, UserContext? user, string? error)> ValidateTokenAsync(string token)
+        public async Task<(bool isValid, UserContext? user, string? error)> ValidateTokenAsync(string token)
         {
             // Wrap entire method in try-catch to find where exception escapes
             try
@@ -200,7 +204,7 @@ namespace Normero.Core.Infrastructure.Services
                     ValidateIssuer = true,
                     ValidIssuers = new[]
                     {
-                        $"https://login.microsoftonline.com/{_tenantId}/v2.0",
+                        $"{_instanceUrl}/{_tenantId}/v2.0",
                         $"https://sts.windows.net/{_tenantId}/"
                     },
                     ValidateAudience = true,
@@ -213,7 +217,8 @@ namespace Normero.Core.Infrastructure.Services
 
                 // Validate the JWT token
                 var jwtSw = System.Diagnostics.Stopwatch.StartNew();
-                var handler = new JwtSecurityTokenHandler();
+                // Claims keep their token names (oid, roles, tid), which the lookups below use.
+                var handler = new JwtSecurityTokenHandler { MapInboundClaims = false };
                 // Log token audience for debugging
                 var jwtToken = handler.ReadJwtToken(token);
                 // ReadJwtToken only decodes the token without checking it, so this audience is

@@ -147,7 +147,7 @@ namespace Normero.Core.Infrastructure.Services
                                 // retry loop will recover, but log so we can spot it if it
                                 // becomes frequent.
                                 Core.Observability.Runtime.Emit(Core.Observability.Signals.Log(
-                                    Core.Observability.LogLevel.Info,
+                                    Core.Observability.LogLevel.INFO,
                                     "useractivity",
                                     $"ETag 412 on StartSession attempt={attempt + 1}/{MaxRetries}",
                                     op: "StartSession"));
@@ -274,7 +274,7 @@ namespace Normero.Core.Infrastructure.Services
                             catch (RequestFailedException ex) when (ex.Status == 412) // PreconditionFailed (ETag mismatch)
                             {
                                 Core.Observability.Runtime.Emit(Core.Observability.Signals.Log(
-                                    Core.Observability.LogLevel.Info,
+                                    Core.Observability.LogLevel.INFO,
                                     "useractivity",
                                     $"ETag 412 on EndSession attempt={attempt + 1}/{MaxRetries}",
                                     op: "EndSession"));

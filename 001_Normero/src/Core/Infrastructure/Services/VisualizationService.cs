@@ -286,7 +286,7 @@ public class VisualizationService : IVisualizationService
             }
         }
         // Redraw must run on the UI thread; this callback runs on a timer thread.
-        RhinoApp.InvokeOnUiThread(delegate
+        RhinoApp.InvokeOnUiThread((Action)delegate
         {
             RhinoDoc.ActiveDoc?.Views.Redraw();
         });

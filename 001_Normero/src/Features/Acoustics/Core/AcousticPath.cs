@@ -1,19 +1,4 @@
 using System;
-using Rhino.Geometry;
-using Normero.Core.Domain.Ops;
-using Normero.Features.Semantic.Context;
-using Microsoft.Win32;
-using Normero.Features.Systems.Brain;
-using Normero.Features.Acoustics.Services;
-using Normero.Features.Systems.Data;
-using Normero.Features.Opendata.Dto;
-using Normero.Features.Systems.Serializers.Python;
-using Normero.Features.Noise.Models;
-using Normero.Features.Urban.ViewModels;
-using Normero.Features.Acoustics.Ops;
-using Normero.Features.Systems.Consumer;
-using Normero.Features.Noise.Services;
-using Normero.Features.Systems.Context;
 
 namespace Normero.Features.Acoustics.Core;
 

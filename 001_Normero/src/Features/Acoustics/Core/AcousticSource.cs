@@ -1,11 +1,6 @@
 using System;
 using System.Numerics;
 using Rhino.Geometry;
-using Normero.Core.Domain.Ops;
-using Normero.Features.Semantic.Context;
-using Microsoft.Win32;
-using Normero.Features.Acoustics.Models.Sources;
-using Normero.Features.Systems.Brain;
 
 namespace Normero.Features.Acoustics.Core;
 

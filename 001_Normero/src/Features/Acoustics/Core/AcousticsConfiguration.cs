@@ -1,8 +1,4 @@
 using System;
-using Normero.Core.Infrastructure.Diagnostics;
-using Rhino.Geometry;
-using Normero.Core.Infrastructure.Services;
-using Normero.Features.Systems.Context;
 
 namespace Normero.Features.Acoustics.Core;
 

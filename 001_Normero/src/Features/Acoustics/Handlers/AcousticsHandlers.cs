@@ -1,13 +1,4 @@
 using System.Collections.Generic;
-using Normero.Core.Infrastructure.Services;
-using Rhino;
-using Rhino.Geometry;
-using Normero.Core.Domain.Context;
-using Normero.Features.Systems.Context;
-using Normero.Core.Domain.Infrastructure;
-using Normero.Features.Systems.Services;
-using Normero.Adapter.Rhino.Infrastructure;
-using Normero.Features.Urban.Context;
 
 namespace Normero.Features.Acoustics.Handlers;
 

@@ -1,17 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Normero.Core.Infrastructure.Services;
-using Rhino;
-using Rhino.Geometry;
-using Normero.Core.Domain.Context;
-using Normero.Features.Systems.Context;
-using Normero.Core.Domain.Infrastructure;
-using Normero.Features.Systems.Services;
-using Normero.Adapter.Rhino.Infrastructure;
-using Normero.Features.Urban.Context;
-using Normero.Core.Domain.Schema;
-using Normero.Core.Domain.Serialization;
-using Normero.Features.Acoustics.Services;
 
 namespace Normero.Features.Acoustics.Handlers;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Normero.Core.Domain.Climate;
 using Normero.Features.Acoustics.Core;
 
 namespace Normero.Features.Acoustics.Services

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Normero.Features.Acoustics.Core;
 
 namespace Normero.Features.Acoustics.Services
 {

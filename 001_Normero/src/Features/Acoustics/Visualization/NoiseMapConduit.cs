@@ -272,10 +272,10 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
             gridU: gridU,
             gridV: gridV,
             values: dbLevels,
-            colors: GradientColors is { Length: >= 2 } ? GradientColors : null,
-            min: MinDb,
-            max: MaxDb,
-            snap: false);
+            palette: GradientColors is { Length: >= 2 } ? GradientColors : null,
+            minVal: MinDb,
+            maxVal: MaxDb,
+            useFaceColoring: false);
 
         if (newMesh == null) newMesh = new Mesh();
         newMesh.Compact();
@@ -324,9 +324,9 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
 
         Color[] colors = Normero.Core.Geometry.MeshBuilder.ComputeColors(
             dbLevels,
-            gradientColors: GradientColors,
-            min: MinDb,
-            max: MaxDb);
+            colors: GradientColors,
+            fixedMin: MinDb,
+            fixedMax: MaxDb);
 
         lock (_meshLock)
         {

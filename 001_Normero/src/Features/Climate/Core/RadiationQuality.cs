@@ -1,6 +1,3 @@
-using Rhino.Geometry;
-using Normero.Core.Domain.Climate;
-
 namespace Normero.Features.Climate.Core
 {
     /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
-using Rhino;
-using Rhino.Geometry;
 using System.Text.Json;
 using Normero.Core.Domain.Climate;
 using Normero.Core.Domain.Interfaces;

@@ -17,7 +17,6 @@ using Normero.Features.Climate.Core;
 using Normero.Features.Climate.Services;
 using Normero.Features.Climate.Visualization;
 using Normero.Features.Location.Services;
-using Normero.Features.Area.Storage;
 using Normero.Features.SunStudy.Core;
 using Normero.Features.Semantic.Interop;
 using Normero.Features.Semantic.Services;
@@ -436,7 +435,7 @@ namespace Normero.Features.Climate.Handlers
                         // Patches without a source object use air temperature in kelvin as their
                         // surface temperature.
                         double ts = obj != null
-                            ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).Tsurf_C
+                            ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK
                             : weather.Temperature_C + 273.15;
                         groundTemps[i] = new OptiXNative.SurfaceThermalState
                         {
@@ -453,9 +452,9 @@ namespace Normero.Features.Climate.Handlers
                     var fieldResults = new OptiXNative.RadiationFieldResult[patchCenters.Count];
                     int launchResult = OptiXWrapper.ComputeRadiationFields(
                         patchPts, patchNrm, patchCenters.Count,
-                        originOffset: (float)config.RayOffset,
-                        raysPerPoint: rays,
-                        results: fieldResults);
+                        rayOffset: (float)config.RayOffset,
+                        samplesPerPoint: rays,
+                        out_fields: fieldResults);
 
                     // Any non-zero code keeps the run going with the cosine model for every patch.
                     // The known codes are named only for the log and the warning text.
@@ -508,7 +507,7 @@ namespace Normero.Features.Climate.Handlers
                             qSW = (f.K_dir + f.K_dif + f.K_ref) * (1.0 - rho);
                             double sigma = 5.670373e-8;
                             var obj = i < patchSourceObjects.Count ? patchSourceObjects[i] : null;
-                            double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).Tsurf_C : weather.Temperature_C + 273.15;
+                            double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK : weather.Temperature_C + 273.15;
                             // Net longwave is the incoming sky and environment radiance times π,
                             // converted to irradiance, minus the surface's own emission, both
                             // scaled by eps.
@@ -689,7 +688,7 @@ namespace Normero.Features.Climate.Handlers
                                     var f = batchFields[hFinal * patchCenters.Count + i];
                                     double sigma = 5.670373e-8;
                                     var obj = i < patchSourceObjects.Count ? patchSourceObjects[i] : null;
-                                    double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).Tsurf_C : weather.Temperature_C + 273.15;
+                                    double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK : weather.Temperature_C + 273.15;
                                     double qSW = (f.K_dir + f.K_dif + f.K_ref) * (1.0 - rho);
                                     double qLW = eps * (f.L_sky + f.L_env) * Math.PI - eps * sigma * Math.Pow(ts, 4.0);
                                     patchRadiation.Add(new RadiationAbsorption { Q_sw_abs = qSW, Q_lw_abs = qLW });
@@ -1218,7 +1217,7 @@ namespace Normero.Features.Climate.Handlers
                     minVal,
                     maxVal,
                     out _,
-                    buildFaces: false);
+                    useFaceColoring: false);
             }
 
             // No work mesh — fall through to BuildWithVertexValues (brep UV path).
@@ -1232,12 +1231,12 @@ namespace Normero.Features.Climate.Handlers
                 palette,
                 minVal,
                 maxVal,
-                buildFaces: false,
-                validity: hasAnyInvalid ? gridValid : null,
-                neighborValues: null,
-                remapToTransparent: null,
-                tag: null,
-                diagnosticSamples: 0f).Mesh;
+                useFaceColoring: false,
+                validMask: hasAnyInvalid ? gridValid : null,
+                edgeBoundaryT: null,
+                cellCentreValid: null,
+                colorInterpolation: null,
+                gaussianSigma: 0f).mesh;
         }
 
         /// <summary>

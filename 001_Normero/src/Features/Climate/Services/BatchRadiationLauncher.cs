@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Normero.Features.Area.Storage;
 using Normero.Features.Location.Services;
 using Normero.Features.Semantic.Interop;
 using Normero.Features.SunStudy.Core;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Normero.Core.Domain.Climate.EPWReader;
+using static Normero.Core.Domain.Climate.EPWReader;
 
 namespace Normero.Features.Climate.Services
 {

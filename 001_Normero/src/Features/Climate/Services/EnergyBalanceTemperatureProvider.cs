@@ -68,7 +68,7 @@ public class EnergyBalanceTemperatureProvider : ISurfaceTemperatureProvider
         }
     }
 
-    public (double value, string sourceKind) GetSurfaceTemperature(Guid objectId, string semanticClass, DateTime timeState)
+    public (double tempK, string source) GetSurfaceTemperature(Guid objectId, string semanticClass, DateTime timeState)
     {
         if (_objectIdToPatchId.TryGetValue(objectId, out uint patchId) && patchId < _patchStates.Count)
         {

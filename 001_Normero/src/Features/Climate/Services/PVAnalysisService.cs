@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Normero.Core.Domain.Climate;
-using Normero.Features.Semantic.Services;
 
 namespace Normero.Features.Climate.Services
 {

@@ -366,8 +366,7 @@ namespace Normero.Features.Climate.Services
                 Tau_sw = (float)p.Tau_SW,
                 Epsilon_lw = (float)p.Epsilon_LW,
                 // Scattering model enum: 0=Global, 1=Albedo, 2=Absorption
-                ScatteringModel = p.ScatteringModel == ScatteringModel.Albedo ? 1u :
-                                  p.ScatteringModel == ScatteringModel.Absorption ? 2u : 0u,
+                ScatteringModel = (uint)p.ScatteringModel,
                 // Pre-computed direct/diffuse components
                 Tau_dir = (float)p.Tau_Dir,
                 Tau_dif = (float)p.Tau_Dif

@@ -5,7 +5,6 @@ using Normero.Features.Climate.Core;
 using Normero.Core.Domain.Climate;
 using Normero.Features.Semantic.Services;
 using Normero.Features.Semantic.Core;
-using Normero.Core.Infrastructure.Services;
 
 namespace Normero.Features.Climate.Services
 {

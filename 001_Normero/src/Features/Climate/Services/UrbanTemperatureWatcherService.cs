@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Rhino;
-using Rhino.Commands;
 using Rhino.DocObjects;
 using Normero.Core.Infrastructure.Services;
 

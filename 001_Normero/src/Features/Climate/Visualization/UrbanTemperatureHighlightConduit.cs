@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Display;
 
 namespace Normero.Features.Climate.Visualization
 {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Rhino.Geometry;
 using Normero.Features.CloudCFD.Models;
 using Normero.Features.CloudCFD.Services;
 
@@ -149,7 +148,7 @@ public sealed class CfdPipeline
             throw new InvalidOperationException($"Server returned no UID for project '{name}'");
 
         _log($"[3/9] Getting task '{taskName}'...");
-        var taskResult = await client.GetOrCreateTaskAsync(projectUid, taskName, comment: comment);
+        var taskResult = await client.GetOrCreateTaskAsync(projectUid, taskName, parentUid: null, comment: comment);
         var taskUid = ComputeApiClient.ExtractUid(taskResult);
         if (string.IsNullOrEmpty(taskUid))
             throw new InvalidOperationException($"Server returned no UID for task '{taskName}'");
@@ -256,7 +255,7 @@ public sealed class CfdPipeline
                 ["cmd"] = "cfd.io.tasks.write_solution",
                 ["case_dir"] = "foam",
                 ["solution"] = solutionServer,
-            }, deps: actionsUid);
+            }, dependentOn: actionsUid);
         var writeSolUid = ComputeApiClient.ExtractUid(writeSolTask);
 
         _log("[8/9] Creating Mesh task...");
@@ -288,7 +287,7 @@ public sealed class CfdPipeline
                 ["case_dir"] = "foam",
                 ["commands"] = meshCommands,
                 ["cpus"] = cpus.Select(c => (object?)c).ToList(),
-            }, deps: writeSolUid);
+            }, dependentOn: writeSolUid);
         var meshUid = ComputeApiClient.ExtractUid(meshTask);
         subTasks.Add(new CfdSubTaskState { Name = "Mesh", Uid = meshUid, Status = "pending" });
 
@@ -324,7 +323,7 @@ public sealed class CfdPipeline
                             ["cmd"] = "prepare_wind_tunnel",
                             ["case_dir"] = "foam",
                             ["cpus"] = cpus.Select(c => (object?)c).ToList(),
-                        }, deps: meshUid);
+                        }, dependentOn: meshUid);
                     var prepareUid = ComputeApiClient.ExtractUid(prepareTask);
                     subTasks.Add(new CfdSubTaskState { Name = "prepare_wind_tunnel", Uid = prepareUid, Status = "pending" });
 
@@ -353,7 +352,7 @@ public sealed class CfdPipeline
                                 ["cpus"] = cpus.Select(c => (object?)c).ToList(),
                                 ["iterations"] = iterations,
                                 ["solver"] = solver,
-                            }, deps: prepareUid);
+                            }, dependentOn: prepareUid);
                         subTasks.Add(new CfdSubTaskState
                         {
                             Name = groupCmd, Uid = ComputeApiClient.ExtractUid(angleTask), Status = "pending"
@@ -374,7 +373,7 @@ public sealed class CfdPipeline
                             ["cpus"] = cpus.Select(c => (object?)c).ToList(),
                             ["iterations"] = iterations,
                             ["solver"] = solver,
-                        }, deps: meshUid);
+                        }, dependentOn: meshUid);
                     subTasks.Add(new CfdSubTaskState
                     {
                         Name = caseType, Uid = ComputeApiClient.ExtractUid(tunnelTask), Status = "pending"
@@ -395,7 +394,7 @@ public sealed class CfdPipeline
                         ["commands"] = new List<object?> { solver, "reconstructPar -noZero" },
                         ["cpus"] = cpus.Select(c => (object?)c).ToList(),
                         ["iterations"] = iterations,
-                    }, deps: meshUid);
+                    }, dependentOn: meshUid);
                 subTasks.Add(new CfdSubTaskState
                 {
                     Name = caseType, Uid = ComputeApiClient.ExtractUid(solveTask), Status = "pending"

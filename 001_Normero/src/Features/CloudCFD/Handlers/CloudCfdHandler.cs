@@ -6,7 +6,6 @@ using Normero.Features.CloudCFD.Core;
 using Normero.Features.CloudCFD.Models;
 using Normero.Features.CloudCFD.Services;
 using Normero.Features.CloudCFD.Visualization;
-using Rhino;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -267,10 +266,10 @@ public sealed class CloudCfdHandler : IDisposable
                         if (dom != null)
                             prevailingDir = dom.DirectionDeg;
 
-                        // Up to 16 significant sectors are selected, with minFrac 0.8 passed to
+                        // Up to 16 significant sectors are selected, stopping at 0.8 coverage of
                         // the rose. Duplicate headings are removed and the rest sorted ascending,
                         // so the direction list is stable between runs.
-                        var dirs = rose.SelectSignificantSectors(targetN: 16, minFrac: 0.8f)
+                        var dirs = EpwExtract.SelectSignificantSectors(rose, maxScenarios: 16, minCoverage: 0.8f)
                                        .Select(s => s.DirectionDeg).Distinct().OrderBy(d => d).ToList();
                         epwDirs = dirs;
                         recDir = dirs.Count;
@@ -346,7 +345,7 @@ public sealed class CloudCfdHandler : IDisposable
                 try
                 {
                     var (dom, rose) = EpwExtract.Extract(epwPath);
-                    var epwDirs = rose.SelectSignificantSectors(targetN: 16, minFrac: 0.8f)
+                    var epwDirs = EpwExtract.SelectSignificantSectors(rose, maxScenarios: 16, minCoverage: 0.8f)
                                       .Select(s => s.DirectionDeg).Distinct().OrderBy(d => d).ToList();
                     if (epwDirs.Count > 0)
                     {

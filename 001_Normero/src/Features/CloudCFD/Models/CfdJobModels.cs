@@ -21,6 +21,24 @@ public sealed class CfdSubTaskState
     public string? Error { get; set; }
 }
 
+public sealed class CfdProjectInfo
+{
+    public string Uid { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string? Number { get; set; }
+    public string? Created { get; set; }
+}
+
+public sealed class CfdTaskInfo
+{
+    public string Uid { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string? Status { get; set; }
+    public string? Created { get; set; }
+    public string? MetaCells { get; set; }
+    public string? MetaDirections { get; set; }
+}
+
 public sealed class CfdJobState
 {
     public string ProjectUid { get; set; } = "";

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Normero.Core.Schema;
 
 namespace Normero.Features.CloudCFD.Models
 {

@@ -3,7 +3,6 @@ using Drawing = System.Drawing;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
-using Rhino.DocObjects;
 using Normero.Features.CloudCFD.Adapters;
 
 namespace Normero.Features.CloudCFD.Visualization

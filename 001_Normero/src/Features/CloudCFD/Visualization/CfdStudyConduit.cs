@@ -129,9 +129,9 @@ namespace Normero.Features.CloudCFD.Visualization
                 }
 
                 return new InspectResult(
-                    Value: value,
-                    WorldPoint: closest,
-                    IsRealTime: true);
+                    value: value,
+                    hitPoint: closest,
+                    isInterpolated: true);
             }
         }
 

@@ -1,7 +1,5 @@
 using Rhino;
-using Rhino.Display;
 using Rhino.Geometry;
-using Normero.Core.Domain.Interfaces;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Viewport.Visualization;
 using System.Collections.Generic;

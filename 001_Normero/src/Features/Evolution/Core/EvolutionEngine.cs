@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Normero.Core.Schema;
 using Normero.Features.Evolution.Fitness;
 
 namespace Normero.Features.Evolution.Core

@@ -58,10 +58,10 @@ public class En17037ExposureFitness : IFitnessComponent
         var level = Normero.Features.SunStudy.Core.En17037Compliance.ClassifySunlightExposure(hours);
         return level switch
         {
-            Normero.Features.SunStudy.Core.En17037Level.Insufficient => 0.0,
+            Normero.Features.SunStudy.Core.En17037Level.NonCompliant => 0.0,
             Normero.Features.SunStudy.Core.En17037Level.Minimum => 0.5,
-            Normero.Features.SunStudy.Core.En17037Level.Recommended => 0.75,
-            Normero.Features.SunStudy.Core.En17037Level.Optimal => 1.0,
+            Normero.Features.SunStudy.Core.En17037Level.Medium => 0.75,
+            Normero.Features.SunStudy.Core.En17037Level.High => 1.0,
             _ => NeutralScore,
         };
     }

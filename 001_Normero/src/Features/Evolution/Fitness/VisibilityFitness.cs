@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Rhino;
-using Normero.Core.Observability;
-using Normero.Core.Schema;
 using Normero.Features.Semantic.Interop;
 
 namespace Normero.Features.Evolution.Fitness

@@ -3,7 +3,6 @@ using Normero.Features.Evolution.Core;
 using Normero.Features.Evolution.Fitness;
 using Normero.Features.Evolution.Surrogate;
 using Normero.Features.Reports.Providers;
-using Normero.Features.Systems.Handlers;
 using Normero.Features.Systems.Implementations;
 using Normero.Features.Systems.Services;
 using Normero.Features.SunStudy.Core;
@@ -616,7 +615,7 @@ public class EvolutionHandler
 
     /// <summary>
     /// Build the evaluator that runs SmartPlotsSystem.GenerateBlocksAsync with
-    /// logPerformanceOnly=true (no model creation) for each candidate.
+    /// metricsOnly=true (no model creation) for each candidate.
     /// Returns plot metrics dictionaries for scoring.
     /// </summary>
     private static Func<DecodedPlan, CancellationToken, Task<List<Dictionary<string, object>>>> BuildEvaluator(LandUseTargetDto[] targets = null, int optimizeRunNumber = 0, List<PlotWithTypology> cachedPlots = null)
@@ -692,26 +691,24 @@ public class EvolutionHandler
                 var summary = await smartPlots.GenerateBlocksAsync(
                     progress: null,
                     cancellationToken: ct,
-                    logPerformanceOnly: true,
-                    typologySeed: primaryTypo.Seed,
-                    useSubdividedSites: false,
-                    systemsTargets: perTargetParams,
-                    volumetricTypology: primaryTypo.Shape,   // Pass the actual typology from the genome!
-                    aptWidth: primaryTypo.AptWidth,
-                    levels: primaryTypo.Levels,
-                    plotCoverage: primaryTypo.PlotCoverage,
-                    setbackFront: primaryTypo.SetbackFront,
-                    setbackSide: primaryTypo.SetbackSide,
-                    setbackRear: primaryTypo.SetbackRear,
-                    unitHeight: primaryTypo.UnitHeight,
-                    levelVariance: primaryTypo.LevelVariance,
-                    maxFootprint: null,  // per-target in perTargetParams
-                    villaSubType: primaryTypo.VillaSubType,
-                    columnOffset: primaryTypo.ColumnOffset,
-                    groundFloorScale: primaryTypo.GroundFloorScale,
-                    precomputedPlots: sampledPlots);
+                    metricsOnly: true,
+                    seedOverride: primaryTypo.Seed,
+                    landUseTargets: perTargetParams,
+                    defaultShape: primaryTypo.Shape,   // Pass the actual typology from the genome!
+                    defaultAptWidth: primaryTypo.AptWidth,
+                    defaultLevels: primaryTypo.Levels,
+                    defaultPlotCoverage: primaryTypo.PlotCoverage,
+                    defaultSetbackFront: primaryTypo.SetbackFront,
+                    defaultSetbackSide: primaryTypo.SetbackSide,
+                    defaultSetbackRear: primaryTypo.SetbackRear,
+                    defaultUnitHeight: primaryTypo.UnitHeight,
+                    defaultLevelVariance: primaryTypo.LevelVariance,
+                    defaultVillaSubType: primaryTypo.VillaSubType,
+                    defaultColumnOffset: primaryTypo.ColumnOffset,
+                    defaultGroundFloorScale: primaryTypo.GroundFloorScale,
+                    cachedPlots: sampledPlots);
 
-                // LogPerformanceOnly generates no models — plot metrics are returned in PlotMetrics
+                // metricsOnly generates no models — plot metrics are returned in PlotMetrics
                 if (!summary.Success || summary.PlotMetrics == null)
                     return new List<Dictionary<string, object>>();
 
@@ -811,15 +808,14 @@ public class EvolutionHandler
                 smartPlots.UpdateParameter("subdivision_strategy", strategy);
                 smartPlots.UpdateParameter("subdivision_strictness", strictness.ToString(CultureInfo.InvariantCulture));
 
-                // Run the full pipeline with logPerformanceOnly — no BIM models created
+                // Run the full pipeline with metricsOnly — no BIM models created
                 var summary = await smartPlots.GenerateBlocksAsync(
                     progress: null,
                     cancellationToken: ct,
-                    logPerformanceOnly: true,
-                    typologySeed: baseSeed,
-                    useSubdividedSites: false,
-                    systemsTargets: preSubTargets,
-                    volumetricTypology: "Simple");
+                    metricsOnly: true,
+                    seedOverride: baseSeed,
+                    landUseTargets: preSubTargets,
+                    defaultShape: "Simple");
 
                 // A failed or empty variant is skipped rather than ending the search. If every
                 // variant fails, null is returned.

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
 using Normero.Features.Area.Storage;
 using Normero.Core.Infrastructure.Services;
 

@@ -169,9 +169,9 @@ namespace Normero.Features.SunStudy.Adapters
                 TelemetryService.Instance.TrackEvent(
                     "SunStudy.Analysis",
                     measurements,
-                    featureSubsystem: "SunStudy",
-                    featureName: operation,
-                    status: "Success",
+                    feature: "SunStudy",
+                    operation: operation,
+                    result: "Success",
                     durationMs: (int)result.Duration.TotalMilliseconds);
             }
             catch { /* non-blocking */ }
@@ -228,11 +228,11 @@ namespace Normero.Features.SunStudy.Adapters
                 Normero.Core.Observability.Signals.Ml(
                     "sunstudy",
                     new Normero.Core.Observability.MlPayload(
-                        eventKind: "sunstudy.run.completed",
-                        context: locked,
-                        outcome: outcome,
-                        reward: null,
-                        meta: meta)));
+                        "sunstudy.run.completed",
+                        locked,
+                        outcome,
+                        null,
+                        meta)));
         }
 
         /// <summary>Emits a SunStudy Analysis telemetry event for batch path (ReanalyzeSubset / BatchAnalyzeGrid). Called once per batch run.</summary>
@@ -254,9 +254,9 @@ namespace Normero.Features.SunStudy.Adapters
                 TelemetryService.Instance.TrackEvent(
                     "SunStudy.Analysis",
                     measurements,
-                    featureSubsystem: "SunStudy",
-                    featureName: operation,
-                    status: "Success",
+                    feature: "SunStudy",
+                    operation: operation,
+                    result: "Success",
                     durationMs: durationMs);
             }
             catch { /* non-blocking */ }
@@ -917,7 +917,7 @@ namespace Normero.Features.SunStudy.Adapters
 
             // Upload schedule and launch tracer
             OptiXWrapper.SetSunScheduleChecked(sunKeys, minutesPerStep, scaledOffset);
-            OptiXWrapper.AccumulateTilesChecked(beginTileIndex: 0, tileCount: sunKeys.Length, accumulatorHost: accumulator);
+            OptiXWrapper.AccumulateTilesChecked(0, sunKeys.Length, accumulator);
             
             float[] hours = new float[accumulator.Length];
             for (int i = 0; i < accumulator.Length; i++)
@@ -989,19 +989,18 @@ namespace Normero.Features.SunStudy.Adapters
                 result.GridPoints, out var positions, out var normals, out var cellMask);
 
             return Normero.Core.Geometry.HeatmapPresets.BuildWithVertexValues(
-                positionsAndNormals: positions!,
+                positions: positions!,
                 normals: normals!,
                 gridU: result.GridU,
                 gridV: result.GridV,
                 values: result.SunlightHours,
-                colors: colors,
-                minHours: minHours,
-                maxHours: maxHours,
+                palette: colors,
+                minVal: minHours,
+                maxVal: maxHours,
                 useFaceColoring: useFaceColoring,
-                cellMask: cellMask,
+                validMask: cellMask,
                 edgeBoundaryT: result.EdgeBoundaryT,
-                cellCentreValid: result.CellCentreValid,
-                fieldName: null);   // Sun study color scale is persistent across range changes
+                cellCentreValid: result.CellCentreValid);
         }
 
         /// <summary>
@@ -1332,7 +1331,7 @@ namespace Normero.Features.SunStudy.Adapters
                     tz,
                     year,
                     epw: epw,
-                    skyType: Normero.Features.SunStudy.Core.DiffuseSkyModel.SkyType.CIEClear,
+                    fallbackSkyType: Normero.Features.SunStudy.Core.DiffuseSkyModel.SkyType.CIEClear,
                     progress: progress,
                     ct: ct);
             }, ct).ConfigureAwait(false);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rhino.Geometry;
-using Core = Normero.Core.Geometry.GridGenerator;
+using GridGen = Normero.Core.Geometry.GridGenerator;
 
 namespace Normero.Features.SunStudy.Core;
 
@@ -38,7 +38,7 @@ public static class DaylightIlluminance
     /// </returns>
     public static float[] ComputeIlluminance(
         SkyDomeVisibility dome,
-        IReadOnlyList<Core.GridPoint> grid,
+        IReadOnlyList<GridGen.GridPoint> grid,
         SunPosition? sun,
         DiffuseSkyModel.SkyType skyType,
         int dayOfYear,
@@ -134,7 +134,7 @@ public static class DaylightIlluminance
     /// </summary>
     public static float[] ComputeIlluminance(
         SkyDomeVisibility dome,
-        IReadOnlyList<Core.GridPoint> grid,
+        IReadOnlyList<GridGen.GridPoint> grid,
         SunPosition? sun,
         DiffuseSkyModel.SkyType skyType,
         DateTime referenceInstant,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rhino.Geometry;
-using Core = Normero.Core.Geometry.GridGenerator;
+using GridGen = Normero.Core.Geometry.GridGenerator;
 
 namespace Normero.Features.SunStudy.Core;
 
@@ -40,7 +40,7 @@ public static class DiffuseIrradiance
     /// </returns>
     public static float[] ComputeDiffuseIrradiance(
         SkyDomeVisibility dome,
-        IReadOnlyList<Core.GridPoint> grid,
+        IReadOnlyList<GridGen.GridPoint> grid,
         SunPosition? sun,
         DiffuseSkyModel.SkyType type)
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
 using Normero.Core.Geometry;
-using Normero.Core.Geometry.GridGenerator;
+using static Normero.Core.Geometry.GridGenerator;
 
 namespace Normero.Features.SunStudy.Core
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Normero.Core.Domain.Climate.EPWReader;
+using static Normero.Core.Domain.Climate.EPWReader;
 
 namespace Normero.Features.SunStudy.Core
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Normero.Features.Semantic.Interop;
-using Normero.Features.Semantic.Interop.OptiXNative;
+using static Normero.Features.Semantic.Interop.OptiXNative;
 
 namespace Normero.Features.SunStudy.Core
 {

@@ -14,7 +14,6 @@ using Normero.Core.Geometry;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -250,7 +249,7 @@ namespace Normero.Features.SunStudy.Handlers
                                 ? En17037Level.Medium
                                 : minPts >= halfPoints
                                     ? En17037Level.Minimum
-                                    : En17037Level.NotApplicable;
+                                    : En17037Level.NonCompliant;
                         // The sky source is read from the first surface only and is reported for
                         // all of them.
                         hourlySkySource = hourlyResults[0].SkySource
@@ -266,12 +265,11 @@ namespace Normero.Features.SunStudy.Handlers
                 }
 
                 var report = ComplianceReport.Create(
-                    sunHoursAcrossAllPoints: allValues.ToArray(),
-                    perPointLux:            perPointLux,
+                    perPointSunlightHours:  allValues.ToArray(),
+                    perPointIlluminanceLux: perPointLux,
                     latitude:               latitude,
                     longitude:              longitude,
-                    surfaceCount:           snapshot.Surfaces.Count,
-                    daylightIlluminanceReason: null);
+                    surfaceCount:           snapshot.Surfaces.Count);
 
                 PanelLogger.LogInfo($"[EN17037] slot={activeSlot} surfaces={report.SurfaceCount} " +
                                 $"points={report.GridPointCount} sunlight={report.SunlightExposureLevel} " +
@@ -661,7 +659,7 @@ namespace Normero.Features.SunStudy.Handlers
                                         out px, out py,
                                         out var edgeT,
                                         out var centreValid,
-                                        maxPoints: maxGridCells);
+                                        maxPointsHint: maxGridCells);
                                     // EdgeT is kept even when empty; centreValid is stored only
                                     // when non-empty. Path B uses the presence of centreValid to
                                     // pick TrimAware clipping.
@@ -682,17 +680,17 @@ namespace Normero.Features.SunStudy.Handlers
                                 break;
                             case GridRoute.SurfaceSpacing:
                                 if (geom is Surface spacingSurf)
-                                    grid = GridGenerator.GenerateSpacingGridWithCount(spacingSurf, config.TargetSpacing, out px, out py, maxPoints: maxGridCells);
+                                    grid = GridGenerator.GenerateSpacingGridWithCount(spacingSurf, config.TargetSpacing, out px, out py, maxPointsHint: maxGridCells);
                                 else if (geom is Brep spacingBrep && spacingBrep.Faces.Count > 0)
-                                    grid = GridGenerator.GenerateSpacingGridWithCount(spacingBrep.Faces[0], config.TargetSpacing, out px, out py, maxPoints: maxGridCells);
+                                    grid = GridGenerator.GenerateSpacingGridWithCount(spacingBrep.Faces[0], config.TargetSpacing, out px, out py, maxPointsHint: maxGridCells);
                                 else
                                     grid = new List<GridGenerator.GridPoint>();
                                 break;
                             case GridRoute.SurfaceResolution:
                                 if (geom is Surface resSurf)
-                                    grid = GridGenerator.GenerateResolutionGrid(resSurf, config.GridResolutionU, out px, out py, maxPoints: maxGridCells);
+                                    grid = GridGenerator.GenerateResolutionGrid(resSurf, config.GridResolutionU, out px, out py, maxPointsHint: maxGridCells);
                                 else if (geom is Brep resBrep && resBrep.Faces.Count > 0)
-                                    grid = GridGenerator.GenerateResolutionGrid(resBrep.Faces[0], config.GridResolutionU, out px, out py, maxPoints: maxGridCells);
+                                    grid = GridGenerator.GenerateResolutionGrid(resBrep.Faces[0], config.GridResolutionU, out px, out py, maxPointsHint: maxGridCells);
                                 else
                                     grid = new List<GridGenerator.GridPoint>();
                                 break;
@@ -1433,12 +1431,12 @@ namespace Normero.Features.SunStudy.Handlers
                     return new UpdateSunStudyClampResponse { Success = true, PercentageInRange = 100f };
 
                 var pct = await ApplyClampOnUiThreadAsync(request.ClampMin, request.ClampMax).ConfigureAwait(false);
-                try { Normero.Core.Observability.Runtime.Emit(Normero.Core.Observability.Signals.Log(Normero.Core.Observability.LogLevel.Debug, "sun_study", $"clamp min={request.ClampMin} max={request.ClampMax} pct={pct:F1}", "UpdateClamp", "done", sw.Elapsed.TotalMilliseconds)); } catch {}
+                try { Normero.Core.Observability.Runtime.Emit(Normero.Core.Observability.Signals.Log(Normero.Core.Observability.LogLevel.DEBUG, "sun_study", $"clamp min={request.ClampMin} max={request.ClampMax} pct={pct:F1}", "UpdateClamp", "done", sw.Elapsed.TotalMilliseconds)); } catch {}
                 return new UpdateSunStudyClampResponse { Success = true, PercentageInRange = pct };
             }
             catch (Exception ex)
             {
-                try { Normero.Core.Observability.Runtime.Emit(Normero.Core.Observability.Signals.Log(Normero.Core.Observability.LogLevel.Error, "sun_study", "clamp failed: " + ex.GetType().Name + ": " + ex.Message, "UpdateClamp", "error", sw.Elapsed.TotalMilliseconds)); } catch {}
+                try { Normero.Core.Observability.Runtime.Emit(Normero.Core.Observability.Signals.Log(Normero.Core.Observability.LogLevel.ERROR, "sun_study", "clamp failed: " + ex.GetType().Name + ": " + ex.Message, "UpdateClamp", "error", sw.Elapsed.TotalMilliseconds)); } catch {}
                 return new UpdateSunStudyClampResponse { Success = false, Error = ex.Message };
             }
         }

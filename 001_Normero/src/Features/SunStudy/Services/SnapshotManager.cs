@@ -419,9 +419,9 @@ namespace Normero.Features.SunStudy.Services
                         surfaceData.SummaryResult?.MaxSunlightHours ?? 0f);
                     SurfaceSunMetrics.WritePerSurfaceMetrics(
                         rhObj,
-                        maxSunlightHours: surfaceData.SummaryResult?.MaxSunlightHours ?? 0f,
-                        level: level.ToString(),
-                        validAsOf: validAsOf);
+                        maxHours: surfaceData.SummaryResult?.MaxSunlightHours ?? 0f,
+                        en17037Tier: level.ToString(),
+                        referenceDay: validAsOf);
                     stamped++;
                 }
 

@@ -1,7 +1,6 @@
 using System;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Normero.Core.Infrastructure.Services;
 
 namespace Normero.Features.SunStudy.Services

@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Rhino;
 using Rhino.Geometry;
-using Normero.Core.Geometry.GridGenerator;
+using static Normero.Core.Geometry.GridGenerator;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.SunStudy.Core;
 using Normero.Features.SunStudy.Handlers;

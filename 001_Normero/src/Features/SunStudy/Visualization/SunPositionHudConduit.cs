@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
+using Point = System.Drawing.Point;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.SunStudy.Core;
 

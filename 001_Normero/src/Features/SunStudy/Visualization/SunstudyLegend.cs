@@ -51,8 +51,8 @@ namespace Normero.Features.SunStudy.Visualization
                 legendMesh.Vertices.Add(new Point3d(x, basePoint.Y + config.Height, basePoint.Z));
 
                 // Add color (gradient along the width)
-                var color = Core.Geometry.HeatmapPresets.ColorFromValue(normalized, 0.0, 1.0,
-                                                  config.MinColor, config.MidColor, config.MaxColor);
+                var color = HeatmapPresets.ColorFromValue(normalized, 0.0, 1.0,
+                                                  new[] { config.MinColor, config.MidColor, config.MaxColor });
                 legendMesh.VertexColors.Add(color);
                 legendMesh.VertexColors.Add(color);
             }
@@ -128,7 +128,7 @@ namespace Normero.Features.SunStudy.Visualization
                 throw new ArgumentNullException(nameof(config));
 
             return HeatmapPresets.ColorFromValue(value, config.MinValue, config.MaxValue,
-                                          config.MinColor, config.MidColor, config.MaxColor);
+                                          new[] { config.MinColor, config.MidColor, config.MaxColor });
         }
 
         /// <summary>

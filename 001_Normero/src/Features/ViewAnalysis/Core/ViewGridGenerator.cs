@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Normero.Core.Geometry;
 
@@ -145,7 +144,7 @@ namespace Normero.Features.ViewAnalysis.Core
             else if (geometry is Mesh mesh)
             {
                 // Meshes emit one observer per vertex.
-                points = GridGenerator.GeneratePointsFromMeshVertices(mesh);
+                points = GridGenerator.GenerateMeshVertexGrid(mesh);
                 // A mesh has no UV grid either, so both counts are zero and the point count equals
                 // the vertex count.
                 uCount = 0;
@@ -311,7 +310,7 @@ namespace Normero.Features.ViewAnalysis.Core
 
             if (geometry is Mesh mesh)
             {
-                return GridGenerator.GeneratePointsFromMeshVertices(mesh);
+                return GridGenerator.GenerateMeshVertexGrid(mesh);
             }
 
             return new List<GridGenerator.GridPoint>();

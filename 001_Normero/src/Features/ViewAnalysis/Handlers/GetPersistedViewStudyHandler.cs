@@ -1,6 +1,3 @@
-using Normero.Adapter.Rhino;
-using Normero.Core.Schema;
-
 namespace Normero.Features.ViewAnalysis.Handlers;
 
 public class GetPersistedViewStudyRequest { }

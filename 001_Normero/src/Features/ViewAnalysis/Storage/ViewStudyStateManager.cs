@@ -503,7 +503,8 @@ namespace Normero.Features.ViewAnalysis.Storage
           snapshot.Results[observerId] = result;
       }
 
-      ViewStudyPersistence.SaveSnapshots(doc, snapshot);
+      // Only the current slot is written here; the stored baseline slot is kept as it is.
+      ViewStudyPersistence.SaveSnapshots(doc, snapshot, ViewStudyPersistence.LoadSnapshots(doc).Baseline);
       // Stamping runs after the snapshot is written, so a stamping failure cannot stop the
       // snapshot being saved.
       StampPerSurfaceMetrics(doc, snapshot);

@@ -3,9 +3,6 @@ using System.Drawing.Imaging;
 using Normero.Core.Domain.Interfaces;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Viewport.Visualization;
-using Rhino;
-using Rhino.Display;
-using Rhino.Geometry;
 using System.Runtime.Versioning;
 
 namespace Normero.Features.Viewport.Handlers

@@ -17,7 +17,6 @@ using Normero.Features.Wind.Interop;
 using Normero.Features.Wind.Services;
 using Normero.Features.Wind.Visualization;
 using Rhino;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Color = System.Drawing.Color;
 using Normero.Features.Semantic.Services;
@@ -570,7 +569,7 @@ namespace Normero.Features.Wind.Handlers {
 
                                 Color[]? capPalette = ParseGradientColors(_liveGradientColors);
                                 WindVisualizationManager.BatchUpdate(conduit => {
-                                    conduit.SetHeatmapFromSlice(capMagBuf, capNx, capNy, capPhysDx, capVizOx, capVizOy, capVizSliceZ, colors: capPalette);
+                                    conduit.SetHeatmapFromSlice(capMagBuf, capNx, capNy, capPhysDx, capVizOx, capVizOy, capVizSliceZ, palette: capPalette);
                                     conduit.SetArrowsFromSlice(capVxBuf, capVyBuf, capVzBuf,
                                         capNx, capNy, capPhysDx, capVizOx, capVizOy, capVizSliceZ, 4, capPalette);
                                     if (capHasParticles) {
@@ -1204,7 +1203,7 @@ namespace Normero.Features.Wind.Handlers {
                             magBuf = new float[sliceSize];
                             if (LBWindNative.LBW_GetPressureSlice(z, magBuf, sliceSize) == 0) {
                                 WindVisualizationManager.SetHeatmap(magBuf, nx, ny,
-                                    physDx, domOx, domOy, sliceZ, colors: palette);
+                                    physDx, domOx, domOy, sliceZ, palette: palette);
                             }
                         } else if (mode == "turbulence") {
                             // Reuse cached slice stats if valid; otherwise fetch fresh
@@ -1223,7 +1222,7 @@ namespace Normero.Features.Wind.Handlers {
                             }
                             if (tiData != null) {
                                 WindVisualizationManager.SetHeatmap(tiData, nx, ny,
-                                    physDx, domOx, domOy, sliceZ, colors: palette);
+                                    physDx, domOx, domOy, sliceZ, palette: palette);
                             }
                         } else {
                             // velocity / all — use cached sliceMag if dims match current domain,
@@ -1232,7 +1231,7 @@ namespace Normero.Features.Wind.Handlers {
                                 var magArr = _cachedSliceMag; var nxc = nx; var nyc = ny;
                                 float dxc = physDx; var oxc = domOx; var oyc = domOy; var zc = sliceZ;
                                 WindVisualizationManager.SetHeatmap(magArr, nxc, nyc,
-                                    dxc, oxc, oyc, zc, colors: palette);
+                                    dxc, oxc, oyc, zc, palette: palette);
                                 if (mode == "all" && _cachedSliceVx != null)
                                     WindVisualizationManager.SetArrows(_cachedSliceVx, _cachedSliceVy!, _cachedSliceVz!,
                                         nx, ny, physDx, domOx, domOy, sliceZ, request.ArrowSubsample, palette);
@@ -1243,7 +1242,7 @@ namespace Normero.Features.Wind.Handlers {
                                     var mag = new float[sliceSize];
                                     for (int i = 0; i < sliceSize; i++) mag[i] = MathF.Sqrt(vx[i] * vx[i] + vy[i] * vy[i] + vz[i] * vz[i]);
                                     WindVisualizationManager.SetHeatmap(mag, nx, ny,
-                                        physDx, domOx, domOy, sliceZ, colors: palette);
+                                        physDx, domOx, domOy, sliceZ, palette: palette);
                                     if (mode == "all")
                                         WindVisualizationManager.SetArrows(vx, vy, vz, nx, ny,
                                             physDx, domOx, domOy, sliceZ, request.ArrowSubsample, palette);
@@ -1339,7 +1338,7 @@ namespace Normero.Features.Wind.Handlers {
             try {
                 WindWatcherService.Instance.Enable(
                     new System.Collections.Generic.List<System.Guid>(),
-                    onGeometryChanged: () => {
+                    reanalyzeCallback: () => {
                         // Callbacks check live mode at fire time, so events after a disable are
                         // ignored.
                         if (!_isLiveMode) return;
@@ -1435,13 +1434,13 @@ namespace Normero.Features.Wind.Handlers {
 
                 WindWatcherService.Instance.Enable(
                     guidIds,
-                    onGeometryChanged: () => {
+                    reanalyzeCallback: () => {
                         if (!_isLiveMode) return;
                         Normero.Core.Infrastructure.Services.PanelLogger.LogToWindSimulationLog(
                             "Geometry changed — re-running wind simulation", "LiveWind", "triggered");
                         _ = RunLiveWindCycleAsync();
                     },
-                    groupNames: _liveBuildingGroupNames,
+                    buildingGroupNames: _liveBuildingGroupNames,
                     onGroupMembershipChanged: () => RefreshWindFromGroupResolver());
                 _isLiveMode = true;
                 WindVisualizationManager.RegisterInspectProvider();
@@ -1483,11 +1482,11 @@ namespace Normero.Features.Wind.Handlers {
                 // The watcher is re-armed with the new id list so later edits to new members also
                 // trigger a cycle.
                 WindWatcherService.Instance.Enable(guidIds,
-                    onGeometryChanged: () => {
+                    reanalyzeCallback: () => {
                         if (!_isLiveMode) return;
                         _ = RunLiveWindCycleAsync();
                     },
-                    groupNames: _liveBuildingGroupNames,
+                    buildingGroupNames: _liveBuildingGroupNames,
                     onGroupMembershipChanged: () => RefreshWindFromGroupResolver());
 
                 if (_isLiveMode)

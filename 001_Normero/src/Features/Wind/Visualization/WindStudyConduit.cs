@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Rhino.Display;
 using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
 using Normero.Core.Geometry;
 using Normero.Core.Infrastructure;
 

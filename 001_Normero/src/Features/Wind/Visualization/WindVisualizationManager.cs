@@ -41,9 +41,9 @@ namespace Normero.Features.Wind.Visualization
             // Registration and activation happen before taking _lock, so other visuals that the
             // exclusion service switches off can run their own Disable without waiting on this
             // lock.
-            Core.Infrastructure.Services.SimulationVisualExclusion.Register(
+            Normero.Core.Infrastructure.Services.SimulationVisualExclusion.Register(
                 ExclusionId, Disable);
-            Core.Infrastructure.Services.SimulationVisualExclusion.OnActivating(ExclusionId);
+            Normero.Core.Infrastructure.Services.SimulationVisualExclusion.OnActivating(ExclusionId);
             lock (_lock)
             {
                 // A second Enable is a no-op here, but the exclusion registration above still runs
@@ -71,7 +71,7 @@ namespace Normero.Features.Wind.Visualization
             }
             // Deactivation is reported outside the lock and only after a real transition, because
             // the early return above skips it when already disabled.
-            Core.Infrastructure.Services.SimulationVisualExclusion.OnDeactivated(ExclusionId);
+            Normero.Core.Infrastructure.Services.SimulationVisualExclusion.OnDeactivated(ExclusionId);
         }
 
         public static void SetHeatmap(float[] values, int nx, int ny,

@@ -5,25 +5,6 @@ using System.Text.Json.Serialization;
 namespace Normero.Features.SunStudy.Core;
 
 /// <summary>
-/// EN 17037 compliance level.
-///
-/// Used by two independent compliance metrics:
-/// 1. Sunlight Exposure (SE, direct sun): minimum 1.5 hours/day → Class 1.
-///    Measured as: for each surface point, total sun hours across the period.
-///    Reporting: number of points meeting each threshold level (minimum, medium, high).
-///
-/// 2. Daylight Provision (DP): minimum 300 lux, medium 500 lux, high 750 lux.
-///    At least half of the evaluated area must meet the illuminance threshold.
-/// </summary>
-public enum En17037Level
-{
-    NonCompliant = 0,
-    Minimum = 1,
-    Medium = 2,
-    High = 3
-}
-
-/// <summary>
 /// Sunlight-exposure report: number of grid points reaching each level over the
 /// reference period. Daylight-provision is a separate metric, not represented here.
 /// </summary>

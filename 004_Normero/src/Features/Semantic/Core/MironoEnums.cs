@@ -31,7 +31,10 @@ public enum RelationshipType
     Contains,
     Excludes,
     Generates,
-    Inherits
+    Inherits,
+    Neighbor,
+    SpatialInheritance,
+    IntersectedBy
 }
 
 // ============================================================================
@@ -49,7 +52,10 @@ public enum SpaceType
     Stairway,
     Balcony,
     Outdoor,
-    Void
+    Void,
+    External,
+    Internal,
+    Underground
 }
 
 // ============================================================================

@@ -45,7 +45,7 @@ namespace Normero.Core.Infrastructure.Bridge
             // Ticks plus a GUID, cut to 24 characters, gives a short correlation id. The ticks
             // fill most of that length.
             var requestId = ($"{startTime.Ticks}-{Guid.NewGuid():N}").Substring(0, 24);
-            EmitBridgeSignal(LogLevel.Debug, $"[HostObject] CallAsync START: {command}", command, requestId);
+            EmitBridgeSignal(LogLevel.DEBUG, $"[HostObject] CallAsync START: {command}", command, requestId);
 
             try
             {
@@ -86,11 +86,11 @@ namespace Normero.Core.Infrastructure.Bridge
                 }
 
                 var duration = (DateTime.Now - startTime).TotalMilliseconds;
-                EmitBridgeSignal(LogLevel.Debug, $"[HostObject] CallAsync COMPLETE: {command} in {duration:F2}ms",
+                EmitBridgeSignal(LogLevel.DEBUG, $"[HostObject] CallAsync COMPLETE: {command} in {duration:F2}ms",
                                  command, requestId, duration);
                 try
                 {
-                    Observability.Instruments.BridgeRoundtripMs.Record(
+                    Core.Observability.Instruments.BridgeRoundtripMs.Record(
                         duration,
                         new System.Collections.Generic.KeyValuePair<string, object>("command", command),
                         new System.Collections.Generic.KeyValuePair<string, object>("request_id", requestId));
@@ -102,7 +102,7 @@ namespace Normero.Core.Infrastructure.Bridge
             catch (Exception ex)
             {
                 var duration = (DateTime.Now - startTime).TotalMilliseconds;
-                EmitBridgeSignal(LogLevel.Error, $"[HostObject] CallAsync ERROR: {command} after {duration:F2}ms - {ex.Message}",
+                EmitBridgeSignal(LogLevel.ERROR, $"[HostObject] CallAsync ERROR: {command} after {duration:F2}ms - {ex.Message}",
                                  command, requestId, duration);
                 if (ex.StackTrace != null)
                     PanelLogger.LogError($"[HostObject] Stack trace: {ex.StackTrace}");
@@ -128,20 +128,20 @@ namespace Normero.Core.Infrastructure.Bridge
                     ["request_id"] = requestId,
                 };
                 // Telemetry errors are swallowed, but the panel log line below is always written.
-                if (Observability.Runtime.EmitEnabled)
+                if (Core.Observability.Runtime.EmitEnabled)
                 {
-                    Observability.Runtime.Emit(Observability.Signals.Log(
+                    Core.Observability.Runtime.Emit(Core.Observability.Signals.Log(
                         level, "bridge.host", message,
-                        operation: "CallAsync", durationMs: durationMs, extras: extras));
+                        op: "CallAsync", durationMs: durationMs, attrs: extras));
                 }
             }
             catch { }
 
             switch (level)
             {
-                case LogLevel.Error: PanelLogger.LogError(message); break;
-                case LogLevel.Warn:  PanelLogger.LogWarn(message);  break;
-                case LogLevel.Info:  PanelLogger.LogInfo(message);  break;
+                case LogLevel.ERROR: PanelLogger.LogError(message); break;
+                case LogLevel.WARN:  PanelLogger.LogWarn(message);  break;
+                case LogLevel.INFO:  PanelLogger.LogInfo(message);  break;
                 default:             PanelLogger.LogDebug(message); break;
             }
         }

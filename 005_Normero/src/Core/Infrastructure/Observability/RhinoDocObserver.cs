@@ -78,7 +78,7 @@ namespace Normero.Core.Infrastructure.Observability
         {
             try
             {
-                var span = RhinoActivitySource.Source.StartActivity("document.open", System.Diagnostics.ActivityKind.Internal);
+                var span = Tracer.Source.StartActivity("document.open", System.Diagnostics.ActivityKind.Internal);
                 // StartActivity returns null when nothing listens to the source, in which case no
                 // span is stored and the matching End handler records no duration or count.
                 if (span != null)
@@ -116,7 +116,7 @@ namespace Normero.Core.Infrastructure.Observability
         {
             try
             {
-                var span = RhinoActivitySource.Source.StartActivity("document.save", System.Diagnostics.ActivityKind.Internal);
+                var span = Tracer.Source.StartActivity("document.save", System.Diagnostics.ActivityKind.Internal);
                 if (span != null)
                 {
                     span.SetTag("doc.path_hash", Redactor.HashPath(e.FileName));

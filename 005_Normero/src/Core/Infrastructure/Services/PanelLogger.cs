@@ -292,7 +292,7 @@ namespace Normero.Core.Infrastructure.Services
         /// <summary>
         /// Log estructurado con contexto completo (Phase 2)
         /// </summary>
-        public static void LogWithContext(LogLevel level, string message, LogContext context)
+        public static void LogWithContext(LogLevel level, string message, Normero.Core.Observability.LegacyLogContext context)
         {
             if (context == null)
             {
@@ -1283,7 +1283,7 @@ namespace Normero.Core.Infrastructure.Services
                 // TickCount64 is monotonic, so the duration is not affected by wall-clock changes.
                 // It is in whole milliseconds.
                 long elapsedMs = Environment.TickCount64 - _startTicks;
-                var context = new LogContext
+                var context = new Normero.Core.Observability.LegacyLogContext
                 {
                     Component = _component,
                     Operation = _operationName,

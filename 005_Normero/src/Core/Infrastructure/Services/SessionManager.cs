@@ -126,8 +126,8 @@ namespace Normero.Core.Infrastructure.Services
                     "CrashDumps");
                 _ = System.Threading.Tasks.Task.Run(() =>
                 {
-                    Observability.WerCrashImporter.Import(werDumpsDir, SessionsDir, currentId);
-                    Observability.DirtyExitSynthesizer.ScanAndSynthesize(SessionsDir, currentId);
+                    Core.Observability.WerCrashImporter.Import(werDumpsDir, SessionsDir, currentId);
+                    Core.Observability.DirtyExitSynthesizer.ScanAndSynthesize(SessionsDir, currentId);
                 });
             }
             catch { }
@@ -520,17 +520,17 @@ namespace Normero.Core.Infrastructure.Services
                 var os = RuntimeInformation.OSDescription;
 
                 var ctx = new SessionContext(
-                    sessionId:       _rhinoSessionId ?? "unknown",
-                    userHash:        userHash,
-                    pluginVersion:   pluginVersion,
-                    rhinoVersion:    rhinoVersion,
-                    rhinoSdkVersion: sdkVersion,
-                    os:              os,
-                    sessionPath:     sessionPath,
-                    consent:         new ConsentFlags(
-                        telemetry:   LogConfig.Instance.ConsentTelemetry,
-                        mlEvents:    LogConfig.Instance.ConsentMlEvents,
-                        crashUpload: LogConfig.Instance.ConsentCrashUpload));
+                    SessionId:       _rhinoSessionId ?? "unknown",
+                    UserHash:        userHash,
+                    Build:           pluginVersion,
+                    RhinoVersion:    rhinoVersion,
+                    RhinoSdkVersion: sdkVersion,
+                    OsDescription:   os,
+                    SessionRootPath: sessionPath,
+                    Consent:         new ConsentFlags(
+                        Telemetry:   LogConfig.Instance.ConsentTelemetry,
+                        MlEvents:    LogConfig.Instance.ConsentMlEvents,
+                        CrashUpload: LogConfig.Instance.ConsentCrashUpload));
 
                 var mainPath = Path.Combine(sessionPath, "main.jsonl");
                 // main.jsonl in the launch folder is the same file GetSignalLogPath returns. The
@@ -540,7 +540,7 @@ namespace Normero.Core.Infrastructure.Services
                 var sink = new CompositeSink(fileSink, ring);
 
                 var emitNew = LogConfig.Instance.ObservabilityEmitNewSignals;
-                Runtime.Initialize(ctx, sink, emitNewSignals: emitNew);
+                Runtime.Initialize(ctx, sink, emitEnabled: emitNew);
                 Runtime.SetRingSink(ring);
             }
             catch { }

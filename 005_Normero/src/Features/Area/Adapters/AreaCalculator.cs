@@ -6,7 +6,6 @@ using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Area.Config;
 using Normero.Features.Area.Core;
@@ -963,7 +962,7 @@ namespace Normero.Features.Area.Adapters
                     foreach (var edge in edges)
                     {
                         
-                        if (edge.EdgeWeights.ContainsKey(EdgeType.Vertical))
+                        if (edge.EdgeWeights.ContainsKey(EdgeType.VerticalStack))
                         {
                             var neighbor = graph.GetNode(edge.TargetId);
                             if (neighbor != null)
@@ -1023,7 +1022,7 @@ namespace Normero.Features.Area.Adapters
 
                 foreach (var edge in edges)
                 {
-                    if (edge.EdgeWeights.ContainsKey(EdgeType.Vertical))
+                    if (edge.EdgeWeights.ContainsKey(EdgeType.VerticalStack))
                     {
                         var neighbor = graph.GetNode(edge.TargetId);
                         if (neighbor != null)

@@ -286,8 +286,8 @@ namespace Normero.Features.Area.Services
                                 {
                                     // IsSelected(true) returns > 0 if object or any of its child components are selected
                                     // IsSelected(false) returns > 0 if only the object itself is selected
-                                    int selectState = obj.IsSelected(include_children: true);
-                                    if (selectState > 0 || obj.IsSelected(include_children: false) > 0)
+                                    int selectState = obj.IsSelected(checkSubObjects: true);
+                                    if (selectState > 0 || obj.IsSelected(checkSubObjects: false) > 0)
                                     {
                                         objects.Add(obj);
                                     }

@@ -124,7 +124,7 @@ namespace Normero.Features.Authentication.Handlers
             // Set config in TokenValidationService via ServiceLocator
             if (_cachedConfig != null)
             {
-                ServiceLocator.TokenValidation?.Initialize(_cachedConfig.TenantId, _cachedConfig.ClientId);
+                ServiceLocator.TokenValidation?.Initialize(_cachedConfig.TenantId, _cachedConfig.ClientId, _cachedConfig.Instance);
 
                 // Configure Key Vault URL if present in config
                 if (!string.IsNullOrEmpty(_cachedConfig.KeyVaultUrl))
@@ -662,6 +662,8 @@ namespace Normero.Features.Authentication.Handlers
         public string ClientId { get; set; } = string.Empty;
         public string Authority { get; set; } = string.Empty;
         public string KeyVaultUrl { get; set; } = string.Empty;
+        /// <summary>Sign-in host whose discovery document, keys and issuer the tokens are checked against.</summary>
+        public string Instance { get; set; } = "https://login.microsoftonline.com";
     }
 
     public class GetAccessTokenRequest

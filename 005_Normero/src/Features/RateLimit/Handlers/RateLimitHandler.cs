@@ -68,14 +68,14 @@ namespace Normero.Features.RateLimit.Handlers
                 };
                 ServiceLocator.Telemetry?.TrackEvent(
                     "RateLimit.Check", telemetryProps,
-                    category: "RateLimit", action: "limits-check",
-                    status: result.IsAllowed ? "Success" : "Fail");
+                    feature: "RateLimit", operation: "limits-check",
+                    result: result.IsAllowed ? "Success" : "Fail");
                 if (!result.IsAllowed)
                 {
                     ServiceLocator.Telemetry?.TrackEvent(
                         "RateLimit.Blocked", telemetryProps,
-                        category: "RateLimit", action: "limits-check",
-                        status: "Fail");
+                        feature: "RateLimit", operation: "limits-check",
+                        result: "Fail");
                 }
 
                 return new CheckRateLimitResponse
@@ -120,9 +120,9 @@ namespace Normero.Features.RateLimit.Handlers
                 };
                 ServiceLocator.Telemetry?.TrackEvent(
                     "Usage.TokensCharged", telemetryProps,
-                    customValue: request.TokensUsed,
-                    category: "RateLimit", action: request.Operation,
-                    status: "Success");
+                    tokensUsed: request.TokensUsed,
+                    feature: "RateLimit", operation: request.Operation,
+                    result: "Success");
 
                 return new RecordTokenUsageResponse
                 {

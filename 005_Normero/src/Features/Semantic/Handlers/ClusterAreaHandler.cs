@@ -110,7 +110,7 @@ namespace Normero.Features.Semantic.Handlers
                 // Failure is only logged. The DTO for this cluster is still returned with the
                 // fresh values, even though they were not stored.
                 var applyResult = keyService.ApplyPreset(new[] { clusterGuid }, Category, ClusterPresetId, computedParams, SubCategory);
-                if (!applyResult.ok)
+                if (!applyResult.success)
                 {
                     PanelLogger.LogWarn($"ClusterAreaHandler: Failed to write computed params to cluster {idStr}", null);
                 }
@@ -231,7 +231,7 @@ namespace Normero.Features.Semantic.Handlers
 
             // This returns true only when plots were actually created. A run that succeeds with
             // zero plots returns false, without a warning unless Error is set.
-            var genResult = await plotsSystem.AutoClusterFromCurveAsync(clusterId, offsetDistance: 1.0);
+            var genResult = await plotsSystem.AutoClusterFromCurveAsync(clusterId, plotMargin: 1.0);
             if (genResult.Success && genResult.PlotsCreated > 0)
             {
                 PanelLogger.LogInfo($"ClusterAreaHandler: Auto-generated {genResult.PlotsCreated} plots inside cluster {clusterId}", null);

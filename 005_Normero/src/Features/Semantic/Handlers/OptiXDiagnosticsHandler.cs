@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Infrastructure.UI.ViewModels.Common;
 using Normero.Core.Domain.Interfaces;
 using Normero.Features.Semantic.Interop;
 using Normero.Features.Semantic.Services;

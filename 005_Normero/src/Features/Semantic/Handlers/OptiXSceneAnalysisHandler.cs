@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Infrastructure.UI.ViewModels.Common;
 using Rhino;
 using Normero.Core.Domain.Interfaces;
 using Normero.Features.Semantic.Interop;

@@ -321,11 +321,11 @@ namespace Normero.Features.Semantic.Services
                 // height 0.8 a wall.
                 if (avgHeight > avgWidth * 2.0)
                 {
-                    return ClusterType.VerticalColumn;
+                    return ClusterType.Column;
                 }
                 else
                 {
-                    return ClusterType.VerticalWall;
+                    return ClusterType.Wall;
                 }
             }
 
@@ -335,10 +335,10 @@ namespace Normero.Features.Semantic.Services
             {
                 var avgElevation = clusterObjects.Average(obj => obj.Centroid.Z);
                 
-                return ClusterType.HorizontalPlatform;
+                return ClusterType.Floor;
             }
 
-            return ClusterType.Mixed;
+            return ClusterType.Other;
         }
     }
 }

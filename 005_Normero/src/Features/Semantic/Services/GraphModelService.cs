@@ -220,8 +220,8 @@ namespace Normero.Features.Semantic.Services
                 node.Metadata["neighborCount"] = edges.Count.ToString();
                 // An edge can carry several weight types, so one edge may count toward both the
                 // contact and the functional counts.
-                node.Metadata["physicalContactCount"] = edges.Count(e => e.EdgeWeights.ContainsKey(EdgeType.GeometricAdjacency)).ToString();
-                node.Metadata["functionalRelationCount"] = edges.Count(e => e.EdgeWeights.ContainsKey(EdgeType.SemanticSimilarity)).ToString();
+                node.Metadata["physicalContactCount"] = edges.Count(e => e.EdgeWeights.ContainsKey(EdgeType.PhysicalContact)).ToString();
+                node.Metadata["functionalRelationCount"] = edges.Count(e => e.EdgeWeights.ContainsKey(EdgeType.FunctionalRelation)).ToString();
             }
             
             // H2: Compute attention weights for all nodes

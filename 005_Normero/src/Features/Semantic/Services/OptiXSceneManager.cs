@@ -5,7 +5,6 @@ using System.Text.Json;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
-using Normero.Core.Context.Geometry;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Interop;
@@ -433,7 +432,7 @@ namespace Normero.Features.Semantic.Services
                 // Uses CategoryOffsetProvider for missing surface temperatures
                 var categoryOffsetProvider = new CategoryOffsetProvider(
                     PropertyResolver.Instance,
-                    masterCellTemperature: 25.0
+                    ambientTemp_C: 25.0
                 );
                 var thermalCompiler = new ThermalStateCompiler(
                     PropertyResolver.Instance,

@@ -6,7 +6,6 @@ using System.Text.Json;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Input;
 using Normero.Features.Semantic.Core;
 using Normero.Core.Infrastructure.Services;
 

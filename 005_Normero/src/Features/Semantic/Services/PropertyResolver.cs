@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using Normero.Core.Infrastructure.Services;
 using Rhino;
-using Rhino.FileIO;
 
 namespace Normero.Features.Semantic.Services
 {
@@ -139,7 +138,7 @@ using Normero.Features.Semantic.Core;
             }
 
             // Derive Tau if using LAD-based scattering
-            if (resolved.DeriveFromLAD && resolved.ScatteringModel == ScatteringModel.LAD_Dim3)
+            if (resolved.DeriveFromLAD && resolved.ScatteringModel == ScatteringModel.VegetationPorous)
             {
                 // Read LAD from airflow properties
                 var airflow = ResolveAirflowProperties(objectId, semanticClass);
@@ -669,9 +668,9 @@ using Normero.Features.Semantic.Core;
                         // becomes Solid.
                         result.CFDRepresentation = presetData.PresetId.ToLowerInvariant() switch
                         {
-                            "tree" => CFDRepresentation.Tree,
-                            "porous" => CFDRepresentation.Porous,
-                            _ => CFDRepresentation.Solid
+                            "tree" => CFDRepresentation.LADField,
+                            "porous" => CFDRepresentation.PorousZone,
+                            _ => CFDRepresentation.SolidZone
                         };
                         return result;
                     }
@@ -849,7 +848,7 @@ using Normero.Features.Semantic.Core;
             // one of them back to zero once a lower scope has set it above zero.
             if (Math.Abs(override_.Tau_SW) > 0.001) result.Tau_SW = override_.Tau_SW;
             if (Math.Abs(override_.Epsilon_LW - 0.9) > 0.001) result.Epsilon_LW = override_.Epsilon_LW;
-            if (override_.ScatteringModel != ScatteringModel.Lambertian) result.ScatteringModel = override_.ScatteringModel;
+            if (override_.ScatteringModel != ScatteringModel.LambertianOpaque) result.ScatteringModel = override_.ScatteringModel;
             if (Math.Abs(override_.Tau_Dir) > 0.001) result.Tau_Dir = override_.Tau_Dir;
             if (Math.Abs(override_.Tau_Dif) > 0.001) result.Tau_Dif = override_.Tau_Dif;
             // DeriveFromLAD and LAD_ExtinctionCoeff are always copied, so any override object,

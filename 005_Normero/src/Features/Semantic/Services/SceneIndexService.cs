@@ -9,7 +9,6 @@ using NetTopologySuite.Index.Strtree;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.DocObjects.Tables;
 using Normero.Features.Semantic.Core;
 using Normero.Core.Infrastructure.Services;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Normero.Core.Infrastructure.Services;
 using Normero.Core.Domain.Services;
 using Normero.Features.Semantic.Services;
@@ -32,12 +31,12 @@ namespace Normero.Features.Semantic.Services
         private const int DEBOUNCE_MS = 15;
 
         // Dependency injection: IBridge and IPanelStateManager instead of MainWindow
-        private Core.Domain.Interfaces.IBridge? _bridge;
+        private Normero.Core.Domain.Interfaces.IBridge? _bridge;
         /// <summary>
         /// Stays null until Init runs. Until then SendSemanticDataUpdate logs an error and drops
         /// every update.
         /// </summary>
-        private Core.Domain.Interfaces.IPanelStateManager? _stateManager;
+        private Normero.Core.Domain.Interfaces.IPanelStateManager? _stateManager;
         private System.Threading.Timer? _semanticUpdateTimer;
         /// <summary>
         /// Holds only the latest empty-selection update waiting for the coalescing timer. A
@@ -87,7 +86,7 @@ namespace Normero.Features.Semantic.Services
         /// <summary>
         /// Initializes the service with the bridge and state manager dependencies.
         /// </summary>
-        public void Init(Core.Domain.Interfaces.IBridge bridge, Core.Domain.Interfaces.IPanelStateManager stateManager)
+        public void Init(Normero.Core.Domain.Interfaces.IBridge bridge, Normero.Core.Domain.Interfaces.IPanelStateManager stateManager)
         {
             lock (_initLock)
             {
@@ -699,7 +698,7 @@ namespace Normero.Features.Semantic.Services
                     var dataCopy = new Dictionary<string, string>(semanticData ?? new Dictionary<string, string>());
                     // The queued replay calls SendSemanticDataUpdate without geometryInfo, so an
                     // update sent after the WebView becomes ready has empty geometry data.
-                    _stateManager.QueueUpdate(() => SendSemanticDataUpdate(count, dataCopy, objectIds), priority: $"SemanticData-{count}");
+                    _stateManager.QueueUpdate(() => SendSemanticDataUpdate(count, dataCopy, objectIds), updateType: $"SemanticData-{count}");
                     return;
                 }
 

@@ -36,7 +36,7 @@ namespace Normero.Features.Semantic.Services
         /// <param name="semanticClass">Semantic class</param>
         /// <param name="timeState">Time state</param>
         /// <returns>Temperature in Kelvin and description</returns>
-        public (double temperature_K, string description) GetSurfaceTemperature(
+        public (double tempK, string source) GetSurfaceTemperature(
             Guid objectId, string semanticClass, DateTime timeState)
         {
             // Convert ambient from Celsius to Kelvin
@@ -90,7 +90,7 @@ namespace Normero.Features.Semantic.Services
         /// <param name="semanticClass">Semantic class</param>
         /// <param name="timeState">Time state</param>
         /// <returns>Temperature in Kelvin and description</returns>
-        public (double temperature_K, string description) GetSurfaceTemperature(
+        public (double tempK, string source) GetSurfaceTemperature(
             Guid objectId, string semanticClass, DateTime timeState)
         {
             // Resolve thermal properties to get CategoryOffset_K
@@ -174,7 +174,7 @@ namespace Normero.Features.Semantic.Services
         /// <param name="semanticClass">Semantic class</param>
         /// <param name="timeState">Time state</param>
         /// <returns>Temperature in Kelvin and description</returns>
-        public (double temperature_K, string description) GetSurfaceTemperature(
+        public (double tempK, string source) GetSurfaceTemperature(
             Guid objectId, string semanticClass, DateTime timeState)
         {
             // Resolve thermal properties to get UserFieldKey
@@ -239,7 +239,7 @@ namespace Normero.Features.Semantic.Services
         /// <param name="semanticClass">Semantic class</param>
         /// <param name="timeState">Time state</param>
         /// <returns>Temperature in Kelvin and description</returns>
-        public (double temperature_K, string description) GetSurfaceTemperature(
+        public (double tempK, string source) GetSurfaceTemperature(
             Guid objectId, string semanticClass, DateTime timeState)
         {
             // Placeholder: For now, use category offset

@@ -216,18 +216,18 @@ namespace Normero.Features.Semantic.Visualization
 
                     case VisualizationMode.VegetationMode:
                         var props = resolver.ResolveRadiativeProperties(id);
-                        if (props.ScatteringModel == ScatteringModel.Volume) return Color.LimeGreen;
-                        if (props.ScatteringModel == ScatteringModel.Isotropic) return Color.SkyBlue;
+                        if (props.ScatteringModel == ScatteringModel.VegetationPorous) return Color.LimeGreen;
+                        if (props.ScatteringModel == ScatteringModel.DielectricGlass) return Color.SkyBlue;
                         return Color.Gray;
 
                     case VisualizationMode.TemperatureProvider:
                         var thermal = resolver.ResolveThermalProperties(id);
                         return thermal.ProviderType switch
                         {
-                            TemperatureProviderType.AirTemplate => Color.Blue,
-                            TemperatureProviderType.EnergyPlus => Color.Orange,
-                            TemperatureProviderType.User => Color.Purple,
-                            TemperatureProviderType.Constant => Color.Red,
+                            TemperatureProviderType.Ambient => Color.Blue,
+                            TemperatureProviderType.EnergyBalance => Color.Orange,
+                            TemperatureProviderType.UserField => Color.Purple,
+                            TemperatureProviderType.CategoryOffset => Color.Red,
                             _ => Color.Gray
                         };
 

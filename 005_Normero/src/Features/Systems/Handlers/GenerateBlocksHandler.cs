@@ -5,7 +5,6 @@ using Normero.Core.Infrastructure.Services;
 using Normero.Features.Systems.Core;
 using Normero.Features.Systems.Services;
 using Normero.Features.Systems.Implementations;
-using Normero.Features.Systems.Utilities;
 using Normero.Features.Systems.Visualization;
 using Normero.Features.Urban.Contracts;
 using System.Threading.Tasks;
@@ -150,16 +149,14 @@ namespace Normero.Features.Systems.Handlers
                 var seed = request.Seed ?? new Random().Next(1, 999999);
                 PanelLogger.LogInfo($"GenerateBlocksHandler: Using seed {seed} (user-provided={request.Seed.HasValue})");
 
-                // Never commits to the document; only the preview flag from the request varies how
-                // results are shown.
+                // With Preview (the default) the blocks go to the conduit, where bakeblocks commits
+                // them; without it they are baked to the document at once.
                 var assemblyResult = await smartPlotsSystem.GenerateBlocksAsync(
-                    plotIds: null,
                     cancellationToken: ct,
-                    maxHeight: request.MaxHeight,
-                    minSetback: request.MinSetback,
-                    seed: seed,
-                    preview: request.Preview,
-                    commitToDocument: false,
+                    maxHeightOverride: request.MaxHeight,
+                    minSetbackOverride: request.MinSetback,
+                    seedOverride: seed,
+                    outputToConduit: request.Preview,
                     landUseTargets: request.LandUseTargets,
                     defaultShape: request.DefaultShape,
                     defaultAptWidth: request.DefaultAptWidth,

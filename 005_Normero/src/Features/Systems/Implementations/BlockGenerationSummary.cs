@@ -1,15 +1,9 @@
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Schema.Public;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Normero.Features.Systems.Core;
-using Normero.Features.Systems.Algorithms;
-using Normero.Features.Systems.Context;
-using Normero.Features.Systems.Geometry.Services;
-using Normero.Features.Systems.Intersection;
 using Normero.Features.Systems.Services;
-using Normero.Features.Systems.Utilities;
 using Normero.Features.Systems.Visualization;
 using Normero.Features.Urban.Services;
 

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Normero.Adapter.Rhino.Infrastructure;
-using Normero.Adapter.Rhino.Infrastructure.Utilities;
 using Normero.Core.Domain.Models;
 using Normero.Core.Domain.Services;
 using Normero.Core.Infrastructure.Services;
@@ -24,7 +23,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Rhino.Runtime;
 using Rhino.UI;
 using UnitSystem = Rhino.UnitSystem;
 
@@ -43,7 +41,7 @@ public class PlotDivisionSystem : ISystem
     /// <summary>
     /// Dependency graph tracking relationships between superplots, roads, and generated plots.
     /// </summary>
-    public PlotDivisionDependencyGraph DependencyGraph => _dependencyGraph;
+    public SmartPlotsDependencyGraph DependencyGraph => _dependencyGraph;
 
     /// <summary>
     /// Current output mode - Preview (conduit) or Baked (document).
@@ -52,7 +50,7 @@ public class PlotDivisionSystem : ISystem
 
     private readonly Dictionary<string, string> _parameters = new();
     private readonly HashSet<Guid> _generatedObjectIds = new();
-    private readonly PlotDivisionDependencyGraph _dependencyGraph = new();
+    private readonly SmartPlotsDependencyGraph _dependencyGraph = new();
     private readonly Dictionary<Guid, (Point3d Centroid, Dictionary<string, object> Params)> _parameterCache = new();
 
 

@@ -5,13 +5,9 @@ using System.Runtime.InteropServices;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Systems.Core;
-using Normero.Features.Systems.Events;
 using Normero.Features.Systems.Handlers;
 using Normero.Features.Urban.Services;
-using Normero.Features.Systems.Implementations.Urban.Hatching.Core;
-using Normero.Features.Systems.Implementations.Urban.Plots.Core;
 using Normero.Features.Systems.Visualization;
-using Normero.Infrastructure.Rhino.Utilities;
 using Rhino;
 using Rhino.Geometry;
 

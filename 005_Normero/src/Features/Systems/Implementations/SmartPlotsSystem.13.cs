@@ -175,6 +175,22 @@ namespace Normero.Features.Systems.Implementations
             WritePlotMetricsToObjects(doc, plotMetricsMap);
         }
 
+        private static bool IsSuccessfulResult(BlockGenerationResult result) => result.Success;
+
+        private static bool IsFailedResult(BlockGenerationResult result) => !result.Success;
+
+        /// <summary>
+        /// Each generated block paired with the plot it was generated for.
+        /// </summary>
+        private static IEnumerable<(BlockBrep Block, Guid SourcePlotId)> SelectBlockBreps(BlockGenerationResult result)
+            => result.Blocks.Select(block => (block, result.PlotId));
+
+        private static double GetUrbanQualityScore(PlotComputeMetrics metrics) => metrics.UrbanQualityScore;
+
+        private static string GetOsrBand(PlotComputeMetrics metrics) => metrics.OsrBand;
+
+        private static int GetGroupSize(IGrouping<string, PlotComputeMetrics> group) => group.Count();
+
         /// <summary>
         /// Writes every plot metric as a "plot:" user string onto the matching document object.
         /// </summary>

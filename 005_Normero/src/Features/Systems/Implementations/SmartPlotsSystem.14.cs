@@ -6,25 +6,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Normero.Adapter.Rhino.Infrastructure;
-using Normero.Adapter.Rhino.Infrastructure.Parametric;
-using Normero.ApplicationServices;
-using Normero.ApplicationServices.AI;
-using Normero.Core.Context;
-using Normero.Core.Context.Models.Urban;
-using Normero.Core.Context.Models.Semantic;
-using Normero.Core.Context.Models;
 using Normero.Core.Domain.Models;
-using Normero.Core.Domain.ValueObjects;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Systems.Core;
-using Normero.Features.Systems.Core.Specifications;
-using Normero.Features.Rhino.Common;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Urban.Contracts;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.Geometry;
-using RhinoColor = Rhino.Display.Color4f;
 
 namespace Normero.Features.Systems.Implementations
 {

@@ -4,24 +4,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Normero.Core.Context;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Schema;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Services;
 using Normero.Features.Systems.Core;
 using Normero.Features.Systems.Handlers;
 using Normero.Features.Urban;
-using Normero.Features.Urban.Intent;
-using Normero.Features.Urban.Intent.Strategies;
-using Normero.Features.Urban.Primitives;
-using Normero.Features.Urban.Semantics;
 using Normero.Features.Urban.Services;
-using Normero.Features.Urban.Subdivision;
-using Normero.Features.Urban.Subdivision.Agents;
-using Normero.Features.Urban.Typology;
-using Normero.Features.Urban.Typology.Templates;
 using NetTopologySuite.Geometries;
 using Rhino;
 using Rhino.Geometry;
@@ -42,7 +32,7 @@ namespace Normero.Features.Systems.Implementations
     /// </summary>
     public partial class SmartPlotsSystem : ISystem
     {
-        public async Task ExecuteIncrementalAsync(IEnumerable<Guid> changedObjectIds, bool treatAsDirectSuperplotIds)
+        public async Task ExecuteIncrementalAsync(IEnumerable<Guid>? changedObjectIds = null, bool treatAsDirectSuperplotIds = false)
         {
             var swTotal = Stopwatch.StartNew();
             PanelLogger.LogInfo($"SmartPlotsSystem: ExecuteIncrementalAsync START - ids={(changedObjectIds == null ? "null (full)" : "incremental")}, Mode={OutputMode}");
@@ -111,7 +101,7 @@ namespace Normero.Features.Systems.Implementations
                 // gathering.
                 if (changedObjectIds == null)
                 {
-                    await RunOnUiThread(() => PrepareFullRun(doc));
+                    await RunOnUiThread(() => CleanupStaleGeneratedIds(doc));
                 }
 
                 // The scene is indexed once, before the first gather, so GatherContexts can
@@ -119,7 +109,7 @@ namespace Normero.Features.Systems.Implementations
                 if (!SemanticContext.Instance.SceneHasBeenIndexed)
                 {
                     var swIndex = Stopwatch.StartNew();
-                    await Task.Run(() => SemanticContext.Instance.IndexSceneAsync(doc));
+                    await Task.Run(() => SceneIndexService.Instance.IndexSceneAsync(doc));
                     swIndex.Stop();
                     PanelLogger.LogDebug($"SmartPlotsSystem: Initial scene index took {swIndex.ElapsedMilliseconds}ms");
                 }
@@ -176,7 +166,7 @@ namespace Normero.Features.Systems.Implementations
                 // Each superplot is computed independently on the thread pool. Task.WhenAll
                 // returns results in the same order as contexts. If any computation throws, the
                 // catch block runs and nothing is applied.
-                var results = await Task.WhenAll(contexts.Select(context => Task.Run(() => ComputeSuperplot(context, tolerance))));
+                var results = await Task.WhenAll(contexts.Select(context => Task.Run(() => ComputeSuperplotResult(context, tolerance))));
                 swCompute.Stop();
                 // The division is by a count of at least 1, because an empty list returned above.
                 PanelLogger.LogInfo($"SmartPlotsSystem: Parallel computation of {contexts.Count} superplots took {swCompute.ElapsedMilliseconds}ms (avg {(double)swCompute.ElapsedMilliseconds / contexts.Count:F2}ms/SP)");

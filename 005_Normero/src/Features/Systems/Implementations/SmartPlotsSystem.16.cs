@@ -6,22 +6,17 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Normero.Adapter.Rhino.Infrastructure;
-using Normero.Adapter.Rhino.Schema;
 using Normero.Core.Domain.Models;
 using Normero.Core.Infrastructure.Services;
+using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Systems.Core;
 using Normero.Features.Systems.Handlers;
-using Normero.Features.Systems.Models;
 using Normero.Features.Systems.Services;
-using Normero.Features.Surveying.Services;
 using Normero.Features.Systems.Visualization;
 using Normero.Features.Urban.Contracts;
 using Normero.Features.Urban.Services;
-using Normero.Features.Urban.Topology;
-using Newtonsoft.Json;
 using Rhino;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 
@@ -36,13 +31,13 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
     /// (Preview mode), then the last committed results. Standalone manual plots are always added
     /// afterwards. With metricsOnly nothing is baked, and the document is not redrawn.
     /// </summary>
-    private async Task<BlockGenerationSummary?> GenerateBlocksAsync(
+    public async Task<BlockGenerationSummary?> GenerateBlocksAsync(
         double? maxHeightOverride = null,
         double? minSetbackOverride = null,
         int? seedOverride = null,
         bool metricsOnly = false,
         bool outputToConduit = false,
-        IProgress<int>? progress = null,
+        IProgress<BlockGenerationProgress>? progress = null,
         CancellationToken cancellationToken = default,
         LandUseTargetDto[]? landUseTargets = null,
         string? defaultShape = null,
@@ -53,7 +48,7 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
         double? defaultSetbackSide = null,
         double? defaultSetbackRear = null,
         double? defaultUnitHeight = null,
-        double? defaultLevelVariance = null,
+        int? defaultLevelVariance = null,
         double? defaultFarTarget = null,
         // People-first design params
         List<PlotWithTypology>? cachedPlots = null,
@@ -114,67 +109,16 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
             double villaMinLotWidth = 20;
             bool hasVillaTarget = landUseTargets.Any(t => string.Equals(t.Shape, "Villa", StringComparison.OrdinalIgnoreCase));
 
-            // The conduit is read on the UI thread. The orchestrator then runs there with the
-            // intent entries set up below.
+            // Contexts are gathered on the UI thread with the goal's plot area, plot count and villa
+            // lot width set over the system parameters, which are restored afterwards.
             var goalsResults = await RunOnUiThread(() =>
-            {
-                // Capture conduit plots as polygon candidates for containment-aware subdivision.
-                var conduitPlots = SmartPlotsConduit.Instance.GetAllPlots();
-                var polygonCandidates = conduitPlots
-                    .Where(p => p.Geometry != null && p.Geometry.IsClosed && p.Geometry.IsPlanar())
-                    .Select(p => p.Geometry!.DuplicateCurve())
-                    .ToList();
-
-                LogPlots($"GenerateBlocksAsync: Passing {polygonCandidates.Count} polygon candidates from conduit", "BlockGen", "goals");
-
-                var cleanParams = new Dictionary<string, object>();
-                var parsedParams = new Dictionary<string, object>();
-
-                // FSI pressure — propagate to orchestrator for polycentric refinement
-                var fsiPressure = _fsiPressureMap != null && _fsiPressureMap.Count > 0 ? _fsiPressureMap : null;
-
-                return UrbanContext.Instance.ForGoal(goal =>
-                {
-                    goal.PolygonCandidates = polygonCandidates;
-                    goal.Params = cleanParams;
-                    goal.FSIPressureMap = fsiPressure;
-
-                    goal.Intent.Add(new GoalIntentEntry(Key: "land_use_target", Value: avgPlotAreaDocUnits, Category: "GEOMETRIC", Confidence: 0.95, Priority: 9, SourceLayer: "smart_plots_nl"));
-                    goal.Intent.Add(new GoalIntentEntry(Key: "mode", Value: "from_conduit", Category: "CONTROL", Confidence: 1.0, Priority: 10));
-
-                    if (targetPlotCount > 0)
-                        goal.Intent.Add(new GoalIntentEntry(Key: "target_plot_count", Value: targetPlotCount, Category: "GEOMETRIC", Confidence: 0.9, Priority: 10, SourceLayer: "smart_plots_nl"));
-
-                    if (hasVillaTarget)
-                    {
-                        goal.Intent.Add(new GoalIntentEntry(Key: "placement_pattern", Value: "frontage", Category: "SPATIAL", Confidence: 0.95, Priority: 10, SourceLayer: "smart_plots_nl"));
-                        goal.Intent.Add(new GoalIntentEntry(Key: "min_lot_width", Value: villaMinLotWidth, Category: "GEOMETRIC", Confidence: 0.95, Priority: 10, SourceLayer: "smart_plots_nl"));
-                        parsedParams["min_lot_width"] = villaMinLotWidth;
-                    }
-
-                    if (parsedParams.Count > 0)
-                        goal.Intent.Add(new GoalIntentEntry(Key: "parsed_params", Value: JsonConvert.SerializeObject(parsedParams), Category: "ORCHESTRATION", Confidence: 0.99, Priority: 10, SourceLayer: "nl_parser"));
-
-                    var allowedKeys = "shape,apt_width,levels,plot_coverage,setback_front,setback_side,setback_rear,unit_height,level_variance,target_depth,placement_pattern,min_lot_width,land_use_target";
-                    // When villas are present, the allowed-keys string also carries the concrete
-                    // min_lot_width value.
-                    if (hasVillaTarget)
-                        allowedKeys += $",min_lot_width={villaMinLotWidth}";
-                    goal.Intent.Add(new GoalIntentEntry(Key: "allowed_intent_keys", Value: allowedKeys, Category: "ORCHESTRATION", Confidence: 1.0, Priority: 10));
-                });
-            });
+                GatherContextsWithGoalOverrides(doc, avgPlotAreaM2, targetPlotCount, hasVillaTarget, villaMinLotWidth));
 
             if (goalsResults != null && goalsResults.Count > 0)
             {
-                // Post-process with subdivision
                 var tolerance = doc.ModelAbsoluteTolerance;
-                // Each superplot is subdivided in parallel toward the average plot area. The seed
-                // comes from the clock, so repeated runs can split the lots differently.
-                var goalsSubTasks = goalsResults.Select(async result => await SubdivisionService.SubdivideSuperplotAsync(
-                    Guid.Empty, result.Boundary, result.FrontEdge, avgPlotAreaDocUnits, 0.0, tolerance,
-                    0, SplitStrategy.MIN_WIDTH, 0.01, false, (int)DateTime.Now.Ticks, blockUnitScale, SubdivisionConstraints.Default, null, 0.25, false, true
-                ));
-                var goalsSubResults = await Task.WhenAll(goalsSubTasks);
+                // Each superplot is subdivided in parallel with the overridden parameters.
+                var goalsSubResults = await Task.WhenAll(goalsResults.Select(ctx => ComputeSuperplotResultAsync(ctx, tolerance)));
 
                 LogPlots($"GenerateBlocksAsync: Goals subdivision produced {goalsSubResults.Sum(r => r.Plots.Count)} plots from {goalsSubResults.Length} superplots", "BlockGen", "goals");
 
@@ -207,11 +151,11 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
                 {
                     // Goal plots are written to the document only on a full run. A metrics-only
                     // evaluation leaves the document untouched.
-                    await RunOnUiThread(() => BakeGoalPlotsToRhino(goalsSubResults));
+                    await RunOnUiThread(() => ApplyResultsToDocument(doc, goalsSubResults));
                 }
             }
         }
-        else if (IsEnabled && OutputMode == PluginMode.Preview)
+        else if (IsEnabled && OutputMode == PlotOutputMode.Preview)
         {
             // Preview mode: read current conduit state (actual preview lots)
             var conduitPlots = SmartPlotsConduit.Instance.GetAllPlots();
@@ -579,7 +523,7 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
             plotsWithTypology,
             progress: progress,
             cancellationToken: cancellationToken,
-            geometryToleranceScale: blockUnitScale);
+            unitScale: blockUnitScale);
 
         // These are the generator's own counts. They are used in the summary when baking counted
         // nothing.
@@ -628,25 +572,7 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
 
         // Collect manual breps from the document
         var docBreps = new List<(Guid ObjectId, Point3d Centroid, double FootprintArea, double Height, double FloorHeight)>();
-        await RunOnUiThread(() =>
-        {
-            var docObjects = FindObjectsByPreset("urban", "3d", "brep");
-            foreach (var objId in docObjects)
-            {
-                var obj = doc.Objects.FindId(objId);
-                if (obj == null) continue;
-                // Only breps that carry BuildingData count as manual buildings.
-                if (obj.Attributes.UserData.Find(typeof(BuildingData)) is not BuildingData bd) continue;
-                var geom = obj.Geometry;
-                var bbox = geom.GetBoundingBox(true);
-                double height = bbox.Max.Z - bbox.Min.Z;
-                // The centroid and area come from the solid's surface area, not a planar
-                // footprint.
-                var pt3d = AreaMassProperties.Compute(new[] { geom })?.Centroid ?? Point3d.Origin;
-                double fpArea = AreaMassProperties.Compute(new[] { geom })?.Area ?? 0.0;
-                docBreps.Add((objId, pt3d, fpArea, height, bd.FloorHeight));
-            }
-        });
+        await RunOnUiThread(() => CollectDocumentBreps(doc, blockUnitScale, docBreps));
 
         // Build spatial index mapping each plot to manual brep objects via containment.
         var manualBrepsByPlot = new Dictionary<Guid, List<ManualBrepInfo>>();
@@ -706,7 +632,7 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
                 plot.Boundary, plotBlocks, manualBreps,
                 nearestRoadHalfWidth: plot.NearestRoadHalfWidth,
                 solarOrientationScore: plot.SolarOrientationScore,
-                tolerance: blockUnitScale);
+                unitScale: blockUnitScale);
             // Lost space means almost no built coverage (GSI under 2%) and little enclosure (under
             // 10%).
             pm.IsLostSpace = pm.Gsi < 0.02 && pm.EnclosureRatio < 0.1;
@@ -728,7 +654,7 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
             if (outputToConduit)
             {
                 // Bake result blocks to SmartPlotsConduit instead of Rhino document
-                await RunOnUiThread(() => BakeBlocksToConduit(results));
+                await RunOnUiThread(() => ApplyBlockResultsToConduits(doc, results, plotsWithTypology, plotMetricsMap, out applySuccessCount, out applyErrorCount));
             }
             else
             {
@@ -817,5 +743,92 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
             Diagnostics = allocationDiagnostics.Count > 0 ? allocationDiagnostics : null,
             CachedPlotsForEvolution = cachedPlotsForEvolution
         };
+    }
+
+    /// <summary>
+    /// Manual plots of the document (urban/2d "plots" not generated by this system) that carry a
+    /// typology ("shape" or "typology_id"). Plots already gathered are skipped, by id or by a
+    /// centroid within 1 m of one already gathered. Runs on the UI thread.
+    /// </summary>
+    private List<PlotWithTypology> FindManualPlotsWithTypology(RhinoDoc doc, double unitScale, HashSet<Guid> alreadyIncluded, List<Point3d> alreadyCentroids)
+    {
+        var manualPlots = new List<PlotWithTypology>();
+        foreach (var plotId in FindObjectsByPreset("urban", "plots", "2d"))
+        {
+            if (alreadyIncluded.Contains(plotId)) continue;
+
+            var preset = SemanticContext.Instance.GetPresetData(plotId, "urban", "2d");
+            if (preset?.Params == null) continue;
+            var generatedBy = preset.Meta?.GeneratedBy?.System;
+            if (generatedBy == "smart_plots" || generatedBy == "plot_division") continue;
+            if (!preset.Params.ContainsKey("shape") && !preset.Params.ContainsKey("typology_id")) continue;
+
+            if (doc.Objects.FindId(plotId)?.Geometry is not Curve boundary || !boundary.IsClosed) continue;
+
+            var centroid = AreaMassProperties.Compute(boundary)?.Centroid ?? Point3d.Origin;
+            if (alreadyCentroids.Any(c => c.DistanceTo(centroid) < 1.0 * unitScale)) continue;
+
+            var typology = ExtractTypologyFromPlot(plotId, boundary, unitScale);
+            if (typology == null) continue;
+
+            double nearestRoadHalfWidth = preset.Params.TryGetValue("nearest_road_half_width", out var rhwObj) && rhwObj is double rhw ? rhw : 0;
+            // Solar score for the plot alone, as for preview plots.
+            double solarScore = UrbanMetricsService.Instance.Calculate(
+                boundary, new List<Curve>(), new List<Guid>(), 0.01, 1.0, null).SolarOrientationScore;
+
+            manualPlots.Add(new PlotWithTypology
+            {
+                PlotId = plotId,
+                Boundary = boundary.DuplicateCurve(),
+                FrontEdge = null!,
+                Typology = typology,
+                NearestRoadHalfWidth = nearestRoadHalfWidth,
+                SolarOrientationScore = solarScore
+            });
+            alreadyIncluded.Add(plotId);
+            alreadyCentroids.Add(centroid);
+        }
+        return manualPlots;
+    }
+
+    /// <summary>
+    /// Compares, for every plot with a FAR target ("far" in its preset), the gross floor area of
+    /// the generated buildings baked for it (sum of their unit footprints) with target × plot
+    /// area, and logs a warning when they differ by more than 10%. Runs on the UI thread.
+    /// </summary>
+    private void AssessFarVsGfaAndWarn()
+    {
+        var doc = RhinoDoc.ActiveDoc;
+        if (doc == null) return;
+
+        var gfaByPlot = new Dictionary<string, double>();
+        foreach (var buildingId in FindObjectsByPreset("urban", "buildings", "3d"))
+        {
+            var building = SemanticContext.Instance.GetPresetData(buildingId, "urban", "3d");
+            if (building?.Meta?.GeneratedBy?.System != "smart_plots_blocks" || building.Params == null) continue;
+            var plotKey = building.Params.GetValueOrDefault("plot_id")?.ToString();
+            if (string.IsNullOrEmpty(plotKey)) continue;
+            gfaByPlot[plotKey] = gfaByPlot.GetValueOrDefault(plotKey) + SafeToDouble(building.Params.GetValueOrDefault("footprint_area"), 0);
+        }
+
+        int warnings = 0;
+        foreach (var (plotKey, gfa) in gfaByPlot)
+        {
+            if (!Guid.TryParse(plotKey, out var plotId)) continue;
+            var plot = SemanticContext.Instance.GetPresetData(plotId, "urban", "2d");
+            double farTarget = SafeToDouble(plot?.Params?.GetValueOrDefault("far"), 0);
+            if (farTarget <= 0) continue;
+            if (doc.Objects.FindId(plotId)?.Geometry is not Curve boundary) continue;
+            double siteArea = AreaMassProperties.Compute(boundary)?.Area ?? 0;
+            if (siteArea <= 0) continue;
+
+            double achievedFar = gfa / siteArea;
+            if (Math.Abs(achievedFar - farTarget) > farTarget * 0.10)
+            {
+                warnings++;
+                PanelLogger.LogWarn($"SmartPlotsSystem: Plot {plotId:N} FAR {achievedFar:F2} (GFA {gfa:F0}) differs from target FAR {farTarget:F2} (GFA {farTarget * siteArea:F0})");
+            }
+        }
+        LogPlots($"AssessFarVsGfaAndWarn: {gfaByPlot.Count} plots with generated buildings, {warnings} off their FAR target", "BlockGen", "far_check");
     }
 }

@@ -526,8 +526,8 @@ public partial class SmartPlotsSystem : ISystem
         List<SuperplotContext> contexts = new List<SuperplotContext>();
         contexts = await RunOnUiThread(() =>
         {
-            // ignoreCache makes this preview build fresh contexts instead of reusing cached ones.
-            return GatherContexts(doc, null, forceProcessAll: false, ignoreCache: true);
+            // isPreview keeps this gathering from changing plots or other objects in the document.
+            return GatherContexts(doc, null, treatAsDirectSuperplotIds: false, isPreview: true);
         });
 
         if (!contexts.Any())

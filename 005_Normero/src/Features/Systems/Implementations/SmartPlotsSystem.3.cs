@@ -2,18 +2,14 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using Normero.Core.Context;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Infrastructure.Types;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Systems.Core;
-using Normero.Rhino.Services;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Rhino.Render;
 using Action = System.Action;
 
 namespace Normero.Features.Systems.Implementations;

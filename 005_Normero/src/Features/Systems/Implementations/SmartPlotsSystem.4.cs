@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Normero.Core.Infrastructure.Services;
 using Normero.Features.Systems.Core;
 using Normero.Features.Systems.Visualization;

@@ -1,24 +1,17 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Normero.Core.Context;
-using Normero.Core.Helpers;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.Integration.Bridge;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Systems.Core;
-using Normero.Features.Systems.Models;
 using Normero.Features.Systems.Visualization;
 using Normero.Features.Urban.Contracts;
-using Normero.Features.Urban.Math;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Geometry.Collections;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Runtime.Code;
 
 namespace Normero.Features.Systems.Implementations
 {
@@ -176,7 +169,7 @@ namespace Normero.Features.Systems.Implementations
             int totalPlots = results.Sum(r => r.Plots.Count);
             PanelLogger.LogInfo($"SmartPlotsSystem: Total plots across all results: {totalPlots}");
 
-            if (OutputMode == PlotOutputMode.Conduit)
+            if (OutputMode == PlotOutputMode.Preview)
             {
                 ApplyResultsToConduit(results);
                 return;

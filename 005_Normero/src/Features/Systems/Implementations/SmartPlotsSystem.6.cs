@@ -17,9 +17,6 @@ using Rhino.Input.Custom;
 using Normero.Features.Systems.Core;
 using Normero.Features.Systems.Visualization;
 using Normero.Core.Infrastructure.Services;
-using Normero.Features.Urban.Models;
-using Normero.Features.Urban.Configuration;
-using Normero.Features.Semantic.Hashing;
 using Normero.Features.Semantic.Core; // For PresetData
 using Normero.Features.Semantic.Contracts; // For SemanticContext
 using Normero.Core.Domain.Models;
@@ -119,7 +116,7 @@ public partial class SmartPlotsSystem : ISystem
 				_dependencyGraph.ClearRoadAdjacencyForSuperplot(result.SuperplotId);
 				foreach (var rel in result.Relationships)
 				{
-					_dependencyGraph.RegisterRoadSuperplotFrontage(rel.Key, result.SuperplotId, rel.Value.intersectionLength, null);
+					_dependencyGraph.RegisterRoadSuperplotFrontage(rel.Key, result.SuperplotId, rel.Value.frontage, null);
 				}
 				
 				// Converts metres into model units, and areaScale squares it for areas. In a
@@ -247,7 +244,7 @@ public partial class SmartPlotsSystem : ISystem
 						{
 							if (_parameterCache.TryGetValue(kv.Key, out var paramCache))
 							{
-								double dist = centroid.DistanceTo(paramCache.centroid);
+								double dist = centroid.DistanceTo(paramCache.Centroid);
 								if (dist < bestDist)
 								{
 									bestDist = dist;
@@ -531,7 +528,7 @@ public partial class SmartPlotsSystem : ISystem
 
 			foreach (var kvp in this._parameterCache)
 			{
-				var dist = currentCentroid.DistanceTo(kvp.Value.centroid);
+				var dist = currentCentroid.DistanceTo(kvp.Value.Centroid);
 				if (dist < closestDistance)
 				{
 					closestDistance = dist;
@@ -542,7 +539,7 @@ public partial class SmartPlotsSystem : ISystem
 			// Si encontramos un vecino, heredar sus parámetros no estándar
 			if (closestNeighborId != Guid.Empty)
 			{
-				var neighborParams = this._parameterCache[closestNeighborId].parameters;
+				var neighborParams = this._parameterCache[closestNeighborId].Params;
 				foreach (var kvp in neighborParams)
 				{
 					if (!IsStandardPlotParam(kvp.Key))

@@ -1,22 +1,17 @@
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
-using Rhino.Runtime;
 using Normero.Core.Domain.Services;
 using Normero;
 using Normero.Core.Domain.Models;
 using Normero.Core.Infrastructure.Services;
 using Normero.Adapter.Rhino.Infrastructure;
 using Normero.Features.Systems.Core;
-using Normero.Features.Weaver.Aggregates;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Services;
 using Normero.Features.Semantic.Handlers;
 using Normero.Features.Systems.Services;
-using static Normero.Adapter.Rhino.Infrastructure.RhinoDocumentAccessor;
-using static Normero.Features.Semantic.Services.SemanticGeometryParser;
 using Newtonsoft.Json;
 
 namespace Normero.Features.Systems.Implementations;
@@ -475,6 +470,15 @@ public partial class SmartPlotsSystem : ISystem
                     var rhinoObj = ((CommonComponentTable<RhinoObject>)doc.Objects).FindId(item.ObjectId);
                     if (rhinoObj == null) continue;
 
+                    // Writes the attribute only when its text differs, so unchanged plots are not
+                    // marked as modified.
+                    void SetAttrIfChanged(string key, object? value)
+                    {
+                        var text = value?.ToString() ?? "";
+                        if (rhinoObj.Attributes.GetUserString(key) != text)
+                            rhinoObj.Attributes.SetUserString(key, text);
+                    }
+
                     if (item.Semantics?.Params != null)
                     {
                         var p = item.Semantics.Params;
@@ -507,5 +511,28 @@ public partial class SmartPlotsSystem : ISystem
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Union-find root of <paramref name="i"/>, compressing the path on the way up.
+    /// </summary>
+    private static int Find(int i, ref int[] parent)
+    {
+        while (parent[i] != i)
+        {
+            parent[i] = parent[parent[i]];
+            i = parent[i];
+        }
+        return i;
+    }
+
+    /// <summary>
+    /// Joins the union-find sets of <paramref name="a"/> and <paramref name="b"/>.
+    /// </summary>
+    private static void Union(int a, int b, ref int[] parent)
+    {
+        int rootA = Find(a, ref parent);
+        int rootB = Find(b, ref parent);
+        if (rootA != rootB) parent[rootB] = rootA;
     }
 }

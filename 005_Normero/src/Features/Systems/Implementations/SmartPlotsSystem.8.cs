@@ -567,4 +567,13 @@ public partial class SmartPlotsSystem : ISystem
             setbackFront * unitScale, setbackSide * unitScale, setbackRear * unitScale, 3.0 * unitScale,
             seed: seed, levelVariance: levelVariance, unitScale: unitScale);
     }
+
+    /// <summary>
+    /// True when the point lies strictly inside the closed curve; points on the boundary do not
+    /// count.
+    /// </summary>
+    private static bool IsPointInside(Point3d point, Curve boundary, Plane plane, double tolerance)
+    {
+        return boundary.Contains(point, plane, tolerance) == PointContainment.Inside;
+    }
 }

@@ -13,20 +13,11 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Normero.Core.Context.Config;
-using Normero.Core.Context.Reference;
-using Normero.Core.ContextBinaryV3;
 using Normero.Core.Infrastructure.Services;
-using Normero.Core.PreviewHandoff;
-using Normero.Core.Schema.PlotDivision;
 using Normero.Features.Semantic.Contracts;
 using Normero.Features.Semantic.Core;
 using static Rhino.DocObjects.ObjectAttributes;
 using Normero.Features.Systems.Core;
-using Normero.Features.Systems.Geometry;
-using Normero.Features.Systems.Geometry.Strategies;
-using Normero.Features.Systems.Geometry.Strategies.Plisan;
-using Normero.Features.Systems.Providers;
 using Normero.Features.Systems.Visualization;
 
 namespace Normero.Features.Systems.Implementations

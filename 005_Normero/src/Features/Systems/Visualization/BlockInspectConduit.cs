@@ -91,7 +91,7 @@ namespace Normero.Features.Systems.Visualization
 
                 // ── Tooltip ─────────────────────────────────────────────────
                 var cursorGlobal = MouseCursor.Location;
-                var screenPoint  = new Point(
+                var screenPoint  = new System.Drawing.Point(
                     System.Convert.ToInt32(cursorGlobal.X),
                     System.Convert.ToInt32(cursorGlobal.Y));
                 var clientPoint = viewport.ScreenToClient(screenPoint);

@@ -7,7 +7,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.UI;
-using Normero.Core.Ipc;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Services;
 using Normero.Features.Semantic.Handlers;
@@ -92,7 +91,7 @@ namespace Normero.Features.Urban.Handlers
         public static async Task<UrbanVizResponse> HandlePlotDivisionPreviewAsync(PlotDivisionPreviewRequest request)
         {
             // 1. Trigger system preview via orchestrator
-            var system = AdapterLocator.SystemsOrchestrator?.GetSystem("plot_division") as PlotDivisionSystem;
+            var system = AdapterLocator.SystemsOrchestrator?.GetSystem("plot_division") as SmartPlotsSystem;
             
             // When the plot_division system is not registered or is of another type, nothing
             // changes and the current overlay state is still returned.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rhino.Collections;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 

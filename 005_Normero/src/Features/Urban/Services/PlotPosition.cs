@@ -7,6 +7,6 @@ public enum PlotPosition
     /// </summary>
     Corner,
     MidBlock,
-    Landlocked,
+    Interior,
     Island
 }

@@ -5,10 +5,8 @@ namespace Normero.Features.Urban.Services;
 /// </summary>
 public enum SolarOrientation
 {
-    NorthSouth,
-    EastWest,
-    /// <summary>
-    /// Unknown is the value used when no orientation applies.
-    /// </summary>
-    Unknown
+    North,
+    East,
+    South,
+    West
 }

@@ -7,11 +7,6 @@ using Rhino.Geometry.Intersect;
 
 namespace Normero.Features.Urban.Services;
 
-// ── Shared enum definitions ────────────────────────────────────────────────────
-
-public enum SolarOrientation  { North, East, South, West }
-public enum PlotPosition      { Corner, MidBlock, Interior, Island }
-
 public class UrbanMetrics
 {
     public double        Compactness        { get; set; }

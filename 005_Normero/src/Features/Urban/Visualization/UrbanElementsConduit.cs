@@ -105,7 +105,7 @@ namespace Normero.Features.Urban.Visualization
                 var roads = PresetIndexService.Instance.FindObjectsByPreset("urban", "roads", "2d");
                 
                 // Plots are only collected when the plot division system is available
-                var plotsSystem = Adapter.Rhino.Infrastructure.AdapterLocator.SystemsOrchestrator?.GetSystem("plot_division") as PlotDivisionSystem;
+                var plotsSystem = Adapter.Rhino.Infrastructure.AdapterLocator.SystemsOrchestrator?.GetSystem("plot_division") as SmartPlotsSystem;
                 
                 // Without the plot division system no plots are fetched, so no arrows or frontages
                 // are built.

@@ -1,1 +1,0 @@
-namespace Microsoft.Web.WebView2.Core { }
