@@ -1,0 +1,26 @@
+// The example host: loads the plug-in as Rhino does, opens its panel, then plays the page.
+// Each stdin line that starts with '{' is posted as the page's web message; any other line runs as a
+// Rhino command script. What the bridge posts back and what RhinoApp.WriteLine writes go to stdout.
+using RhinoHost;
+using Rhino.PlugIns;
+
+var host = new NormeroHost();
+host.PageMessage += json => Console.WriteLine(json);
+if (host.Start(args.Length > 0 ? args[0] : null) != LoadReturnCode.Success) return 1;
+
+var responses = new List<Task>();
+string? line;
+while ((line = Console.ReadLine()) != null)
+{
+    line = line.Trim();
+    if (line.Length == 0) continue;
+    if (line.StartsWith('{')) responses.Add(host.Post(line));
+    else
+    {
+        Task.WaitAll(responses.ToArray(), TimeSpan.FromMinutes(5));
+        host.RunScript(line);
+    }
+}
+Task.WaitAll(responses.ToArray(), TimeSpan.FromMinutes(5));
+host.Stop();
+return 0;
