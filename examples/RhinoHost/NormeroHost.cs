@@ -60,7 +60,8 @@ public sealed class NormeroHost
 
     public bool RunScript(string script) => HostStandIn.RunScript(script);
 
-    public void Stop() => HostStandIn.UnloadPlugIn(PlugIn);
+    /// <summary>Closes the host as Rhino exits: Closing, then the plug-in unloads (OnShutdown).</summary>
+    public void Stop() => HostStandIn.Exit(PlugIn);
 
     private void FromBridge(string json)
     {

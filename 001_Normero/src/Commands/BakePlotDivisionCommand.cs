@@ -16,7 +16,7 @@ namespace Normero.Commands
         {
             // Looks the system up by its "plot_division" key; the cast yields null when the key is
             // absent or the registered system is another type, and both cases report as not found.
-            var system = SystemsOrchestrator.Instance.GetSystem("plot_division") as PlotDivisionSystem;
+            var system = SystemsOrchestrator.Instance.GetSystem("plot_division") as SmartPlotsSystem;
 
             if (system == null)
             {
@@ -32,7 +32,8 @@ namespace Normero.Commands
             }
 
             RhinoApp.WriteLine("Baking generated plots to document...");
-            system.BakePlots();
+            // The command runs on the UI thread, where the bake of cached results completes at once.
+            _ = system.BakePlotsAsync();
             RhinoApp.WriteLine("Plot baking complete.");
             
             // The redraw makes the baked plots show up in the viewports.

@@ -48,7 +48,7 @@ namespace Normero.Commands
                 var data = SemanticKeyManagementService.Instance.GetPresetData(id, "urban", "2d");
                 if (data != null)
                 {
-                    bool isGeneratedBySmartPlot = data.Meta?.GeneratedBy?.System == "plot_division";
+                    bool isGeneratedBySmartPlot = data.Meta?.GeneratedBy?.System is "smart_plots" or "plot_division";
                     // An empty InheritedFrom counts the same as a missing one, so either marks the
                     // plot as an orphan.
                     bool hasParent = !string.IsNullOrEmpty(data.Meta?.InheritedFrom);

@@ -34,21 +34,17 @@ namespace Normero.Commands
                 var objDict = new Dictionary<string, string>();
                 bool foundSemantic = false;
                 
-                if (obj.Attributes.UserDictionary != null && obj.Attributes.UserDictionary.Count > 0)
+                var userStrings = obj.Attributes.GetUserStrings();
+                if (userStrings != null && userStrings.Count > 0)
                 {
                     // Extract everything starting with mirono:
-                    foreach (var key in obj.Attributes.UserDictionary.Keys.ToList())
+                    foreach (var key in userStrings.AllKeys)
                     {
-                        // Keys match case-sensitively, so "Mirono:" keys are left out. A matching
-                        // key whose value is not a string still marks the object semantic but adds
-                        // no entry.
+                        // Keys match case-sensitively, so "Mirono:" keys are left out.
                         if (key.StartsWith("mirono:"))
                         {
                             foundSemantic = true;
-                            if (obj.Attributes.UserDictionary.TryGetString(key, out string val))
-                            {
-                                objDict[key] = val;
-                            }
+                            objDict[key] = userStrings[key];
                         }
                     }
                     

@@ -48,6 +48,8 @@ public class MironoShowMaterialPropertiesCommand : Command
         // the same order as the VisualizationMode members.
         int idx = go.OptionIndex();
         _conduit.Mode = (MaterialConduit.VisualizationMode)(idx - 1);
+        // The conduit shows the selected objects, coloured for the chosen mode.
+        _conduit.SetObjects(doc.Objects.GetSelectedObjects(false, false));
         // Choosing None switches the conduit off instead of leaving it drawing.
         _conduit.Enabled = _conduit.Mode != MaterialConduit.VisualizationMode.None;
         

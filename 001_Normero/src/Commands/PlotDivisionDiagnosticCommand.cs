@@ -35,7 +35,7 @@ namespace Normero.Commands
             RhinoApp.WriteLine("");
 
             // Check if system exists
-            var system = SystemsOrchestrator.Instance.GetSystem("plot_division") as PlotDivisionSystem;
+            var system = SystemsOrchestrator.Instance.GetSystem("plot_division") as SmartPlotsSystem;
             if (system == null)
             {
                 RhinoApp.WriteLine("ERROR: Smart Plots System not found!");
@@ -63,11 +63,11 @@ namespace Normero.Commands
 
             // Find generated plots
             var plots = PresetIndexService.Instance.FindObjectsByPreset("urban", "plots", "2d").ToList();
-            // Counts only the plots whose metadata names plot_division as the generator; plots
-            // without preset data count as not generated.
+            // Counts only the plots whose metadata names the system (smart_plots, or plot_division
+            // on older plots) as the generator; plots without preset data count as not generated.
             int smartPlotCount = plots.Count(id => {
                 var data = SemanticKeyManagementService.Instance.GetPresetData(id, "urban", "2d");
-                return data?.Meta?.GeneratedBy?.System == "plot_division";
+                return data?.Meta?.GeneratedBy?.System is "smart_plots" or "plot_division";
             });
             RhinoApp.WriteLine($"Plots: {plots.Count} ({smartPlotCount} from plot_division)");
             RhinoApp.WriteLine("");

@@ -155,6 +155,15 @@ namespace Normero.Commands
 
             try
             {
+                // Start the renderer as the panel's handlers do, and trace against the document's
+                // objects.
+                if (!Normero.Features.Semantic.Interop.OptiXLifecycleManager.Instance.Initialize())
+                {
+                    RhinoApp.WriteLine($"Error: {Normero.Features.Semantic.Interop.OptiXLifecycleManager.Instance.LastError}");
+                    return Result.Failure;
+                }
+                SunStudyAnalyzer.SetSceneFromObjects(doc, doc.Objects.Select(o => o.Id).ToList());
+
                 // Get surface from Brep or Surface or Mesh
                 var brep = obj.Geometry as Brep;
                 // Only the first face of a polysurface is analysed; any other faces are ignored.

@@ -43,14 +43,18 @@ namespace Rhino.Geometry
             return n;
         }
 
-        /// <summary>The curve of constant parameter: direction 0 runs along u at v = constant, direction 1 along v at u = constant.</summary>
+        /// <summary>
+        /// The curve of constant parameter, as the project's callers read it (GridGenerator,
+        /// ViewGridGenerator, AcousticsHandler): direction 1 runs along u at v = constant, direction 0
+        /// along v at u = constant.
+        /// </summary>
         public virtual Curve IsoCurve(int direction, double constantParameter)
         {
-            var d = Domain(direction);
-            var prm = IsoParameters(direction);
-            var pts = prm.Select(t => direction == 0 ? PointAt(t, constantParameter) : PointAt(constantParameter, t)).ToList();
+            var along = 1 - direction;
+            var prm = IsoParameters(along);
+            var pts = prm.Select(t => along == 0 ? PointAt(t, constantParameter) : PointAt(constantParameter, t)).ToList();
             if (pts.Count < 2) return null;
-            var c = IsoIsStraight(direction) ? (Curve)new PolylineCurve(pts) : new NurbsCurve(pts, true);
+            var c = IsoIsStraight(along) ? (Curve)new PolylineCurve(pts) : new NurbsCurve(pts, true);
             c.P = prm;
             return c;
         }

@@ -104,7 +104,9 @@ namespace Rhino.Geometry
         public MeshTopologyEdgeList TopologyEdges => new MeshTopologyEdgeList(this);
 
         public override ObjectType ObjectType => ObjectType.Mesh;
-        public override bool IsValid => Pts.Count > 0 && FaceList.Count > 0 && FaceList.All(f => f.IsValid(Pts.Count));
+        /// <summary>A disposed mesh has no native object behind it any more: reading it throws.</summary>
+        public override bool IsValid => IsDisposed ? throw new ObjectDisposedException(nameof(Mesh))
+            : Pts.Count > 0 && FaceList.Count > 0 && FaceList.All(f => f.IsValid(Pts.Count));
 
         /// <summary>Closed when every edge is shared by exactly two faces.</summary>
         public bool IsClosed

@@ -59,6 +59,13 @@ namespace Rhino.Runtime
             return doc;
         });
 
+        /// <summary>Saves the document the way Rhino writes one: BeginSaveDocument, then EndSaveDocument.</summary>
+        public static void SaveDocument(RhinoDoc doc, string fileName) => Invoke(() =>
+        {
+            doc.RaiseBeginSave(fileName);
+            doc.RaiseEndSave(fileName);
+        });
+
         /// <summary>Closes the document (CloseDocument); a closed active document is replaced by a new one.</summary>
         public static void CloseDocument(RhinoDoc doc) => Invoke(() =>
         {

@@ -297,6 +297,7 @@ public class ObservabilityTests : IDisposable
     [Fact]
     public void UiThreadWatchdog_ReportsFreezeOnceWithStack()
     {
+        UiThreadWatchdog.Stop(); // the plug-in's own watchdog, when the host has started it
         using var h = ObservabilityTestHarness.Create();
         var ui = new BlockingContext();
         var prior = SynchronizationContext.Current;

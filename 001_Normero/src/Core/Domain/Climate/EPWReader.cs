@@ -105,8 +105,8 @@ namespace Normero.Core.Domain.Climate
                                 DewPointTemp_C = double.Parse(parts[7], CultureInfo.InvariantCulture),
                                 RelativeHumidity = double.Parse(parts[8], CultureInfo.InvariantCulture) / 100.0,
                                 HorizontalInfraredRadiation = double.Parse(parts[12], CultureInfo.InvariantCulture),
-                                DirectNormalIrradiance = double.Parse(parts[13], CultureInfo.InvariantCulture),
-                                DiffuseHorizontalIrradiance = double.Parse(parts[14], CultureInfo.InvariantCulture),
+                                DirectNormalIrradiance = double.Parse(parts[14], CultureInfo.InvariantCulture),
+                                DiffuseHorizontalIrradiance = double.Parse(parts[15], CultureInfo.InvariantCulture),
                                 WindDirection = double.Parse(parts[20], CultureInfo.InvariantCulture),
                                 WindSpeed = double.Parse(parts[21], CultureInfo.InvariantCulture),
                                 Cloudiness = double.Parse(parts[22], CultureInfo.InvariantCulture) / 10.0

@@ -335,12 +335,11 @@ namespace Normero.Features.Climate.Handlers
                 // Build patch point/normal arrays (reusable within the run)
                 var patchPts = new float[patchCenters.Count * 3];
                 var patchNrm = new float[patchCenters.Count * 3];
-                var sceneOrigin = scene.SceneOrigin;
                 for (int i = 0; i < patchCenters.Count; i++)
                 {
-                    patchPts[i * 3] = (float)(patchCenters[i].Position.X - sceneOrigin.X);
-                    patchPts[i * 3 + 1] = (float)(patchCenters[i].Position.Y - sceneOrigin.Y);
-                    patchPts[i * 3 + 2] = (float)(patchCenters[i].Position.Z - sceneOrigin.Z);
+                    patchPts[i * 3] = (float)patchCenters[i].Position.X;
+                    patchPts[i * 3 + 1] = (float)patchCenters[i].Position.Y;
+                    patchPts[i * 3 + 2] = (float)patchCenters[i].Position.Z;
                     patchNrm[i * 3] = (float)patchCenters[i].Normal.X;
                     patchNrm[i * 3 + 1] = (float)patchCenters[i].Normal.Y;
                     patchNrm[i * 3 + 2] = (float)patchCenters[i].Normal.Z;

@@ -46,9 +46,9 @@ namespace Normero.Features.SunStudy.Core
                 {
                     if (_visibilityCache[p] == null)
                         _visibilityCache[p] = new float[_sampleCount];
-                    // A point is visible in a direction only when its ray reaches the 10000 cap;
-                    // any nearer hit counts as fully blocked.
-                    _visibilityCache[p][sample] = hitDist[p] >= DistanceCapuset ? 1f : 0f;
+                    // A point is visible in a direction when its ray misses (negative distance)
+                    // or reaches the 10000 cap; any nearer hit counts as fully blocked.
+                    _visibilityCache[p][sample] = hitDist[p] < 0 || hitDist[p] >= DistanceCapuset ? 1f : 0f;
                 }
             }
         }

@@ -155,6 +155,8 @@ namespace Normero.Features.ViewAnalysis.Visualization
             lock (_lock)
             {
                 // 2) Sustitución atómica bajo el lock
+                foreach (var old in _coloredMeshes.Values)
+                    if (!clean.ContainsValue(old)) old?.Dispose();
                 _coloredMeshes.Clear();
                 _meshValues.Clear();
                 _originalColors.Clear();

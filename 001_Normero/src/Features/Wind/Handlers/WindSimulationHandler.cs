@@ -1961,10 +1961,6 @@ namespace Normero.Features.Wind.Handlers {
                     return Task.FromResult(new GetEpwWindRoseResponse { Success = false, Error = "EPW file not found: " + epwPath });
 
                 var (prevailing, rose) = WindEPWExtractor.Extract(epwPath);
-                // Significant sectors are chosen to cover 80 % of the frequency, capped at
-                // MaxScenarios, which defaults to 8 when not positive.
-                var significant = WindEPWExtractor.SelectSignificantSectors(rose, request.MaxScenarios > 0 ? request.MaxScenarios : 8, 0.80f);
-
                 var allSectors = rose.Sectors.Where(s => s.FrequencyWeight > 0f)
                     .Select(s => new EpwWindRoseSector {
                         DirectionDeg = s.DirectionDeg,
@@ -1972,6 +1968,11 @@ namespace Normero.Features.Wind.Handlers {
                         RepSpeedMps = s.RepSpeedMps,
                         FrequencyWeight = s.FrequencyWeight
                     }).ToList();
+                // Significant sectors are chosen to cover 80 % of the frequency, capped at
+                // MaxScenarios, which defaults to 8 when not positive. They are picked after the copy
+                // above, because the selection rescales the weights of the sectors it picks in place.
+                var significant = WindEPWExtractor.SelectSignificantSectors(rose, request.MaxScenarios > 0 ? request.MaxScenarios : 8, 0.80f);
+
                 var sigSectors = significant.Select(s => new EpwWindRoseSector {
                     DirectionDeg = s.DirectionDeg,
                     SpeedBinIndex = s.SpeedBinIndex,

@@ -63,7 +63,7 @@ namespace Normero.Features.Wind.Interop
                     // SetDllDirectory adds the folder holding LBWind.dll to the Windows DLL search path
                     // so P/Invoke finds LBWind.dll and its companion files there first.
                     var computeCoreBuildDir = Path.GetDirectoryName(dllPath);
-                    if (!string.IsNullOrEmpty(computeCoreBuildDir))
+                    if (OperatingSystem.IsWindows() && !string.IsNullOrEmpty(computeCoreBuildDir))
                     {
                         // The directory has to be set before LoadLibrary so that companion DLLs
                         // next to LBWind.dll resolve when it loads.

@@ -109,7 +109,8 @@ namespace Normero.Core.Infrastructure.Bridge
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, true) },
-            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
         };
 
         private static readonly JsonSerializerOptions _jsonDeserializeOptions = new JsonSerializerOptions

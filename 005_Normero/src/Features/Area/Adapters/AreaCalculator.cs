@@ -771,6 +771,8 @@ namespace Normero.Features.Area.Adapters
                 {
                     // The object's own record can overlap the query box and must not cover itself.
                     if (record.ObjectId == objectId) continue;
+                    // The index matches in plan only; objects that stay below the box cover nothing.
+                    if (record.BoundingBox.Max.Z < rayBox.Min.Z) continue;
 
                     
                     var intersection = record.BoundingBox;

@@ -86,20 +86,23 @@ namespace Normero.Features.Area.Storage
             }
         }
         
+        private string _semanticPresetLibraryJson = "{}";
+
         /// <summary>
-        /// Returns the Semantic preset library (always empty, nothing is persisted)
+        /// Returns the Semantic preset library held in memory
         /// </summary>
         public string LoadSemanticPresetLibraryJson()
         {
-            // Always returns an empty JSON object, so callers parse "{}" rather than null.
-            return "{}";
+            // Starts as an empty JSON object, so callers parse "{}" rather than null.
+            lock (_lock) return _semanticPresetLibraryJson;
         }
 
         /// <summary>
-        /// Accepts the Semantic preset library without persisting it
+        /// Holds the Semantic preset library in memory (not written to the document)
         /// </summary>
         public void SaveSemanticPresetLibraryJson(string json)
         {
+            lock (_lock) _semanticPresetLibraryJson = json;
         }
     }
 

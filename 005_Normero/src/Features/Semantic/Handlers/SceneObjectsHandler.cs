@@ -123,7 +123,7 @@ public class SceneObjectsHandler
                                 var value = userStrings.Get(key);
                                 if (!string.IsNullOrEmpty(value))
                                 {
-                                    var normalizedKey = key.StartsWith("mirono:") ? key.Substring(5) : key;
+                                    var normalizedKey = key.StartsWith("mirono:") ? key.Substring(7) : key;
                                     objectData.Attributes[normalizedKey] = value;
                                 }
                             }

@@ -100,10 +100,15 @@ namespace Normero.Features.Semantic.Services
 
             if (string.IsNullOrEmpty(raw)) return null;
 
+            // A bake stamps the caller's metadata (provenance, parent) on "mirono:meta" after the
+            // preset is written, so that string is the object's metadata when it is there.
+            var metaRaw = obj.Attributes.GetUserString("mirono:meta");
+            var cacheKey = raw + metaRaw;
+
             lock (_cacheLock)
             {
                 if (_presetCache.TryGetValue(objectId, out var entries) &&
-                    entries.TryGetValue(blobKey, out var cached) && cached.raw == raw)
+                    entries.TryGetValue(blobKey, out var cached) && cached.raw == cacheKey)
                 {
                     return cached.data;
                 }
@@ -111,6 +116,11 @@ namespace Normero.Features.Semantic.Services
 
             var data = ParsePresetData(raw);
             if (data == null) return null;
+            if (!string.IsNullOrEmpty(metaRaw))
+            {
+                try { data.Meta = JsonSerializer.Deserialize<PresetMetadata>(metaRaw, _readOptions) ?? data.Meta; }
+                catch (JsonException) { }
+            }
 
             lock (_cacheLock)
             {
@@ -119,7 +129,7 @@ namespace Normero.Features.Semantic.Services
                     entries = new Dictionary<string, (string raw, PresetData data)>(StringComparer.OrdinalIgnoreCase);
                     _presetCache[objectId] = entries;
                 }
-                entries[blobKey] = (raw, data);
+                entries[blobKey] = (cacheKey, data);
             }
 
             return data;

@@ -122,8 +122,12 @@ namespace Normero.Features.Systems.Core.Subdividers
 
         private static bool TouchesPiece(LineCurve edge, Curve piece, double unitScale)
         {
-            var mid = edge.PointAtNormalizedLength(0.5);
-            return piece.ClosestPoint(mid, out double t) && piece.PointAt(t).DistanceTo(mid) < unitScale * 1.0;
+            // The edge point nearest the piece's centre: a long frontage edge shared by several
+            // pieces touches each of them there, not only at its own midpoint.
+            var centre = AreaMassProperties.Compute(piece)?.Centroid ?? piece.GetBoundingBox(true).Center;
+            edge.ClosestPoint(centre, out double s);
+            var near = edge.PointAt(s);
+            return piece.ClosestPoint(near, out double t) && piece.PointAt(t).DistanceTo(near) < unitScale * 1.0;
         }
     }
 }

@@ -1,0 +1,384 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Normero.Features.Semantic.Contracts;
+using Normero.Features.Systems.Visualization;
+using Normero.Features.Urban.Visualization;
+using Normero.Features.Viewport.Visualization;
+using Normero.Tests.Support;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Runtime;
+using Xunit;
+
+namespace Normero.Tests.Jobs;
+
+/// <summary>
+/// J32-J40 and J45 on the shipped scene. Smart Plots runs as a user sets it up: the two plot outlines
+/// tagged as superplots, the two roads as roads, the buildings as buildings, then the system enabled.
+/// The Side Road (x = 90, 7 m wide) crosses Plot 2, so the preview holds three plots: 4400 m² (Plot 1),
+/// 2660 m² and 2260 m² (Plot 2 less the road). Every test restores the scene it found.
+/// </summary>
+[Collection("Host")]
+public class PlotsJobsTests(HostFixture host)
+{
+    private static readonly (string Category, string Sub, string Preset, string[] Names)[] Tags =
+    {
+        ("urban", "2d", "superplots", new[] { "Plot 1", "Plot 2" }),
+        ("urban", "2d", "roads", new[] { "Main Road", "Side Road" }),
+        ("urban", "3d", "buildings", new[] { "Tower A", "Block B", "Block C" }),
+    };
+
+    private Task<JsonNode?> R(string command, object? payload = null) => host.Request(command, payload);
+
+    private static bool Ok(JsonNode? r) => r?["success"]?.GetValue<bool>() == true;
+
+    private static double D(JsonNode? n) => n!.GetValue<double>();
+
+    private string[] Ids(params string[] names) =>
+        names.Select(n => HostStandIn.Invoke(() => host.Doc.Objects.First(o => o.Name == n).Id.ToString())).ToArray();
+
+    private Guid Add(string name, GeometryBase geometry, params (string Key, string Value)[] strings) => HostStandIn.Invoke(() =>
+    {
+        var attributes = new ObjectAttributes { Name = name };
+        foreach (var (k, v) in strings) attributes.SetUserString(k, v);
+        return host.Doc.Objects.Add(geometry, attributes);
+    });
+
+    private static Brep Box(double x, double y, double dx, double dy, double h) => Extrusion.Create(new PolylineCurve(new[]
+    {
+        new Point3d(x, y, 0), new Point3d(x + dx, y, 0), new Point3d(x + dx, y + dy, 0), new Point3d(x, y + dy, 0), new Point3d(x, y, 0),
+    }), h, true).ToBrep();
+
+    /// <summary>The ids of the plots (urban 2d "plots" preset) in the document.</summary>
+    private List<Guid> Plots() => HostStandIn.Invoke(() => SemanticContext.Instance.FindObjectsByPreset("urban", "plots", "2d").ToList());
+
+    private double[] PlotAreas() => HostStandIn.Invoke(() => Plots()
+        .Select(id => Math.Round(AreaMassProperties.Compute((Curve)host.Doc.Objects.FindId(id)!.Geometry)!.Area)).Order().ToArray());
+
+    private async Task<JsonNode> Until(Func<Task<JsonNode?>> poll, Func<JsonNode, bool> done)
+    {
+        for (var i = 0; i < 240; i++)
+        {
+            var r = await poll();
+            if (r != null && done(r)) return r;
+            await Task.Delay(250);
+        }
+        throw new TimeoutException();
+    }
+
+    /// <summary>Tags the scene, enables Smart Plots and waits for its preview; disposing restores the scene.</summary>
+    private async Task<IAsyncDisposable> SmartPlots()
+    {
+        await host.SignIn();
+        var before = HostStandIn.Invoke(() => host.Doc.Objects.Select(o => o.Id).ToHashSet());
+        foreach (var (category, sub, preset, names) in Tags)
+            Assert.True(Ok(await R("applypreset", new { objectIds = Ids(names), category, subCategory = sub, presetId = preset })));
+        Assert.True(Ok(await R("system_update", new { systemId = "plot_division", enabled = true })));
+        await Until(() => R("system_list"), r => r["systems"]![0]!["generatedCount"]!.GetValue<int>() == 3);
+        return new Restore(this, host, before);
+    }
+
+    private sealed class Restore(PlotsJobsTests t, HostFixture host, HashSet<Guid> before) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await t.R("system_update", new { systemId = "plot_division", enabled = false });
+            await t.R("clearplotpreview");
+            await t.R("plot_division_preview", new { enabled = false });
+            await t.R("toggle_urban_viz", new { enabled = false });
+            foreach (var (category, sub, _, names) in Tags)
+                await t.R("removepreset", new { objectIds = t.Ids(names), category, subCategory = sub });
+            HostStandIn.Invoke(() =>
+            {
+                foreach (var id in host.Doc.Objects.Select(o => o.Id).Where(id => !before.Contains(id)).ToList())
+                    host.Doc.Objects.Delete(id, true);
+                host.Doc.Objects.UnselectAll();
+            });
+        }
+    }
+
+    [Fact]
+    public async Task J32_SmartPlots()
+    {
+        await host.SignIn();
+        Assert.Equal("Plot division system is not enabled", (string?)(await R("bakeplots"))!["error"]);
+        Assert.Equal("System not found: plots", (string?)(await R("system_update", new { systemId = "plots", enabled = true }))!["error"]);
+        await using var scene = await SmartPlots();
+
+        var system = (await R("system_list"))!["systems"]![0]!;
+        Assert.Equal(("plot_division", true), ((string)system["id"]!, system["enabled"]!.GetValue<bool>()));
+        Assert.True(Ok(await R("system_refresh", new { systemId = "plot_division" })));
+        Assert.True((await R("plot_division_preview", new { enabled = true }))!["enabled"]!.GetValue<bool>());
+        Assert.Empty(Plots());
+
+        // Roads first: baking the plots consumes the preview.
+        Assert.InRange((await R("bakeroads"))!["bakedLaneCount"]!.GetValue<int>(), 2, 20);
+        Assert.True(Ok(await R("bakeplots")));
+        Assert.Equal(new double[] { 2260, 2660, 4400 }, PlotAreas());
+        Assert.True(Ok(await R("clearplotpreview")));
+    }
+
+    [Fact]
+    public async Task J33_PlotMetricsAndPlotsFromGeo()
+    {
+        await using var scene = await SmartPlots();
+        // A solid 20 x 20 x 12 m building with 3 m floors inside Plot 1: 4 floors, 1600 m².
+        var building = Add("Brep building", Box(120, 90, 20, 20, 12), ("mirono:floor_height", "3"));
+        Assert.True(Ok(await R("bakeplots")));
+        Assert.True(Ok(await R("computeplotmetrics")));
+        var metrics = (await R("getplotmetrics"))!["plots"]!.AsArray().Select(p => p!["metrics"]!).ToList();
+        Assert.Equal(3, metrics.Count);
+        var plot1 = metrics.Single(m => D(m["site_area"]) == 4400);
+        Assert.Equal(1600, D(plot1["gfa"]), 3);
+        Assert.Equal(1600 / 4400.0, D(plot1["far"]), 3);
+        Assert.Equal(400 / 4400.0, D(plot1["gsi"]), 3);
+        Assert.Equal((1 - 400 / 4400.0) / (1600 / 4400.0), D(plot1["osr"]), 2);
+        Assert.All(metrics.Where(m => m != plot1), m => Assert.Equal(0, D(m["gfa"])));
+
+        Assert.Equal("No plots created. Select 3D geometry in the Rhino viewport first.", (string?)(await R("createplotsfromgeo"))!["error"]);
+        Assert.True(Ok(await R("setrhinoselection", new { objectIds = new[] { building.ToString() } })));
+        Assert.Equal(1, (await R("createplotsfromgeo", new { clusterRadius = 5 }))!["createdCount"]!.GetValue<int>());
+
+        // Two solids outside every plot, 13 m apart: one cluster and its plot.
+        Add("Kiosk 1", Box(155, 5, 10, 10, 4));
+        Add("Kiosk 2", Box(168, 5, 10, 10, 4));
+        var clustered = await R("autoclusterbuildings", new { clusterRadius = 15, plotMargin = 1 });
+        Assert.Equal(1, clustered!["clustersCreated"]!.GetValue<int>());
+        Assert.True(clustered["plotsCreated"]!.GetValue<int>() >= 1, clustered.ToJsonString());
+    }
+
+    [Fact]
+    public async Task J34_Blocks()
+    {
+        await using var scene = await SmartPlots();
+        var suggestion = await R("suggestallocation", new { targets = new[] { new { shape = "Simple", mode = "percent", value = 100 } } });
+        Assert.Equal((3, 9320.0), (suggestion!["totalPlots"]!.GetValue<int>(), D(suggestion["totalLandArea"])));
+
+        var blocks = await R("generateblocks", new { seed = 7 });
+        var generated = blocks!["generatedCount"]!.GetValue<int>();
+        Assert.True(generated > 0, blocks.ToJsonString());
+        Assert.Equal((7, 2), (blocks["usedSeed"]!.GetValue<int>(), blocks["superplotAggregates"]!.AsArray().Count));
+
+        var buildings = () => HostStandIn.Invoke(() => SemanticContext.Instance.FindObjectsByPreset("urban", "buildings", "3d").Count());
+        var before = buildings();
+        var baked = await R("bakeblocks");
+        Assert.Equal((generated, 3), (baked!["bakedCount"]!.GetValue<int>(), baked["bakedPlotsCount"]!.GetValue<int>()));
+        Assert.Equal(before + generated, buildings());
+        Assert.Equal(0, (await R("bakeblocks"))!["bakedCount"]!.GetValue<int>()); // the preview is spent
+
+        // Blocks from the road network: the region the roads lie in, baked as urban blocks.
+        var detected = (await R("detect_blocks"))!.AsArray().Select(n => Guid.Parse((string)n!)).ToList();
+        Assert.NotEmpty(detected);
+        HostStandIn.Invoke(() =>
+        {
+            var box = host.Doc.Objects.FindId(detected[0])!.Geometry.GetBoundingBox(true);
+            Assert.True(box.Contains(new Point3d(0, 70, 0)) && box.Contains(new Point3d(90, 150, 0)));
+            Assert.Equal("blocks", SemanticContext.Instance.GetPresetData(detected[0], "urban", "2d")!.PresetId);
+        });
+    }
+
+    [Fact]
+    public async Task J35_UrbanOverlayAndMetrics()
+    {
+        await using var scene = await SmartPlots();
+        var viz = await R("toggle_urban_viz", new { enabled = true, roads = true, frontage = false, arrows = true });
+        Assert.Equal((true, true, false), (viz!["enabled"]!.GetValue<bool>(), viz["roads"]!.GetValue<bool>(), viz["frontage"]!.GetValue<bool>()));
+        Assert.True(UrbanElementsConduit.Instance.Enabled);
+
+        Assert.True(Ok(await R("bakeplots")));
+        var metrics = new List<JsonNode>();
+        foreach (var plot in Plots()) metrics.Add((await R("get_urban_metrics", new { objectId = plot }))!);
+        // The two halves of Plot 2 front the Side Road along their 40 m edge; Plot 1 fronts none.
+        var fronting = metrics.Where(m => D(m["frontage"]) > 0).ToList();
+        Assert.Equal(2, fronting.Count);
+        Assert.All(fronting, m => { Assert.Equal(40, D(m["frontage"]), 0); Assert.Equal("midBlock", (string?)m["position"]); });
+        Assert.Contains(metrics, m => (string?)m["position"] == "island" && D(m["aspectRatio"]) > 1.4);
+
+        var unknown = await R("get_urban_metrics", new { objectId = Guid.NewGuid() });
+        Assert.Equal((0.0, 0.0), (D(unknown!["frontage"]), D(unknown["compactness"])));
+    }
+
+    [Fact]
+    public async Task J36_PlotDisplaySettingsAndBlockInspect()
+    {
+        await host.SignIn();
+        var original = await R("getconduitlinetypes");
+        var bike = original!["styles"]!["bike-lane"]!;
+        try
+        {
+            Assert.True(Ok(await R("setconduitlinetypes", new
+            {
+                styles = new Dictionary<string, object> { ["bike-lane"] = new { pattern = 2, thickness = 3 }, ["median"] = new { pattern = 99, thickness = 9 } },
+                hatches = new Dictionary<string, object> { ["parking"] = new { enabled = true, pattern = 1, scale = 2.5 } },
+            })));
+            var now = await R("getconduitlinetypes");
+            Assert.Equal((2, 3), (now!["styles"]!["bike-lane"]!["pattern"]!.GetValue<int>(), now["styles"]!["bike-lane"]!["thickness"]!.GetValue<int>()));
+            Assert.Equal(original["styles"]!["median"]!.ToJsonString(), now["styles"]!["median"]!.ToJsonString()); // unknown pattern skipped
+            Assert.Equal((true, 2.5), (now["hatches"]!["parking"]!["enabled"]!.GetValue<bool>(), D(now["hatches"]!["parking"]!["scale"])));
+        }
+        finally
+        {
+            await R("setconduitlinetypes", new
+            {
+                styles = new Dictionary<string, JsonNode> { ["bike-lane"] = bike.DeepClone() },
+                hatches = new Dictionary<string, JsonNode> { ["parking"] = original["hatches"]!["parking"]!.DeepClone() },
+            });
+        }
+
+        Assert.Equal("density", (string?)(await R("setplotcolormode", new { mode = "Density" }))!["mode"]);
+        Assert.Equal(SmartPlotsConduit.PlotColorMode.Density, SmartPlotsConduit.Instance.ColorMode);
+        Assert.Equal("default", (string?)(await R("setplotcolormode", new { mode = "rainbow" }))!["mode"]);
+        Assert.Equal("typology", (string?)(await R("setplotcolormode", new { mode = "typology" }))!["mode"]);
+
+        Assert.True((await R("setblockinspect", new { enabled = true }))!["enabled"]!.GetValue<bool>());
+        Assert.True(BlockInspectConduit.IsEnabled);
+        Assert.True(Ok(await R("setblockinspect", new { enabled = false })));
+        Assert.False(BlockInspectConduit.IsEnabled);
+    }
+
+    [Fact]
+    public async Task J37_HeatmapInspect()
+    {
+        await host.SignIn();
+        var on = await R("setheatmapinspect", new { enabled = true, systemId = "sunlight", inspectDotMaxSize = 12 });
+        Assert.True(on!["enabled"]!.GetValue<bool>());
+        Assert.True(HeatmapInspectConduit.IsInspectActiveFor("sunlight"));
+        Assert.False(HeatmapInspectConduit.IsInspectActiveFor("view"));
+        Assert.True(Ok(await R("setheatmapinspect", new { enabled = true, systemId = "view" })));
+        Assert.True(HeatmapInspectConduit.IsInspectActiveFor("view"));
+        Assert.True(Ok(await R("setheatmapinspect", new { enabled = false, systemId = "view" })));
+        Assert.False(HeatmapInspectConduit.IsEnabled);
+    }
+
+    [Fact]
+    public async Task J38_Reports()
+    {
+        await host.SignIn();
+        Assert.Equal("Report type not specified", (string?)(await R("getreportdata", new { }))!["error"]);
+        Assert.Equal("No provider registered for noise", (string?)(await R("getreportdata", new { type = "noise" }))!["error"]);
+
+        // Two ground triangles: one 10 m north of Tower A, one in the open; the equinox from 6 to 19 h.
+        var mesh = new Mesh();
+        foreach (var (x, y) in new[] { (40.0, 58.0), (44, 58), (42, 62), (178, 8), (182, 8), (180, 12) }) mesh.Vertices.Add(new Point3d(x, y, 0.01));
+        mesh.Faces.AddFace(0, 1, 2);
+        mesh.Faces.AddFace(3, 4, 5);
+        var probe = Add("Report probe", mesh);
+        try
+        {
+            var config = new
+            {
+                latitude = 52.37, longitude = 4.9, timezone = 1, analysisDate = "2026-03-21T00:00:00", analysisPeriod = "day",
+                startHour = 6, endHour = 19, targetSpacing = 50, minutesPerStep = 30, useCardinalDays = false,
+            };
+            Assert.True(Ok(await R("runsunlightstudy", new { surfaceObjectIds = new[] { probe.ToString() }, sceneObjectIds = Ids("Tower A", "Block B", "Block C"), config })));
+            var report = await R("getreportdata", new { type = "sunlight", objectIds = new[] { probe.ToString() } });
+            Assert.True(Ok(report), report?.ToJsonString());
+            var surface = report!["data"]!["surfaces"]!.AsArray().Single()!;
+            Assert.Equal("Report probe", (string?)surface["objectName"]);
+            Assert.InRange(D(surface["maxHours"]), 11.5, 12.5);
+            Assert.InRange(D(surface["minHours"]), 2, 8);
+            Assert.Equal((1, 6), (report["data"]!["aggregate"]!["totalSurfaces"]!.GetValue<int>(), report["data"]!["aggregate"]!["totalPoints"]!.GetValue<int>()));
+        }
+        finally
+        {
+            await R("clearsunstudy");
+            HostStandIn.Invoke(() => host.Doc.Objects.Delete(probe, true));
+        }
+    }
+
+    private static (int Width, int Height) Png(JsonNode? r)
+    {
+        Assert.True(Ok(r), r?.ToJsonString());
+        var bytes = Convert.FromBase64String(((string)r!["imageBase64"]!).Split(',')[1]);
+        Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(bytes, 1, 3));
+        return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
+    }
+
+    [Fact]
+    public async Task J39_ViewportImages()
+    {
+        await host.SignIn();
+        var size = new { width = 64, height = 48 };
+        Assert.Equal((64, 48), Png(await R("getviewportcapture", size)));
+        Assert.Equal((64, 48), Png(await R("getcannyedge", size)));
+        Assert.Equal((64, 48), Png(await R("getlineart", size)));
+        Assert.Equal((64, 48), Png(await R("getheatmapvisualization", size)));
+        var view = HostStandIn.Invoke(() => host.Doc.Views.ActiveView!.Size);
+        Assert.Equal((view.Width, view.Height), Png(await R("getdepthpass", size))); // the depth map keeps the view's size
+
+        var roads = Ids("Main Road", "Side Road");
+        Assert.True(Ok(await R("applypreset", new { objectIds = roads, category = "urban", subCategory = "2d", presetId = "roads" })));
+        try
+        {
+            var mask = await R("getsemanticmask", new { width = 64, height = 48, maskType = "material" });
+            Assert.Equal((64, 48), Png(mask));
+            Assert.Equal(2, mask!["objectCounts"]!["roads"]!.GetValue<int>());
+            Assert.StartsWith("#", (string?)mask["legend"]!["roads"]);
+        }
+        finally { await R("removepreset", new { objectIds = roads, category = "urban", subCategory = "2d" }); }
+    }
+
+    [Fact]
+    public async Task J40_PlanEvolution()
+    {
+        await using var scene = await SmartPlots();
+        Assert.False(Ok(await R("stopevolution")));
+        var targets = new[] { new { shape = "Simple", mode = "percent", value = 60.0 }, new { shape = "Villa", mode = "percent", value = 40.0 } };
+        Assert.True(Ok(await R("startevolution", new { populationSize = 6, maxGenerations = 3, targets })));
+        Assert.Equal("Evolution is already running. Stop it first.", (string?)(await R("startevolution", new { targets }))!["error"]);
+
+        var progress = await Until(() => R("getevolutionprogress"), p => Ok(p) && p["phase"]!.ToString() != "pre_subdivision" && !p["isRunning"]!.GetValue<bool>());
+        Assert.Equal(3, progress["generation"]!.GetValue<int>());
+        Assert.Equal(4, progress["bestFitness"]!.AsArray().Count);
+        Assert.True(progress["bestFitness"]!.AsArray().Any(f => D(f) > 0), progress.ToJsonString());
+
+        var plans = (await R("gettopplans", new { count = 2, typologyRowCount = 2 }))!["plans"]!.AsArray();
+        Assert.Equal(2, plans.Count);
+        Assert.All(plans, p =>
+        {
+            Assert.Equal(1, p!["allocations"]!.AsArray().Sum(a => D(a)), 6);
+            Assert.Equal(3, p["totalPlots"]!.GetValue<int>());
+            Assert.Equal(2, p["typologies"]!.AsArray().Count);
+        });
+        Assert.Equal("No evolution is currently running.", (string?)(await R("stopevolution"))!["error"]);
+    }
+
+    [Fact]
+    public async Task J45_PlotCommands()
+    {
+        await using var scene = await SmartPlots();
+        var diagnostics = host.RunScript("MironoPlotDivisionDiagnostics");
+        foreach (var line in new[] { "Enabled: True", "Superplots: 2", "Roads: 2", "Intersections: 1 road-superplot pairs", "Conduit: pushed 3 plots from 2 superplots" })
+            Assert.Contains(line, diagnostics);
+
+        Assert.Contains("Plot baking complete.", host.RunScript("MironoBakePlots"));
+        Assert.Equal(new double[] { 2260, 2660, 4400 }, PlotAreas());
+        Assert.Contains("Plots: 3 (3 from plot_division)", host.RunScript("MironoPlotDivisionDiagnostics"));
+
+        var plots = Plots();
+        Assert.Contains("No objects selected.", host.RunScript("MironoSetPlotSeed 7"));
+        Assert.True(Ok(await R("setrhinoselection", new { objectIds = new[] { plots[0].ToString() } })));
+        Assert.Contains("Set seed to 7 for 1 plot(s)", host.RunScript("MironoSetPlotSeed 7"));
+        Assert.Equal("7", HostStandIn.Invoke(() => SemanticContext.Instance.GetPresetData(plots[0], "urban", "2d")!.Params["generation_seed"].ToString()));
+
+        var cleanup = host.RunScript("MironoCleanupOrphanedPlots");
+        Assert.Contains("Total plots found: 3", cleanup);
+        Assert.Contains("No orphaned plots found.", cleanup);
+
+        // A plot that lost its link to its superplot is an orphan: listed when scripted, deleted on request.
+        HostStandIn.Invoke(() =>
+        {
+            var obj = host.Doc.Objects.FindId(plots[1])!;
+            var meta = JsonNode.Parse(obj.Attributes.GetUserString("mirono:meta"))!;
+            meta["inherited_from"] = null;
+            var attributes = obj.Attributes.Duplicate();
+            attributes.SetUserString("mirono:meta", meta.ToJsonString());
+            host.Doc.Objects.ModifyAttributes(obj, attributes, true);
+        });
+        var scripted = host.RunScript("-MironoCleanupOrphanedPlots");
+        Assert.Contains($"Orphan found (Generated but no parent): {plots[1]}", scripted);
+        Assert.Contains("No plots deleted.", scripted);
+        Assert.Contains("Successfully deleted 1 orphaned plots.", host.RunScript("MironoCleanupOrphanedPlots Delete"));
+        Assert.Equal(2, Plots().Count);
+    }
+}

@@ -1,0 +1,325 @@
+using System.Text.Json.Nodes;
+using Normero.Tests.Support;
+using Rhino.Runtime;
+using Xunit;
+
+namespace Normero.Tests.Jobs;
+
+/// <summary>
+/// J8-J16 through the page's requests on the shipped scene. Each test puts the objects' user
+/// strings, the selection and the settings it changes back as it found them.
+/// </summary>
+[Collection("Host")]
+public class SemanticJobsTests(HostFixture host)
+{
+    private string Id(string name) => host.Doc.Objects.First(o => o.Name == name).Id.ToString();
+
+    private Task<JsonNode?> R(string command, object? payload = null) => host.Request(command, payload);
+
+    private static bool Ok(JsonNode? r) => r?["success"]?.GetValue<bool>() == true;
+
+    private static double D(JsonNode? n) => n!.GetValue<double>();
+
+    /// <summary>Waits until the UI thread has run what handlers posted to it.</summary>
+    private static void Flush() => HostStandIn.Invoke(() => { });
+
+    /// <summary>The payload of the newest page event of that name posted after mark that matches.</summary>
+    private async Task<JsonNode> Event(int mark, string command, Func<JsonNode, bool> match)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            var found = host.Output[mark..].Split('\n').Select(l => l.Trim())
+                .Where(l => l.StartsWith('{') && l.Contains($"\"command\":\"{command}\""))
+                .Select(l => JsonNode.Parse(l)!["payload"]!).LastOrDefault(match);
+            if (found != null) return found;
+            await Task.Delay(50);
+        }
+        throw new Xunit.Sdk.XunitException($"no {command} event matched");
+    }
+
+    /// <summary>Runs the body, then gives every object back the user strings it had before.</summary>
+    private async Task KeepingUserStrings(Func<Task> body)
+    {
+        var before = HostStandIn.Invoke(() => host.Doc.Objects.ToDictionary(o => o.Id, o =>
+        {
+            var us = o.Attributes.GetUserStrings();
+            return us.AllKeys.ToDictionary(k => k!, k => us[k]);
+        }));
+        try { await body(); }
+        finally
+        {
+            Flush();
+            HostStandIn.Invoke(() =>
+            {
+                foreach (var (id, strings) in before)
+                {
+                    var obj = host.Doc.Objects.FindId(id);
+                    var attrs = obj.Attributes.Duplicate();
+                    foreach (var k in attrs.GetUserStrings().AllKeys) attrs.SetUserString(k!, strings.GetValueOrDefault(k!));
+                    foreach (var (k, v) in strings) attrs.SetUserString(k, v);
+                    host.Doc.Objects.ModifyAttributes(id, attrs, true);
+                }
+                host.Doc.Objects.UnselectAll();
+            });
+        }
+    }
+
+    [Fact]
+    public async Task J8_FloorAreaOverlay()
+    {
+        await host.SignIn();
+        await R("setrhinoselection", new { objectIds = new[] { Id("Tower A"), Id("Block B") } });
+        Flush();
+        try
+        {
+            // Floor, roof and facade come from the extrusions' faces: footprints 25x20 and 60x20,
+            // perimeters 90 and 160 at heights 42 and 18.
+            var mark = host.Output.Length;
+            Assert.True(Ok(await R("requestareaupdate")));
+            var area = await Event(mark, "selection:area:updated", p => p["objectCount"]?.GetValue<int>() == 2);
+            Assert.Equal(1700, D(area["floorArea"]));
+            Assert.Equal(1700, D(area["roofArea"]));
+            Assert.Equal(90 * 42 + 160 * 18, D(area["facadeArea"]));
+
+            // Over the selection cap the update carries the error instead of areas.
+            Assert.Equal(1, (await R("setareaselectioncap", new { maxSelectionSize = 1 }))!["appliedCap"]!.GetValue<int>());
+            mark = host.Output.Length;
+            await R("requestareaupdate");
+            var capped = await Event(mark, "selection:area:updated", p => p["errorMessage"] != null);
+            Assert.Contains("Limit: 1", capped["errorMessage"]!.ToString());
+        }
+        finally
+        {
+            await R("setareaselectioncap", new { maxSelectionSize = 3000 });
+            HostStandIn.Invoke(() => host.Doc.Objects.UnselectAll());
+        }
+
+        // The overlay switch and the highlight colours are kept in the document's strings.
+        var was = (await R("getareaoverlaystatus"))!["isEnabled"]!.GetValue<bool>();
+        Assert.Equal(!was, (await R("toggleareaoverlay"))!["isEnabled"]!.GetValue<bool>());
+        Assert.Equal((!was).ToString().ToLowerInvariant(), host.Doc.Strings.GetValue("Normero", "areaoverlay_enabled"));
+        Assert.Equal(was, (await R("toggleareaoverlay"))!["isEnabled"]!.GetValue<bool>());
+        var colour = (await R("getconduitappearance"))!["floorColorHex"]!.ToString();
+        await R("setconduitappearance", new { floorColorHex = "#37112233" });
+        Assert.Equal("#37112233", host.Doc.Strings.GetValue("Normero", "conduit_floor_color"));
+        Assert.Equal("#37112233", (await R("getconduitappearance"))!["floorColorHex"]!.ToString());
+        await R("setconduitappearance", new { floorColorHex = colour });
+    }
+
+    [Fact]
+    public async Task J9_SiteLocation()
+    {
+        await host.SignIn();
+        var before = await R("getlocation");
+        try
+        {
+            await R("setlocation", new { latitude = 48.8566, longitude = 2.3522, placeName = "Paris", timezone = 1 });
+            Flush();
+            Assert.Equal("48.856600", host.Doc.Strings.GetValue("Rhino.Location.Latitude"));
+            // Read back from the document; the time zone follows from the longitude.
+            var synced = await R("synclocationfromrhino");
+            Assert.Equal("Paris", synced!["placeName"]!.ToString());
+            Assert.Equal(2.3522, D(synced["longitude"]), 4);
+            Assert.Equal(0.2, D(synced["timezone"]));
+            // (0, 0) counts as never set: the default comes back.
+            await R("setlocation", new { latitude = 0, longitude = 0, syncToRhino = false });
+            Assert.Equal("Copenhagen, Denmark", (await R("getlocation"))!["placeName"]!.ToString());
+        }
+        finally
+        {
+            await R("setlocation", new { latitude = D(before!["latitude"]), longitude = D(before["longitude"]),
+                placeName = before["placeName"]!.ToString(), timezone = D(before["timezone"]), syncToRhino = false });
+            foreach (var k in new[] { "Latitude", "Longitude", "PlaceName" }) host.Doc.Strings.Delete("Rhino.Location." + k);
+        }
+    }
+
+    [Fact]
+    public async Task J10_DownloadFolderAndSavedImages()
+    {
+        await host.SignIn();
+        var folder = Directory.CreateTempSubdirectory("normero-downloads").FullName;
+        Eto.Headless.HeadlessPlatform.SelectFolder = (_, _) => folder;
+        try
+        {
+            Assert.Equal(folder, (await R("choosedownloadfolder"))!["path"]!.ToString());
+            Assert.Equal(folder, (await R("getdownloadfolder"))!["path"]!.ToString());
+            var file = Path.Combine(folder, "views", "a.png");
+            Assert.True(Ok(await R("saveimagefile", new { path = file, base64Data = Convert.ToBase64String([1, 2, 3]) })));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
+            var outside = await R("saveimagefile", new { path = folder + "-other/a.png", base64Data = "AQID" });
+            Assert.Equal("Path must be inside the download folder.", outside!["error"]!.ToString());
+            // A cancelled dialog keeps the folder.
+            Eto.Headless.HeadlessPlatform.SelectFolder = null;
+            Assert.Null((await R("choosedownloadfolder"))!["path"]);
+            Assert.Equal(folder, (await R("getdefaultdownloadpath"))!["path"]!.ToString());
+        }
+        finally
+        {
+            Eto.Headless.HeadlessPlatform.SelectFolder = null;
+            host.Doc.Strings.Delete("Normero.DownloadFolder");
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task J11_SceneObjectsAndSelection()
+    {
+        await host.SignIn();
+        var objects = (await R("getallsceneobjects"))!["objects"]!.AsArray();
+        var tower = objects.Single(o => o!["name"]!.ToString() == "Tower A")!;
+        Assert.Equal("Buildings", tower["layerName"]!.ToString());
+        Assert.Equal("42", tower["attributes"]!["height"]!.ToString());
+
+        var ranged = await R("getobjectsbyattribute", new { filters = new[] { new { attributeKey = "mirono:height", matchType = "range", minValue = 15, maxValue = 50 } } });
+        Assert.Equal(new[] { Id("Tower A"), Id("Block B") }.Order(), ranged!["objectIds"]!.AsArray().Select(i => i!.ToString()).Order());
+        Assert.Equal("No valid filters provided", (await R("getobjectsbyattribute", new { filters = Array.Empty<object>() }))!["error"]!.ToString());
+
+        try
+        {
+            await R("setrhinoselection", new { objectIds = new[] { Id("Block C"), "not-an-id" } });
+            Flush();
+            Assert.Equal(new[] { Id("Block C") }, (await R("getselection"))!["objectIds"]!.AsArray().Select(i => i!.ToString()));
+            // The viewport pick takes the selected objects and answers later.
+            var mark = host.Output.Length;
+            Assert.True((await R("selectobjects", new { context = "scene" }))!["isAck"]!.GetValue<bool>());
+            var late = await Event(mark, "selectobjects:late", _ => true);
+            Assert.Equal("scene", late["context"]!.ToString());
+            Assert.Equal(Id("Block C"), late["objectIds"]![0]!.ToString());
+        }
+        finally { HostStandIn.Invoke(() => host.Doc.Objects.UnselectAll()); }
+    }
+
+    [Fact]
+    public async Task J12_GeometryGroups() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        var set = await R("setgeometrygroups", new
+        {
+            groups = new[]
+            {
+                new { name = "North", objectIds = new[] { Id("Tower A"), Id("Block B") } },
+                new { name = "South", objectIds = new[] { Id("Block B"), Guid.NewGuid().ToString() } },
+            }
+        });
+        Assert.Contains("1 object(s) no longer exist", set!["warnings"]![0]!.ToString());
+        Assert.Equal("North,South", host.Doc.Objects.FindId(Guid.Parse(Id("Block B"))).Attributes.GetUserString("mirono:group"));
+        var groups = (await R("getgeometrygroups"))!["groups"]!.AsArray();
+        Assert.Equal(["North", "South"], groups.Select(g => g!["name"]!.ToString()));
+        Assert.Equal(2, groups[0]!["objectIds"]!.AsArray().Count);
+        // An empty set clears every group.
+        await R("setgeometrygroups", new { groups = Array.Empty<object>() });
+        Assert.Empty((await R("getgeometrygroups"))!["groups"]!.AsArray());
+    });
+
+    [Fact]
+    public async Task J13_SemanticKeysAndSchema() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        var c = Id("Block C");
+        Assert.True(Ok(await R("setkeys", new { objectIds = new[] { c }, keyValues = new Dictionary<string, string> { ["mirono:material"] = "brick" } })));
+        var bad = await R("setkeys", new { objectIds = new[] { c }, keyValues = new Dictionary<string, string> { ["mirono:clusterId"] = "-5" } });
+        Assert.Equal("Invalid key-value pairs: mirono:clusterId=-5", bad!["error"]!.ToString());
+
+        // Core keys: defaults added, geometric ones computed from the 40x30x12 block.
+        Assert.Equal(1, (await R("initializecorekeys", new { objectIds = new[] { c } }))!["initializedObjects"]!.GetValue<int>());
+        var keys = (await R("getallkeys", new { objectIds = new[] { c } }))!["semanticData"]!;
+        Assert.Equal("brick", keys["mirono:material"]!.ToString());
+        Assert.Equal(2 * 1200 + 140 * 12, double.Parse(keys["mirono:area"]!.ToString(), System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal("building", keys["mirono:type"]!.ToString());
+        Assert.Equal("1.0", keys["mirono:version"]!.ToString());
+        Assert.Equal("No object IDs provided", (await R("getallkeys"))!["error"]!.ToString());
+
+        var legacy = await R("semantickeys", new { operation = "deletekeys", objectIds = new[] { c }, keysToRemove = new[] { "mirono:material" } });
+        Assert.True(Ok(legacy));
+        Assert.Null(host.Doc.Objects.FindId(Guid.Parse(c)).Attributes.GetUserString("mirono:material"));
+
+        var stats = (await R("getstatistics"))!["statistics"]!;
+        Assert.Equal(3, stats["objectsByType"]!["building"]!.GetValue<int>());
+        var schema = (await R("getschema"))!["schema"]!;
+        Assert.Contains("mirono:area", schema["computedKeys"]!.AsArray().Select(k => k!.ToString()));
+        Assert.DoesNotContain("mirono:area", schema["editableKeys"]!.AsArray().Select(k => k!.ToString()));
+
+        // The panel's edits go to the selection.
+        HostStandIn.Invoke(() => host.Doc.Objects.Select(Guid.Parse(c), true, true));
+        Assert.True(Ok(await R("savesemanticdata", new { semanticData = new Dictionary<string, string> { ["mirono:notes"] = "corner" } })));
+        Flush();
+        Assert.Equal("corner", host.Doc.Objects.FindId(Guid.Parse(c)).Attributes.GetUserString("mirono:notes"));
+    });
+
+    [Fact]
+    public async Task J14_SemanticPresets() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        var road = Id("Main Road");
+        object Preset(object parameters) => new { objectIds = new[] { road }, category = "urban", subCategory = "2d", presetId = "roads", parameters };
+        Assert.Contains("\"roads\"", (await R("getpresetregistry"))!["registryJson"]!.ToString());
+        Assert.True(Ok(await R("applypreset", Preset(new { road_width = 12 }))));
+        Assert.True(Ok(await R("updatepresetparams", Preset(new { road_width = 16 }))));
+        var data = JsonNode.Parse((await R("getpresetdata", new { objectId = road, category = "urban", subCategory = "2d" }))!["presetDataJson"]!.ToString())!;
+        Assert.Equal("roads", data["preset_id"]!.ToString());
+        Assert.Equal(16, D(data["params"]!["road_width"]));
+
+        var selected = await R("selectobjectsbypreset", new { category = "urban", subCategory = "2d", presetId = "roads" });
+        Assert.Equal(new[] { road }, selected!["objectIds"]!.AsArray().Select(i => i!.ToString()));
+        Assert.Equal(200, D((await R("getcurvelength", new { objectIds = new[] { road } }))!["results"]![0]!["length"]));
+        Assert.Equal(4, (await R("getplotedgecount", new { objectIds = new[] { Id("Plot 1") } }))!["results"]![0]!["segmentCount"]!.GetValue<int>());
+
+        var unknown = await R("applypreset", new { objectIds = new[] { road }, category = "urban", subCategory = "2d", presetId = "castle" });
+        Assert.StartsWith("Unknown preset 'castle'", unknown!["error"]!.ToString());
+        Assert.True(Ok(await R("removepreset", new { objectIds = new[] { road }, category = "urban", subCategory = "2d" })));
+        Assert.Null(host.Doc.Objects.FindId(Guid.Parse(road)).Attributes.GetUserString("normero:urban:2d"));
+        Assert.Equal(0, (await R("selectobjectsbypreset", new { category = "urban", subCategory = "2d", presetId = "roads" }))!["selectedCount"]!.GetValue<int>());
+
+        // The panel's own preset library.
+        Assert.True(Ok(await R("savesemanticpresets", new { presetsJson = "{\"mine\":[\"roads\"]}" })));
+        Assert.Equal("{\"mine\":[\"roads\"]}", (await R("getsemanticpresets"))!["presetsJson"]!.ToString());
+        await R("savesemanticpresets", new { presetsJson = "{}" });
+    });
+
+    [Fact]
+    public async Task J15_ClusterAreasAndRoadMetrics() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { Id("Plot 1"), Id("Plot 2") }, category = "urban", subCategory = "2d", presetId = "plots" })));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { Id("Main Road") }, category = "urban", subCategory = "2d", presetId = "roads", parameters = new { road_width = 16 } })));
+        Flush();
+
+        // The site boundary holds both plots: 80x55 and 130x40.
+        var cluster = (await R("computecluster", new { objectIds = new[] { Id("Site") } }))!["clusters"]![0]!;
+        Assert.Equal(9600, D(cluster["totalLandArea"]));
+        Assert.Equal(2, cluster["totalPlots"]!.GetValue<int>());
+        var stored = (await R("getclusterdata"))!["clusters"]!.AsArray().Single()!;
+        Assert.Equal(Id("Site"), stored["objectId"]!.ToString());
+        Assert.Equal(9600, D(stored["totalLandArea"]));
+        Assert.Equal("No object IDs provided", (await R("computecluster", new { objectIds = Array.Empty<string>() }))!["error"]!.ToString());
+
+        var roads = await R("getroadmetrics");
+        var road = roads!["roads"]![0]!;
+        Assert.Equal(200, D(road["length"]));
+        Assert.Equal(3200, D(road["area"]));
+        Assert.Equal("arterial", road["roadClass"]!.ToString());
+        Assert.Equal(1, roads["summary"]!["totalRoads"]!.GetValue<int>());
+    });
+
+    [Fact]
+    public async Task J16_Clustering() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        // Site, ground and the two roads have centroids within 12 m of each other; the
+        // buildings and plots lie farther out.
+        var run = await R("runclustering", new { config = new { algorithm = "dbscan", dbscanEpsilon = 12.0, dbscanMinPoints = 2, useHeightSeparation = false } });
+        Assert.True(Ok(run), run?.ToJsonString());
+        Assert.Equal(1, run!["clusterCount"]!.GetValue<int>());
+        string Cluster(string name) => host.Doc.Objects.FindId(Guid.Parse(Id(name))).Attributes.GetUserString("mirono:clusterId");
+        Assert.All(new[] { "Site", "Ground", "Main Road", "Side Road" }, n => Assert.Equal("0", Cluster(n)));
+        Assert.All(new[] { "Tower A", "Block B", "Block C", "Plot 1", "Plot 2" }, n => Assert.Equal("-1", Cluster(n)));
+
+        Assert.Equal("dbscan", (await R("getclusteringconfig"))!["config"]!["algorithm"]!.ToString());
+        Assert.True(Ok(await R("setclusteringconfig", new { config = new { algorithm = "ruleBasedEngine", ruleBasedSearchRadius = 20.0 } })));
+        var config = (await R("getclusteringconfig"))!["config"]!;
+        Assert.Equal("ruleBasedEngine", config["algorithm"]!.ToString());
+        Assert.Equal(20, D(config["ruleBasedSearchRadius"]));
+        Assert.False(Ok(await R("setclusteringconfig", new { config = (object?)null })));
+        await R("setclusteringconfig", new { config = new { } });
+    });
+}

@@ -1,0 +1,117 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Normero.Commands;
+using Normero.Features.Semantic.Visualization;
+using Normero.Tests.Support;
+using Rhino.DocObjects;
+using Rhino.Runtime;
+using Xunit;
+
+namespace Normero.Tests;
+
+[Collection("Host")]
+public class StartTests(HostFixture host)
+{
+    [Fact]
+    public void J1_PlugInLoadsAndUnloads()
+    {
+        // A start of its own (the shared host stays loaded): it loads, answers the page, and at the end of
+        // its input closes as Rhino does (Closing, then OnShutdown).
+        var data = Directory.CreateTempSubdirectory("normero-j1").FullName;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = data };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "scene.json"));
+        start.Environment["XDG_DATA_HOME"] = data;
+        using var run = Process.Start(start)!;
+        run.StandardInput.WriteLine("""{"type":"request","command":"getVersion","requestId":"v","payload":{}}""");
+        run.StandardInput.Close();
+        var output = run.StandardOutput.ReadToEndAsync();
+        Assert.True(run.WaitForExit(TimeSpan.FromMinutes(2)), "the start hangs");
+        Assert.Equal(0, run.ExitCode);
+        Assert.Matches("(?s)Normero loaded.*\"requestId\":\"v\".*NormeRo plugin unloaded", output.Result);
+        Assert.DoesNotContain("Error during plugin shutdown", output.Result);
+        var session = Directory.GetFiles(Path.Combine(data, "Normero", "sessions"), "session.json", SearchOption.AllDirectories).Single();
+        Assert.Equal(0, JsonNode.Parse(File.ReadAllText(session))!["exitCode"]!.GetValue<int>());
+        Directory.Delete(data, true);
+    }
+
+    [Fact]
+    public async Task J2_PanelOpensAndAnswersThePage()
+    {
+        Assert.Contains("Normero loaded", host.Output);
+        Assert.True((await host.Request("ping"))!["pong"]!.GetValue<bool>());
+        Assert.Equal(1, (await host.Request("getVersion"))!["apiVersion"]!.GetValue<int>());
+        await host.SignIn();
+        var doc = host.Doc;
+        var modified = doc.Modified;
+        doc.Modified = !modified;
+        var status = await host.Request("getDocStatus");
+        doc.Modified = modified;
+        Assert.Equal(!modified, status!["modified"]!.GetValue<bool>());
+        Assert.False(status["untitled"]!.GetValue<bool>());
+        Assert.Equal(Path.GetFileName(doc.Path), status["name"]!.ToString());
+    }
+
+    [Fact]
+    public void J46_DiagnosticsCommands()
+    {
+        var semantic = host.Doc.Objects.Where(o => o.Attributes.GetUserStrings().AllKeys.Any(k => k!.StartsWith("mirono:")))
+            .Select(o => o.Id.ToString()).ToHashSet();
+        var dump = host.RunScript("MironoDumpState");
+        Assert.Contains($"Dumped {semantic.Count} semantic objects.", dump);
+        var live = Regex.Match(dump, "Saved to: (.+)").Groups[1].Value.Trim();
+        var listed = JsonNode.Parse(File.ReadAllText(live))!.AsArray().Select(o => o!["rhino:guid"]!.ToString());
+        Assert.True(semantic.Count > 0 && semantic.SetEquals(listed));
+        foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(live))!, "normero_*state*.json")) File.Delete(f);
+
+        Assert.Contains("No objects selected", host.RunScript("MironoDiagnosticArea"));
+        var tower = Select("Tower A");
+        try
+        {
+            var diagnostics = host.RunScript("NormeRoDiagnostics");
+            Assert.Contains("Standard Selection Count: 1", diagnostics);
+            Assert.Contains($"(ID: {tower.Id})", diagnostics);
+            var area = host.RunScript("MironoDiagnosticArea");
+            var report = Regex.Match(area, "Diagnostic written to: (.+)").Groups[1].Value.Trim();
+            var text = File.ReadAllText(report);
+            Directory.Delete(Path.GetDirectoryName(Path.GetFullPath(report))!, true);
+            // Tower A: a 25 x 20 footprint, 42 high.
+            Assert.Contains($"Object ID: {tower.Id}", text);
+            Assert.Contains("Roof:    500.0000", text);
+            Assert.Contains("Facade:  3780.0000", text);
+        }
+        finally { HostStandIn.Invoke(() => tower.Select(false)); }
+    }
+
+    [Fact]
+    public void J47_MaterialDisplay()
+    {
+        var conduitField = typeof(MironoShowMaterialPropertiesCommand).GetField("_conduit", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var tower = Select("Tower A");
+        try
+        {
+            Assert.Contains("Select visualization mode: Albedo", host.RunScript("MironoShowMaterialProperties Albedo"));
+            var conduit = (MaterialConduit)conduitField.GetValue(null)!;
+            Assert.True(conduit.Enabled);
+            Assert.Equal(MaterialConduit.VisualizationMode.Albedo, conduit.Mode);
+            var shown = (System.Collections.IDictionary)typeof(MaterialConduit)
+                .GetField("_displayCache", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(conduit)!;
+            Assert.Equal([tower.Id], shown.Keys.Cast<Guid>());
+
+            Assert.Contains("Unknown option: Glow", host.RunScript("MironoShowMaterialProperties Glow"));
+            Assert.Equal(MaterialConduit.VisualizationMode.Albedo, conduit.Mode);
+            host.RunScript("MironoShowMaterialProperties None");
+            Assert.False(conduit.Enabled);
+        }
+        finally { HostStandIn.Invoke(() => tower.Select(false)); }
+    }
+
+    private RhinoObject Select(string name)
+    {
+        var obj = host.Doc.Objects.First(o => o.Attributes.Name == name);
+        HostStandIn.Invoke(() => obj.Select(true));
+        return obj;
+    }
+}
