@@ -35,9 +35,11 @@ public class FlowJobsTests(HostFixture host)
 
     private static double Level(double x, double y) => NoiseMapConduit.Instance!.GetNoiseLevelAt(new Point3d(x, y, 1.8))!.Value;
 
+    /// <summary>Tags Main Road as a road with traffic, or (off) untags both roads as the shipped scene has them.</summary>
     private async Task<JsonNode?> TagMainRoad(bool on) => await host.Request(on ? "applypreset" : "removepreset", new
     {
-        objectIds = new[] { Id("Main Road").ToString() }, category = "urban", subCategory = "2d", presetId = "roads",
+        objectIds = (on ? new[] { "Main Road" } : new[] { "Main Road", "Side Road" }).Select(n => Id(n).ToString()).ToArray(),
+        category = "urban", subCategory = "2d", presetId = "roads",
         parameters = new { traffic_flow = 1200, traffic_speed = 50 },
     });
 
@@ -45,6 +47,7 @@ public class FlowJobsTests(HostFixture host)
     public async Task J23_NoiseMap()
     {
         await host.SignIn();
+        await TagMainRoad(false);
         Assert.Empty((await host.Request("get_acoustic_sources"))!["sources"]!.AsArray());
         var none = await host.Request("run_acoustics", new { config = new { } });
         Assert.Contains("No acoustic sources", none!["error"]!.ToString());
@@ -69,6 +72,7 @@ public class FlowJobsTests(HostFixture host)
     public async Task J24_NoiseDayEveningNight()
     {
         await host.SignIn();
+        await TagMainRoad(false);
         var none = await host.Request("run_acoustics_episode", new { config = new { } });
         Assert.False(none!["success"]!.GetValue<bool>());
         await TagMainRoad(true);
@@ -244,7 +248,7 @@ public class FlowJobsTests(HostFixture host)
         buildingObjectIds = Buildings, groundObjectIds = new[] { Id("Ground").ToString() },
         // North of Tower A (in its noon shadow), south of it in the sun, and in the open.
         sensorPointsX = new[] { 42.0, 42.0, 170.0 }[..sensors], sensorPointsY = new[] { 55.0, 20.0, 100.0 }[..sensors], sensorPointsZ = new[] { 1.5, 1.5, 1.5 }[..sensors],
-        analysisTimeIso = "2026-06-21T11:00:00Z",
+        analysisTimeIso = "2026-06-21T11:00:00Z", timeScope = "day",
     };
 
     [Fact]
@@ -257,6 +261,8 @@ public class FlowJobsTests(HostFixture host)
         Assert.Equal(4, run["surfaceTemperatures_K"]!.AsArray().Count);
         var tmrt = run["sensorTmrt_C"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
         Assert.True(tmrt[0] < tmrt[1] - 5, $"shade lowers the radiant temperature: {tmrt[0]:F1} vs {tmrt[1]:F1} °C");
+        var sunny = run["sensorTmrt_by_hour"]![1]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
+        Assert.True(sunny.Length == 24 && sunny[0] < sunny[11] - 20, "the radiant temperature is low at night (00 UTC) and high at noon");
         var state = await host.Request("geturbantemperaturestate");
         Assert.True(state!["hasResult"]!.GetValue<bool>() && state["sensorCount"]!.GetValue<int>() == 2);
         Assert.True((await host.Request("seturbantemperaturevizmode", new { mode = "svf" }))!["success"]!.GetValue<bool>());

@@ -107,6 +107,12 @@ public class PlotsJobsTests(HostFixture host)
 
         var system = (await R("system_list"))!["systems"]![0]!;
         Assert.Equal(("plot_division", true), ((string)system["id"]!, system["enabled"]!.GetValue<bool>()));
+        // Two cuts per parcel: nine plots; back to the default.
+        foreach (var (divisions, count) in new[] { ("2", 9), ("0", 3) })
+        {
+            Assert.True(Ok(await R("system_update", new { systemId = "plot_division", parameters = new { target_divisions = divisions } })));
+            await Until(() => R("system_list"), r => r["systems"]![0]!["generatedCount"]!.GetValue<int>() == count);
+        }
         Assert.True(Ok(await R("system_refresh", new { systemId = "plot_division" })));
         Assert.True((await R("plot_division_preview", new { enabled = true }))!["enabled"]!.GetValue<bool>());
         Assert.Empty(Plots());
@@ -341,6 +347,10 @@ public class PlotsJobsTests(HostFixture host)
             Assert.Equal(2, p["typologies"]!.AsArray().Count);
         });
         Assert.Equal("No evolution is currently running.", (string?)(await R("stopevolution"))!["error"]);
+
+        // The subdivision variants tried on the way leave the system's own parameters as they were.
+        var parameters = (await R("system_list"))!["systems"]![0]!["parameters"]!.AsArray().ToDictionary(p => (string)p!["key"]!, p => (string?)p!["value"]);
+        Assert.Equal(("8", "auto", "0.5"), (parameters["min_lot_width"], parameters["subdivision_strategy"], parameters["subdivision_strictness"]));
     }
 
     [Fact]

@@ -64,7 +64,7 @@ public class FlowRulesTests
     public void Lden(double day, double evening, double night, double expected)
         => Assert.Equal(expected, new StatisticsService().CalculateLden(day, evening, night), 2);
 
-    /// <summary>Comfort class of one probe whose speed is <paramref name="speed"/> at the 5 m/s reference wind.</summary>
+    /// <summary>Comfort classes of probes with the given speeds at the 5 m/s reference wind, over a year of hourly winds.</summary>
     private static int[] Comfort(string method, float[] speeds, Func<int, double> hourlyWind) =>
         CfdVizKernels.ComputeComfort(
             new[] { speeds.Select(s => new[] { s, 0f, 0f }).ToArray() },

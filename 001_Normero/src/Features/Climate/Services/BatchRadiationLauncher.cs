@@ -99,7 +99,7 @@ namespace Normero.Features.Climate.Services
                     // Stefan–Boltzmann: L = σ·Td^4; Td ≈ 277 K gives about 334 W/m².
                     float L_sky = 5.670373e-8f * (float)Math.Pow(Td, 4.0);
                     for (int p = 0; p < patchCount; p++)
-                        results[h * patchCount + p] = new RadiationFieldResult { L_sky = L_sky };
+                        results[h * patchCount + p] = new RadiationFieldResult { L_sky = L_sky / MathF.PI };
                 }
                 return results;
             }
@@ -162,7 +162,7 @@ namespace Normero.Features.Climate.Services
                         results[i * patchCount + p] = new RadiationFieldResult
                         {
                             K_dir = 0f, K_dif = 0f, K_ref = 0f,
-                            L_sky = L_sky, L_env = 0f,
+                            L_sky = L_sky / MathF.PI, L_env = 0f,
                             SVF = 0f, GVF = 0f,
                             SampleCount = 0, Confidence = 0f
                         };
@@ -338,7 +338,7 @@ namespace Normero.Features.Climate.Services
                     for (int p = 0; p < patchCount; p++)
                         results[i * patchCount + p] = new RadiationFieldResult
                         {
-                            K_dir = 0f, K_dif = 0f, K_ref = 0f, L_sky = L_sky,
+                            K_dir = 0f, K_dif = 0f, K_ref = 0f, L_sky = L_sky / MathF.PI,
                             L_env = 0f, SVF = 0f, GVF = 0f, SampleCount = 0, Confidence = 0f
                         };
                 }

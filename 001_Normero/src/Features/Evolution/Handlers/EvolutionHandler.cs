@@ -782,14 +782,11 @@ public class EvolutionHandler
             (baseMinLot + 5, "strip", 0.8, "strip+wider+strict"),
         };
 
-        // Save original doc values so we can restore after
-        var doc = RhinoDoc.ActiveDoc;
-        // These values are read from the document before any variant changes them. A value that
-        // was never set stays null, and the finally block then leaves that parameter at the last
-        // variant's setting.
-        string origMinLotWidth = doc?.Strings.GetValue("Normero", "normero:systems:smart_plots:param:min_lot_width");
-        string origStrategy = doc?.Strings.GetValue("Normero", "normero:systems:smart_plots:param:subdivision_strategy");
-        string origStrictness = doc?.Strings.GetValue("Normero", "normero:systems:smart_plots:param:subdivision_strictness");
+        // Save the system's current values (stored or default) so we can restore after
+        var original = smartPlots.GetStatus().Parameters;
+        string origMinLotWidth = original.GetValueOrDefault("min_lot_width");
+        string origStrategy = original.GetValueOrDefault("subdivision_strategy");
+        string origStrictness = original.GetValueOrDefault("subdivision_strictness");
 
         List<PlotWithTypology> bestPlots = null;
         double bestScore = double.NegativeInfinity;
