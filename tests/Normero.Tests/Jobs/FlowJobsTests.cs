@@ -267,6 +267,18 @@ public class FlowJobsTests(HostFixture host)
         Assert.True(state!["hasResult"]!.GetValue<bool>() && state["sensorCount"]!.GetValue<int>() == 2);
         Assert.True((await host.Request("seturbantemperaturevizmode", new { mode = "svf" }))!["success"]!.GetValue<bool>());
 
+        // Grid mode: each 5 m grid point of a plaza reaching from Tower A's noon shadow into the sun is a patch.
+        var plaza = AddPlaza(20, 51, 65, 80);
+        try
+        {
+            var grid = await host.Request("runurbantemperature", new { buildingObjectIds = Buildings, analysisSurfaceObjectIds = new[] { plaza.ToString() }, gridSpacing = 5.0, analysisTimeIso = "2026-06-21T11:00:00Z" });
+            var ts = grid!["surfaceTemperatures_K"]!.AsArray().Select(v => v!.GetValue<double>()).ToArray();
+            Assert.True(ts.Length > 40 && ts.Min() < ts.Max() - 5, $"{ts.Length} cells, shaded ones cooler: {ts.Min():F1}..{ts.Max():F1} K");
+            // Each cell's surface temperature feeds back into its radiation, so the loop needs more than two passes.
+            Assert.True(grid["iterationsPerformed"]!.GetValue<int>() > 2, grid["iterationsPerformed"]!.ToString());
+        }
+        finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
+
         // Live mode: the watcher re-runs when Tower A moves away, and the shaded sensor warms up.
         Assert.True((await host.Request("enableliveurbantemperature", UrbanRun(3)))!["isLiveMode"]!.GetValue<bool>());
         double[]? Live() => UrbanTemperatureStateManager.Instance.GetCachedResults().Solution?.SensorTmrt_C is { Length: 3 } t ? t : null;

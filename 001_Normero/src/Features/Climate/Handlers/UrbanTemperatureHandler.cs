@@ -297,6 +297,11 @@ namespace Normero.Features.Climate.Handlers
                     patchCount = Math.Max(patchCenters.Count, 1);
                 }
 
+                // Grid mode: the solver scene takes one patch per grid point, each with its
+                // analysis surface's id, semantic class and materials.
+                if (hasAnalysisSurfaces)
+                    scene = await Task.Run(() => _discretizer.DiscretizeScene(patchSourceObjects, Enumerable.Empty<RhinoObject>(), vegetation, sensorPoints)).ConfigureAwait(false);
+
                 // ── OptiX scene initialisation ──
                 if (!OptiXLifecycleManager.Instance.IsInitialized)
                     OptiXLifecycleManager.Instance.Initialize();
@@ -426,15 +431,16 @@ namespace Normero.Features.Climate.Handlers
                     // ComputeRadiationFields, because the launch reads them as global GPU state.
                     OptiXWrapper.SetRadiationBoundary(ref boundaryState);
 
-                    // Per-patch ground temps = material Ts from provider
+                    // Per-patch ground temps = material Ts from provider, read by patch index
+                    // (grid points share their analysis surface's object id).
+                    var patchStates = ((EnergyBalanceTemperatureProvider)tsProvider).GetPatchStatesSnapshot();
                     var groundTemps = new OptiXNative.SurfaceThermalState[patchCount];
                     for (int i = 0; i < patchCount; i++)
                     {
-                        var obj = i < patchSourceObjects.Count ? patchSourceObjects[i] : null;
-                        // Patches without a source object use air temperature in kelvin as their
+                        // Patches without a solver state use air temperature in kelvin as their
                         // surface temperature.
-                        double ts = obj != null
-                            ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK
+                        double ts = i < patchStates.Count
+                            ? patchStates[i].Ts_K
                             : weather.Temperature_C + 273.15;
                         groundTemps[i] = new OptiXNative.SurfaceThermalState
                         {
@@ -505,8 +511,7 @@ namespace Normero.Features.Climate.Handlers
                             // rho 0.2 gives 640 W/m².
                             qSW = (f.K_dir + f.K_dif + f.K_ref) * (1.0 - rho);
                             double sigma = 5.670373e-8;
-                            var obj = i < patchSourceObjects.Count ? patchSourceObjects[i] : null;
-                            double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK : weather.Temperature_C + 273.15;
+                            double ts = i < patchStates.Count ? patchStates[i].Ts_K : weather.Temperature_C + 273.15;
                             // Net longwave is the incoming sky and environment radiance times π,
                             // converted to irradiance, minus the surface's own emission, both
                             // scaled by eps.
@@ -677,6 +682,7 @@ namespace Normero.Features.Climate.Handlers
                             UrbanTemperatureSolver.ComputeRadiationForTs patchComputeRadiation = (tsProvider, time) =>
                             {
                                 var patchRadiation = new List<RadiationAbsorption>(patchCount);
+                                var patchStates = ((EnergyBalanceTemperatureProvider)tsProvider).GetPatchStatesSnapshot();
                                 for (int i = 0; i < patchCount; i++)
                                 {
                                     double rho = i < patchMaterials.Length ? patchMaterials[i].Rho_sw : 0.2;
@@ -686,8 +692,7 @@ namespace Normero.Features.Climate.Handlers
                                     // change between iterations.
                                     var f = batchFields[hFinal * patchCenters.Count + i];
                                     double sigma = 5.670373e-8;
-                                    var obj = i < patchSourceObjects.Count ? patchSourceObjects[i] : null;
-                                    double ts = obj != null ? tsProvider.GetSurfaceTemperature(obj.Id, string.Empty, time).tempK : weather.Temperature_C + 273.15;
+                                    double ts = i < patchStates.Count ? patchStates[i].Ts_K : weather.Temperature_C + 273.15;
                                     double qSW = (f.K_dir + f.K_dif + f.K_ref) * (1.0 - rho);
                                     double qLW = eps * (f.L_sky + f.L_env) * Math.PI - eps * sigma * Math.Pow(ts, 4.0);
                                     patchRadiation.Add(new RadiationAbsorption { Q_sw_abs = qSW, Q_lw_abs = qLW });
