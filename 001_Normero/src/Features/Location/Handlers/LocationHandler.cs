@@ -32,9 +32,9 @@ namespace Normero.Features.Location.Handlers
         public class GetLocationRequest { }
 
         /// <summary>
-        /// Response with the current location.
+        /// The location every response carries.
         /// </summary>
-        public class GetLocationResponse
+        public abstract class LocationResponse
         {
             public bool Success { get; set; }
             public string Error { get; set; }
@@ -43,6 +43,11 @@ namespace Normero.Features.Location.Handlers
             public string PlaceName { get; set; }
             public double Timezone { get; set; }
         }
+
+        /// <summary>
+        /// Response with the current location.
+        /// </summary>
+        public class GetLocationResponse : LocationResponse { }
 
         /// <summary>
         /// Request to set the location (and by default write it to the document).
@@ -59,15 +64,7 @@ namespace Normero.Features.Location.Handlers
         /// <summary>
         /// Response with the location now stored.
         /// </summary>
-        public class SetLocationResponse
-        {
-            public bool Success { get; set; }
-            public string Error { get; set; }
-            public double Latitude { get; set; }
-            public double Longitude { get; set; }
-            public string PlaceName { get; set; }
-            public double Timezone { get; set; }
-        }
+        public class SetLocationResponse : LocationResponse { }
 
         /// <summary>
         /// Request to read the location from the active Rhino document.
@@ -77,15 +74,7 @@ namespace Normero.Features.Location.Handlers
         /// <summary>
         /// Response with the location read from the document (or the default).
         /// </summary>
-        public class SyncLocationFromRhinoResponse
-        {
-            public bool Success { get; set; }
-            public string Error { get; set; }
-            public double Latitude { get; set; }
-            public double Longitude { get; set; }
-            public string PlaceName { get; set; }
-            public double Timezone { get; set; }
-        }
+        public class SyncLocationFromRhinoResponse : LocationResponse { }
 
         /// <summary>
         /// Get the location held in memory (the default when none is stored).
@@ -95,14 +84,7 @@ namespace Normero.Features.Location.Handlers
             try
             {
                 var location = LocationService.Instance.GetLocation();
-                return Task.FromResult(new GetLocationResponse
-                {
-                    Success = true,
-                    Latitude = location.Latitude,
-                    Longitude = location.Longitude,
-                    PlaceName = location.PlaceName,
-                    Timezone = location.Timezone
-                });
+                return Task.FromResult(Found<GetLocationResponse>(location));
             }
             catch (Exception ex)
             {
@@ -127,14 +109,7 @@ namespace Normero.Features.Location.Handlers
                 }, request.SyncToRhino);
 
                 var location = LocationService.Instance.GetLocation();
-                return Task.FromResult(new SetLocationResponse
-                {
-                    Success = true,
-                    Latitude = location.Latitude,
-                    Longitude = location.Longitude,
-                    PlaceName = location.PlaceName,
-                    Timezone = location.Timezone
-                });
+                return Task.FromResult(Found<SetLocationResponse>(location));
             }
             catch (Exception ex)
             {
@@ -161,19 +136,21 @@ namespace Normero.Features.Location.Handlers
             return tcs.Task;
         }
 
+        private static T Found<T>(LocationState location) where T : LocationResponse, new() => new T
+        {
+            Success = true,
+            Latitude = location.Latitude,
+            Longitude = location.Longitude,
+            PlaceName = location.PlaceName,
+            Timezone = location.Timezone
+        };
+
         private static void SyncFromRhino(TaskCompletionSource<SyncLocationFromRhinoResponse> tcs)
         {
             try
             {
                 var location = LocationService.Instance.SyncFromRhinoDocument();
-                tcs.TrySetResult(new SyncLocationFromRhinoResponse
-                {
-                    Success = true,
-                    Latitude = location.Latitude,
-                    Longitude = location.Longitude,
-                    PlaceName = location.PlaceName,
-                    Timezone = location.Timezone
-                });
+                tcs.TrySetResult(Found<SyncLocationFromRhinoResponse>(location));
             }
             catch (Exception ex)
             {
