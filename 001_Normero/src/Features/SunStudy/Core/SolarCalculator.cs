@@ -117,7 +117,7 @@ namespace Normero.Features.SunStudy.Core
                         };
                 }
 
-                private static Vector3d CalculateDirection(double azimuth, double elevation)
+                internal static Vector3d CalculateDirection(double azimuth, double elevation)
                 {
                         double azRad = DegToRad(azimuth);
                         double elRad = DegToRad(elevation);
@@ -131,7 +131,7 @@ namespace Normero.Features.SunStudy.Core
                         return new Vector3d(x, y, z);
                 }
 
-                private static double GetJulianDay(DateTime utc)
+                internal static double GetJulianDay(DateTime utc)
                 {
                         int year = utc.Year;
                         int month = utc.Month;
@@ -156,8 +156,8 @@ namespace Normero.Features.SunStudy.Core
                         return jd;
                 }
 
-                private static double DegToRad(double degrees) => degrees * Math.PI / 180.0;
-                private static double RadToDeg(double radians) => radians * 180.0 / Math.PI;
+                internal static double DegToRad(double degrees) => degrees * Math.PI / 180.0;
+                internal static double RadToDeg(double radians) => radians * 180.0 / Math.PI;
 
         /// <summary>
         /// Phase 1 Stage 4b.* — high-precision wrapper around

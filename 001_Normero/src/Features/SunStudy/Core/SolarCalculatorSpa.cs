@@ -1,5 +1,4 @@
 using System;
-using Rhino.Geometry;
 
 namespace Normero.Features.SunStudy.Core
 {
@@ -29,7 +28,7 @@ namespace Normero.Features.SunStudy.Core
 
             DateTime utc = dateTime.AddHours(-timezoneOffset);
 
-            double jd = GetJulianDay(utc);
+            double jd = SolarCalculator.GetJulianDay(utc);
             double deltaT = DeltaTSeconds(utc.Year + (utc.Month - 0.5) / 12.0);
             double jde = jd + deltaT / 86400.0;
 
@@ -66,8 +65,8 @@ namespace Normero.Features.SunStudy.Core
             double lambda = trueLongitude + deltaPsi + aberration;
 
             // Geocentric right ascension and declination (ecliptic latitude taken as zero).
-            double alpha = Normalize(RadToDeg(Math.Atan2(SinD(lambda) * CosD(eps), CosD(lambda))));
-            double delta = RadToDeg(Math.Asin(SinD(eps) * SinD(lambda)));
+            double alpha = Normalize(SolarCalculator.RadToDeg(Math.Atan2(SinD(lambda) * CosD(eps), CosD(lambda))));
+            double delta = SolarCalculator.RadToDeg(Math.Asin(SinD(eps) * SinD(lambda)));
 
             // Apparent sidereal time at Greenwich and local hour angle.
             double theta0 = 280.46061837 + 360.98564736629 * (jd - 2451545.0)
@@ -77,17 +76,17 @@ namespace Normero.Features.SunStudy.Core
 
             // Topocentric correction for parallax (observer at sea level).
             double xi = 8.794 / (3600.0 * R);
-            double u = RadToDeg(Math.Atan(0.99664719 * TanD(latitude)));
+            double u = SolarCalculator.RadToDeg(Math.Atan(0.99664719 * TanD(latitude)));
             double x = CosD(u);
             double y = 0.99664719 * SinD(u);
-            double deltaAlpha = RadToDeg(Math.Atan2(-x * SinD(xi) * SinD(H), CosD(delta) - x * SinD(xi) * CosD(H)));
-            double deltaTopo = RadToDeg(Math.Atan2((SinD(delta) - y * SinD(xi)) * CosD(deltaAlpha),
+            double deltaAlpha = SolarCalculator.RadToDeg(Math.Atan2(-x * SinD(xi) * SinD(H), CosD(delta) - x * SinD(xi) * CosD(H)));
+            double deltaTopo = SolarCalculator.RadToDeg(Math.Atan2((SinD(delta) - y * SinD(xi)) * CosD(deltaAlpha),
                                                    CosD(delta) - x * SinD(xi) * CosD(H)));
             double Htopo = H - deltaAlpha;
 
             // Topocentric elevation without refraction.
             double sinE0 = SinD(latitude) * SinD(deltaTopo) + CosD(latitude) * CosD(deltaTopo) * CosD(Htopo);
-            double e0 = RadToDeg(Math.Asin(Math.Max(-1.0, Math.Min(1.0, sinE0))));
+            double e0 = SolarCalculator.RadToDeg(Math.Asin(Math.Max(-1.0, Math.Min(1.0, sinE0))));
 
             // Atmospheric refraction, applied while the sun's upper limb can still be above the
             // horizon (sun radius plus horizontal refraction).
@@ -98,7 +97,7 @@ namespace Normero.Features.SunStudy.Core
             double elevation = e0 + refraction;
 
             // Azimuth clockwise from north.
-            double gamma = RadToDeg(Math.Atan2(SinD(Htopo),
+            double gamma = SolarCalculator.RadToDeg(Math.Atan2(SinD(Htopo),
                                                CosD(Htopo) * SinD(latitude) - TanD(deltaTopo) * CosD(latitude)));
             double azimuth = Normalize(gamma + 180.0);
 
@@ -106,7 +105,7 @@ namespace Normero.Features.SunStudy.Core
             {
                 Azimuth = azimuth,
                 Elevation = elevation,
-                Direction = CalculateDirection(azimuth, elevation),
+                Direction = SolarCalculator.CalculateDirection(azimuth, elevation),
                 DateTime = utc,
                 Latitude = latitude,
                 Longitude = longitude
@@ -136,40 +135,14 @@ namespace Normero.Features.SunStudy.Core
             return -20 + 32 * u * u;
         }
 
-        private static Vector3d CalculateDirection(double azimuth, double elevation)
-        {
-            // North = +Y, east = +X, up = +Z, azimuth clockwise from north.
-            double x = CosD(elevation) * SinD(azimuth);
-            double y = CosD(elevation) * CosD(azimuth);
-            double z = SinD(elevation);
-            return new Vector3d(x, y, z);
-        }
-
-        private static double GetJulianDay(DateTime utc)
-        {
-            int year = utc.Year;
-            int month = utc.Month;
-            double day = utc.Day + (utc.Hour + utc.Minute / 60.0 + (utc.Second + utc.Millisecond / 1000.0) / 3600.0) / 24.0;
-            if (month <= 2)
-            {
-                year--;
-                month += 12;
-            }
-            int A = year / 100;
-            int B = 2 - A + (A / 4);
-            return Math.Floor(365.25 * (year + 4716)) + Math.Floor(30.6001 * (month + 1)) + day + B - 1524.5;
-        }
-
         private static double Normalize(double degrees)
         {
             double d = degrees % 360.0;
             return d < 0 ? d + 360.0 : d;
         }
 
-        private static double SinD(double degrees) => Math.Sin(DegToRad(degrees));
-        private static double CosD(double degrees) => Math.Cos(DegToRad(degrees));
-        private static double TanD(double degrees) => Math.Tan(DegToRad(degrees));
-        private static double DegToRad(double degrees) => degrees * Math.PI / 180.0;
-        private static double RadToDeg(double radians) => radians * 180.0 / Math.PI;
+        private static double SinD(double degrees) => Math.Sin(SolarCalculator.DegToRad(degrees));
+        private static double CosD(double degrees) => Math.Cos(SolarCalculator.DegToRad(degrees));
+        private static double TanD(double degrees) => Math.Tan(SolarCalculator.DegToRad(degrees));
     }
 }
