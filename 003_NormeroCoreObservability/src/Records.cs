@@ -29,8 +29,8 @@ public sealed record SpanPayload(
 /// <summary>Payload for a crash envelope.</summary>
 public sealed record CrashPayload(
     string Fault,
-    string? Module,
-    string? HResult,
-    string? DumpRelativePath,
-    string? StackTextRelativePath,
+    string Module,
+    string HResult,
+    string DumpRelativePath,
+    string StackTextRelativePath,
     int PrecedingSignals);

@@ -6,7 +6,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private readonly SynchronizationContext? _context;
-        private readonly Dictionary<string, object> _hostObjects = new();
         private readonly Dictionary<string, (string Folder, CoreWebView2HostResourceAccessKind Access)> _virtualHosts = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> _documentCreatedScripts = new();
         private static CoreWebView2? _current;
@@ -28,7 +27,6 @@ namespace Microsoft.Web.WebView2.Core
         public void AddHostObjectToScript(string name, object rawObject)
         {
             if (!Settings.AreHostObjectsAllowed) throw new InvalidOperationException("Host objects are not allowed (Settings.AreHostObjectsAllowed is false).");
-            lock (_hostObjects) _hostObjects[name] = rawObject;
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson) => MessagePostedToPage?.Invoke(this, webMessageAsJson);
@@ -81,12 +79,6 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>Raised with each script the host runs in the page (ExecuteScriptAsync and document-created scripts).</summary>
         public static event Action<CoreWebView2, string>? ScriptSentToPage;
-
-        /// <summary>The objects the host added with AddHostObjectToScript, by name.</summary>
-        public IReadOnlyDictionary<string, object> HostObjects
-        {
-            get { lock (_hostObjects) return new Dictionary<string, object>(_hostObjects); }
-        }
 
         /// <summary>The page posts a JSON message (chrome.webview.postMessage): raised as WebMessageReceived on the UI thread.</summary>
         public void PostWebMessageFromPage(string webMessageAsJson)

@@ -1,42 +1,17 @@
 // Stands in for the Rhino package server (Yak): each published version of a package is a folder
-// {packages}/{name}/{version}/ holding its manifest.yml. GET /packages/{name} answers the newest version,
-// GET /packages/{name}/{version} that version, and .../download serves the version's folder as a .yak
-// (zip) archive and counts the download.
-using System.Collections.Concurrent;
-using System.IO.Compression;
+// {packages}/{name}/{version}/ holding its manifest.yml. GET /packages/{name} answers the newest version.
 using System.Text.Json.Nodes;
 
 namespace Services;
 
 public static class PackageServer
 {
-    private static readonly ConcurrentDictionary<string, int> Downloads = new(StringComparer.OrdinalIgnoreCase);
-
     public static void Map(WebApplication app, string root)
     {
         app.MapGet("/packages/{name}", (string name, HttpRequest r) =>
         {
             var versions = Versions(root, name);
             return versions.Count == 0 ? NotFound() : Results.Json(Describe(r, root, name, versions[^1]));
-        });
-
-        app.MapGet("/packages/{name}/{version}", (string name, string version, HttpRequest r) =>
-        {
-            var hit = Versions(root, name).FirstOrDefault(v => v.Equals(version, StringComparison.OrdinalIgnoreCase));
-            return hit == null ? NotFound() : Results.Json(Describe(r, root, name, hit));
-        });
-
-        app.MapGet("/packages/{name}/{version}/download", (string name, string version) =>
-        {
-            var hit = Versions(root, name).FirstOrDefault(v => v.Equals(version, StringComparison.OrdinalIgnoreCase));
-            if (hit == null) return NotFound();
-            var folder = Path.Combine(root, name, hit);
-            using var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
-                foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                    zip.CreateEntryFromFile(file, Path.GetRelativePath(folder, file).Replace('\\', '/'));
-            Downloads.AddOrUpdate($"{name}/{hit}", 1, (_, n) => n + 1);
-            return Results.File(ms.ToArray(), "application/octet-stream", $"{name}-{hit}-any-any.yak");
         });
     }
 
@@ -57,16 +32,14 @@ public static class PackageServer
     {
         var manifestPath = Path.Combine(root, name, version, "manifest.yml");
         var manifest = ReadManifest(manifestPath);
-        var total = Downloads.Where(kv => kv.Key.StartsWith(name + "/", StringComparison.OrdinalIgnoreCase)).Sum(kv => kv.Value);
         return new JsonObject
         {
             ["name"] = manifest.TryGetValue("name", out var n) ? n[0] : name,
             ["version"] = manifest.TryGetValue("version", out var v) ? v[0] : version,
             ["authors"] = manifest.TryGetValue("authors", out var a) ? string.Join(", ", a) : "",
             ["description"] = manifest.TryGetValue("description", out var d) ? d[0] : "",
-            ["download_count"] = total,
             ["updated_at"] = File.GetLastWriteTimeUtc(manifestPath).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
-            ["url"] = $"{SignIn.BaseUrl(r)}/packages/{name}/{version}",
+            ["url"] = $"{SignIn.BaseUrl(r)}/packages/{name}",
         };
     }
 

@@ -3,15 +3,15 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None = 0,
-        Meters = 4,
-        Feet = 9,
+        None,
+        Meters,
+        Feet,
     }
 
     public static class RhinoMath
     {
-        internal const double UnsetValue = -1.23432101234321e+308;
-        internal const double ZeroTolerance = 2.3283064365386962890625e-10;
+        internal const double UnsetValue = double.MinValue;
+        internal const double ZeroTolerance = 1e-10;
 
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
 

@@ -1,7 +1,7 @@
 // Part of the stand-in for the Rhino host (RhinoCommon). NOT a Rhino API: the host side of the stand-in,
 // for the example host and the tests, doing what Rhino itself does around a plug-in (start the UI thread
 // and Eto, open a document, create commands, load and unload plug-ins, raise Idle, show panels, run
-// command scripts, move the mouse in a view).
+// command scripts).
 using System.Reflection;
 using Rhino.Commands;
 using Rhino.PlugIns;
@@ -115,19 +115,8 @@ namespace Rhino.Runtime
         /// <summary>Hides a panel (UnLoad).</summary>
         public static void ClosePanel(Guid panelId) => Invoke(() => Rhino.UI.Panels.ClosePanel(panelId));
 
-        /// <summary>The panel's instance, once it has been opened.</summary>
-        public static Eto.Forms.Control? GetPanel(Guid panelId) => Rhino.UI.Panels.PanelInstance(panelId);
-
         /// <summary>Runs a command script on the UI thread, e.g. "MironoSetPlotSeed 42" (see RhinoApp.RunScript).</summary>
         public static bool RunScript(string script, bool echo = true) => Invoke(() => RhinoApp.RunScript(script, echo));
-
-        /// <summary>The user presses, releases or moves the mouse in the active view at client point (x, y).</summary>
-        public static void MouseDown(int x, int y, Rhino.UI.MouseButton button = Rhino.UI.MouseButton.Left) => Mouse("down", x, y, button);
-        public static void MouseUp(int x, int y, Rhino.UI.MouseButton button = Rhino.UI.MouseButton.Left) => Mouse("up", x, y, button);
-        public static void MouseMove(int x, int y) => Mouse("move", x, y, Rhino.UI.MouseButton.None);
-
-        private static void Mouse(string action, int x, int y, Rhino.UI.MouseButton button)
-            => Invoke(() => Rhino.UI.MouseCallback.Raise(RhinoDoc.ActiveDoc.Views.ActiveView, action, button, new System.Drawing.Point(x, y)));
 
         /// <summary>
         /// Closes the application as Rhino does: RhinoApp.Closing, then each plug-in unloads, then the UI thread ends.

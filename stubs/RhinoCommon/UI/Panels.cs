@@ -77,11 +77,6 @@ namespace Rhino.UI
             lock (Gate) return Registered.TryGetValue(panelId, out var reg) && reg.IsOpen;
         }
 
-        internal static Eto.Forms.Control? PanelInstance(Guid panelId)
-        {
-            lock (Gate) return Registered.TryGetValue(panelId, out var reg) ? reg.Instance : null;
-        }
-
         internal static Guid[] RegisteredPanelsOf(PlugIn plugIn)
         {
             lock (Gate) return Registered.Where(kv => ReferenceEquals(kv.Value.PlugIn, plugIn)).Select(kv => kv.Key).ToArray();
@@ -108,8 +103,8 @@ namespace Rhino.UI
 
     public static class MouseCursor
     {
-        /// <summary>The cursor position in screen coordinates (the host moves it with MouseCallback events).</summary>
-        public static Rhino.Geometry.Point2d Location { get; internal set; }
+        /// <summary>The cursor position in screen coordinates.</summary>
+        public static Rhino.Geometry.Point2d Location { get; }
     }
 
     public enum MouseButton
@@ -122,56 +117,16 @@ namespace Rhino.UI
 
     public class MouseCallbackEventArgs : EventArgs
     {
-        internal MouseCallbackEventArgs(Rhino.Display.RhinoView view, MouseButton button, System.Drawing.Point viewportPoint)
-        {
-            View = view; MouseButton = button; ViewportPoint = viewportPoint;
-        }
-
         public Rhino.Display.RhinoView View { get; }
         public MouseButton MouseButton { get; }
         public System.Drawing.Point ViewportPoint { get; }
-        public bool Cancel { get; set; }
     }
 
     public abstract class MouseCallback
     {
-        private static readonly object Gate = new();
-        private static readonly List<MouseCallback> EnabledCallbacks = new();
-        private bool _enabled;
-
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                lock (Gate)
-                {
-                    if (_enabled == value) return;
-                    _enabled = value;
-                    if (value) EnabledCallbacks.Add(this);
-                    else EnabledCallbacks.Remove(this);
-                }
-            }
-        }
+        public bool Enabled { get; set; }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
-        protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
-
-        /// <summary>A mouse action in a view (raised by the host): down, up or move.</summary>
-        internal static void Raise(Rhino.Display.RhinoView view, string action, MouseButton button, System.Drawing.Point viewportPoint)
-        {
-            MouseCursor.Location = new Rhino.Geometry.Point2d(viewportPoint.X, viewportPoint.Y);
-            MouseCallback[] callbacks;
-            lock (Gate) callbacks = EnabledCallbacks.ToArray();
-            var e = new MouseCallbackEventArgs(view, button, viewportPoint);
-            foreach (var c in callbacks)
-            {
-                if (action == "down") c.OnMouseDown(e);
-                else if (action == "up") c.OnMouseUp(e);
-                else c.OnMouseMove(e);
-                if (e.Cancel) break;
-            }
-        }
     }
 }

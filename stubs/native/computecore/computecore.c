@@ -199,8 +199,6 @@ static void pair_path(const KernelSnapshotNative *s, int si, int ri, Path *p) {
 
 EXPORT void Nord2000_Initialize(void) {}
 
-EXPORT void Nord2000_Shutdown(void) {}
-
 EXPORT void Nord2000_ComputeBatch(const KernelSnapshotNative *snap, KernelResultNative *res) {
     if (!snap || !res || !res->TotalLevels) return;
     int nr = res->NumReceivers < snap->NumReceivers ? res->NumReceivers : snap->NumReceivers;

@@ -3,7 +3,7 @@
  * 001_Normero/src/Features/Wind/Interop/LBWindNative.cs (driven by WindSimulationHandler).
  *
  * A CFD kernel would outgrow its callers, so this is a plain wind field computed from the inputs,
- * exporting every function and array layout LBWindNative declares:
+ * exporting the functions of LBWindNative that the code calls:
  *  - The domain is nx * ny * nz cells of size dx, cell (i, j, k) standing at
  *    origin + (i, j, k) * dx, index i + nx * (j + ny * k); slices are nx * ny, index i + nx * j.
  *    Streamlines take and return voxel coordinates; particles are in world coordinates.
@@ -15,7 +15,7 @@
  *  - Turbulence: the profile's intensity I(h) = 1 / ln(h / z0) (at most 0.5). The field at time step
  *    t is the mean wind plus fluctuations of that intensity (streamwise, 0.75 of it across, 0.5 of
  *    it vertical), drawn from a hash of cell and step, so the statistics accumulated over the steps
- *    (mean, max, min, TI, TKE, probes) are measured from the field itself.
+ *    (mean, max, min, TI, probes) are measured from the field itself.
  *  - Comfort classes are the speed buckets WindSimulationHandler uses (1.8, 2.5, 4, 6, 8 m/s ->
  *    0..5, -1 in solids) applied to the speed exceeded 5 % of the time (mean + 1.645 sigma, Lawson);
  *    NEN 8100 gives the probability that the speed exceeds the threshold.
@@ -512,24 +512,9 @@ EXPORT int LBW_InitializeEquilibrium(void) {
     return LBW_OK;
 }
 
-EXPORT int LBW_Step(int numSteps) {
-    GUARD;
-    NEED_DOMAIN;
-    if (numSteps < 0) return fail(LBW_ERR_INVALID_PARAM, "numSteps must be >= 0");
-    g_t += numSteps;
-    return LBW_OK;
-}
-
 EXPORT int LBW_GetTimestep(void) {
     GUARD;
     return (int)g_t;
-}
-
-EXPORT int LBW_Reset(void) {
-    GUARD;
-    NEED_DOMAIN;
-    reset_run();
-    return LBW_OK;
 }
 
 /* ---------------------------------------------------------------- extraction */
@@ -537,15 +522,6 @@ EXPORT int LBW_Reset(void) {
 static int check_slice(int z, int bufferSize) {
     if (z < 0 || z >= g_nz) return fail(LBW_ERR_INVALID_PARAM, "z index outside the domain");
     if (bufferSize < slice_size()) return fail(LBW_ERR_INVALID_PARAM, "buffer smaller than nx*ny");
-    return LBW_OK;
-}
-
-EXPORT int LBW_GetVelocitySlice(int zIndex, float *outVx, float *outVy, float *outVz, int bufferSize) {
-    GUARD;
-    NEED_DOMAIN;
-    int rc = check_slice(zIndex, bufferSize);
-    if (rc) return rc;
-    extract_slice(zIndex, g_t, outVx, outVy, outVz, NULL);
     return LBW_OK;
 }
 
@@ -571,29 +547,6 @@ EXPORT int LBW_GetPressureSlice(int zIndex, float *outPressure, int bufferSize) 
             mean_velocity(i, j, zIndex, &ux, &uy, &uz);
             outPressure[i + (long)g_nx * j] = solid(i, j, zIndex) ? 0.f : 0.5f * RHO_AIR * (uin * uin - (ux * ux + uy * uy + uz * uz));
         }
-    return LBW_OK;
-}
-
-EXPORT int LBW_GetVelocityAtPoint(int ix, int iy, int iz, float *outVx, float *outVy, float *outVz) {
-    GUARD;
-    NEED_DOMAIN;
-    if (!inside(ix, iy, iz)) return fail(LBW_ERR_INVALID_PARAM, "point outside the domain");
-    float a, b, c;
-    velocity_at_step(ix, iy, iz, g_t, &a, &b, &c);
-    if (outVx) *outVx = a;
-    if (outVy) *outVy = b;
-    if (outVz) *outVz = c;
-    return LBW_OK;
-}
-
-EXPORT int LBW_GetVelocityField(float *outVx, float *outVy, float *outVz, int bufferSize) {
-    GUARD;
-    NEED_DOMAIN;
-    if (bufferSize < cells()) return fail(LBW_ERR_INVALID_PARAM, "buffer smaller than nx*ny*nz");
-    for (int k = 0; k < g_nz; k++) {
-        size_t off = (size_t)slice_size() * k;
-        extract_slice(k, g_t, outVx ? outVx + off : NULL, outVy ? outVy + off : NULL, outVz ? outVz + off : NULL, NULL);
-    }
     return LBW_OK;
 }
 
@@ -665,14 +618,6 @@ EXPORT const char *LBW_GetDiagnostics(void) {
 }
 
 /* ---------------------------------------------------------------- convergence and checks */
-
-EXPORT int LBW_CheckConvergence(float threshold) {
-    GUARD;
-    NEED_DOMAIN;
-    return g_lastDelta >= 0.f && g_lastDelta < threshold ? 1 : 0;
-}
-
-EXPORT float LBW_GetMaxVelocityChange(void) { GUARD; return g_lastDelta > 0.f ? g_lastDelta : 0.f; }
 
 EXPORT float LBW_ConvergenceMaxDeltaGPU(void) { GUARD; return g_lastDelta; }
 
@@ -755,16 +700,6 @@ EXPORT int LBW_ValidateField(const float *field, int count) {
     return bad;
 }
 
-EXPORT int LBW_GetCpAtPoint(int ix, int iy, int iz, float *outCp) {
-    GUARD;
-    NEED_DOMAIN;
-    if (!inside(ix, iy, iz)) return fail(LBW_ERR_INVALID_PARAM, "point outside the domain");
-    float a, b, c, uin = profile_speed(iz);
-    mean_velocity(ix, iy, iz, &a, &b, &c);
-    if (outCp) *outCp = (g_speed > 0.f && !solid(ix, iy, iz)) ? (uin * uin - (a * a + b * b + c * c)) / (g_speed * g_speed) : 0.f;
-    return LBW_OK;
-}
-
 /* ---------------------------------------------------------------- backend */
 
 EXPORT int LBW_IsGpuAvailable(void) { return 0; }
@@ -779,15 +714,6 @@ EXPORT int LBW_SetBackend(int useGpu) {
 EXPORT int LBW_GetBackend(void) { return 0; }
 
 /* ---------------------------------------------------------------- voxelisation entry points */
-
-EXPORT int LBW_VoxelizeMesh(const float *vertices, int numTriangles, float originX, float originY, float originZ, float windDirDeg) {
-    GUARD;
-    NEED_DOMAIN;
-    if (!vertices || numTriangles <= 0) return fail(LBW_ERR_INVALID_PARAM, "no triangles");
-    g_ox = originX; g_oy = originY; g_oz = originZ;
-    g_dirDeg = fmodf(windDirDeg, 360.f);
-    return voxelize(vertices, numTriangles);
-}
 
 EXPORT int LBW_GetDomainOrigin(float *outX, float *outY, float *outZ) {
     GUARD;
@@ -843,15 +769,6 @@ EXPORT int LBW_EnableMultiBlock(int blocksX, int blocksY, int blocksZ) {
     g_bx = blocksX; g_by = blocksY; g_bz = blocksZ;
     return LBW_OK;
 }
-
-EXPORT int LBW_DisableMultiBlock(void) {
-    GUARD;
-    g_mbEnabled = 0;
-    g_bx = g_by = g_bz = 1;
-    return LBW_OK;
-}
-
-EXPORT int LBW_IsMultiBlockEnabled(void) { GUARD; return g_mbEnabled; }
 
 EXPORT int LBW_GetBlockCount(void) { GUARD; return g_mbEnabled ? g_bx * g_by * g_bz : 1; }
 
@@ -1070,8 +987,6 @@ EXPORT int LBW_GetDirectionResult(int directionIndex, float *outVx, float *outVy
     return fail(LBW_ERR_INVALID_PARAM, "no result stored under that direction index");
 }
 
-EXPORT int LBW_GetStoredDirectionCount(void) { GUARD; return g_dirCount; }
-
 EXPORT void LBW_ClearDirectionResults(void) { GUARD; free_dirs(); }
 
 EXPORT int LBW_AccumulateSliceStats(void) {
@@ -1091,8 +1006,6 @@ EXPORT int LBW_AccumulateSliceStats(void) {
     g_statN++;
     return LBW_OK;
 }
-
-EXPORT void LBW_ResetSliceStats(void) { GUARD; free_stats(); }
 
 EXPORT int LBW_GetSliceStats(float *outMean, float *outTI, float *outMax, int bufferSize) {
     GUARD;
@@ -1123,23 +1036,6 @@ EXPORT int LBW_AccumulateComponentStats(void) {
             for (int c = 0; c < 3; c++) { g_cSum[3 * s + c] += u[c]; g_cSq[3 * s + c] += (double)u[c] * u[c]; }
         }
     g_compN++;
-    return LBW_OK;
-}
-
-EXPORT int LBW_GetTKESlice(float *outTKE, int bufferSize) {
-    GUARD;
-    NEED_DOMAIN;
-    long n = slice_size();
-    if (!outTKE || bufferSize < n) return fail(LBW_ERR_INVALID_PARAM, "buffer smaller than nx*ny");
-    if (g_compN == 0) return fail(LBW_ERR_INVALID_PARAM, "no component statistics accumulated");
-    for (long s = 0; s < n; s++) {
-        double k = 0;
-        for (int c = 0; c < 3; c++) {
-            double m = g_cSum[3 * s + c] / g_compN, var = g_cSq[3 * s + c] / g_compN - m * m;
-            k += var > 0 ? var : 0;
-        }
-        outTKE[s] = (float)(0.5 * k);
-    }
     return LBW_OK;
 }
 
@@ -1175,27 +1071,6 @@ EXPORT int LBW_SampleProbes(void) {
     }
     return LBW_OK;
 }
-
-/* Oldest to newest of the kept samples; returns how many were written. */
-EXPORT int LBW_GetProbeTimeSeries(int probeIndex, float *outVx, float *outVy, float *outVz, int bufferSize) {
-    GUARD;
-    NEED_DOMAIN;
-    if (probeIndex < 0 || probeIndex >= g_probeCount || bufferSize < 0) return fail(LBW_ERR_INVALID_PARAM, "no such probe");
-    long have = g_probeSamples[probeIndex] < g_probeHist ? g_probeSamples[probeIndex] : g_probeHist;
-    long n = have < bufferSize ? have : bufferSize;
-    long first = g_probeSamples[probeIndex] - n;
-    for (long s = 0; s < n; s++) {
-        const float *slot = g_probeData + 3 * ((size_t)probeIndex * g_probeHist + (size_t)((first + s) % g_probeHist));
-        if (outVx) outVx[s] = slot[0];
-        if (outVy) outVy[s] = slot[1];
-        if (outVz) outVz[s] = slot[2];
-    }
-    return (int)n;
-}
-
-EXPORT int LBW_GetProbeCount(void) { GUARD; return g_probeCount; }
-
-EXPORT void LBW_DestroyProbes(void) { GUARD; free_probes(); }
 
 /* ---------------------------------------------------------------- particles */
 
@@ -1305,7 +1180,5 @@ EXPORT int LBW_GetParticleTrails(float *outTrailX, float *outTrailY, float *outT
     }
     return LBW_OK;
 }
-
-EXPORT int LBW_GetParticleCount(void) { GUARD; return g_partCount; }
 
 EXPORT void LBW_DestroyParticles(void) { GUARD; free_particles(); }

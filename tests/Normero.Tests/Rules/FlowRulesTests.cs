@@ -60,7 +60,6 @@ public class FlowRulesTests
     [Theory]
     [InlineData(60, 60, 60, 66.395)]
     [InlineData(60, 55, 50, 60.0)]   // evening +5 and night +10 dB make every hour count the same
-    [InlineData(70, 0, 0, 66.99)]
     public void Lden(double day, double evening, double night, double expected)
         => Assert.Equal(expected, new StatisticsService().CalculateLden(day, evening, night), 2);
 

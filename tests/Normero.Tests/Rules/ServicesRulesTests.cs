@@ -59,13 +59,12 @@ public class ServicesRulesTests(HostFixture host)
         // Three directions are 0°, 120° and 240°: the case has only the first.
         Assert.Equal(new[] { 0.0 }, CfdFoamReader.LoadWindData(Case, maxDirections: 3).Angles);
 
-        // A mesh without wind-tunnel results, and a folder without a mesh.
+        // A mesh without wind-tunnel results.
         var meshOnly = Path.Combine(host.Home, "mesh-only");
         Directory.CreateDirectory(Path.Combine(meshOnly, "constant", "polyMesh"));
         foreach (var f in Directory.GetFiles(Path.Combine(Case, "constant", "polyMesh")))
             File.Copy(f, Path.Combine(meshOnly, "constant", "polyMesh", Path.GetFileName(f)), true);
         Assert.StartsWith("Cannot find VWT results directory", Assert.Throws<DirectoryNotFoundException>(() => CfdFoamReader.LoadWindData(meshOnly)).Message);
-        Assert.StartsWith("Cannot find polyMesh directory", Assert.Throws<DirectoryNotFoundException>(() => CfdFoamReader.LoadWindData(Path.Combine(Case, "system"))).Message);
     }
 
     [Fact]

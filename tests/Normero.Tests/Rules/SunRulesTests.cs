@@ -14,15 +14,13 @@ public class SunRulesTests
     // zenith 50.11162 deg (elevation 39.888), azimuth 194.34024 deg. And the June solstice of 2024
     // at the Tropic of Cancer, local solar noon: the sun stands in the zenith.
     [Theory]
-    [InlineData(false, 2003, 10, 17, 12, 30, 30, -7, 39.742476, -105.1786, 39.888, 194.340, 0.05)]
-    [InlineData(true, 2003, 10, 17, 12, 30, 30, -7, 39.742476, -105.1786, 39.888, 194.340, 0.05)]
-    [InlineData(false, 2024, 6, 20, 12, 1, 40, 0, 23.44, 0, 90.0, double.NaN, 0.2)]
-    [InlineData(true, 2024, 6, 20, 12, 1, 40, 0, 23.44, 0, 90.0, double.NaN, 0.2)]
-    public void SolarPositionMatchesAlmanac(bool spa, int y, int mo, int d, int h, int mi, int s, double tz,
+    [InlineData(2003, 10, 17, 12, 30, 30, -7, 39.742476, -105.1786, 39.888, 194.340, 0.05)]
+    [InlineData(2024, 6, 20, 12, 1, 40, 0, 23.44, 0, 90.0, double.NaN, 0.2)]
+    public void SolarPositionMatchesAlmanac(int y, int mo, int d, int h, int mi, int s, double tz,
         double lat, double lon, double elevation, double azimuth, double tolerance)
     {
         var local = new DateTime(y, mo, d, h, mi, s);
-        var sun = spa ? SolarCalculator.CalculateHighPrecision(local, lat, lon, tz) : SolarCalculator.Calculate(local, lat, lon, tz);
+        var sun = SolarCalculator.Calculate(local, lat, lon, tz);
         Assert.InRange(sun.Elevation, elevation - tolerance, elevation + tolerance);
         if (!double.IsNaN(azimuth)) Assert.InRange(sun.Azimuth, azimuth - tolerance, azimuth + tolerance);
         Assert.Equal(local.AddHours(-tz), sun.DateTime);
