@@ -213,7 +213,8 @@ public class ServicesJobsTests(HostFixture host)
         Assert.True(Ok(download), download?.ToJsonString());
         Assert.Equal("London Heathrow (GBR)", Str(download, "stationName"));
         Assert.InRange(download!["distance"]!.GetValue<double>(), 22, 23);
-        Assert.StartsWith("LOCATION,London.Heathrow.AP,", File.ReadLines(Str(download, "filePath")).First());
+        var location = File.ReadLines(Str(download, "filePath")).First().Split(',');
+        Assert.Equal(Str(download, "stationName"), $"{location[1]} ({location[3]})");
         Assert.True(Ok(await host.Request("downloadepw", new { autoSelect = false, latitude = LondonLat, longitude = LondonLon }), "fromCache"));
 
         var info = await host.Request("getepwinfo", at);

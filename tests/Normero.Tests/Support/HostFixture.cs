@@ -43,7 +43,6 @@ public sealed class HostFixture : IDisposable
             ClientId,
             Authority = $"{Services}/{Tenant}",
             KeyVaultUrl = Services,
-            Instance = Services,
         }));
         // The weather-file downloader reads its site from the climate cache's metadata once, when the panel opens.
         var climate = Path.Combine(Home, "data", "Normero", "climate");

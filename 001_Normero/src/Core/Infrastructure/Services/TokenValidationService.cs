@@ -30,7 +30,7 @@ namespace Normero.Core.Infrastructure.Services
         private ConfigurationManager<OpenIdConnectConfiguration>? _configManager;
         private string? _tenantId;
         private string? _clientId;
-        private string? _instanceUrl;
+        private string? _authority;
 
         private string? _currentToken;
         private UserContext? _currentUser;
@@ -64,13 +64,13 @@ namespace Normero.Core.Infrastructure.Services
         /// tenant, client or configuration manager is unset. Calling it again replaces the
         /// configuration manager and its cached keys.
         /// </summary>
-        public void Initialize(string tenantId, string clientId, string instanceUrl)
+        public void Initialize(string tenantId, string clientId, string authority)
         {
             _tenantId = tenantId;
             _clientId = clientId;
-            _instanceUrl = instanceUrl.TrimEnd('/');
+            _authority = string.IsNullOrEmpty(authority) ? $"https://login.microsoftonline.com/{tenantId}" : authority.TrimEnd('/');
             // Microsoft Entra ID configuration endpoint
-            var configEndpoint = $"{_instanceUrl}/{tenantId}/v2.0/.well-known/openid-configuration";
+            var configEndpoint = $"{_authority}/v2.0/.well-known/openid-configuration";
 
             // Initialize configuration manager with explicit document retriever
             var documentRetriever = new OpenIdConnectConfigurationRetriever();
@@ -204,7 +204,7 @@ namespace Normero.Core.Infrastructure.Services
                     ValidateIssuer = true,
                     ValidIssuers = new[]
                     {
-                        $"{_instanceUrl}/{_tenantId}/v2.0",
+                        $"{_authority}/v2.0",
                         $"https://sts.windows.net/{_tenantId}/"
                     },
                     ValidateAudience = true,

@@ -23,7 +23,7 @@ public interface ITokenValidationService
     /// <summary>
     /// Initializes authentication session state and logs in via Platform API.
     /// </summary>
-    void Initialize(string tenantId, string clientId, string instanceUrl);
+    void Initialize(string tenantId, string clientId, string authority);
 
     /// <summary>
     /// Validates a token (delegates to Platform JWT verification).

@@ -124,7 +124,7 @@ namespace Normero.Features.Authentication.Handlers
             // Set config in TokenValidationService via ServiceLocator
             if (_cachedConfig != null)
             {
-                ServiceLocator.TokenValidation?.Initialize(_cachedConfig.TenantId, _cachedConfig.ClientId, _cachedConfig.Instance);
+                ServiceLocator.TokenValidation?.Initialize(_cachedConfig.TenantId, _cachedConfig.ClientId, _cachedConfig.Authority);
 
                 // Configure Key Vault URL if present in config
                 if (!string.IsNullOrEmpty(_cachedConfig.KeyVaultUrl))
@@ -662,8 +662,6 @@ namespace Normero.Features.Authentication.Handlers
         public string ClientId { get; set; } = string.Empty;
         public string Authority { get; set; } = string.Empty;
         public string KeyVaultUrl { get; set; } = string.Empty;
-        /// <summary>Sign-in host whose discovery document, keys and issuer the tokens are checked against.</summary>
-        public string Instance { get; set; } = "https://login.microsoftonline.com";
     }
 
     public class GetAccessTokenRequest
