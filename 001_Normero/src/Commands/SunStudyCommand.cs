@@ -209,7 +209,11 @@ namespace Normero.Commands
 
                 // Step 7: Create heatmap visualization
                 RhinoApp.WriteLine("Creating visualization...");
-                var coloredMesh = SunStudyAnalyzer.CreateColoredMesh(result);
+                // A mesh has no (u, v) grid: its own vertices are coloured with their hours, as the panel's study does.
+                var coloredMesh = obj.Geometry is Mesh inputMesh
+                    ? Normero.Core.Geometry.StudyMeshFallback.CreateColoredMeshFromGeometry(inputMesh,
+                        result.GridPoints.Select(p => p.Position).ToList(), result.SunlightHours, Normero.Core.Geometry.HeatmapPresets.Sun, null, null, out _)
+                    : SunStudyAnalyzer.CreateColoredMesh(result);
                 // A null mesh skips the heatmap while the statistics are still shown and can still
                 // be exported.
                 if (coloredMesh != null)

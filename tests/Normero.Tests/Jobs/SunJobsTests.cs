@@ -245,14 +245,18 @@ public class SunJobsTests(HostFixture host)
             Assert.True(Ok(compliance));
             Assert.Equal("medium", (string?)compliance!["sunlightExposureLevel"]);
             Assert.Equal(new[] { 3, 3, 0 }, compliance["pointCountByLevel"]!.AsArray().Select(n => n!.GetValue<int>()));
-            // Daylight: both triangles see most of the overcast sky.
+            // Daylight, from the hourly illuminance of the study's surface: both triangles see most of the sky.
             Assert.True(compliance["daylightProvisionAvailable"]!.GetValue<bool>());
             Assert.Equal("high", (string?)compliance["daylightProvisionLevel"]);
+            Assert.Equal("synthetic", (string?)compliance["daylightProvisionSkySource"]);
 
             var csv = await R("exportcompliancecsv");
             var rows = Encoding.UTF8.GetString(Convert.FromBase64String((string)csv!["base64"]!))
-                .Split('\n').Where(l => l.StartsWith(probe.ToString())).Select(l => l.Split(',')[8]).ToArray();
-            Assert.Equal(new[] { "NonCompliant", "NonCompliant", "NonCompliant", "Medium", "Medium", "Medium" }, rows);
+                .Split('\n').Where(l => l.StartsWith(probe.ToString())).Select(l => l.Split(',')).ToArray();
+            Assert.Equal(new[] { "NonCompliant", "NonCompliant", "NonCompliant", "Medium", "Medium", "Medium" }, rows.Select(r => r[8]));
+            // Hourly daylight per point: the median illuminance behind Tower A stays below the open triangle's.
+            double Median(string[] r) => double.Parse(r[9], System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(rows[..3].Max(Median) < rows[3..].Min(Median), string.Join(' ', rows.Select(r => r[9])));
         }
         finally { await Cleanup(probe); }
     }
@@ -261,7 +265,12 @@ public class SunJobsTests(HostFixture host)
     public async Task J43_SunStudyCommand()
     {
         var probe = AddProbe();
-        Guid heatmap = Guid.Empty;
+        var heatmaps = new List<Guid>();
+        Mesh Heatmap(string output)
+        {
+            heatmaps.Add(Guid.Parse(output.Split("(ID: ")[1][..36]));
+            return (Mesh)host.Doc.Objects.FindId(heatmaps[^1])!.Geometry;
+        }
         try
         {
             var output = host.RunScript("MironoSunStudy SunProbe 52.37 4.9 2 0");
@@ -270,10 +279,18 @@ public class SunJobsTests(HostFixture host)
             // Four cardinal days: the open triangle's sum of day lengths, and much less behind Tower A.
             Assert.InRange(Value("Max Sunlight:"), 44, 52);
             Assert.True(Value("Min Sunlight:") < Value("Max Sunlight:") - 10, output);
-            heatmap = Guid.Parse(output.Split("(ID: ")[1][..36]);
+            // The heatmap is the probe's two triangles coloured by their hours: the open one deeper (less green).
+            var probeMap = Heatmap(output);
+            var green = probeMap.VertexColors.Select(c => c.G).ToArray();
+            Assert.True(probeMap.Faces.Count == 2 && green[3..].Max() < green[..3].Min(), string.Join(' ', green));
+
+            // A building's faces: Tower A's south wall gets more sun than its north wall.
+            var tower = Heatmap(host.RunScript("MironoSunStudy \"Tower A\" 52.37 4.9 2 0"));
+            double Green(double y) => Enumerable.Range(0, tower.Vertices.Count).Where(i => Math.Abs(tower.Vertices[i].Y - y) < 0.01).Average(i => tower.VertexColors[i].G);
+            Assert.True(Green(30) < Green(50), $"{Green(30)} {Green(50)}");
 
             Assert.DoesNotContain("analysis complete", host.RunScript("MironoSunStudy Site"));
         }
-        finally { HostStandIn.Invoke(() => { host.Doc.Objects.Delete(probe, true); host.Doc.Objects.Delete(heatmap, true); }); }
+        finally { HostStandIn.Invoke(() => { foreach (var id in heatmaps.Append(probe)) host.Doc.Objects.Delete(id, true); }); }
     }
 }

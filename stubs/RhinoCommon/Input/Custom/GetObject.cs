@@ -146,7 +146,9 @@ namespace Rhino.Input.Custom
             return Finish(GetResult.Object);
         }
 
-        private bool Accepts(RhinoObject obj) => (obj.ObjectType & GeometryFilter) != 0;
+        // As in Rhino, the surface and polysurface filters also take extrusions.
+        private bool Accepts(RhinoObject obj) => (obj.ObjectType & GeometryFilter) != 0
+            || obj.ObjectType == ObjectType.Extrusion && (GeometryFilter & (ObjectType.Surface | ObjectType.Brep | ObjectType.PolysrfFilter)) != 0;
 
         private RhinoObject? Resolve(RhinoDoc doc, string word)
         {

@@ -1010,6 +1010,10 @@ namespace Normero.Features.SunStudy.Handlers
                         };
                     }
                     _snapshotManager.StoreResult(snapshot);
+                    // Each stored surface also gets its hourly illuminance, read by the EN 17037 report and CSV.
+                    analysisConfig.EnableHourlyIlluminance = true;
+                    foreach (var snapObjId in snapshot.Surfaces.Keys)
+                        await SunStudyAnalyzer.RunHourlyIlluminanceAsync(doc, doc.Objects.FindId(snapObjId), analysisConfig, (config.AnalysisDate ?? DateTime.Now).Year);
                 }
                 catch (Exception snapEx)
                 {
