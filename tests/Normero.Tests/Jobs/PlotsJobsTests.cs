@@ -131,7 +131,7 @@ public class PlotsJobsTests(HostFixture host)
         // A solid 20 x 20 x 12 m building with 3 m floors inside Plot 1: 4 floors, 1600 m².
         var building = Add("Brep building", Box(120, 90, 20, 20, 12), ("mirono:floor_height", "3"));
         Assert.True(Ok(await R("bakeplots")));
-        Assert.True(Ok(await R("computeplotmetrics")));
+        Assert.Equal(Plots().Count, (await R("computeplotmetrics"))!["updatedCount"]!.GetValue<int>());
         var metrics = (await R("getplotmetrics"))!["plots"]!.AsArray().Select(p => p!["metrics"]!).ToList();
         Assert.Equal(3, metrics.Count);
         var plot1 = metrics.Single(m => D(m["site_area"]) == 4400);
@@ -181,6 +181,23 @@ public class PlotsJobsTests(HostFixture host)
             Assert.True(box.Contains(new Point3d(0, 70, 0)) && box.Contains(new Point3d(90, 150, 0)));
             Assert.Equal("blocks", SemanticContext.Instance.GetPresetData(detected[0], "urban", "2d")!.PresetId);
         });
+    }
+
+    [Fact]
+    public async Task J34_BlocksFromRoadGrid()
+    {
+        await host.SignIn();
+        await using var scene = new Restore(this, host, HostStandIn.Invoke(() => host.Doc.Objects.Select(o => o.Id).ToHashSet()));
+        // A 3 x 3 grid of 7 m roads 60 m apart, east of the site: four blocks of 53 x 53 m.
+        var roads = new[] { 0.0, 60, 120 }.SelectMany(c => new[]
+        {
+            Add("Grid road", new PolylineCurve(new[] { new Point3d(1000 + c, 0, 0), new Point3d(1000 + c, 120, 0) })),
+            Add("Grid road", new PolylineCurve(new[] { new Point3d(1000, c, 0), new Point3d(1120, c, 0) })),
+        }).Select(id => id.ToString()).ToArray();
+        Assert.True(Ok(await R("applypreset", new { objectIds = roads, category = "urban", subCategory = "2d", presetId = "roads" })));
+        var blocks = (await R("detect_blocks"))!.AsArray().Select(n => Guid.Parse((string)n!)).ToList();
+        Assert.Equal(Enumerable.Repeat((60.0 - 7) * (60 - 7), 4), HostStandIn.Invoke(() =>
+            blocks.Select(id => Math.Round(AreaMassProperties.Compute((Curve)host.Doc.Objects.FindId(id)!.Geometry)!.Area, 3)).ToArray()));
     }
 
     [Fact]

@@ -471,6 +471,11 @@ namespace Normero.Features.Systems.Core
                 PanelLogger.LogWarn("ExtractPlotsFromBuffers: Union failed (" + ex.Message + "), trying iterative union");
                 unionedRoads = IterativeBufferUnion(buffersPlanar, boolTol);
             }
+            // Loops of the union inside another loop are the places the roads enclose, not roads:
+            // they are restored as plots like closed-road inner rings instead of being subtracted.
+            var enclosed = unionedRoads.Where(h => unionedRoads.Any(o => o != h && o.Contains(h.PointAtStart, plane, boolTol) == PointContainment.Inside)).ToList();
+            innerRings.AddRange(enclosed);
+            unionedRoads = unionedRoads.Except(enclosed).ToArray();
 
             double boundaryArea = AreaMassProperties.Compute(boundaryPlanar)?.Area ?? 0.0;
             // Overlaps have already been merged by the union, so this is the true covered area.
@@ -542,6 +547,8 @@ namespace Normero.Features.Systems.Core
             PanelLogger.LogInfo($"ExtractPlotsFromBuffers: boundary={boundaryArea:F0}m² roads={roadsArea:F0}m² cells={primaryPlots.Length}");
 
             // --- Step 5: Regionize, filter and simplify ---
+            // A loop inside another is a hole of that cell (roads lying within it), not a cell.
+            primaryPlots = primaryPlots.Where(p => !primaryPlots.Any(o => o != p && o.Contains(p.PointAtStart, plane, boolTol) == PointContainment.Inside)).ToArray();
             var plots = RegionizeClosedLoops(primaryPlots, plane, tol, minArea);
             // Gap detection: when many road buffers overlap significantly (e.g. intersections
             // with thick roads), the union method may leave unassigned regions between buffers.

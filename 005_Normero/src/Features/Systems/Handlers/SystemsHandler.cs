@@ -660,8 +660,7 @@ namespace Normero.Features.Systems.Handlers
                     return new ComputePlotMetricsResponse { Success = false, Error = "Smart Plots system not found" };
                 }
 
-                await system.ComputeMetricsForExistingPlotsAsync();
-                return new ComputePlotMetricsResponse { Success = true };
+                return new ComputePlotMetricsResponse { Success = true, UpdatedCount = await system.ComputeMetricsForExistingPlotsAsync() };
             }
             catch (Exception ex)
             {

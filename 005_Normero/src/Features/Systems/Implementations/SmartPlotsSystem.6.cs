@@ -282,13 +282,13 @@ public partial class SmartPlotsSystem : ISystem
 	/// Calcula métricas de forma para todas las parcelas existentes y guarda los resultados en UserStrings
 	/// ("plot:<metric_name>") sin necesidad de ejecutar el proceso completo de detección/extracción.
 	/// </summary>
-	public async Task ComputeMetricsForExistingPlotsAsync()
+	public async Task<int> ComputeMetricsForExistingPlotsAsync()
 	{
 		var doc = RhinoDoc.ActiveDoc;
-		if (doc == null) return;
+		if (doc == null) return 0;
 
 		var plotIds = FindObjectsByPreset("urban", "plots", "2d");
-		if (plotIds.Count == 0) return;
+		if (plotIds.Count == 0) return 0;
 
 		var plotData = new List<(Guid id, Curve boundary)>();
 		var generatedBlocks = new List<(Guid plotId, Point3d centroid, BlockBrep block)>();
@@ -355,7 +355,7 @@ public partial class SmartPlotsSystem : ISystem
 			}
 		});
 
-		if (plotData.Count == 0) return;
+		if (plotData.Count == 0) return 0;
 
 		double tolerance = doc.ModelAbsoluteTolerance;
 		double scale = gatherUnitScale;
@@ -469,6 +469,7 @@ public partial class SmartPlotsSystem : ISystem
 		});
 
 		PanelLogger.LogInfo($"SmartPlotsSystem: ComputeMetricsForExistingPlots updated {updatedCount} of {plotData.Count} plots");
+		return updatedCount;
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
@@ -40,6 +41,8 @@ namespace Normero.Features.Urban.Services
             // Get road objects
             var roadIds = Semantic.Services.PresetIndexService.Instance.FindObjectsByPreset("urban", "roads", "2d");
             var roadCurves = new List<Curve>();
+            var roadBuffers = new List<Curve>();
+            var toMetersScale = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
             
             foreach (var roadId in roadIds)
             {
@@ -47,6 +50,11 @@ namespace Normero.Features.Urban.Services
                 if (rhinoObj?.Geometry is Curve curve)
                 {
                     roadCurves.Add(curve);
+                    // Buffered as Smart Plots does: half the road_width each side, 3.5 m without one.
+                    var width = Semantic.Contracts.SemanticContext.Instance.GetPresetData(roadId, "urban", "2d")?.Params.GetValueOrDefault("road_width");
+                    var halfWidth = (double.TryParse(width?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var w) ? w / 2.0 : 3.5) * toMetersScale;
+                    var buffer = CurveBooleanOperations.BufferOpenCenterline(curve, halfWidth, Plane.WorldXY, doc.ModelAbsoluteTolerance);
+                    if (buffer != null) roadBuffers.Add(buffer);
                 }
             }
             
@@ -77,7 +85,7 @@ namespace Normero.Features.Urban.Services
                 new Point3d(sourceBounds.Min.X, sourceBounds.Min.Y, 0)
             });
             
-            var detectedPlots = CurveBooleanOperations.ExtractPlotsFromBuffers(universe, roadCurves, tolerance);
+            var detectedPlots = CurveBooleanOperations.ExtractPlotsFromBuffers(universe, roadBuffers, tolerance);
             
             // Sort by area (largest first) and drop the largest region
             if (detectedPlots.Count > 1)
