@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Azure.Data.Tables;
 using Normero.Commands;
+using Normero.Core.Infrastructure.Services;
 using Normero.Features.Semantic.Visualization;
 using Normero.Tests.Support;
 using Rhino.DocObjects;
@@ -17,23 +20,38 @@ public class StartTests(HostFixture host)
     [Fact]
     public void J1_PlugInLoadsAndUnloads()
     {
-        // A start of its own (the shared host stays loaded): it loads, answers the page, and at the end of
-        // its input closes as Rhino does (Closing, then OnShutdown).
         var data = Directory.CreateTempSubdirectory("normero-j1").FullName;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = data };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"));
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "scene.json"));
-        start.Environment["XDG_DATA_HOME"] = data;
-        using var run = Process.Start(start)!;
-        run.StandardInput.WriteLine("""{"type":"request","command":"getVersion","requestId":"v","payload":{}}""");
-        run.StandardInput.Close();
-        var output = run.StandardOutput.ReadToEndAsync();
-        Assert.True(run.WaitForExit(TimeSpan.FromMinutes(2)), "the start hangs");
-        Assert.Equal(0, run.ExitCode);
-        Assert.Matches("(?s)Normero loaded.*\"requestId\":\"v\".*NormeRo plugin unloaded", output.Result);
-        Assert.DoesNotContain("Error during plugin shutdown", output.Result);
-        var session = Directory.GetFiles(Path.Combine(data, "Normero", "sessions"), "session.json", SearchOption.AllDirectories).Single();
-        Assert.Equal(0, JsonNode.Parse(File.ReadAllText(session))!["exitCode"]!.GetValue<int>());
+        var output = Start(data, [Page("getVersion")]);
+        Assert.Matches("(?s)Normero loaded.*\"requestId\":\"getVersion\".*NormeRo plugin unloaded", output);
+        Assert.DoesNotContain("Error during plugin shutdown", output);
+        Assert.Equal(0, Session(data)["exitCode"]!.GetValue<int>());
+        Directory.Delete(data, true);
+    }
+
+    [Fact]
+    public async Task J6_AShortSessionsAuditRowsAreWrittenWhenItEnds()
+    {
+        var data = Directory.CreateTempSubdirectory("normero-j6").FullName;
+        var token = (await HostFixture.Token())["id_token"]!.ToString();
+        Start(data, [Page("validateToken", new { token }), "-", Page("updateConsent", new { telemetry = true }), "-", Page("getDocStatus")]);
+        var session = Session(data)["sessionId"]!.ToString();
+        var rows = (await HostFixture.Table("CommandAuditLog")).QueryAsync<TableEntity>(TableClient.CreateQueryFilter($"SessionId eq {session}"));
+        var commands = new List<string>();
+        await foreach (var row in rows) commands.Add(row.GetString("Command"));
+        Assert.Equal(["getDocStatus", "updateConsent"], commands.Order());
+        Directory.Delete(data, true);
+    }
+
+    [Fact]
+    public async Task J10_TheStartAnswersFolderDialogsWithItsSetting()
+    {
+        var data = Directory.CreateTempSubdirectory("normero-j10").FullName;
+        var token = (await HostFixture.Token())["id_token"]!.ToString();
+        var output = Start(data, [Page("validateToken", new { token }), "-", Page("choosedownloadfolder"), "-", Page("getdownloadfolder")],
+            ("RHINOHOST_FOLDER", data));
+        var folder = output.Split('\n').Where(l => l.StartsWith('{')).Select(l => JsonNode.Parse(l)!)
+            .Single(m => m["requestId"]?.ToString() == "getdownloadfolder")["payload"]!["path"]?.ToString();
+        Assert.Equal(data, folder);
         Directory.Delete(data, true);
     }
 
@@ -107,6 +125,49 @@ public class StartTests(HostFixture host)
         }
         finally { HostStandIn.Invoke(() => tower.Select(false)); }
     }
+
+    [Fact]
+    public void J48_DocumentOpenAndSaveAreSpansInTheSessionLog()
+    {
+        int Spans(string name)
+        {
+            Core.Observability.Runtime.FlushAsync(TimeSpan.FromSeconds(1)).Wait();
+            using var file = new FileStream(SessionManager.GetLogPath("main.jsonl"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(file).ReadToEnd().Split('\n').Count(l => l.Contains("\"kind\":\"span\"") && l.Contains($"\"name\":\"{name}\""));
+        }
+        var (open, save) = (Spans("document.open"), Spans("document.save"));
+        HostStandIn.OpenDocument(host.Doc.Path, _ => { });
+        HostStandIn.SaveDocument(host.Doc, host.Doc.Path);
+        Assert.Equal((open + 1, save + 1), (Spans("document.open"), Spans("document.save")));
+    }
+
+    /// <summary>A page request as the example host reads it from its input; its requestId is the command.</summary>
+    private static string Page(string command, object? payload = null) =>
+        JsonSerializer.Serialize(new { type = "request", command, requestId = command, payload = payload ?? new { } });
+
+    /// <summary>
+    /// A start of its own with its data in <paramref name="data"/> (the shared host stays loaded): it plays the lines
+    /// (a script line, "-" runs no command, waits for the answers before it) and at the end of its input closes as
+    /// Rhino does (Closing, then OnShutdown). Returns what it wrote.
+    /// </summary>
+    private static string Start(string data, string[] lines, params (string Key, string Value)[] environment)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = data };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "scene.json"));
+        start.Environment["XDG_DATA_HOME"] = data;
+        foreach (var (key, value) in environment) start.Environment[key] = value;
+        using var run = Process.Start(start)!;
+        foreach (var line in lines) run.StandardInput.WriteLine(line);
+        run.StandardInput.Close();
+        var output = run.StandardOutput.ReadToEndAsync();
+        Assert.True(run.WaitForExit(TimeSpan.FromMinutes(2)), "the start hangs");
+        Assert.Equal(0, run.ExitCode);
+        return output.Result;
+    }
+
+    private static JsonNode Session(string data) => JsonNode.Parse(File.ReadAllText(
+        Directory.GetFiles(Path.Combine(data, "Normero", "sessions"), "session.json", SearchOption.AllDirectories).Single()))!;
 
     private RhinoObject Select(string name)
     {

@@ -114,6 +114,7 @@ public class ObservabilityTests : IDisposable
     public void Tracer_EmitsSpanOnStop_SamplerKeepsMacroOpsOnly()
     {
         using var h = ObservabilityTestHarness.Create();
+        TraceSampler.Uninstall(); // the plug-in's load installs it, and a second Install keeps the first rate
         TraceSampler.Install(sampleRateOverride: 0.0);
         try
         {

@@ -155,6 +155,8 @@ public class NormeRoPlugIn : PlugIn
 
             // Background metrics collector.
             Normero.Core.Observability.MetricListener.Install();
+            // Span sampler: without a listener on Tracer.Source no span is started.
+            Normero.Core.Observability.TraceSampler.Install();
 
             Normero.Core.Observability.MlEventValidator.Install();
 
@@ -287,6 +289,8 @@ public class NormeRoPlugIn : PlugIn
 
             // Blocking flush.
             TelemetryService.Instance.FlushSync();
+            // Queued audit entries, which the 30 s timer would otherwise never write in a short session.
+            Task.Run(AuditService.Instance.FlushAllAsync).Wait(TimeSpan.FromSeconds(3));
             
             // Dispose the icon
             _panelIcon?.Dispose();

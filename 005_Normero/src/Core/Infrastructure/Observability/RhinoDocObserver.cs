@@ -104,6 +104,7 @@ namespace Normero.Core.Infrastructure.Observability
                     // stopped, so the recorded value depends on Dispose or Stop having run first.
                     var durMs = span.Duration.TotalMilliseconds;
                     span.SetStatus(System.Diagnostics.ActivityStatusCode.Ok);
+                    Runtime.EmitSpanOnStop(span);
                     span.Dispose();
                     Instruments.DocumentOpenDurationMs.Record(durMs);
                     Instruments.DocumentOpen.Add(1);
@@ -134,6 +135,7 @@ namespace Normero.Core.Infrastructure.Observability
                 {
                     var durMs = span.Duration.TotalMilliseconds;
                     span.SetStatus(System.Diagnostics.ActivityStatusCode.Ok);
+                    Runtime.EmitSpanOnStop(span);
                     span.Dispose();
                     Instruments.DocumentSaveDurationMs.Record(durMs);
                     Instruments.DocumentSave.Add(1);
