@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using Normero.Core.Domain.Climate;
 using Normero.Features.Acoustics.Visualization;
+using Normero.Features.Climate.Services;
 using Normero.Features.Climate.Storage;
 using Normero.Features.Wind.Interop;
 using Normero.Tests.Support;
@@ -193,6 +195,8 @@ public class FlowJobsTests(HostFixture host)
         Assert.True((await host.Request("setwindconfig", new { preset = "fast" }))!["success"]!.GetValue<bool>());
         var domain = await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings });
         Assert.Equal(36, domain!["triangleCount"]!.GetValue<int>());
+        int[] Cells(JsonNode? d) => new[] { "nx", "ny", "nz" }.Select(k => d![k]!.GetValue<int>()).ToArray();
+        Assert.Equal(Cells(domain), Cells(await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings })));   // a repeated setup keeps the grid
         Assert.True((await host.Request("togglewinddomainboundary", new { show = true }))!["success"]!.GetValue<bool>());
         var run = await host.Request("runwindsimulation", new { });
         Assert.True(run!["success"]!.GetValue<bool>() && run["meanPedestrianVelocity"]!.GetValue<float>() > 1, run.ToJsonString());
@@ -201,7 +205,11 @@ public class FlowJobsTests(HostFixture host)
         float Speed(int i) => MathF.Sqrt(MathF.Pow(slice["vx"]![i]!.GetValue<float>(), 2) + MathF.Pow(slice["vy"]![i]!.GetValue<float>(), 2));
         Assert.Equal(0f, Speed(Cell(42.5, 40, nx)));   // inside Tower A
         Assert.True(Speed(Cell(10, 75, nx)) > 1);       // open street
-        Assert.True((await host.Request("stopwindsimulation"))!["success"]!.GetValue<bool>());
+        // A run with a warmup too long to end by itself, stopped midway.
+        await host.Request("setwindconfig", new { configJson = "{\"warmupSteps\":1000000000}" });
+        var stopped = host.Request("runwindsimulation", new { });
+        await Until(async () => (await host.Request("stopwindsimulation"))!["success"]!.GetValue<bool>() && stopped.IsCompleted, "the stopped run");
+        Assert.True((await stopped)!["cancelled"]!.GetValue<bool>());
         Assert.True((await host.Request("resetwindsimulation"))!["success"]!.GetValue<bool>());
         Assert.Equal("No simulation domain active", (await host.Request("getwindresults", new { zIndex = 1 }))!["error"]!.ToString());
     }
@@ -243,12 +251,12 @@ public class FlowJobsTests(HostFixture host)
         await host.Request("resetwindsimulation");
     }
 
-    private object UrbanRun(int sensors = 2) => new
+    private object UrbanRun(int sensors = 2, string time = "2026-06-21T11:00:00Z") => new
     {
         buildingObjectIds = Buildings, groundObjectIds = new[] { Id("Ground").ToString() },
         // North of Tower A (in its noon shadow), south of it in the sun, and in the open.
         sensorPointsX = new[] { 42.0, 42.0, 170.0 }[..sensors], sensorPointsY = new[] { 55.0, 20.0, 100.0 }[..sensors], sensorPointsZ = new[] { 1.5, 1.5, 1.5 }[..sensors],
-        analysisTimeIso = "2026-06-21T11:00:00Z", timeScope = "day",
+        analysisTimeIso = time, timeScope = "day",
     };
 
     [Fact]
@@ -294,6 +302,16 @@ public class FlowJobsTests(HostFixture host)
         {
             Assert.False((await host.Request("disableliveurbantemperature"))!["isLiveMode"]!.GetValue<bool>());
             Move(Id("Tower A"), new Vector3d(-300, 0, 0));
+        }
+
+        // After downloadepw the run takes the file's air temperature, humidity and wind at the same month, day and hour.
+        var epw = new EPWReader().LoadFile((await host.Request("downloadepw", new { autoSelect = false, latitude = 51.5074, longitude = -0.1278 }))!["filePath"]!.ToString());
+        foreach (var month in new[] { 7, 1 })
+        {
+            var w = epw.HourlyData.First(h => h.Timestamp.Month == month && h.Timestamp.Day == 15 && h.Timestamp.Hour == 13);
+            var r = await host.Request("runurbantemperature", UrbanRun(1, $"2026-{month:00}-15T13:00:00Z"));
+            var utci = new ThermalComfortService().ComputeUTCI(w.DryBulbTemp_C, r!["sensorTmrt_C"]![0]!.GetValue<double>(), w.WindSpeed, w.RelativeHumidity).UTCI;
+            Assert.Equal(utci, r["sensorUTCI_C"]![0]!.GetValue<double>(), 3);
         }
     }
 

@@ -73,14 +73,12 @@ namespace Normero.Core.Domain.Climate
 
         public WeatherRecord GetConditions(DateTime timestamp)
         {
-            // Records carry the EPW file's year, so a timestamp from another year matches the
-            // nearest hour in time, often the first or last record, not the same calendar hour.
+            // Records carry the EPW file's year, so the record of the same month, day and hour
+            // is taken, whatever the timestamp's year.
             if (Source == WeatherDataSource.EPW && _currentWeatherData != null)
             {
-                // Find nearest hourly record
                 var record = _currentWeatherData.HourlyData
-                    .OrderBy(r => Math.Abs((r.Timestamp - timestamp).TotalSeconds))
-                    .FirstOrDefault();
+                    .FirstOrDefault(r => r.Timestamp.Month == timestamp.Month && r.Timestamp.Day == timestamp.Day && r.Timestamp.Hour == timestamp.Hour);
 
                 if (record != null)
                 {

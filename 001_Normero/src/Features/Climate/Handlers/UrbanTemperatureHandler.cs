@@ -98,6 +98,8 @@ namespace Normero.Features.Climate.Handlers
                     timeState = parsedTime;
                 }
 
+                if (EPWDownloaderService.Instance.GetMostRecentEpwPath() is { } epwPath)
+                    MeteorologyService.Instance.LoadEPW(epwPath);
                 var config = request.Config ?? new UrbanTemperatureConfig();
                 string timeScope = request.TimeScope?.ToLowerInvariant() ?? "single";
                 PanelLogger.LogToUrbanTemperatureLog(

@@ -733,6 +733,7 @@ namespace Normero.Features.Wind.Handlers {
 
                 return new RunWindSimulationResponse {
                     Success = true,
+                    Cancelled = metrics.Cancelled,
                     FinalTimestep = finalStep,
                     LastGLUPs = finalGLUPs,
                     LastStepTimeMs = finalStepMs,
@@ -855,18 +856,16 @@ namespace Normero.Features.Wind.Handlers {
                     double domainZZ = maxZ + Math.Min(maxZ * 7.0, 80.0 * _config.PhysDx);
                     double globalVol = domainXY * domainYY * domainZZ;
                     if (globalVol > 0.0) {
-                        // The analytic dx starts at three times the configured dx. Because the
-                        // result is always greater than PhysDx, the pre-scale branch below always
-                        // coarsens _config.PhysDx.
+                        // The analytic dx starts at the configured dx and is raised only by the
+                        // VRAM limit, at most to three times the configured dx.
                         float dtMax = _config.PhysDx * 3.0f;
-                        float cappedAnalyticDx = dtMax;
-                        if (cappedAnalyticDx <= _config.PhysDx) cappedAnalyticDx = _config.PhysDx;
+                        float cappedAnalyticDx = _config.PhysDx;
                         long estCells = (long)(globalVol / (cappedAnalyticDx * cappedAnalyticDx * cappedAnalyticDx));
                         // Above 8M estimated cells, dx is solved from the cube root of volume / 8M
                         // with a 5 % margin. Example: 64e6 m³ gives (8)^(1/3)·1.05 = 2.1 m.
                         if (estCells > 8_000_000L) {
                             // Solve (dx_new)^3 = globalVol / targetVRam.
-                            cappedAnalyticDx = (float)Math.Pow(globalVol / targetVRAM, 1.0 / 3.0) * 1.05f;
+                            cappedAnalyticDx = Math.Min((float)Math.Pow(globalVol / targetVRAM, 1.0 / 3.0) * 1.05f, dtMax);
                             PanelLogger.LogToWindSimulationLog(
                                 $"Analytic physDx VRAM-limited: {_config.PhysDx:F2}→{cappedAnalyticDx:F2}m " +
                                 $"(domain {domainXY:F0}×{domainYY:F0}×{domainZZ:F0}m estCells={estCells} limit={8_000_000L})",
@@ -879,7 +878,7 @@ namespace Normero.Features.Wind.Handlers {
                                 "SetupGeometry", "prescale");
                             analyticPhysDx = cappedAnalyticDx;
                             // _config.PhysDx is overwritten, so repeated setups start from the
-                            // already coarsened value.
+                            // VRAM-limited value.
                             _config.PhysDx = analyticPhysDx;
                         }
                     }
