@@ -1,7 +1,7 @@
 // Reads the example host's scene file into the active document, as Rhino opens a model:
 // { "objects": [ { "name", "layer", "userStrings": {..}, and one of
 //   "polyline": [[x,y,z],..] (+ "closed": true), "mesh": { "vertices": [[x,y,z],..], "faces": [[a,b,c(,d)],..] },
-//   "extrusion": { "footprint": [[x,y],..], "height": h } } ] }
+//   "extrusion": { "footprint": [[x,y],..], "height": h } (+ "brep": true: added as its closed polysurface) } ] }
 using System.Text.Json;
 using Rhino;
 using Rhino.DocObjects;
@@ -63,6 +63,7 @@ public static class SceneFile
         var e = o.GetProperty("extrusion");
         var footprint = Points(e.GetProperty("footprint"));
         footprint.Add(footprint[0]);
-        return Extrusion.Create(new PolylineCurve(footprint), e.GetProperty("height").GetDouble(), true);
+        var extrusion = Extrusion.Create(new PolylineCurve(footprint), e.GetProperty("height").GetDouble(), true);
+        return o.TryGetProperty("brep", out var b) && b.GetBoolean() ? extrusion.ToBrep() : extrusion;
     }
 }

@@ -128,17 +128,18 @@ public class PlotsJobsTests(HostFixture host)
     public async Task J33_PlotMetricsAndPlotsFromGeo()
     {
         await using var scene = await SmartPlots();
-        // A solid 20 x 20 x 12 m building with 3 m floors inside Plot 1: 4 floors, 1600 m².
+        // A solid 20 x 20 x 12 m building with 3 m floors inside Plot 1: 4 floors, 1600 m²; with the scene's
+        // Pavilion D (10 x 10 m, 3 floors) 1900 m² on 500 m².
         var building = Add("Brep building", Box(120, 90, 20, 20, 12), ("mirono:floor_height", "3"));
         Assert.True(Ok(await R("bakeplots")));
         Assert.True(Ok(await R("computeplotmetrics")));
         var metrics = (await R("getplotmetrics"))!["plots"]!.AsArray().Select(p => p!["metrics"]!).ToList();
         Assert.Equal(3, metrics.Count);
         var plot1 = metrics.Single(m => D(m["site_area"]) == 4400);
-        Assert.Equal(1600, D(plot1["gfa"]), 3);
-        Assert.Equal(1600 / 4400.0, D(plot1["far"]), 3);
-        Assert.Equal(400 / 4400.0, D(plot1["gsi"]), 3);
-        Assert.Equal((1 - 400 / 4400.0) / (1600 / 4400.0), D(plot1["osr"]), 2);
+        Assert.Equal(1900, D(plot1["gfa"]), 3);
+        Assert.Equal(1900 / 4400.0, D(plot1["far"]), 3);
+        Assert.Equal(500 / 4400.0, D(plot1["gsi"]), 3);
+        Assert.Equal((1 - 500 / 4400.0) / (1900 / 4400.0), D(plot1["osr"]), 2);
         Assert.All(metrics.Where(m => m != plot1), m => Assert.Equal(0, D(m["gfa"])));
 
         Assert.Equal("No plots created. Select 3D geometry in the Rhino viewport first.", (string?)(await R("createplotsfromgeo"))!["error"]);

@@ -6,7 +6,7 @@ using Xunit;
 namespace Normero.Tests.Jobs;
 
 /// <summary>
-/// J8-J16 through the page's requests on the shipped scene. Each test puts the objects' user
+/// J8-J17 through the page's requests on the shipped scene. Each test puts the objects' user
 /// strings, the selection and the settings it changes back as it found them.
 /// </summary>
 [Collection("Host")]
@@ -313,6 +313,8 @@ public class SemanticJobsTests(HostFixture host)
         string Cluster(string name) => host.Doc.Objects.FindId(Guid.Parse(Id(name))).Attributes.GetUserString("mirono:clusterId");
         Assert.All(new[] { "Site", "Ground", "Main Road", "Side Road" }, n => Assert.Equal("0", Cluster(n)));
         Assert.All(new[] { "Tower A", "Block B", "Block C", "Plot 1", "Plot 2" }, n => Assert.Equal("-1", Cluster(n)));
+        Assert.Equal(host.Doc.Objects.Select(o => (o.Id.ToString(), o.Attributes.GetUserString("mirono:clusterId"))).Order(),
+            run["clusterAssignments"]!.AsObject().Select(a => (a.Key, a.Value!["clusterId"]!.ToString())).Order());
 
         Assert.Equal("dbscan", (await R("getclusteringconfig"))!["config"]!["algorithm"]!.ToString());
         Assert.True(Ok(await R("setclusteringconfig", new { config = new { algorithm = "ruleBasedEngine", ruleBasedSearchRadius = 20.0 } })));
@@ -320,6 +322,30 @@ public class SemanticJobsTests(HostFixture host)
         Assert.Equal("ruleBasedEngine", config["algorithm"]!.ToString());
         Assert.Equal(20, D(config["ruleBasedSearchRadius"]));
         Assert.False(Ok(await R("setclusteringconfig", new { config = (object?)null })));
+        // A run that finds nothing to cluster runs no scene analysis either.
+        Assert.False((await R("runclustering", new { objectIds = new[] { Guid.NewGuid() } }))!["optiXAnalysisRan"]!.GetValue<bool>());
         await R("setclusteringconfig", new { config = new { } });
+    });
+
+    [Fact]
+    public async Task J17_ClusterGraphFollowsClustering() => await KeepingUserStrings(async () =>
+    {
+        await host.SignIn();
+        async Task<JsonNode> Graph(string operation) => (await R("clustergraph", new { operation }))!;
+        async Task<bool> Stale() => (await Graph("checkstaleness"))["isStale"]!.GetValue<bool>();
+        Task Untype(string name) => R("semantickeys", new { operation = "deletekeys", objectIds = new[] { Id(name) }, keysToRemove = new[] { "mirono:type" } });
+        // Pavilion D and the untyped road are clustered with the rest, but are not typed.
+        await Untype("Main Road");
+        Assert.True(Ok(await R("runclustering", new { config = new { algorithm = "dbscan", dbscanEpsilon = 12.0, dbscanMinPoints = 2 } })));
+        Assert.False(await Stale());
+        var stats = (await Graph("getclusterstats"))["clusterStats"]!;
+        Assert.True(stats["noiseCount"]!.GetValue<int>() > 0);
+        Assert.Equal(host.Doc.Objects.Count(), stats["totalObjects"]!.GetValue<int>());
+
+        // Untyping another object makes the graph stale until it is computed again.
+        await Untype("Side Road");
+        Assert.True(await Stale());
+        Assert.True(Ok(await Graph("ensurecomputed")));
+        Assert.False(await Stale());
     });
 }

@@ -440,7 +440,7 @@ namespace Normero.Core.Panels
             try { _clusteringHandler = new ClusteringHandler(bridge, state); }
             catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusteringHandler: {ex.Message}", (string?)null); }
 
-            try { _clusterGraphHandler = new ClusterGraphHandler(); }
+            try { _clusterGraphHandler = ClusterGraphHandler.Instance; }
             catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusterGraphHandler: {ex.Message}", (string?)null); }
 
             try { _clusterAreaHandler = new ClusterAreaHandler(); }

@@ -105,8 +105,7 @@ namespace Normero.Features.Semantic.Handlers
                 // neither count.
                 if (string.IsNullOrEmpty(clusterIdStr) || !int.TryParse(clusterIdStr, out var clusterId)) continue;
                 
-                // Counts objects with a parsable id, noise included. The noise count is subtracted
-                // again further down.
+                // Counts objects with a parsable id, noise included.
                 totalClustered++;
                 
                 // A negative id marks noise. Such objects are counted but get no cluster entry,
@@ -172,7 +171,7 @@ namespace Normero.Features.Semantic.Handlers
                 ClusterCount = clusterCounts.Count,
                 ClusterStats = new Dictionary<string, object>
                 {
-                    { "totalObjects", totalClustered + noiseCount },
+                    { "totalObjects", totalClustered },
                     { "clusterCount", clusterCounts.Count },
                     { "noiseCount", noiseCount },
                     { "clusters", clusterStats }
@@ -455,9 +454,8 @@ namespace Normero.Features.Semantic.Handlers
                 // Step 5: Invalidate GraphQueries caches so adjacency uses the new graph
                 GraphQueries.InvalidateIndexes();
                 
-                // Records the indexed count, which may be a subset or may include untyped objects.
-                // Staleness later compares it with the typed count.
-                _lastComputedObjectCount = objects.Count;
+                // Records the typed count that staleness later compares with.
+                _lastComputedObjectCount = HandleCheckStaleness(doc).ObjectsWithType;
                 _lastComputedTime = DateTime.UtcNow;
                 
                 sw.Stop();
@@ -478,6 +476,8 @@ namespace Normero.Features.Semantic.Handlers
                     GraphNodeCount = graph.NodeCount,
                     GraphEdgeCount = graph.EdgeCount,
                     ClusterAssignments = assignmentsDict,
+                    // Placeholder features are never written to the records, so none there means OptiX did not run.
+                    NeedsOptiX = objects.Values.All(o => o.OptiXFeatures == null),
                     Message = $"Computed {graph.NodeCount} nodes, {graph.EdgeCount} edges, {clusterCount} clusters in {sw.ElapsedMilliseconds}ms"
                 };
             }

@@ -79,17 +79,17 @@ namespace Normero.Features.Semantic.Handlers
                 // this method.
                 var durationMs = (DateTime.Now - methodStartTime).TotalMilliseconds;
 
-                // ClusterAssignments is never filled here, so callers always get an empty map;
                 // ObjectCount is the graph node count.
                 return new RunClusteringResponse
                 {
                     Success = computeResult.Success,
                     Error = computeResult.Error,
                     Message = computeResult.Message,
+                    ClusterAssignments = computeResult.ClusterAssignments?.ToDictionary(a => a.Key, a => new ClusterInfo { ClusterId = a.Value }) ?? new(),
                     ObjectCount = computeResult.GraphNodeCount,
                     ClusterCount = computeResult.ClusterCount,
                     DurationMs = durationMs,
-                    OptiXAnalysisRan = true
+                    OptiXAnalysisRan = computeResult.Success && !computeResult.NeedsOptiX
                 };
             }
             catch (Exception ex)
