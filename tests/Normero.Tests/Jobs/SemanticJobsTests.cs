@@ -288,6 +288,8 @@ public class SemanticJobsTests(HostFixture host)
         var cluster = (await R("computecluster", new { objectIds = new[] { Id("Site") } }))!["clusters"]![0]!;
         Assert.Equal(9600, D(cluster["totalLandArea"]));
         Assert.Equal(2, cluster["totalPlots"]!.GetValue<int>());
+        // Pavilion D (a closed polysurface, three 10x10 floors) in Plot 1 counts once.
+        Assert.Equal(300, D(cluster["totalGfa"]));
         var stored = (await R("getclusterdata"))!["clusters"]!.AsArray().Single()!;
         Assert.Equal(Id("Site"), stored["objectId"]!.ToString());
         Assert.Equal(9600, D(stored["totalLandArea"]));

@@ -293,6 +293,8 @@ namespace Normero.Features.Semantic.Handlers
             }
 
             var includedIds = new HashSet<Guid>();
+            // Baked plots whose preset or "plot:" strings gave them GFA (SOURCE 2).
+            var plotsWithGfa = new HashSet<Guid>();
 
             // ---- SOURCE 1: Conduit-tracked plots ----
             int conduitCount = 0;
@@ -475,6 +477,7 @@ namespace Normero.Features.Semantic.Handlers
                 if (isPlot)
                 {
                     bakedCount++;
+                    if (a.Gfa > 0) plotsWithGfa.Add(rhObj.Id);
                     Accumulate(a);
                 }
             }
@@ -520,14 +523,14 @@ namespace Normero.Features.Semantic.Handlers
                     if (cr != PointContainment.Inside && cr != PointContainment.Coincident) continue;
 
                     var uStrings = obj2.Attributes.GetUserStrings();
-                    bool hasGfa = uStrings != null && uStrings.AllKeys.Any(k => k == "plot:gfa");
+                    bool hasGfa = plotsWithGfa.Contains(obj2.Id) || uStrings != null && uStrings.AllKeys.Any(k => k == "plot:gfa");
                     if (!hasGfa)
                     {
                         var plot = conduitPlots.FirstOrDefault(p => p.PlotId == obj2.Id);
                         hasGfa = plot?.ComputeMetrics != null && plot.ComputeMetrics.Gfa > 0;
                     }
                     // A building is skipped only when an included plot around it already carries
-                    // GFA, either as a "plot:gfa" key or as positive metric GFA. Otherwise its
+                    // GFA, either from its preset, as a "plot:gfa" key or as positive metric GFA. Otherwise its
                     // floor area would be counted twice.
                     if (hasGfa) { alreadyCounted = true; break; }
                 }
