@@ -210,6 +210,8 @@ public class FlowJobsTests(HostFixture host)
         var stopped = host.Request("runwindsimulation", new { });
         await Until(async () => (await host.Request("stopwindsimulation"))!["success"]!.GetValue<bool>() && stopped.IsCompleted, "the stopped run");
         Assert.True((await stopped)!["cancelled"]!.GetValue<bool>());
+        await host.Request("setwindconfig", new { configJson = "{\"physDx\":0.5}" });   // the VRAM limit coarsens dx here
+        Assert.Equal(Cells(await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings })), Cells(await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings })));
         Assert.True((await host.Request("resetwindsimulation"))!["success"]!.GetValue<bool>());
         Assert.Equal("No simulation domain active", (await host.Request("getwindresults", new { zIndex = 1 }))!["error"]!.ToString());
     }

@@ -53,6 +53,9 @@ namespace Normero.Features.Wind.Handlers {
         private const int ProbeHistoryCapacity = 4096;
 
         private WindSimulationConfig _config = new WindSimulationConfig();
+        // The config whose dx the geometry setups start from, and that dx as it was given.
+        private WindSimulationConfig? _physDxConfig;
+        private float _configuredPhysDx;
 
         private List<string>? _liveBuildingGroupNames = new List<string>();
         private List<string>? _liveResultGroupNames   = new List<string>();
@@ -840,6 +843,10 @@ namespace Normero.Features.Wind.Handlers {
                     $"({extraction.SkippedCount} skipped) extractTime={sw.ElapsedMilliseconds}ms",
                     "SetupGeometry", "extracted");
 
+                // Each setup starts from the dx the configuration was given (preset, setwindconfig or
+                // live wind preset), not from the dx an earlier setup chose for its run.
+                if (!ReferenceEquals(_physDxConfig, _config)) { _physDxConfig = _config; _configuredPhysDx = _config.PhysDx; }
+                _config.PhysDx = _configuredPhysDx;
                 // Pre-scale physDx analytically before AutoDomainFromMesh to avoid a second geometry pass.
                 // When the analytic VRAM cap is binding, inflate dx
                 // so the safety rescale below doesn't need a double-extraction pass.
@@ -877,8 +884,8 @@ namespace Normero.Features.Wind.Handlers {
                                 $"(domain {domainXY:F0}×{domainYY:F0}×{domainZZ:F0}m cap={dtMax:F2}m)",
                                 "SetupGeometry", "prescale");
                             analyticPhysDx = cappedAnalyticDx;
-                            // _config.PhysDx is overwritten, so repeated setups start from the
-                            // VRAM-limited value.
+                            // _config.PhysDx carries the chosen dx for this run; the next setup
+                            // starts again from the configured dx.
                             _config.PhysDx = analyticPhysDx;
                         }
                     }
