@@ -60,6 +60,16 @@ public sealed class NormeroHost
 
     public bool RunScript(string script) => HostStandIn.RunScript(script);
 
+    /// <summary>Opens a scene file as Rhino opens a model: the current document closes first.</summary>
+    public void Open(string scenePath)
+    {
+        HostStandIn.CloseDocument(RhinoDoc.ActiveDoc);
+        SceneFile.Load(scenePath);
+    }
+
+    /// <summary>Saves the active document to the path as Rhino does (BeginSaveDocument, EndSaveDocument).</summary>
+    public void Save(string path) => HostStandIn.SaveDocument(RhinoDoc.ActiveDoc, path);
+
     /// <summary>Closes the host as Rhino exits: Closing, then the plug-in unloads (OnShutdown).</summary>
     public void Stop() => HostStandIn.Exit(PlugIn);
 

@@ -1,6 +1,7 @@
 // The example host: loads the plug-in as Rhino does, opens its panel, then plays the page.
 // Each stdin line that starts with '{' is posted as the page's web message; any other line runs as a
-// Rhino command script. What the bridge posts back and what RhinoApp.WriteLine writes go to stdout.
+// Rhino command script, but "_-Open <scene file>" and "_-Save <path>" open and save the document as Rhino does.
+// What the bridge posts back and what RhinoApp.WriteLine writes go to stdout.
 // A folder dialog is answered with the folder in RHINOHOST_FOLDER; unset or empty, it is cancelled.
 using RhinoHost;
 using Rhino.PlugIns;
@@ -20,7 +21,9 @@ while ((line = Console.ReadLine()) != null)
     else
     {
         Task.WaitAll(responses.ToArray(), TimeSpan.FromMinutes(5));
-        host.RunScript(line);
+        if (line.StartsWith("_-Open ")) host.Open(line[7..].Trim().Trim('"'));
+        else if (line.StartsWith("_-Save ")) host.Save(line[7..].Trim().Trim('"'));
+        else host.RunScript(line);
     }
 }
 Task.WaitAll(responses.ToArray(), TimeSpan.FromMinutes(5));

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Azure.Data.Tables;
 using Normero.Commands;
-using Normero.Core.Infrastructure.Services;
 using Normero.Features.Semantic.Visualization;
 using Normero.Tests.Support;
 using Rhino.DocObjects;
@@ -129,16 +128,14 @@ public class StartTests(HostFixture host)
     [Fact]
     public void J48_DocumentOpenAndSaveAreSpansInTheSessionLog()
     {
-        int Spans(string name)
-        {
-            Core.Observability.Runtime.FlushAsync(TimeSpan.FromSeconds(1)).Wait();
-            using var file = new FileStream(SessionManager.GetLogPath("main.jsonl"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(file).ReadToEnd().Split('\n').Count(l => l.Contains("\"kind\":\"span\"") && l.Contains($"\"name\":\"{name}\""));
-        }
-        var (open, save) = (Spans("document.open"), Spans("document.save"));
-        HostStandIn.OpenDocument(host.Doc.Path, _ => { });
-        HostStandIn.SaveDocument(host.Doc, host.Doc.Path);
-        Assert.Equal((open + 1, save + 1), (Spans("document.open"), Spans("document.save")));
+        var data = Directory.CreateTempSubdirectory("normero-j48").FullName;
+        Start(data, ["_-Open " + Path.Combine(AppContext.BaseDirectory, "scene.json"), "_-Save " + Path.Combine(data, "saved.3dm")]);
+        var durations = File.ReadLines(Directory.GetFiles(data, "main.jsonl", SearchOption.AllDirectories).Single())
+            .Where(l => l.Contains("\"kind\":\"span\"") && l.Contains("\"name\":\"document.")).Select(l => JsonNode.Parse(l)!)
+            .ToDictionary(s => s["name"]!.ToString(), s => s["end_ns"]!.GetValue<long>() - s["start_ns"]!.GetValue<long>());
+        Assert.Equal(["document.open", "document.save"], durations.Keys.Order());
+        Assert.All(durations.Values, d => Assert.True(d > 0));
+        Directory.Delete(data, true);
     }
 
     /// <summary>A page request as the example host reads it from its input; its requestId is the command.</summary>

@@ -100,8 +100,8 @@ namespace Normero.Core.Infrastructure.Observability
                 // file finds nothing and does not count twice.
                 if (_openSpans.TryRemove(e.FileName ?? "?", out var span) && span != null)
                 {
-                    // Duration is read before Dispose; it stays zero until the activity is
-                    // stopped, so the recorded value depends on Dispose or Stop having run first.
+                    // Stopped first: the duration stays zero until the activity is stopped.
+                    span.Stop();
                     var durMs = span.Duration.TotalMilliseconds;
                     span.SetStatus(System.Diagnostics.ActivityStatusCode.Ok);
                     Runtime.EmitSpanOnStop(span);
@@ -133,6 +133,7 @@ namespace Normero.Core.Infrastructure.Observability
             {
                 if (_saveSpans.TryRemove(e.FileName ?? "?", out var span) && span != null)
                 {
+                    span.Stop();
                     var durMs = span.Duration.TotalMilliseconds;
                     span.SetStatus(System.Diagnostics.ActivityStatusCode.Ok);
                     Runtime.EmitSpanOnStop(span);
