@@ -44,10 +44,12 @@ public class PlotsJobsTests(HostFixture host)
         return host.Doc.Objects.Add(geometry, attributes);
     });
 
-    private static Brep Box(double x, double y, double dx, double dy, double h) => Extrusion.Create(new PolylineCurve(new[]
+    private static PolylineCurve Rect(double x, double y, double dx, double dy) => new(new[]
     {
         new Point3d(x, y, 0), new Point3d(x + dx, y, 0), new Point3d(x + dx, y + dy, 0), new Point3d(x, y + dy, 0), new Point3d(x, y, 0),
-    }), h, true).ToBrep();
+    });
+
+    private static Brep Box(double x, double y, double dx, double dy, double h) => Extrusion.Create(Rect(x, y, dx, dy), h, true).ToBrep();
 
     /// <summary>The ids of the plots (urban 2d "plots" preset) in the document.</summary>
     private List<Guid> Plots() => HostStandIn.Invoke(() => SemanticContext.Instance.FindObjectsByPreset("urban", "plots", "2d").ToList());
@@ -152,6 +154,15 @@ public class PlotsJobsTests(HostFixture host)
         var clustered = await R("autoclusterbuildings", new { clusterRadius = 15, plotMargin = 1 });
         Assert.Equal(1, clustered!["clustersCreated"]!.GetValue<int>());
         Assert.True(clustered["plotsCreated"]!.GetValue<int>() >= 1, clustered.ToJsonString());
+
+        // A typed solid inside a drawn cluster curve gets its plot. An area over it and Plot 1 mixes coverage
+        // from computeplotmetrics with auto-clustering's.
+        var kiosk = Add("Kiosk 3", Box(220, 20, 10, 10, 4));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { kiosk.ToString() }, category = "urban", subCategory = "3d", presetId = "buildings" })));
+        var fromCurve = await R("autoclusterbuildings", new { clusterCurveId = Add("Cluster", Rect(210, 10, 30, 30)).ToString() });
+        Assert.True(fromCurve!["plotsCreated"]!.GetValue<int>() > 0, fromCurve.ToJsonString());
+        var area = (await R("computecluster", new { objectIds = new[] { Add("Area", Rect(100, 0, 140, 140)).ToString() } }))!["clusters"]![0]!;
+        Assert.InRange(D(area["avgCoverage"]), 0, 1);
     }
 
     [Fact]

@@ -290,6 +290,8 @@ public class SemanticJobsTests(HostFixture host)
         Assert.Equal(2, cluster["totalPlots"]!.GetValue<int>());
         // Pavilion D (a closed polysurface, three 10x10 floors) in Plot 1 counts once.
         Assert.Equal(300, D(cluster["totalGfa"]));
+        // Its footprint covers 100 of Plot 1's 4400 m², given as a fraction.
+        Assert.Equal(100 / 4400.0, D(cluster["avgCoverage"]), 0.001);
         var stored = (await R("getclusterdata"))!["clusters"]!.AsArray().Single()!;
         Assert.Equal(Id("Site"), stored["objectId"]!.ToString());
         Assert.Equal(9600, D(stored["totalLandArea"]));

@@ -328,7 +328,7 @@ namespace Normero.Features.Semantic.Handlers
                 {
                     a.Gfa = metrics.Gfa;
                     a.Far = metrics.Far;
-                    a.Coverage = metrics.Coverage;
+                    a.Coverage = metrics.Gsi;
                     a.Levels = metrics.AvgFloors;
                     a.Units = metrics.CapacityUnits;
                     a.Quality = metrics.UrbanQualityScore;
@@ -406,7 +406,7 @@ namespace Normero.Features.Semantic.Handlers
                             case "far": case "far_target":
                                 if (double.TryParse(pv.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double pf)) a.Far = pf;
                                 break;
-                            case "plot_coverage": case "coverage":
+                            case "plot_coverage": case "gsi":
                                 if (double.TryParse(pv.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double pc)) a.Coverage = pc;
                                 break;
                             case "levels":
@@ -440,7 +440,7 @@ namespace Normero.Features.Semantic.Handlers
                             case "plot:far":
                                 if (double.TryParse(uv, NumberStyles.Any, CultureInfo.InvariantCulture, out double uf)) a.Far = uf; break;
                             case "plot:coverage":
-                                if (double.TryParse(uv, NumberStyles.Any, CultureInfo.InvariantCulture, out double ucv)) a.Coverage = ucv; break;
+                                if (double.TryParse(userStrings["plot:gsi"] ?? uv, NumberStyles.Any, CultureInfo.InvariantCulture, out double ucv)) a.Coverage = ucv; break;
                             case "plot:avg_floors":
                                 if (double.TryParse(uv, NumberStyles.Any, CultureInfo.InvariantCulture, out double ul)) a.Levels = ul; break;
                             case "plot:capacity_units":

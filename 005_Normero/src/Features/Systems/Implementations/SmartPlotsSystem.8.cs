@@ -86,8 +86,8 @@ public partial class SmartPlotsSystem : ISystem
                 // Skip buildings already assigned to a plot
                 if (existingPlotIds.Contains(obj.Id)) continue;
 
-                var preset = SemanticContext.Instance.GetPresetData(obj.Id, "urban", "buildings");
-                if (preset?.Params == null) continue;
+                var preset = SemanticContext.Instance.GetPresetData(obj.Id, "urban", "3d");
+                if (preset?.Params == null || preset.PresetId != "buildings") continue;
 
                 // A building whose "plot_id" parameter is a non-empty string already belongs to a
                 // plot. It is skipped even if no plot object lists it.
