@@ -236,6 +236,7 @@ public class SunJobsTests(HostFixture host)
         await host.SignIn();
         await R("resetsnapshots");
         var probe = AddProbe();
+        var box = Add("SunBox", Box(45, 40, 20, 20, 10));
         try
         {
             Assert.False(Ok(await R("geten17037compliance")));
@@ -257,8 +258,19 @@ public class SunJobsTests(HostFixture host)
             // Hourly daylight per point: the median illuminance behind Tower A stays below the open triangle's.
             double Median(string[] r) => double.Parse(r[9], System.Globalization.CultureInfo.InvariantCulture);
             Assert.True(rows[..3].Max(Median) < rows[3..].Min(Median), string.Join(' ', rows.Select(r => r[9])));
+
+            // An extrusion crossing Tower A, studied as its closed polysurface: each point has its own daylight, none inside the tower.
+            Assert.True(Ok(await Study(box, Config(11, 14), Buildings)));
+            csv = await R("exportcompliancecsv");
+            rows = Encoding.UTF8.GetString(Convert.FromBase64String((string)csv!["base64"]!))
+                .Split('\n').Where(l => l.StartsWith(box.ToString())).Select(l => l.Split(',')).ToArray();
+            Assert.All(rows, r => Assert.NotEqual("", r[9]));
+            double P(string v) => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
+            var inside = rows.Where(r => P(r[4]) is > 30 and < 55 && P(r[5]) is > 30 and < 50).ToArray();
+            Assert.NotEmpty(inside);
+            Assert.All(inside, r => Assert.Equal(("0.000", "0.00"), (r[7], r[9])));
         }
-        finally { await Cleanup(probe); }
+        finally { await Cleanup(probe, box); }
     }
 
     [Fact]

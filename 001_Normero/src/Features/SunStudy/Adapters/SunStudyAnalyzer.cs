@@ -1234,6 +1234,7 @@ namespace Normero.Features.SunStudy.Adapters
             Rhino.DocObjects.RhinoObject surface,
             AnalysisConfig config,
             int year,
+            System.Collections.Generic.List<GridGenerator.GridPoint> studyGrid = null,
             Normero.Core.Domain.Climate.EPWReader.EPWWeatherData epw = null,
             System.IProgress<double> progress = null,
             System.Threading.CancellationToken ct = default)
@@ -1246,13 +1247,16 @@ namespace Normero.Features.SunStudy.Adapters
             if (!config.EnableHourlyIlluminance)
                 return null;
 
-            // Step 1: Generate sample grid — respect TargetSpacing when set (Spacing mode),
+            // Step 1: Take the study's points when given, so each value belongs to that point;
+            // otherwise generate a sample grid — respect TargetSpacing when set (Spacing mode),
             // otherwise fall back to ResolutionGrid(+ resolution).
             var grid = null as System.Collections.Generic.List<GridGenerator.GridPoint>;
             int denseU = 0, denseV = 0;
             try
             {
-                if (surface.Geometry is Surface srf)
+                if (studyGrid != null)
+                    grid = studyGrid;
+                else if (surface.Geometry is Surface srf)
                 {
                     if (config.TargetSpacing > 0)
                         grid = GridGenerator.GenerateSpacingGridWithCount(srf, config.TargetSpacing,

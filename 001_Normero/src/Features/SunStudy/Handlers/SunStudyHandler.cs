@@ -1013,7 +1013,7 @@ namespace Normero.Features.SunStudy.Handlers
                     // Each stored surface also gets its hourly illuminance, read by the EN 17037 report and CSV.
                     analysisConfig.EnableHourlyIlluminance = true;
                     foreach (var snapObjId in snapshot.Surfaces.Keys)
-                        await SunStudyAnalyzer.RunHourlyIlluminanceAsync(doc, doc.Objects.FindId(snapObjId), analysisConfig, (config.AnalysisDate ?? DateTime.Now).Year);
+                        await SunStudyAnalyzer.RunHourlyIlluminanceAsync(doc, doc.Objects.FindId(snapObjId), analysisConfig, (config.AnalysisDate ?? DateTime.Now).Year, snapshot.Surfaces[snapObjId].GridPoints);
                 }
                 catch (Exception snapEx)
                 {
