@@ -113,6 +113,7 @@ public static class Tracer
             {
                 // Emitted before the Activity is disposed so the stopped activity's data is still
                 // readable; the finally still disposes it if emitting throws.
+                _activity.Stop();
                 Runtime.EmitSpanOnStop(_activity);
             }
             finally

@@ -118,7 +118,7 @@ public class ObservabilityTests : IDisposable
         TraceSampler.Install(sampleRateOverride: 0.0);
         try
         {
-            using (Tracer.StartRoot("command.test", "command")) { }
+            using (Tracer.StartRoot("command.test", "command")) Thread.Sleep(1);
             Assert.Null(Tracer.StartSpan("minor.step", "x"));
             Assert.Null(Tracer.StartSpan("Command.test", "x"));
 
@@ -126,7 +126,7 @@ public class ObservabilityTests : IDisposable
             var p = Assert.IsType<SpanPayload>(span.Payload);
             Assert.Equal("command.test", p.Name);
             Assert.Equal("command", span.Component);
-            Assert.True(p.EndUnixNs >= p.StartUnixNs);
+            Assert.True(p.EndUnixNs > p.StartUnixNs);
 
             TraceSampler.SampleRate = 3;
             Assert.Equal(1.0, TraceSampler.SampleRate);
