@@ -159,8 +159,20 @@ public class PlotsJobsTests(HostFixture host)
         // from computeplotmetrics with auto-clustering's.
         var kiosk = Add("Kiosk 3", Box(220, 20, 10, 10, 4));
         Assert.True(Ok(await R("applypreset", new { objectIds = new[] { kiosk.ToString() }, category = "urban", subCategory = "3d", presetId = "buildings" })));
-        var fromCurve = await R("autoclusterbuildings", new { clusterCurveId = Add("Cluster", Rect(210, 10, 30, 30)).ToString() });
+        var curve = Add("Cluster", Rect(210, 10, 30, 30)).ToString();
+        var fromCurve = await R("autoclusterbuildings", new { clusterCurveId = curve });
         Assert.True(fromCurve!["plotsCreated"]!.GetValue<int>() > 0, fromCurve.ToJsonString());
+        // The curve is the cluster: kept, and stored with its new plots.
+        Assert.Equal(curve, (string?)fromCurve["clusterIds"]![0]);
+        var stored = (await R("getclusterdata"))!["clusters"]!.AsArray().Single(c => (string?)c!["objectId"] == curve)!;
+        Assert.Equal(fromCurve["plotsCreated"]!.GetValue<int>(), stored["totalPlots"]!.GetValue<int>());
+        // computecluster on a plot-less cluster with a building makes its plot and keeps the cluster.
+        var kiosk4 = Add("Kiosk 4", Box(260, 20, 10, 10, 4));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { kiosk4.ToString() }, category = "urban", subCategory = "3d", presetId = "buildings" })));
+        var cluster2 = Add("Cluster 2", Rect(250, 10, 30, 30)).ToString();
+        var first = (await R("computecluster", new { objectIds = new[] { cluster2 } }))!["clusters"]![0]!;
+        Assert.True(first["totalPlots"]!.GetValue<int>() > 0, first.ToJsonString());
+        Assert.Equal(first.ToJsonString(), (await R("computecluster", new { objectIds = new[] { cluster2 } }))!["clusters"]![0]!.ToJsonString());
         var area = (await R("computecluster", new { objectIds = new[] { Add("Area", Rect(100, 0, 140, 140)).ToString() } }))!["clusters"]![0]!;
         Assert.InRange(D(area["avgCoverage"]), 0, 1);
     }

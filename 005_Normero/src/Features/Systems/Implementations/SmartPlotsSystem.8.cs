@@ -311,9 +311,6 @@ public partial class SmartPlotsSystem : ISystem
             await AdapterLocator.DocumentState.BakeGeometryWithSemanticsAsync(plotItemsToBake);
         }
 
-        // Remove the cluster curve itself
-        await RunOnUiThread(() => doc.Objects.Delete(clusterCurveId, true));
-
         result.Success = true;
         // Only items that received a document id from the bake are counted. The total can be lower
         // than plotItemsToBake.Count.
@@ -325,7 +322,6 @@ public partial class SmartPlotsSystem : ISystem
         
         // Compute metrics for the new cluster
         var clusterHandler = new ClusterAreaHandler();
-        // The cluster metrics handler receives the id of the curve deleted just above.
         await clusterHandler.HandleComputeClusterAsync(new ComputeClusterRequest
         {
             ObjectIds = result.ClusterIds
