@@ -303,6 +303,32 @@ public class SemanticJobsTests(HostFixture host)
         Assert.Equal(3200, D(road["area"]));
         Assert.Equal("arterial", road["roadClass"]!.ToString());
         Assert.Equal(1, roads["summary"]!["totalRoads"]!.GetValue<int>());
+
+        // With Smart Plots on, Plot 1 stays a standalone plot and Plot 2 becomes a superplot that the
+        // Side Road cuts into 2660 and 2260 m²: three plots, each counted once, before and after
+        // generateblocks. Plot 1's coverage is its own measured 100/4400.
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { Id("Plot 2") }, category = "urban", subCategory = "2d", presetId = "superplots" })));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { Id("Side Road") }, category = "urban", subCategory = "2d", presetId = "roads" })));
+        Assert.True(Ok(await R("system_update", new { systemId = "plot_division", enabled = true })));
+        try
+        {
+            for (var i = 0; i < 240 && (await R("system_list"))!["systems"]![0]!["generatedCount"]!.GetValue<int>() != 3; i++) await Task.Delay(250);
+            async Task<JsonNode> Site() => (await R("computecluster", new { objectIds = new[] { Id("Site") } }))!["clusters"]![0]!;
+            var before = await Site();
+            Assert.Equal((3, 9320.0), (before["totalPlots"]!.GetValue<int>(), D(before["totalLandArea"])));
+            Assert.Equal(100 / 4400.0, D(before["avgCoverage"]), 0.001);
+            Assert.True(Ok(await R("generateblocks", new { seed = 7 })));
+            var gsi = (await R("getplotmetrics"))!["plots"]!.AsArray().Select(p => p!["metrics"]!)
+                .Where(m => D(m["site_area"]) is 2660 or 2260).Select(m => D(m["gsi"])).ToList();
+            var after = await Site();
+            Assert.Equal((3, 9320.0), (after["totalPlots"]!.GetValue<int>(), D(after["totalLandArea"])));
+            Assert.Equal((gsi.Sum() + 100 / 4400.0) / 3, D(after["avgCoverage"]), 0.001);
+        }
+        finally
+        {
+            await R("system_update", new { systemId = "plot_division", enabled = false });
+            await R("clearplotpreview");
+        }
     });
 
     [Fact]

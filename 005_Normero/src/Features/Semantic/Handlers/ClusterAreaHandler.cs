@@ -301,7 +301,8 @@ namespace Normero.Features.Semantic.Handlers
             var conduitPlots = Normero.Features.Systems.Visualization.SmartPlotsConduit.Instance.GetAllPlots();
             foreach (var item in conduitPlots)
             {
-                if (!IsInside(item.CachedCentroid)) continue;
+                // Standalone plots (Guid.Empty slot) are document plots, counted once in SOURCE 2.
+                if (item.SourceSuperplotId == Guid.Empty || !IsInside(item.CachedCentroid)) continue;
                 // Recording the id here stops SOURCE 2 from counting the baked curve of the same
                 // plot a second time.
                 includedIds.Add(item.PlotId);
@@ -365,6 +366,8 @@ namespace Normero.Features.Semantic.Handlers
                 if (!IsInside(centroidVal)) continue;
 
                 var preset = keyService.GetPresetData(rhObj.Id, Category, SubCategory);
+                // A superplot whose plots are in the conduit is counted through them in SOURCE 1.
+                if (preset?.PresetId == "superplots" && conduitPlots.Any(p => p.SourceSuperplotId == rhObj.Id)) continue;
                 bool isPlot = preset?.PresetId == "plots" || preset?.PresetId == "superplots";
                 var userStrings = rhObj.Attributes.GetUserStrings();
                 bool hasPlotUserStrings = userStrings != null
