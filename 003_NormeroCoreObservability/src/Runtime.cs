@@ -113,9 +113,14 @@ public static class Runtime
             Attrs: attrs,
             Events: null);
 
-        // Ids come from Activity.Current, which at stop time may be the parent rather than the
-        // stopped activity.
-        var sig = BuildSignal(SignalKind.Span, comp, payload);
+        // Ids come from the stopped activity itself: Activity.Current is by now its parent or null.
+        var sig = BuildSignal(SignalKind.Span, comp, payload) with
+        {
+            Ids = new SpanIds(
+                a.TraceId.ToHexString(),
+                a.SpanId.ToHexString(),
+                a.ParentSpanId == default ? null : a.ParentSpanId.ToHexString()),
+        };
         Emit(sig);
     }
 

@@ -130,9 +130,11 @@ public class StartTests(HostFixture host)
     {
         var data = Directory.CreateTempSubdirectory("normero-j48").FullName;
         Start(data, ["_-Open " + Path.Combine(AppContext.BaseDirectory, "scene.json"), "_-Save " + Path.Combine(data, "saved.3dm")]);
-        var durations = File.ReadLines(Directory.GetFiles(data, "main.jsonl", SearchOption.AllDirectories).Single())
-            .Where(l => l.Contains("\"kind\":\"span\"") && l.Contains("\"name\":\"document.")).Select(l => JsonNode.Parse(l)!)
-            .ToDictionary(s => s["name"]!.ToString(), s => s["end_ns"]!.GetValue<long>() - s["start_ns"]!.GetValue<long>());
+        var spans = File.ReadLines(Directory.GetFiles(data, "main.jsonl", SearchOption.AllDirectories).Single())
+            .Where(l => l.Contains("\"kind\":\"span\"") && l.Contains("\"name\":\"document.")).Select(l => JsonNode.Parse(l)!).ToList();
+        Assert.All(spans, s => Assert.Matches("^[0-9a-f]{32}$", s["trace_id"]?.ToString()));
+        Assert.Equal(2, spans.Select(s => s["span_id"]?.ToString()).OfType<string>().Distinct().Count());
+        var durations = spans.ToDictionary(s => s["name"]!.ToString(), s => s["end_ns"]!.GetValue<long>() - s["start_ns"]!.GetValue<long>());
         Assert.Equal(["document.open", "document.save"], durations.Keys.Order());
         Assert.All(durations.Values, d => Assert.True(d > 0));
         Directory.Delete(data, true);

@@ -127,6 +127,10 @@ public class ObservabilityTests : IDisposable
             Assert.Equal("command.test", p.Name);
             Assert.Equal("command", span.Component);
             Assert.True(p.EndUnixNs > p.StartUnixNs);
+            using (Tracer.StartRoot("command.outer", "command")) using (Tracer.StartSpan("analysis.step", "x")) { }
+            var ids = h.OfKind(SignalKind.Span).Skip(1).Select(s => s.Ids!.Value).ToList(); // child, then root
+            Assert.NotEqual(ids[1].SpanId, ids[0].SpanId);
+            Assert.Equal(ids[1].SpanId, ids[0].ParentId);
 
             TraceSampler.SampleRate = 3;
             Assert.Equal(1.0, TraceSampler.SampleRate);
