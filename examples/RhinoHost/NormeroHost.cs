@@ -60,9 +60,10 @@ public sealed class NormeroHost
 
     public bool RunScript(string script) => HostStandIn.RunScript(script);
 
-    /// <summary>Opens a scene file as Rhino opens a model: the current document closes first.</summary>
+    /// <summary>Opens a scene file as Rhino opens a model: the current document closes first; a missing file keeps it.</summary>
     public void Open(string scenePath)
     {
+        if (!File.Exists(scenePath)) { RhinoApp.WriteLine($"File not found: {scenePath}"); return; }
         HostStandIn.CloseDocument(RhinoDoc.ActiveDoc);
         SceneFile.Load(scenePath);
     }

@@ -138,6 +138,20 @@ public class StartTests(HostFixture host)
         Directory.Delete(data, true);
     }
 
+    [Fact]
+    public void J48_OpeningAMissingFileKeepsTheDocument()
+    {
+        var data = Directory.CreateTempSubdirectory("normero-j48-missing").FullName;
+        var missing = Path.Combine(data, "missing.json");
+        var output = Start(data, ["_-Open " + missing, Page("getallsceneobjects")]);
+        Assert.Contains($"File not found: {missing}", output);
+        var names = output.Split('\n').Where(l => l.StartsWith('{')).Select(l => JsonNode.Parse(l)!)
+            .Single(m => m["requestId"]?.ToString() == "getallsceneobjects")["payload"]!["objects"]!.AsArray().Select(o => o!["name"]!.ToString());
+        var scene = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "scene.json")))!["objects"]!.AsArray();
+        Assert.Equal(scene.Select(o => o!["name"]!.ToString()), names);
+        Directory.Delete(data, true);
+    }
+
     /// <summary>A page request as the example host reads it from its input; its requestId is the command.</summary>
     private static string Page(string command, object? payload = null) =>
         JsonSerializer.Serialize(new { type = "request", command, requestId = command, payload = payload ?? new { } });
