@@ -114,21 +114,15 @@ public static class Runtime
             Events: null);
 
         // Ids come from the stopped activity itself: Activity.Current is by now its parent or null.
-        var sig = BuildSignal(SignalKind.Span, comp, payload) with
-        {
-            Ids = new SpanIds(
-                a.TraceId.ToHexString(),
-                a.SpanId.ToHexString(),
-                a.ParentSpanId == default ? null : a.ParentSpanId.ToHexString()),
-        };
+        var sig = BuildSignal(SignalKind.Span, comp, payload, a);
         Emit(sig);
     }
 
-    internal static Signal BuildSignal(SignalKind kind, string component, object payload)
+    internal static Signal BuildSignal(SignalKind kind, string component, object payload, Activity? activity = null)
     {
         var ctx = SessionContext.Current;
         SpanIds? ids = null;
-        var current = Activity.Current;
+        var current = activity ?? Activity.Current;
         if (current is not null)
         {
             ids = new SpanIds(
