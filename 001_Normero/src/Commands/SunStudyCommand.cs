@@ -166,8 +166,22 @@ namespace Normero.Commands
 
                 // Get surface from Brep or Surface or Mesh
                 var brep = obj.Geometry as Brep;
-                // Only the first face of a polysurface is analysed; any other faces are ignored.
-                if (brep != null && brep.Faces.Count > 0)
+                Mesh joinedMesh = null;
+                // A polysurface with several faces, or a face with a real trim, is meshed and analysed
+                // at its vertices so every face counts within its trims; an untrimmed single face is
+                // analysed on its surface.
+                if (brep != null && (brep.Faces.Count > 1 || brep.Faces.Count == 1 && Normero.Core.Geometry.GridGenerator.FaceHasMeaningfulTrim(brep.Faces[0])))
+                {
+                    var brepMeshes = Mesh.CreateFromBrep(brep, MeshingParameters.Default);
+                    joinedMesh = new Mesh();
+                    if (brepMeshes != null)
+                    {
+                        foreach (var part in brepMeshes)
+                            joinedMesh.Append(part);
+                    }
+                    result = SunStudyAnalyzer.AnalyzeMeshVertices(doc, joinedMesh, sunPositions, config);
+                }
+                else if (brep != null && brep.Faces.Count > 0)
                 {
                     Surface surface = brep.Faces[0].UnderlyingSurface();
                     result = SunStudyAnalyzer.AnalyzeSurface(doc, surface, sunPositions, config);
@@ -209,8 +223,8 @@ namespace Normero.Commands
 
                 // Step 7: Create heatmap visualization
                 RhinoApp.WriteLine("Creating visualization...");
-                // A mesh has no (u, v) grid: its own vertices are coloured with their hours, as the panel's study does.
-                var coloredMesh = obj.Geometry is Mesh inputMesh
+                // A mesh, or a polysurface meshed above, has no (u, v) grid: its own vertices are coloured with their hours, as the panel's study does.
+                var coloredMesh = (obj.Geometry as Mesh ?? joinedMesh) is Mesh inputMesh
                     ? Normero.Core.Geometry.StudyMeshFallback.CreateColoredMeshFromGeometry(inputMesh,
                         result.GridPoints.Select(p => p.Position).ToList(), result.SunlightHours, Normero.Core.Geometry.HeatmapPresets.Sun, null, null, out _)
                     : SunStudyAnalyzer.CreateColoredMesh(result);
