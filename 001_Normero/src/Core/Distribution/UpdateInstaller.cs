@@ -253,7 +253,7 @@ internal static class UpdateInstaller
         sb.AppendLine("if ($exit -ne 0) {");
         sb.AppendLine("  try {");
         sb.AppendLine("    $state = if (Test-Path $statePath) { Get-Content -Raw $statePath | ConvertFrom-Json } else { [pscustomobject]@{} }");
-        sb.AppendLine("    $state | Add-Member -NotePropertyName lastUpdateError -NotePropertyValue (\"Yak exit $exit: $stderr\") -Force");
+        sb.AppendLine("    $state | Add-Member -NotePropertyName lastUpdateError -NotePropertyValue (\"Yak exit ${exit}: $stderr\") -Force");
         sb.AppendLine("    $state | ConvertTo-Json -Depth 10 | Set-Content -Path $statePath -Encoding UTF8");
         sb.AppendLine("  } catch { Log \"state-write error: $_\" }");
         sb.AppendLine("}");
@@ -271,7 +271,7 @@ internal static class UpdateInstaller
         var psi = new ProcessStartInfo
         {
             FileName = "powershell.exe",
-            Arguments = "-NoProfile -WindowStyle Hidden -ExecutionPolicy Bypass -File " + PsQuote(scriptPath),
+            Arguments = "-NoProfile -WindowStyle Hidden -ExecutionPolicy Bypass -File \"" + scriptPath + "\"",
             UseShellExecute = true,            // fully detach
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
