@@ -176,16 +176,19 @@ namespace Normero.Core.Geometry
                 throw new ArgumentException("Grid must have at least 2 points in each direction");
 
             // ── Cache hit: return copy of a previous identical grid ──
-            var cached = TryGetCached(surface, uCount, vCount);
+            // Only grids over the effective domain are cached, since the cache key does not hold the domain.
+            EffectiveDomain(surface, out var effU, out var effV);
+            bool cacheable = effU == uDomain && effV == vDomain;
+            var cached = cacheable ? TryGetCached(surface, uCount, vCount) : null;
             if (cached != null) return cached;
 
             // ── Cache miss: generate and store ───────────────────────
             var grid = new List<GridPoint>(uCount * vCount);
 
             // Pass 1: Identify V coordinates via 25%/50%/75% U-lines (arc-length uniform, trim-aware via intersection)
-            double[] thirdU25 = ArcLengthParams(IsoCurveInDomain(0, uDomain.ParameterAt(0.25), vDomain), vCount);
-            double[] thirdU50 = ArcLengthParams(IsoCurveInDomain(0, uDomain.ParameterAt(0.50), vDomain), vCount);
-            double[] thirdU75 = ArcLengthParams(IsoCurveInDomain(0, uDomain.ParameterAt(0.75), vDomain), vCount);
+            double[] thirdU25 = ArcLengthParams(IsoCurveInDomain(1, uDomain.ParameterAt(0.25), vDomain), vCount);
+            double[] thirdU50 = ArcLengthParams(IsoCurveInDomain(1, uDomain.ParameterAt(0.50), vDomain), vCount);
+            double[] thirdU75 = ArcLengthParams(IsoCurveInDomain(1, uDomain.ParameterAt(0.75), vDomain), vCount);
 
             double[] allV = new double[vCount];
             for (int j = 0; j < vCount; j++)
@@ -198,7 +201,7 @@ namespace Normero.Core.Geometry
                 double v = allV[j];
                 // Each row gets its own U parameters so points are spaced evenly by arc length
                 // along that row, even where the surface tapers.
-                allU[j] = ArcLengthParams(IsoCurveInDomain(1, v, uDomain), uCount);
+                allU[j] = ArcLengthParams(IsoCurveInDomain(0, v, uDomain), uCount);
             }
 
             // Pass 3: Evaluate surface at each (U,V)
@@ -227,7 +230,8 @@ namespace Normero.Core.Geometry
                 }
             }
 
-            CacheGrid(surface, uCount, vCount, 0, grid);
+            if (cacheable)
+                CacheGrid(surface, uCount, vCount, 0, grid);
             return grid;
         }
 
@@ -348,8 +352,8 @@ namespace Normero.Core.Geometry
 
             // Primary worldU: V-direction isocurves span U-extent → use V-isocurve arc lengths.
             // Primary worldV: U-direction isocurves span V-extent → use U-isocurve arc lengths.
-            double worldU = AverageIsoLength(surface, 1, vDomain); // V-direction isocurves span U
-            double worldV = AverageIsoLength(surface, 0, uDomain); // U-direction isocurves span V
+            double worldU = AverageIsoLength(surface, 0, vDomain); // V-direction isocurves span U
+            double worldV = AverageIsoLength(surface, 1, uDomain); // U-direction isocurves span V
 
             // The fallback uses the full bounding-box diagonal for a missing extent, which
             // overestimates it and gives more points along that direction.
@@ -483,8 +487,8 @@ namespace Normero.Core.Geometry
             EffectiveDomain(surface, out var uDomain, out var vDomain);
 
             // Use average isocurve lengths for noise-free world extents
-            double worldU = AverageIsoLength(surface, 1, vDomain, uDomain);
-            double worldV = AverageIsoLength(surface, 0, uDomain, vDomain);
+            double worldU = AverageIsoLength(surface, 0, vDomain, uDomain);
+            double worldV = AverageIsoLength(surface, 1, uDomain, vDomain);
 
             if (worldU <= 0 || worldV <= 0)
             {
@@ -582,8 +586,8 @@ namespace Normero.Core.Geometry
             if (geometry is Surface s2)
             {
                 EffectiveDomain(s2, out var uDom, out var vDom);
-                double worldU = AvgIsoLen(s2, 1, vDom, uDom);
-                double worldV = AvgIsoLen(s2, 0, uDom, vDom);
+                double worldU = AvgIsoLen(s2, 0, vDom, uDom);
+                double worldV = AvgIsoLen(s2, 1, uDom, vDom);
                 double primary = Math.Min(worldU, worldV);
                 // If either extent measures 0, the isocurve result is dropped and sizing falls
                 // through to the area estimate below.
@@ -653,8 +657,8 @@ namespace Normero.Core.Geometry
             var domainV = face.Domain(1);
 
             // The first measurement is only used to convert the padding into UV units.
-            double rawWorldU = AvgIsoLenInDomain(face, 1, vDomain, uDomain);
-            double rawWorldV = AvgIsoLenInDomain(face, 0, uDomain, vDomain);
+            double rawWorldU = AvgIsoLenInDomain(face, 0, vDomain, uDomain);
+            double rawWorldV = AvgIsoLenInDomain(face, 1, uDomain, vDomain);
 
             if (rawWorldU <= 0) rawWorldU = Math.Max(1e-6, face.GetBoundingBox(false).Diagonal.Length);
             if (rawWorldV <= 0) rawWorldV = Math.Max(1e-6, face.GetBoundingBox(false).Diagonal.Length);
@@ -682,8 +686,8 @@ namespace Normero.Core.Geometry
             vDomain = new Interval(vmin, vmax);
 
             // Step 4: recompute world extents with the expanded grid bounds
-            double worldU = AvgIsoLenInDomain(face, 1, vDomain, uDomain);
-            double worldV = AvgIsoLenInDomain(face, 0, uDomain, vDomain);
+            double worldU = AvgIsoLenInDomain(face, 0, vDomain, uDomain);
+            double worldV = AvgIsoLenInDomain(face, 1, uDomain, vDomain);
 
             if (worldU <= 0 || worldV <= 0)
             {
