@@ -275,7 +275,7 @@ namespace Normero.Core.Infrastructure.Services
                 return;
             }
 
-            if (!HasSemantics(e.ObjectId))
+            if (!(e.TheObject?.Attributes?.GetUserStrings()?.AllKeys.Any(k => k != null && k.StartsWith("normero:", StringComparison.OrdinalIgnoreCase)) ?? false))
             {
                 return;
             }
@@ -670,13 +670,16 @@ namespace Normero.Core.Infrastructure.Services
                         bakedIds.Add(newId);
                     }
 
-                    doc.EndUndoRecord(undoRecordId);
                     PanelLogger.LogInfo($"DocumentStateService: Baked {bakedIds.Count} semantic objects", null);
                 }
                 catch (Exception ex)
                 {
                     PanelLogger.LogError($"DocumentStateService: Bake failed - {ex.Message}", null);
                     throw;
+                }
+                finally
+                {
+                    doc.EndUndoRecord(undoRecordId);
                 }
             }
 
@@ -920,15 +923,13 @@ namespace Normero.Core.Infrastructure.Services
             }
 
             // Rhino API calls must run on the UI thread.
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            return RunOnUiThread(() =>
             {
                 if (doc.Objects.Delete(objectId, quiet: true))
                 {
                     PanelLogger.LogDebug($"DocumentStateService: Deleted semantic object {objectId}", null);
                 }
-            }));
-
-            return System.Threading.Tasks.Task.CompletedTask;
+            });
         }
 
         /// <summary>
