@@ -594,7 +594,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
             var classifyTask = ClassifySnapshotAsync(snapshot);
 
             // ---- Classification and area calculation run concurrently ----
-            if (snapshot.Count > 0 && snapshot.GeometryData != null && snapshot.GeometryData.Count > 0)
+            if (snapshot.Count > 0 && (snapshot.Count > AreaCalculationConfig.MaxSelectionSize || (snapshot.GeometryData != null && snapshot.GeometryData.Count > 0)))
             {
                 await Task.WhenAll(
                     classifyTask,
@@ -1040,7 +1040,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
 
         // We already have the duplicated geometry and ObjectIds in the snapshot
         // This is safe to read from the background thread because we duplicated them on the UI thread
-        var geometryData = snapshot.GeometryData!;
+        var geometryData = snapshot.GeometryData ?? new List<(GeometryBase Geometry, Guid ObjectId)>();
         var count = snapshot.Count;
 
         // Check selection size limit
