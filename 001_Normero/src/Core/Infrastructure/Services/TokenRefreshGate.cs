@@ -46,7 +46,11 @@ namespace Normero.Core.Infrastructure.Services
             if (_refreshPending == 0)
                 return true;
             // Await the semaphore with a timeout so callers never block indefinitely.
-            return await _gate.WaitAsync(timeout).ConfigureAwait(false);
+            // Pass the permit on at once so every other waiter wakes as well.
+            var acquired = await _gate.WaitAsync(timeout).ConfigureAwait(false);
+            if (acquired)
+                try { _gate.Release(); } catch (SemaphoreFullException) { }
+            return acquired;
         }
 
         /// <summary>
