@@ -624,8 +624,8 @@ namespace Normero.Features.Acoustics.Handlers
                                     else
                                     {
                                         // Fallback path: Spacing-based grid (legacy, preserves surface as-given without forceHorizontal)
-                                        double dUv = AverageSurfaceEdgeLength(srf, 1, srf.Domain(1)); 
-                                        double dVv = AverageSurfaceEdgeLength(srf, 0, srf.Domain(0));
+                                        double dUv = AverageSurfaceEdgeLength(srf, 0, srf.Domain(1)); 
+                                        double dVv = AverageSurfaceEdgeLength(srf, 1, srf.Domain(0));
                                         if (dUv <= 0 || dVv <= 0) 
                                         { var bbox = srf.GetBoundingBox(true); if (dUv <= 0) dUv = bbox.Diagonal.X; if (dVv <= 0) dVv = bbox.Diagonal.Y; }
                                         
@@ -1338,8 +1338,8 @@ namespace Normero.Features.Acoustics.Handlers
             double[] fractions = { 0.25, 0.5, 0.75 };
             foreach (double f in fractions)
             {
-                // direction is the curve direction: 1 = vary U (horizontal isocurve → length along U)
-                // oppDomain is the domain we sample along (e.g., V-domain when direction=1)
+                // direction is the curve direction: 0 = vary U (horizontal isocurve → length along U)
+                // oppDomain is the domain we sample along (e.g., V-domain when direction=0)
                 double t = oppDomain.ParameterAt(f);
                 var iso = srf.IsoCurve(direction, t);
                 double len = iso?.GetLength() ?? 0;
