@@ -26,7 +26,7 @@ namespace Normero.Features.Acoustics.Services
                 // metres.
                 double t = Rhino.Geometry.Intersect.Intersection.MeshRay(mesh, ray);
                 // Returns on the first mesh that is hit, not on the nearest hit.
-                if (t > 0 && t < dist)
+                if (t > 0 && t < 1.0)
                 {
                     hitPoint = ray.PointAt(t);
                     return true;
