@@ -54,10 +54,8 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
     protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
     {
         Mesh meshCopy;
-        // Only the reference is taken under the lock; the mesh is read afterwards without holding
-        // it.
-        lock (_meshLock) { meshCopy = _visualizationMesh; }
-        if (meshCopy?.Vertices.Count > 0 == true)
+        lock (_meshLock)
+        if ((meshCopy = _visualizationMesh)?.Vertices.Count > 0 == true)
         {
             e.IncludeBoundingBox(meshCopy.GetBoundingBox(false));
         }
@@ -81,10 +79,6 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
         {
 
         Mesh meshCopy;
-        lock (_meshLock)
-        {
-            meshCopy = _visualizationMesh;
-        }
 
         bool showEdges = ShowEdges;
         Color edgeColor = EdgeColor;
@@ -92,7 +86,8 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
 
         var disp = e.Display;
 
-        if (meshCopy != null && meshCopy.Vertices.Count > 0)
+        lock (_meshLock)
+        if ((meshCopy = _visualizationMesh) != null && meshCopy.Vertices.Count > 0)
         {
             if (meshCopy.Faces.Count > 0)
             {
@@ -198,11 +193,12 @@ public class NoiseMapConduit : DisplayConduit, IInspectable
         if (endAngle > Math.PI) endAngle -= 2.0 * Math.PI;
         if (endAngle < -Math.PI) endAngle += 2.0 * Math.PI;
 
+        double turn = endAngle < 0.0 ? -1.0 : 1.0;
         var xDir = new Vector3d(Math.Cos(startAngle), Math.Sin(startAngle), 0.0);
-        var plane = new Plane(center, xDir, Vector3d.ZAxis);
+        var plane = new Plane(center, xDir, new Vector3d(-turn * Math.Sin(startAngle), turn * Math.Cos(startAngle), 0.0));
         // The arc is built in a horizontal plane at the centre's height, so any height difference
         // between Start and End is not followed.
-        var arc = new Arc(plane, magnitude, endAngle);
+        var arc = new Arc(plane, magnitude, Math.Abs(endAngle));
         if (!arc.IsValid)
         {
             display.DrawLine(ray.Start, ray.End, ray.Color, thickness);
