@@ -281,7 +281,7 @@ namespace Normero.Features.Climate.Services
             out RadiationBoundaryState[] boundaries)
         {
             // Unlike Launch, GPU failures here are not reported to the caller; failed slots stay
-            // silently zero.
+            // zero and are only logged.
             int hourCount = hours.Count;
             var results = new RadiationFieldResult[hourCount * patchCount];
             // Replaced by boundaryAll below; an empty input returns this array of defaults.
@@ -372,7 +372,13 @@ namespace Normero.Features.Climate.Services
 
                 if (res != 0)
                 {
-                    // Failed chunks are skipped without logging or counting.
+                    // Failed chunks are logged and skipped.
+                    PanelLogger.LogWarn(
+                        $"BatchRadiationLauncher: GPU call returned {res} for chunk starting at " +
+                        $"daytime index {doneChunk}. Falling back to zero radiation for this chunk.");
+                    PanelLogger.LogToUrbanTemperatureLog(
+                        $"BatchLauncher chunk FAILED | res={res} hours={n} firstHour={firstLocal}",
+                        "BatchRadiation", "ChunkError");
                     doneChunk += n; // leave zero-filled
                     continue;
                 }
