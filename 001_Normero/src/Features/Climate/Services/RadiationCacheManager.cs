@@ -39,9 +39,8 @@ namespace Normero.Features.Climate.Services
 
         /// <summary>
         /// The key uses a hash rather than the full data. Object ids are combined with XOR, so
-        /// their order does not matter, but an id repeated twice cancels out. Points only
-        /// contribute their count plus the first and last point, so different middle points share a
-        /// key.
+        /// their order does not matter, but an id repeated twice cancels out. Points contribute
+        /// their count plus every point in order.
         /// </summary>
         private string GenerateCacheKey(List<Guid> objectIds, List<Point3d> points, string boundaryHash, string resultType)
         {
@@ -50,7 +49,7 @@ namespace Normero.Features.Climate.Services
             foreach (var guid in objectIds.OrderBy(g => g)) oHash ^= guid.GetHashCode();
             
             int pHash = points.Count;
-            if (points.Count > 0) pHash ^= points[0].GetHashCode() ^ points[^1].GetHashCode();
+            foreach (var p in points) pHash = unchecked(pHash * 31 + p.GetHashCode());
 
             return $"{resultType}_{oHash}_{pHash}_{boundaryHash}";
         }
