@@ -78,9 +78,10 @@ namespace Normero.Features.Climate.Services
 
             for (int i = 0; i < scene.ThermalMaterials.Length; i++)
             {
-                // This indexes PatchSemanticClasses by material index. It lines up only while
-                // materials and patches share an order.
-                string semClass = i < scene.PatchSemanticClasses.Length ? scene.PatchSemanticClasses[i] : "object";
+                // The class comes from the first patch whose triangles use this material.
+                int tri = Array.IndexOf(scene.MaterialIds, (uint)i);
+                uint matPatch = tri >= 0 && tri < scene.PatchIds.Length ? scene.PatchIds[tri] : uint.MaxValue;
+                string semClass = matPatch < scene.PatchSemanticClasses.Length ? scene.PatchSemanticClasses[(int)matPatch] : "object";
                 bool isVertical = (semClass == "building" || semClass == "buildingfacade" || semClass == "glass");
 
                 var mat = scene.ThermalMaterials[i];
@@ -91,10 +92,10 @@ namespace Normero.Features.Climate.Services
             }
 
             // Build thermal properties list from scene materials (DEF-7.5A-SYS-0002)
-            var thermalProps = new List<ThermalPropertySet>();
+            var thermalProps = Enumerable.Range(0, patchCount).Select(_ => SemanticCategoryDefaults.GetThermalDefaults("object")).ToList();
             var seenPatches = new HashSet<uint>();
-            // The first triangle seen for each patch decides its material. Patches are registered
-            // in order of first appearance, which here follows ascending patch ids.
+            // The first triangle seen for each patch decides its material. Each property set is
+            // stored at its patch id.
             for (int i = 0; i < scene.PatchIds.Length && i < scene.MaterialIds.Length; i++)
             {
                 uint patchId = scene.PatchIds[i];
@@ -106,18 +107,20 @@ namespace Normero.Features.Climate.Services
                         var tm = scene.ThermalMaterials[(int)matId];
                         // Emissivity falls back to 0.90 when the radiative material is missing.
                         double rad_eps = matId < scene.Materials.Length ? scene.Materials[(int)matId].Epsilon_lw : 0.90;
-                        thermalProps.Add(new ThermalPropertySet
+                        string pClass = patchId < scene.PatchSemanticClasses.Length ? scene.PatchSemanticClasses[(int)patchId] : "object";
+                        bool pVertical = (pClass == "building" || pClass == "buildingfacade" || pClass == "glass");
+                        thermalProps[(int)patchId] = new ThermalPropertySet
                         {
                             ThermalConductivity = tm.K_thermal,
                             HeatCapacity = tm.Rho_cp,
-                            H_Conv = tm.H_conv,
+                            H_Conv = (float)(pVertical ? verticalH : horizontalH),
                             Thickness = tm.Thickness,
                             Epsilon_lw = rad_eps
-                        });
+                        };
                     }
                     else
                     {
-                        thermalProps.Add(SemanticCategoryDefaults.GetThermalDefaults("object"));
+                        thermalProps[(int)patchId] = SemanticCategoryDefaults.GetThermalDefaults("object");
                     }
                 }
             }
