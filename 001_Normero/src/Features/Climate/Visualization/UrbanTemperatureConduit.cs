@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Rhino.Display;
 using Rhino.Geometry;
 using Normero.Core.Geometry;
@@ -90,9 +91,12 @@ namespace Normero.Features.Climate.Visualization
                 // Dispose old meshes to prevent memory leaks
                 foreach (var oldMesh in oldMeshes)
                 {
-                    // Disposal waits until after the new set is installed. If the same Mesh
-                    // instance is passed again, it is disposed here while still stored.
-                    oldMesh?.Dispose();
+                    // Disposal waits until after the new set is installed. A Mesh instance
+                    // that is passed again stays stored and is not disposed.
+                    if (oldMesh != null && !_coloredMeshes.Values.Any(m => ReferenceEquals(m, oldMesh)))
+                    {
+                        oldMesh.Dispose();
+                    }
                 }
             }
         }
@@ -209,7 +213,7 @@ namespace Normero.Features.Climate.Visualization
                     if (mesh != null && mesh.IsValid)
                     {
                         // The true argument asks for an accurate box rather than a fast estimate.
-                        e.BoundingBox.Union(mesh.GetBoundingBox(true));
+                        e.IncludeBoundingBox(mesh.GetBoundingBox(true));
                     }
                 }
             }
