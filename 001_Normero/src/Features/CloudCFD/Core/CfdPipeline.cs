@@ -61,7 +61,7 @@ public sealed class CfdPipeline
                 // Writes the roughness as an OpenFOAM-style dictionary entry string. It applies
                 // only when the MinZ boundary already has an "overrides" dictionary; otherwise the
                 // roughness value is dropped.
-                ovrDict["nut"] = $"{{value uniform {roughness.Value};}}";
+                ovrDict["nut"] = FormattableString.Invariant($"{{value uniform {roughness.Value};}}");
             }
         }
     }
