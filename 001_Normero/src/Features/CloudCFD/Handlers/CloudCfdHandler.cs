@@ -717,6 +717,8 @@ public sealed class CloudCfdHandler : IDisposable
 
         // Build grid sampling UV domain — all points are ON the surface by construction
         var mesh = new Rhino.Geometry.Mesh();
+        var brepFace = srf as Rhino.Geometry.BrepFace;
+        var inside = new bool[nx * ny];
         for (int j = 0; j < ny; j++)
         {
             // ny and nx are at least 2, so the divisor ny − 1 (and nx − 1) is never zero.
@@ -727,6 +729,8 @@ public sealed class CloudCfdHandler : IDisposable
                 double u = uDomain.ParameterAt((double)i / (nx - 1));
                 var pt = srf.PointAt(u, v);
                 mesh.Vertices.Add(pt);
+                inside[j * nx + i] = brepFace == null
+                    || brepFace.IsPointOnFace(u, v) != Rhino.Geometry.PointFaceRelation.Exterior;
             }
         }
 
@@ -741,9 +745,14 @@ public sealed class CloudCfdHandler : IDisposable
                 int b = a + 1;
                 int c = (j + 1) * nx + i + 1;
                 int d = (j + 1) * nx + i;
+                if (!inside[a] || !inside[b] || !inside[c] || !inside[d]) continue;
                 mesh.Faces.AddFace(a, b, c, d);
             }
         }
+
+        // Vertices outside the trimmed face are left unused by any quad and removed here.
+        mesh.Compact();
+        if (mesh.Faces.Count == 0) return null;
 
         mesh.Normals.ComputeNormals();
         return mesh;
@@ -1054,10 +1063,14 @@ public sealed class CloudCfdHandler : IDisposable
                 for (int i = 0; i < _probePoints.Length && seeds.Count < n; i += step)
                     seeds.Add(_probePoints[i]);
 
-                // Seeds are the unshifted probe points, while the earlier nearest-cell lookup used
-                // shifted points.
+                // Seeds are the unshifted probe points, so cell centers are moved back by the
+                // shift to share the same model coordinates.
+                var shift = _loadedResults.ShiftVector;
+                var modelCenters = _loadedResults.CellCenters
+                    .Select(c => new[] { c[0] - shift[0], c[1] - shift[1], c[2] - shift[2] })
+                    .ToArray();
                 var streamlines = CfdVizKernels.TraceStreamlines(
-                    _loadedResults.CellCenters, seeds.ToArray(), velocities,
+                    modelCenters, seeds.ToArray(), velocities,
                     req.MaxSteps, req.StepSize);
 
                 CfdVisualizationManager.SetStreamlines(streamlines);
