@@ -58,19 +58,21 @@ namespace Normero.Features.CloudCFD.Services
         /// </summary>
         private async void PollCallback(object? state)
         {
-            if (_isPolling || _activeJob == null) return;
+            var job = _activeJob;
+            if (_isPolling || job == null) return;
             _isPolling = true;
 
             try
             {
                 // Get task tree
-                var (task, tree) = await _client.GetTaskTreeAsync(_activeJob.ProjectUid, _activeJob.TaskUid);
+                var (task, tree) = await _client.GetTaskTreeAsync(job.ProjectUid, job.TaskUid);
+                if (!ReferenceEquals(job, _activeJob)) return;
 
                 // Update parent status
-                _activeJob.Status = task.GetValueOrDefault("status")?.ToString() ?? "unknown";
+                job.Status = task.GetValueOrDefault("status")?.ToString() ?? "unknown";
 
                 // Update each sub-task status from the tree
-                foreach (var sub in _activeJob.SubTasks)
+                foreach (var sub in job.SubTasks)
                 {
                     // Sub-tasks missing from the tree keep their previous values.
                     var treeTask = tree.FirstOrDefault(t => ComputeApiClient.ExtractUid(t) == sub.Uid);
@@ -84,7 +86,7 @@ namespace Normero.Features.CloudCFD.Services
                 }
 
                 // For failed sub-tasks, try to get error logs
-                foreach (var sub in _activeJob.SubTasks.Where(s => s.Status == "failed"))
+                foreach (var sub in job.SubTasks.Where(s => s.Status == "failed"))
                 {
                     // Logs are fetched once per failed sub-task; the stored Error stops later
                     // polls from fetching them again.
@@ -104,19 +106,19 @@ namespace Normero.Features.CloudCFD.Services
                 }
 
                 // Push to frontend
-                await _bridge.SendMessageAsync("cloudcfd-status", new { success = true, data = _activeJob });
+                await _bridge.SendMessageAsync("cloudcfd-status", new { success = true, data = job });
 
                 // Check if all tasks are terminal
-                bool allTerminal = _activeJob.SubTasks.All(s => TerminalStatuses.Contains(s.Status));
+                bool allTerminal = job.SubTasks.All(s => TerminalStatuses.Contains(s.Status));
                 // An empty sub-task list makes All true, so the count check keeps a job with no
                 // sub-tasks polling.
-                if (allTerminal && _activeJob.SubTasks.Count > 0)
+                if (allTerminal && job.SubTasks.Count > 0)
                 {
                     // One failed sub-task marks the whole job failed, even if the rest finished or
                     // were cancelled.
-                    _activeJob.Status = _activeJob.SubTasks.Any(s => s.Status == "failed") ? "failed" : "finished";
-                    await _bridge.SendMessageAsync("cloudcfd-status", new { success = true, data = _activeJob });
-                    StopMonitoring();
+                    job.Status = job.SubTasks.Any(s => s.Status == "failed") ? "failed" : "finished";
+                    await _bridge.SendMessageAsync("cloudcfd-status", new { success = true, data = job });
+                    if (ReferenceEquals(job, _activeJob)) StopMonitoring();
                 }
             }
             catch (Exception ex)
