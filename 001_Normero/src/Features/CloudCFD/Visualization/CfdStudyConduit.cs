@@ -154,7 +154,9 @@ namespace Normero.Features.CloudCFD.Visualization
                 // The cached mesh is shown directly, not copied, so comfort filtering on it would
                 // recolour the cache; ShowDirection clears comfort mode for that reason.
                 _heatmapMesh = _precomputedDirMeshes[dirIndex];
-                _vertexValues = _precomputedDirValues?[dirIndex];
+                _vertexValues = _precomputedDirValues != null && dirIndex < _precomputedDirValues.Length
+                    ? _precomputedDirValues[dirIndex]
+                    : null;
                 // Colours are snapshotted so ShowAllComfortClasses can restore them after
                 // filtering.
                 _originalColors = _heatmapMesh?.VertexColors?.Count > 0
@@ -358,10 +360,10 @@ namespace Normero.Features.CloudCFD.Visualization
                 boxCopy = _domainBox;
             }
 
-            // Draw heatmap mesh
+            // Draw heatmap mesh; under the lock, since comfort filtering recolours it in place
             if (mesh != null)
             {
-                e.Display.DrawMeshFalseColors(mesh);
+                lock (_lock) e.Display.DrawMeshFalseColors(mesh);
             }
 
             // Draw streamlines (white if no color given)
