@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Normero.Core.Infrastructure.Services;
 
 namespace Normero.Features.Evolution.Interop
@@ -51,12 +52,14 @@ namespace Normero.Features.Evolution.Interop
 
                 try
                 {
-                    if (string.IsNullOrEmpty(FindEvolverDll()))
+                    string dllPath = FindEvolverDll();
+                    if (string.IsNullOrEmpty(dllPath))
                     {
                         PanelLogger.LogInfo("EvolverLifecycleManager: Evolver.dll not found — GPU evolution disabled. CPU fallback active.");
                         _available = false;
                         return false;
                     }
+                    LoadLibrary(dllPath);
 
                     int status = EvolverNative.Evo_Init(deviceId);
                     if (status != 0)
@@ -110,6 +113,9 @@ namespace Normero.Features.Evolution.Interop
                 _initialized = false;
             }
         }
+
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr LoadLibrary(string lpFileName);
 
         private static string FindEvolverDll()
         {
