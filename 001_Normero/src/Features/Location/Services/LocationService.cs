@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.DocObjects;
@@ -412,8 +413,8 @@ namespace Normero.Features.Location.Services
                 if (
                     !string.IsNullOrEmpty(latStr)
                     && !string.IsNullOrEmpty(lngStr)
-                    && double.TryParse(latStr, out double parsedLat)
-                    && double.TryParse(lngStr, out double parsedLng)
+                    && double.TryParse(latStr.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedLat)
+                    && double.TryParse(lngStr.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedLng)
                 )
                 {
                     LocationState storedLocation = new LocationState
@@ -466,9 +467,11 @@ namespace Normero.Features.Location.Services
             PanelLogger.LogInfo(
                 "LocationService: No location found in Rhino document, returning default"
             );
-            // Returning the default does not store it in memory or fire the event, so state from
-            // an earlier document stays in the state manager.
-            return GetDefaultLocation();
+            // The default is stored in memory so state from an earlier document does not remain,
+            // but the event is not fired.
+            LocationState defaultLocation = GetDefaultLocation();
+            _stateManager.SetLocationState(defaultLocation);
+            return defaultLocation;
         }
 
         /// <summary>
@@ -559,7 +562,7 @@ namespace Normero.Features.Location.Services
                 {
                     doc.Strings.SetString(
                         "Rhino.Location.Latitude",
-                        location.Latitude.ToString("F6")
+                        location.Latitude.ToString("F6", CultureInfo.InvariantCulture)
                     );
                     success = true;
                 }
@@ -580,7 +583,7 @@ namespace Normero.Features.Location.Services
                 {
                     doc.Strings.SetString(
                         "Rhino.Location.Longitude",
-                        location.Longitude.ToString("F6")
+                        location.Longitude.ToString("F6", CultureInfo.InvariantCulture)
                     );
                     success = true;
                 }
