@@ -74,6 +74,14 @@ namespace Normero.Features.Reports.Providers
         public Task<SunlightReportData> GetReportDataAsync(SunlightReportQuery query)
         {
             var objectIds = query.ObjectIds ?? new List<string>();
+            // An empty id list selects every surface that has cached analysis results.
+            if (!objectIds.Any())
+            {
+                lock (_cacheLock)
+                {
+                    objectIds = _lastResults.Keys.Select(k => k.ToString()).ToList();
+                }
+            }
             // Get active Rhino document
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null)
