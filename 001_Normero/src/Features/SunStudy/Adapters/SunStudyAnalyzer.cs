@@ -544,9 +544,10 @@ namespace Normero.Features.SunStudy.Adapters
             int flippedCount = 0;
             for (int i = 0; i < totalPoints; i++)
             {
-                // A negative Z component marks a downward-facing normal; all three components are
+                // A Z component below -NORMALIZATION_TOLERANCE marks a downward-facing normal, so
+                // rounding noise on vertical facades is ignored; all three components are
                 // negated so the flipped normal keeps its direction line and unit length.
-                if (flatNormals[i * 3 + 2] < 0)
+                if (flatNormals[i * 3 + 2] < -NORMALIZATION_TOLERANCE)
                 {
                     flatNormals[i * 3]     = -flatNormals[i * 3];
                     flatNormals[i * 3 + 1] = -flatNormals[i * 3 + 1];
