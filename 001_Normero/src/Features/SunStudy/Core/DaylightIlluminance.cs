@@ -51,11 +51,16 @@ public static class DaylightIlluminance
 
         // Zenith luminance for the chosen sky type and current sun.
         double sunElevation = sun?.Elevation ?? 0.0;
-        // The overcast zenith luminance is taken at elevation 0 regardless of the sun.
+        // The overcast zenith luminance follows the current sun through the irradiance it is
+        // given: the CIE overcast sky's horizontal illuminance, 300 + 21000 sin(elevation) lux
+        // (Krochmann), over the overcast efficacy.
+        double overcastGhi = sunElevation > 0
+            ? (300.0 + 21000.0 * Math.Sin(sunElevation * Math.PI / 180.0)) / LuminousEfficacy.OvercastSkyLmW
+            : 0.0;
         double zenithLum = skyType switch
         {
             DiffuseSkyModel.SkyType.CIEClear => ClearSkyModel.ClearSkyZenithLuminance(sunElevation, turbidity),
-            _ => ClearSkyModel.OvercastZenithLuminance(0.0),
+            _ => ClearSkyModel.OvercastZenithLuminance(overcastGhi),
         };
 
         // Diffuse contribution per point, already weighted by visibility and
