@@ -177,20 +177,22 @@ namespace Normero.Features.SunStudy.Core
         private static (double, double, double, double, double, double, double)
             ComputePointCloudMetrics(List<GridPoint> grid)
         {
-            var cloud = new PointCloud(grid.Where(p => p.IsValid).Select(p => p.Position));
+            var pts = grid.Where(p => p.IsValid).Select(p => p.Position).ToList();
             var spacings = new List<double>();
-            foreach (var p in grid.Where(p => p.IsValid))
+            // The two nearest points are taken per point, since one of them is the point itself at
+            // distance 0.
+            var neighbours = pts.Count > 1 ? RTree.Point3dKNeighbors(pts, pts, 2).ToList() : new List<int[]>();
+            for (int i = 0; i < neighbours.Count; i++)
             {
-                // The closest point to a cloud member is usually itself, giving distance 0, which
-                // the 1e-10 filter below drops.
-                int closest = cloud.ClosestPoint(p.Position);
-                if (closest >= 0)
+                double best = double.MaxValue;
+                foreach (int closest in neighbours[i])
                 {
-                    double d = p.Position.DistanceTo(cloud[closest].Location);
+                    double d = pts[i].DistanceTo(pts[closest]);
                     // Zero-distance hits (the point itself or duplicates) are excluded so they do
                     // not pull the average spacing to 0.
-                    if (d > 1e-10) spacings.Add(d);
+                    if (d > 1e-10 && d < best) best = d;
                 }
+                if (best < double.MaxValue) spacings.Add(best);
             }
 
             double avgSpacing = spacings.Count > 0 ? spacings.Average() : 0;
