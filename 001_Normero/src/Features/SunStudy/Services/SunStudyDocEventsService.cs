@@ -17,7 +17,7 @@ namespace Normero.Features.SunStudy.Services
     ///   - <see cref="OnEndOpenDocument"/> fires after the doc is fully loaded — at
     ///     that point the user objects from <c>doc.Strings</c> are accessible and we
     ///     can hydrate the manager.
-    ///   - <see cref="OnDocumentSaved"/> fires on <c>EndSaveDocument</c> and writes the
+    ///   - <see cref="OnDocumentSaved"/> fires on <c>BeginSaveDocument</c> and writes the
     ///     current snapshots into the document strings.
     /// </summary>
     public static class SunStudyDocEventsService
@@ -35,7 +35,7 @@ namespace Normero.Features.SunStudy.Services
         private static readonly object _gate = new();
 
         /// <summary>
-        /// Subscribes to doc-open / EndSaveDocument and seeds the manager from the
+        /// Subscribes to doc-open / BeginSaveDocument and seeds the manager from the
         /// currently active doc.
         /// </summary>
         public static void Register(SunStudySnapshotManager manager)
@@ -51,12 +51,12 @@ namespace Normero.Features.SunStudy.Services
                 try
                 {
                     RhinoDoc.EndOpenDocument += OnEndOpenDocument;
-                    RhinoDoc.EndSaveDocument += OnDocumentSaved;
+                    RhinoDoc.BeginSaveDocument += OnDocumentSaved;
                     // Set only after both += succeed; if subscribing throws, the flag stays false
                     // and the next Register tries again.
                     _subscribed = true;
                     PanelLogger.LogInfo(
-                        "[SunStudyDocEvents] Subscribed to EndOpenDocument + EndSaveDocument");
+                        "[SunStudyDocEvents] Subscribed to EndOpenDocument + BeginSaveDocument");
                 }
                 catch (Exception ex)
                 {
@@ -95,7 +95,7 @@ namespace Normero.Features.SunStudy.Services
                 try
                 {
                     RhinoDoc.EndOpenDocument -= OnEndOpenDocument;
-                    RhinoDoc.EndSaveDocument -= OnDocumentSaved;
+                    RhinoDoc.BeginSaveDocument -= OnDocumentSaved;
                 }
                 catch { /* best-effort — Rhino may be mid-shutdown */ }
 
@@ -131,7 +131,7 @@ namespace Normero.Features.SunStudy.Services
         }
 
         /// <summary>
-        /// Post-save handler. Writes the snapshots into the document strings when at
+        /// Pre-save handler. Writes the snapshots into the document strings when at
         /// least one slot holds data.
         /// </summary>
         private static void OnDocumentSaved(object? sender, DocumentSaveEventArgs e)
@@ -142,13 +142,12 @@ namespace Normero.Features.SunStudy.Services
             // With both slots empty nothing is written, so strings already in the doc stay as they
             // are rather than being deleted by WriteSlot.
             if (!manager.HasSlot1 && !manager.HasSlot2) return;
-            // This runs after the save has finished, so strings set here are in the doc table but
-            // not in the file just written.
+            // This runs before the file is written, so strings set here are saved with the file.
             try { manager.SaveToDoc(e.Document); }
             catch (Exception ex)
             {
                 PanelLogger.LogError(
-                    $"[SunStudyDocEvents] SaveToDoc on EndSaveDocument failed: {ex.Message}");
+                    $"[SunStudyDocEvents] SaveToDoc on BeginSaveDocument failed: {ex.Message}");
             }
         }
     }
