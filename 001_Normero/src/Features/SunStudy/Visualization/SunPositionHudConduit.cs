@@ -243,9 +243,11 @@ namespace Normero.Features.SunStudy.Visualization
                 // Bottom-right corner anchor.
                 Rectangle bounds = vp.Bounds;
                 // The ring centre sits one margin plus one radius in from the bottom-right corner;
-                // the panel below extends further down by its padding and label band.
+                // vertically it is also lifted by the panel padding and label band so they fit.
+                int panelPad = (int)Math.Round(PanelPad * dpi);
+                int labelBand = (labelFs + (int)Math.Round(4 * dpi)) * 2 + (int)Math.Round(6 * dpi);
                 int centerX = bounds.Right - margin - ringRad;
-                int centerY = bounds.Bottom - margin - ringRad;
+                int centerY = bounds.Bottom - margin - ringRad - panelPad - labelBand;
 
                 // The order sets the layering: the panel goes under the ring, the marker goes over
                 // the spokes, and the labels are drawn last.
