@@ -25,8 +25,8 @@ namespace Normero.Features.SunStudy.Visualization
             if (string.IsNullOrEmpty(filePath))
                 throw new ArgumentException("File path cannot be empty", nameof(filePath));
 
-            // Any existing file is overwritten. Values are formatted with the current culture, so
-            // a locale that uses a comma as its decimal separator breaks the CSV columns.
+            // Any existing file is overwritten. Values are formatted with the invariant culture, so
+            // the decimal separator never collides with the CSV column separator.
             using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
             {
                 // Write header
@@ -38,8 +38,8 @@ namespace Normero.Features.SunStudy.Visualization
                     GridGenerator.GridPoint point = result.GridPoints[i];
                     float sunlight = result.SunlightHours[i];
 
-                    writer.WriteLine($"{i},{point.Position.X:F6},{point.Position.Y:F6},{point.Position.Z:F6}," +
-                                   $"{point.Normal.X:F6},{point.Normal.Y:F6},{point.Normal.Z:F6},{sunlight:F3}");
+                    writer.WriteLine(FormattableString.Invariant($"{i},{point.Position.X:F6},{point.Position.Y:F6},{point.Position.Z:F6},") +
+                                   FormattableString.Invariant($"{point.Normal.X:F6},{point.Normal.Y:F6},{point.Normal.Z:F6},{sunlight:F3}"));
                 }
             }
         }
@@ -197,18 +197,18 @@ namespace Normero.Features.SunStudy.Visualization
             using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
             {
                 writer.WriteLine("{");
-                // The JSON is written by hand: numbers follow the current culture, and the
+                // The JSON is written by hand: numbers use the invariant culture, and the
                 // analysis date is local time with no offset.
                 writer.WriteLine($"  \"analysisDate\": \"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\",");
-                writer.WriteLine($"  \"duration\": {result.Duration.TotalSeconds:F2},");
+                writer.WriteLine(FormattableString.Invariant($"  \"duration\": {result.Duration.TotalSeconds:F2},"));
                 writer.WriteLine($"  \"gridPointCount\": {result.GridPoints.Count},");
                 writer.WriteLine($"  \"sunPositionCount\": {result.SunPositions.Count},");
                 writer.WriteLine($"  \"totalRays\": {result.TotalRays},");
                 
                 writer.WriteLine("  \"statistics\": {");
-                writer.WriteLine($"    \"maxSunlightHours\": {result.MaxSunlightHours:F2},");
-                writer.WriteLine($"    \"minSunlightHours\": {result.MinSunlightHours:F2},");
-                writer.WriteLine($"    \"avgSunlightHours\": {result.AverageSunlightHours:F2}");
+                writer.WriteLine(FormattableString.Invariant($"    \"maxSunlightHours\": {result.MaxSunlightHours:F2},"));
+                writer.WriteLine(FormattableString.Invariant($"    \"minSunlightHours\": {result.MinSunlightHours:F2},"));
+                writer.WriteLine(FormattableString.Invariant($"    \"avgSunlightHours\": {result.AverageSunlightHours:F2}"));
                 writer.WriteLine("  },");
 
                 writer.WriteLine("  \"gridPoints\": [");
@@ -219,9 +219,9 @@ namespace Normero.Features.SunStudy.Visualization
 
                     writer.Write("    {");
                     writer.Write($"\"index\": {i}, ");
-                    writer.Write($"\"position\": [{point.Position.X:F6}, {point.Position.Y:F6}, {point.Position.Z:F6}], ");
-                    writer.Write($"\"normal\": [{point.Normal.X:F6}, {point.Normal.Y:F6}, {point.Normal.Z:F6}], ");
-                    writer.Write($"\"sunlightHours\": {sunlight:F3}");
+                    writer.Write(FormattableString.Invariant($"\"position\": [{point.Position.X:F6}, {point.Position.Y:F6}, {point.Position.Z:F6}], "));
+                    writer.Write(FormattableString.Invariant($"\"normal\": [{point.Normal.X:F6}, {point.Normal.Y:F6}, {point.Normal.Z:F6}], "));
+                    writer.Write(FormattableString.Invariant($"\"sunlightHours\": {sunlight:F3}"));
                     // The comma after each element is left out on the last one so the array stays
                     // valid JSON; an empty list writes an empty array.
                     writer.WriteLine(i < result.GridPoints.Count - 1 ? "}," : "}");
@@ -235,9 +235,9 @@ namespace Normero.Features.SunStudy.Visualization
                     writer.Write("    {");
                     writer.Write($"\"index\": {i}, ");
                     writer.Write($"\"dateTime\": \"{sun.DateTime:yyyy-MM-dd HH:mm:ss}\", ");
-                    writer.Write($"\"azimuth\": {sun.Azimuth:F6}, ");
-                    writer.Write($"\"elevation\": {sun.Elevation:F6}, ");
-                    writer.Write($"\"direction\": [{sun.Direction.X:F6}, {sun.Direction.Y:F6}, {sun.Direction.Z:F6}]");
+                    writer.Write(FormattableString.Invariant($"\"azimuth\": {sun.Azimuth:F6}, "));
+                    writer.Write(FormattableString.Invariant($"\"elevation\": {sun.Elevation:F6}, "));
+                    writer.Write(FormattableString.Invariant($"\"direction\": [{sun.Direction.X:F6}, {sun.Direction.Y:F6}, {sun.Direction.Z:F6}]"));
                     writer.WriteLine(i < result.SunPositions.Count - 1 ? "}," : "}");
                 }
                 writer.WriteLine("  ]");
