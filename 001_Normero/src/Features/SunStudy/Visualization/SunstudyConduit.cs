@@ -111,7 +111,7 @@ namespace Normero.Features.SunStudy.Visualization
             lock (_lock)
             {
                 // Remove old mesh if exists
-                if (_coloredMeshes.TryGetValue(objectId, out var oldMesh))
+                if (_coloredMeshes.TryGetValue(objectId, out var oldMesh) && !ReferenceEquals(oldMesh, coloredMesh))
                 {
                     // The conduit owns the meshes it is given. A replaced mesh under the same id
                     // is disposed, so callers must not keep using a mesh after they replace it.
