@@ -196,11 +196,11 @@ namespace Normero.Features.ViewAnalysis.Core
             var uDomain = surface.Domain(0);
             var vDomain = surface.Domain(1);
 
-            // Direction 1 gives iso-curves of constant V, which run along U, so this measures the
+            // Direction 0 gives iso-curves of constant V, which run along U, so this measures the
             // U extent.
-            double uLength = AvgIsoLen(surface, 1, vDomain);
+            double uLength = AvgIsoLen(surface, 0, vDomain);
 
-            double vLength = AvgIsoLen(surface, 0, uDomain);
+            double vLength = AvgIsoLen(surface, 1, uDomain);
 
             if (uLength > 0 && vLength > 0)
             {
