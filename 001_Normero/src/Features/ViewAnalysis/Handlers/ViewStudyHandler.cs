@@ -256,7 +256,16 @@ namespace Normero.Features.ViewAnalysis.Handlers
                 }
 
                 // Perform analysis off-thread
-                var results = await Task.Run(() => ViewStudyAnalyzer.AnalyzeVisibility(doc, observerIds, targetIds, obstacleIds, config));
+                await OptiXLifecycleManager.GpuAnalysisSemaphore.WaitAsync();
+                List<ViewStudyResult> results;
+                try
+                {
+                    results = await Task.Run(() => ViewStudyAnalyzer.AnalyzeVisibility(doc, observerIds, targetIds, obstacleIds, config));
+                }
+                finally
+                {
+                    OptiXLifecycleManager.GpuAnalysisSemaphore.Release();
+                }
 
                 // Enrich each row with composite quality metrics when possible.
                 EnrichWithQualityMetrics(doc, results, targetIds);
