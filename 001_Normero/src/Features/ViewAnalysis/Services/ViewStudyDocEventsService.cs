@@ -9,7 +9,7 @@ namespace Normero.Features.ViewAnalysis.Services
   /// Wires RhinoDoc open/save events to the persisted view-analysis snapshot.
   /// EndOpenDocument  -> rehydrate the state manager's cached state from the doc's
   /// UserData snapshot.
-  /// EndSaveDocument  -> write the state manager's cached state into the doc's
+  /// BeginSaveDocument -> write the state manager's cached state into the doc's
   /// UserData snapshot.
   ///
   /// Wired via Register / Unregister.
@@ -47,11 +47,11 @@ namespace Normero.Features.ViewAnalysis.Services
         try
         {
           RhinoDoc.EndOpenDocument += OnEndOpenDocument;
-          RhinoDoc.EndSaveDocument += OnDocumentSaved;
+          RhinoDoc.BeginSaveDocument += OnDocumentSaved;
           // The flag is set only after both handlers are attached. If attaching fails, a later
           // Register tries again.
           _subscribed = true;
-          PanelLogger.LogInfo("[ViewStudyDocEvents] Subscribed to EndOpenDocument + EndSaveDocument");
+          PanelLogger.LogInfo("[ViewStudyDocEvents] Subscribed to EndOpenDocument + BeginSaveDocument");
         }
         catch (Exception ex)
         {
@@ -85,7 +85,7 @@ namespace Normero.Features.ViewAnalysis.Services
         try
         {
           RhinoDoc.EndOpenDocument -= OnEndOpenDocument;
-          RhinoDoc.EndSaveDocument -= OnDocumentSaved;
+          RhinoDoc.BeginSaveDocument -= OnDocumentSaved;
         }
         catch { /* ignore */ }
         // The manager is dropped so any events still in flight stop when they hit the null check.
@@ -135,7 +135,7 @@ namespace Normero.Features.ViewAnalysis.Services
       }
       catch (Exception ex)
       {
-        PanelLogger.LogError($"[ViewStudyDocEvents] SaveToDoc on EndSaveDocument failed: {ex.Message}");
+        PanelLogger.LogError($"[ViewStudyDocEvents] SaveToDoc on BeginSaveDocument failed: {ex.Message}");
       }
     }
   }
