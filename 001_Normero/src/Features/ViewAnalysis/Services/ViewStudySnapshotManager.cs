@@ -172,13 +172,23 @@ namespace Normero.Features.ViewAnalysis.Services
         /// </summary>
         public ViewDiffResult ComputeDiff()
         {
-            // Only the references are taken under the lock, so the lock is not held during the
-            // diff.
+            // The Results dictionaries are copied under the lock, so the lock is not held during
+            // the diff.
             ViewAnalysisSnapshot s1, s2;
             lock (_lock)
             {
-                s1 = _slot1;
-                s2 = _slot2;
+                s1 = _slot1 == null ? null : new ViewAnalysisSnapshot
+                {
+                    Results = new Dictionary<Guid, ViewStudyResult>(_slot1.Results),
+                    CapturedAt = _slot1.CapturedAt,
+                    Config = _slot1.Config
+                };
+                s2 = _slot2 == null ? null : new ViewAnalysisSnapshot
+                {
+                    Results = new Dictionary<Guid, ViewStudyResult>(_slot2.Results),
+                    CapturedAt = _slot2.CapturedAt,
+                    Config = _slot2.Config
+                };
             }
 
             if (s1 == null || s2 == null) return null;
@@ -282,13 +292,14 @@ namespace Normero.Features.ViewAnalysis.Services
                         Math.Pow(pos1[1] - pos2[1], 2) +
                         Math.Pow(pos1[2] - pos2[2], 2));
                     // This is the start index of the final xyz triple. For 100 points (300 floats)
-                    // it is 297, so entries 297 to 299 are compared. It indexes pos2 with the same
-                    // offset, which relies on pos2 having at least as many floats as pos1.
+                    // it is 297, so entries 297 to 299 are compared. pos2 uses its own final triple
+                    // offset, so the two arrays may differ in length.
                     int last = pos1.Length - 3;
+                    int last2 = pos2.Length - 3;
                     double d2 = Math.Sqrt(
-                        Math.Pow(pos1[last] - pos2[last], 2) +
-                        Math.Pow(pos1[last + 1] - pos2[last + 1], 2) +
-                        Math.Pow(pos1[last + 2] - pos2[last + 2], 2));
+                        Math.Pow(pos1[last] - pos2[last2], 2) +
+                        Math.Pow(pos1[last + 1] - pos2[last2 + 1], 2) +
+                        Math.Pow(pos1[last + 2] - pos2[last2 + 2], 2));
                     // The tolerance is in model units, and only the first and last points are
                     // tested. Interior points that moved while both ends stayed put still take the
                     // direct path.
