@@ -274,8 +274,7 @@ namespace Normero.Features.ViewAnalysis.Services
         {
             if (!_isLiveMode) return;
 
-            // Already-tracked ids are ignored, so undeleting a tracked object does not add it a
-            // second time.
+            // Already-tracked ids are ignored, so a tracked object is not added a second time.
             var objId = e.TheObject.Id;
             if (_monitoredObservers.ContainsKey(objId) || _monitoredTargets.ContainsKey(objId) || _monitoredObstacles.ContainsKey(objId))
                 return;
@@ -298,14 +297,21 @@ namespace Normero.Features.ViewAnalysis.Services
 
         private void OnObjectUndeleted(object sender, RhinoObjectEventArgs e)
         {
+            var undeletedId = e.TheObject.Id;
+            if (_isLiveMode && (_monitoredObservers.ContainsKey(undeletedId) || _monitoredTargets.ContainsKey(undeletedId) || _monitoredObstacles.ContainsKey(undeletedId)))
+            {
+                // A tracked id coming back gets its stored box restored and a reanalysis.
+                HandleObjectChanged(undeletedId, e.TheObject.Geometry?.GetBoundingBox(true) ?? BoundingBox.Empty);
+                return;
+            }
             OnObjectAdded(sender, e);
         }
 
         private void OnObjectDeleted(object sender, RhinoObjectEventArgs e)
         {
             if (!_isLiveMode) return;
-            // The deleted id stays tracked with BoundingBox.Empty, so OnObjectAdded skips it if it
-            // is later undeleted under the same id.
+            // The deleted id stays tracked with BoundingBox.Empty, so OnObjectUndeleted restores its
+            // box if it is later undeleted under the same id.
             HandleObjectChanged(e.TheObject.Id, BoundingBox.Empty);
         }
 
