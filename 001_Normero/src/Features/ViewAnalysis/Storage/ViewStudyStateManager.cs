@@ -88,7 +88,7 @@ namespace Normero.Features.ViewAnalysis.Storage
     public ViewStudyConfig GetConfig()
     {
       // Callers get a fresh copy every time, so editing it changes nothing until SaveConfig is
-      // called. CptedLowerHeight and UseWeightedExposure are not among the copied fields.
+      // called.
       lock (_lock)
       {
         if (_savedConfig == null)
@@ -109,7 +109,9 @@ namespace Normero.Features.ViewAnalysis.Storage
           ThresholdValue = _savedConfig.ThresholdValue,
           MinVisibility = _savedConfig.MinVisibility,
           MaxVisibility = _savedConfig.MaxVisibility,
-          UseMegaBatching = _savedConfig.UseMegaBatching
+          UseMegaBatching = _savedConfig.UseMegaBatching,
+          CptedLowerHeight = _savedConfig.CptedLowerHeight,
+          UseWeightedExposure = _savedConfig.UseWeightedExposure
         };
       }
     }
@@ -129,7 +131,7 @@ namespace Normero.Features.ViewAnalysis.Storage
       lock (_lock)
       {
         // Stores a copy rather than the caller's object, so later edits to the panel's instance do
-        // not leak in. The field list matches GetConfig, not LoadFromDoc.
+        // not leak in. The field list matches GetConfig and LoadFromDoc.
         _savedConfig = new ViewStudyConfig
         {
           AnalysisType = config.AnalysisType,
@@ -144,7 +146,9 @@ namespace Normero.Features.ViewAnalysis.Storage
           ThresholdValue = config.ThresholdValue,
           MinVisibility = config.MinVisibility,
           MaxVisibility = config.MaxVisibility,
-          UseMegaBatching = config.UseMegaBatching
+          UseMegaBatching = config.UseMegaBatching,
+          CptedLowerHeight = config.CptedLowerHeight,
+          UseWeightedExposure = config.UseWeightedExposure
         };
 
         PanelLogger.LogInfo($"ViewStudyStateManager: Config saved (Type: {config.AnalysisType}, Observer: {config.ObserverType})");
