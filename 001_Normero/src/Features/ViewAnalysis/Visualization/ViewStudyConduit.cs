@@ -97,7 +97,8 @@ namespace Normero.Features.ViewAnalysis.Visualization
             {
                 // The replaced mesh is disposed here, so callers must not keep using a mesh after
                 // passing another for the same id.
-                if (_coloredMeshes.TryGetValue(observerId, out var existing))
+                if (_coloredMeshes.TryGetValue(observerId, out var existing)
+                    && !ReferenceEquals(existing, coloredMesh))
                 {
                     existing?.Dispose();
                 }
@@ -401,7 +402,7 @@ namespace Normero.Features.ViewAnalysis.Visualization
                     {
                         // Growing the box keeps the meshes from being clipped by the viewport's
                         // near and far planes.
-                        e.BoundingBox.Union(coloredMesh.GetBoundingBox(false));
+                        e.IncludeBoundingBox(coloredMesh.GetBoundingBox(false));
                     }
                 }
             }
