@@ -194,7 +194,7 @@ namespace Normero.Features.Wind.Adapters
                 return combined;
             }
 
-            if (geometry is Surface surface)
+            if (geometry is Surface surface && !(geometry is Extrusion))
             {
                 return Mesh.CreateFromSurface(surface, meshingParams);
             }
