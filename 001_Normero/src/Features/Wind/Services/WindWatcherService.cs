@@ -43,6 +43,7 @@ namespace Normero.Features.Wind.Services
         /// never compared, so any event on a monitored ID triggers reanalysis.
         /// </summary>
         private readonly Dictionary<Guid, BoundingBox> _monitoredBuildings = new();
+        private readonly HashSet<Guid> _removedBuildings = new();
         private Timer? _debounceTimer;
         private readonly object _timerLock = new();
 
@@ -156,6 +157,7 @@ namespace Normero.Features.Wind.Services
                 }
 
                 _monitoredBuildings.Clear();
+                _removedBuildings.Clear();
                 _buildingGroupNames.Clear();
                 _isLiveMode = false;
                 _onReanalyzeRequested = null;
@@ -176,6 +178,7 @@ namespace Normero.Features.Wind.Services
                 // An ID list that is entirely stale leaves nothing monitored while events stay
                 // subscribed.
                 _monitoredBuildings.Clear();
+                _removedBuildings.Clear();
                 var doc = RhinoDoc.ActiveDoc;
                 if (doc == null) return;
 
@@ -279,11 +282,12 @@ namespace Normero.Features.Wind.Services
             lock (_lock)
             {
                 if (!_isLiveMode) return;
-                // Once removed, the ID is no longer monitored, so a later undelete of the same
-                // object does not trigger reanalysis.
+                // Once removed, the ID is remembered so a later add or undelete of the same
+                // object restores monitoring and triggers reanalysis.
                 if (!_monitoredBuildings.ContainsKey(e.ObjectId)) return;
 
                 _monitoredBuildings.Remove(e.ObjectId);
+                _removedBuildings.Add(e.ObjectId);
                 TriggerDebouncedReanalysis();
             }
         }
@@ -296,7 +300,7 @@ namespace Normero.Features.Wind.Services
 
                 // Only re-adds of already monitored IDs react; new objects are picked up only
                 // through group membership on replace.
-                if (_monitoredBuildings.ContainsKey(e.ObjectId))
+                if (_monitoredBuildings.ContainsKey(e.ObjectId) || _removedBuildings.Remove(e.ObjectId))
                 {
                     _monitoredBuildings[e.ObjectId] = e.TheObject.Geometry.GetBoundingBox(true);
                     TriggerDebouncedReanalysis();
@@ -310,7 +314,7 @@ namespace Normero.Features.Wind.Services
             {
                 if (!_isLiveMode) return;
 
-                if (_monitoredBuildings.ContainsKey(e.ObjectId))
+                if (_monitoredBuildings.ContainsKey(e.ObjectId) || _removedBuildings.Remove(e.ObjectId))
                 {
                     _monitoredBuildings[e.ObjectId] = e.TheObject.Geometry.GetBoundingBox(true);
                     TriggerDebouncedReanalysis();
