@@ -21,7 +21,7 @@ namespace Normero.Features.Wind.Visualization
     {
         // ---- Heatmap geometry ----
         private Mesh? _heatmapMesh;
-        private float[]? _heatmapValues; // original velocity magnitudes per vertex
+        private float[]? _heatmapValues; // velocity magnitudes per mesh vertex
         private readonly object _lock = new object();
 
         // ---- Arrow geometry (Phase 4b) ----
@@ -376,8 +376,8 @@ namespace Normero.Features.Wind.Visualization
                             _heatmapMesh.VertexColors.SetColor(i, c);
                         }
 
-                        // Inspect reads these raw, un-upsampled values, indexed by mesh vertex.
-                        _heatmapValues = values;
+                        // Inspect reads these upsampled values, indexed by mesh vertex.
+                        _heatmapValues = (float[])_upsampleBuffer.Clone();
                     }
                 }
             }
@@ -409,7 +409,9 @@ namespace Normero.Features.Wind.Visualization
                     // take it while it is being replaced.
                     _heatmapMesh?.Dispose();
                     _heatmapMesh = mesh;
-                    _heatmapValues = values;
+                    _heatmapValues = (float[])_upsampleBuffer.Clone();
+                    _currUpsampledValues = (float[])_upsampleBuffer.Clone();
+                    _lastUpdateTicks = 0;
                     _nx = nx; _ny = ny; _physDx = physDx;
                     _originX = originX; _originY = originY; _originZ = originZ;
                     // The cache key is stored only after a successful rebuild. The next call with
@@ -809,13 +811,12 @@ namespace Normero.Features.Wind.Visualization
 
         protected override void PostDrawObjects(DrawEventArgs e)
         {
-            // Snapshot state under lock, then render outside lock
+            // Snapshot state under lock; meshes that may be disposed are drawn under lock, the rest outside
             Mesh? mesh;
             List<Line> arrows;
             List<Color> arrowCols;
             List<Polyline> slines;
             List<List<Color>> slCols;
-            List<(Mesh mesh, float height)> extraSlices;
             List<Line> trails;
             List<Color> trailColors;
             PointCloud? particleCloud;
@@ -832,13 +833,12 @@ namespace Normero.Features.Wind.Visualization
             lock (_lock)
             {
                 mesh = _heatmapMesh;
-                arrows = _arrows;
-                arrowCols = _arrowColors;
+                arrows = new List<Line>(_arrows);
+                arrowCols = new List<Color>(_arrowColors);
                 slines = new List<Polyline>(_streamlines);
                 slCols = new List<List<Color>>(_streamlineColors);
-                extraSlices = new List<(Mesh, float)>(_additionalSlices);
-                trails = _particleTrails;
-                trailColors = _trailColors;
+                trails = new List<Line>(_particleTrails);
+                trailColors = new List<Color>(_trailColors);
                 particleCloud = _cachedParticleCloud;
                 domainBox = _showDomainBox;
                 boxCopy = _domainBox;
@@ -848,32 +848,30 @@ namespace Normero.Features.Wind.Visualization
                 interpMinV = _interpMin;
                 interpMaxV = _interpMax;
                 interpTicks = _lastUpdateTicks;
-            }
 
-            // Heatmap mesh with color interpolation (WP 4.4)
-            if (mesh != null && mesh.IsValid)
-            {
-                var bbox = mesh.GetBoundingBox(false);
-                // An invalid box does not stop drawing, and culling is done only when the extents
-                // are known.
-                if (!bbox.IsValid || e.Display.Viewport.IsVisible(bbox))
+                // Heatmap mesh with color interpolation (WP 4.4)
+                if (mesh != null && mesh.IsValid)
                 {
-                    // Interpolate colors if A→B transition is active
-                    if (interpPrev != null && interpCurr != null &&
-                        interpPalette != null && interpTicks > 0 &&
-                        interpPrev.Length == interpCurr.Length &&
-                        mesh.Vertices.Count == interpCurr.Length)
+                    var bbox = mesh.GetBoundingBox(false);
+                    // An invalid box does not stop drawing, and culling is done only when the extents
+                    // are known.
+                    if (!bbox.IsValid || e.Display.Viewport.IsVisible(bbox))
                     {
-                        // t grows from 0 to 1 over one second after the last color update. For
-                        // example, 0.5 s after the update it is 0.5.
-                        float t = Math.Clamp(
-                            (DateTime.UtcNow.Ticks - interpTicks) / (float)INTERP_DURATION_TICKS,
-                            0f, 1f);
-
-                        // Past 0.95 the blend is skipped and the colors stay as last written,
-                        // which the fast path set to the target.
-                        if (t < 0.95f) // only interpolate during transition window
+                        // Interpolate colors if A→B transition is active
+                        if (interpPrev != null && interpCurr != null &&
+                            interpPalette != null && interpTicks > 0 &&
+                            interpPrev.Length == interpCurr.Length &&
+                            mesh.Vertices.Count == interpCurr.Length)
                         {
+                            // t grows from 0 to 1 over one second after the last color update. For
+                            // example, 0.5 s after the update it is 0.5.
+                            float t = Math.Clamp(
+                                (DateTime.UtcNow.Ticks - interpTicks) / (float)INTERP_DURATION_TICKS,
+                                0f, 1f);
+
+                            // Past 0.95 the target colors are written once and the fade ends.
+                            if (t >= 0.95f) { t = 1f; _lastUpdateTicks = 0; }
+
                             int n = interpCurr.Length;
                             for (int vi = 0; vi < n; vi++)
                             {
@@ -883,10 +881,10 @@ namespace Normero.Features.Wind.Visualization
                                 mesh.VertexColors.SetColor(vi, c);
                             }
                         }
-                    }
 
-                    if (mesh.VertexColors.Count > 0)
-                        e.Display.DrawMeshFalseColors(mesh);
+                        if (mesh.VertexColors.Count > 0)
+                            e.Display.DrawMeshFalseColors(mesh);
+                    }
                 }
             }
 
@@ -919,10 +917,13 @@ namespace Normero.Features.Wind.Visualization
             }
 
             // Additional slices
-            foreach (var (m, _) in extraSlices)
+            lock (_lock)
             {
-                if (m != null && m.IsValid && m.VertexColors.Count > 0)
-                    e.Display.DrawMeshFalseColors(m);
+                foreach (var (m, _) in _additionalSlices)
+                {
+                    if (m != null && m.IsValid && m.VertexColors.Count > 0)
+                        e.Display.DrawMeshFalseColors(m);
+                }
             }
 
             // Particle trails
@@ -974,9 +975,8 @@ namespace Normero.Features.Wind.Visualization
                         if (meshPt != null)
                         {
                             var face = _heatmapMesh.Faces[meshPt.FaceIndex];
-                            // _heatmapValues has one entry per source grid cell, while the faces
-                            // index the upsampled vertices. The index check only prevents reading
-                            // past the array.
+                            // _heatmapValues has one entry per mesh vertex. The index check only
+                            // prevents reading past the array.
                             if (meshPt.T.Length >= 3 &&
                                 face.A < _heatmapValues.Length &&
                                 face.B < _heatmapValues.Length &&
