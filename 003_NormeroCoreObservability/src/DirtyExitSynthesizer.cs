@@ -197,8 +197,8 @@ namespace Normero.Core.Observability
             var dict = new System.Collections.Generic.Dictionary<string, object?>();
             foreach (var prop in root.EnumerateObject())
             {
-                // Top-level values only: nested objects and arrays are kept as raw JSON text so
-                // they round-trip when session.json is rewritten.
+                // Top-level values only: nested objects and arrays are kept as cloned JSON elements
+                // so they round-trip when session.json is rewritten.
                 dict[prop.Name] = prop.Value.ValueKind switch
                 {
                     JsonValueKind.String => prop.Value.GetString(),
@@ -206,7 +206,7 @@ namespace Normero.Core.Observability
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Null => (object?)null,
-                    JsonValueKind.Object or JsonValueKind.Array => prop.Value.GetRawText(),
+                    JsonValueKind.Object or JsonValueKind.Array => (object)prop.Value.Clone(),
                     _ => null
                 };
             }
