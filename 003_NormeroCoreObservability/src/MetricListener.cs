@@ -134,6 +134,7 @@ public static class MetricListener
         // match them; order matters only for names sharing a prefix.
         if (typeName.StartsWith("UpDownCounter", StringComparison.Ordinal)) return MetricType.UpDownCounter;
         if (typeName.StartsWith("Histogram", StringComparison.Ordinal)) return MetricType.Histogram;
+        if (typeName.StartsWith("Gauge", StringComparison.Ordinal)) return MetricType.Gauge;
         if (typeName.StartsWith("ObservableGauge", StringComparison.Ordinal)) return MetricType.Gauge;
         if (typeName.StartsWith("ObservableCounter", StringComparison.Ordinal)) return MetricType.Counter;
         if (typeName.StartsWith("ObservableUpDownCounter", StringComparison.Ordinal)) return MetricType.UpDownCounter;
