@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
@@ -41,7 +42,7 @@ namespace Normero.Core.Observability.Serialization
             w.WriteStartObject();
 
             // Common envelope.
-            w.WriteString("ts",    s.TimestampUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            w.WriteString("ts",    s.TimestampUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
             // The envelope fields are always present; only "user" and "parent_id" are optional.
             w.WriteString("sess",  s.SessionId);
             if (s.UserHash != null) w.WriteString("user", s.UserHash);
