@@ -26,6 +26,11 @@ public sealed class FileSink : ISink
     private readonly int _capacity;
 
     /// <summary>
+    /// Signals queued but not yet written and flushed by the drain loop.
+    /// </summary>
+    private long _inFlight;
+
+    /// <summary>
     /// Per-sink flush gate. Serializes concurrent <see cref="FlushAsync"/>
     /// callers so at most one hold window runs at a time. The drain loop does
     /// not acquire this lock, so emissions stay non-blocking.
@@ -59,25 +64,30 @@ public sealed class FileSink : ISink
         {
             if (_queue.TryAdd(signal))
             {
+                Interlocked.Increment(ref _inFlight);
                 return;
             }
 
             // Queue full — evict the oldest signal. If the drain task frees a
             // slot between our TryTake and TryAdd, one extra signal is lost,
             // which newest-wins tolerates.
-            _queue.TryTake(out _); // drop oldest
+            if (_queue.TryTake(out _)) Interlocked.Decrement(ref _inFlight); // drop oldest
             // If another producer filled the freed slot first, this TryAdd fails and the signal is
             // silently dropped.
-            _queue.TryAdd(signal);
+            if (_queue.TryAdd(signal)) Interlocked.Increment(ref _inFlight);
             return;
         }
 
         // Non-critical (Info/Debug): on a full queue, evict the oldest signal
         // as well and enqueue this one.
-        if (!_queue.TryAdd(signal))
+        if (_queue.TryAdd(signal))
         {
-            _queue.TryTake(out _);
-            _queue.TryAdd(signal);
+            Interlocked.Increment(ref _inFlight);
+        }
+        else
+        {
+            if (_queue.TryTake(out _)) Interlocked.Decrement(ref _inFlight);
+            if (_queue.TryAdd(signal)) Interlocked.Increment(ref _inFlight);
         }
     }
 
@@ -129,6 +139,7 @@ public sealed class FileSink : ISink
                     break;
                 }
 
+                long batch = 1;
                 try
                 {
                     var line = SignalSerializer.ToJsonLine(signal);
@@ -144,6 +155,7 @@ public sealed class FileSink : ISink
                 // flushing the batch.
                 while (_queue.TryTake(out var pending))
                 {
+                    batch++;
                     try
                     {
                         var pendingLine = SignalSerializer.ToJsonLine(pending);
@@ -163,6 +175,7 @@ public sealed class FileSink : ISink
                 {
                     // Ignore — the next batch flushes again.
                 }
+                Interlocked.Add(ref _inFlight, -batch);
             }
         }
         catch (OperationCanceledException)
@@ -179,16 +192,19 @@ public sealed class FileSink : ISink
     /// <inheritdoc />
     public async Task FlushAsync(CancellationToken ct)
     {
-        // Holds for 50 ms so the drain loop, which writes and flushes each
-        // batch on its own, can catch up with the tail of the queue.
+        // Waits in 50 ms steps until the drain loop, which writes and flushes
+        // each batch on its own, has written the tail of the queue.
         // _flushGate serializes flushers; SemaphoreSlim lets waiters through
-        // one at a time, so back-to-back flushes each get a full hold window.
+        // one at a time, so back-to-back flushes each wait in turn.
         await _flushGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // No handshake with the drain loop; the delay only gives it time, it does not confirm
-            // that queued signals reached disk.
-            await Task.Delay(TimeSpan.FromMilliseconds(50), ct).ConfigureAwait(false);
+            // Returns once every queued signal has been written and flushed, or the drain loop
+            // has exited.
+            while (Interlocked.Read(ref _inFlight) > 0 && !_drainTask.IsCompleted)
+            {
+                await Task.Delay(TimeSpan.FromMilliseconds(50), ct).ConfigureAwait(false);
+            }
         }
         finally
         {
