@@ -301,7 +301,7 @@ namespace Normero.Core.Geometry
             // The source pair and t are recorded so that later value arrays sized to the original
             // grid can be expanded. The new vertex's value is interpolated with the same t used
             // for its position.
-            _generatedVertexSources[edgeIndex] = (key.Item1, key.Item2, t);
+            _generatedVertexSources[edgeIndex] = (indexA, indexB, t);
 
             if (_normals.Count == sourceVertexCount)
             {
@@ -416,15 +416,14 @@ namespace Normero.Core.Geometry
                     break;
                 // In this saddle case the mask alone cannot tell whether the two valid corners are
                 // joined through the cell. centreValid decides: true bridges them with one
-                // four-sided face, while false or null keeps two separate corner triangles.
+                // six-sided polygon, while false or null keeps two separate corner triangles.
                 case 0b0101:
                     // valid: bottom-left (i0) and top-right (i2)
                     // invalid: top-left (i3) and bottom-right (i1)
                     if (centreValid == true)
                     {
-                        // This face bypasses AddTriangleIfValid, so it is added as a quad without
-                        // the degenerate-index check.
-                        _faces.Add(new MeshFace(i0, bottom, i2, left));
+                        // The bridging polygon includes every edge vertex of the cell.
+                        AddPolygonFan(i0, bottom, right, i2, top, left);
                     }
                     else
                     {
@@ -449,7 +448,7 @@ namespace Normero.Core.Geometry
                     // invalid: bottom-left (i0) and top-right (i2)
                     if (centreValid == true)
                     {
-                        _faces.Add(new MeshFace(i1, right, i3, bottom));
+                        AddPolygonFan(i1, right, top, i3, left, bottom);
                     }
                     else
                     {
@@ -461,7 +460,7 @@ namespace Normero.Core.Geometry
                     AddPolygonFan(i0, i1, right, top, i3);
                     break;
                 case 0b1100:
-                    AddPolygonFan(i3, i2, right, left);
+                    AddPolygonFan(right, i2, i3, left);
                     break;
                 case 0b1101:
                     AddPolygonFan(i0, bottom, right, i2, i3);
@@ -968,7 +967,8 @@ namespace Normero.Core.Geometry
             }
 
             // Compact can remove unused vertices. Vertex indices in the returned mesh may then
-            // differ from the builder's.
+            // differ from the builder's; the stored per-vertex values follow them.
+            CompactLastExpandedValues(vertexCount);
             mesh.Compact();
 
             if (!mesh.IsValid)
@@ -1155,9 +1155,27 @@ namespace Normero.Core.Geometry
                 mesh.VertexColors.AppendColors(_colors.ToArray());
             }
 
+            CompactLastExpandedValues(vertexCount);
             mesh.Compact();
 
             return mesh;
+        }
+
+        /// <summary>
+        /// Stored per-vertex values keep only the vertices that a face references, matching the
+        /// mesh after Compact.
+        /// </summary>
+        private void CompactLastExpandedValues(int vertexCount)
+        {
+            if (_lastExpandedValues != null && _lastExpandedValues.Length == vertexCount)
+            {
+                var used = new bool[vertexCount];
+                foreach (var f in _faces)
+                {
+                    used[f.A] = used[f.B] = used[f.C] = used[f.D] = true;
+                }
+                _lastExpandedValues = _lastExpandedValues.Where((_, i) => used[i]).ToArray();
+            }
         }
 
         /// <summary>
