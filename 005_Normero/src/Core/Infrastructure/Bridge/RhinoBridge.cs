@@ -196,6 +196,8 @@ namespace Normero.Core.Infrastructure.Bridge
                     _isReady = false;
                     _hostObjectRegistered = false;
                     _persistentScriptRegistered = false;
+                    _isBrowserCrashed = false;
+                    _coreWebView2 = null;
                 }
 
                 UpdateConnectionState(ConnectionState.Initializing, "Starting WebView initialization");
@@ -405,6 +407,7 @@ namespace Normero.Core.Infrastructure.Bridge
                             _lastReadyTime = DateTime.Now;
                         }
                         _stateManager?.MarkWebViewReady();
+                        DrainDeferredInboundMessages();
                         _ = Task.Run(() => ProcessPendingResponsesAsync());
                         return;
                     }
@@ -420,10 +423,11 @@ namespace Normero.Core.Infrastructure.Bridge
                     // Check if this is an external page (OAuth popup) - skip bridge injection
                     // OAuth pages don't need the bridge and can cause null responses
                     var currentUrl = _webView.Url?.ToString() ?? "";
-                    // An empty URL and about:blank still get injected; only non-localhost http(s)
-                    // pages are skipped. Those pages are also not marked ready.
+                    // An empty URL and about:blank still get injected; only http(s) pages outside
+                    // localhost and the app URL are skipped. Those pages are also not marked ready.
                     if (!string.IsNullOrEmpty(currentUrl) && 
                         !currentUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase) &&
+                        !currentUrl.StartsWith(UIServerManager.Instance.AppUrl, StringComparison.OrdinalIgnoreCase) &&
                         currentUrl != "about:blank")
                     {
                         PanelLogger.LogInfo($"RhinoBridge: Skipping bridge injection for external page");
@@ -1166,6 +1170,7 @@ namespace Normero.Core.Infrastructure.Bridge
                         _lastReadyTime = DateTime.Now;
                     }
                     _stateManager?.MarkWebViewReady();
+                    DrainDeferredInboundMessages();
                     _ = Task.Run(() => ProcessPendingResponsesAsync());
                     PanelLogger.LogInfo("[RhinoBridge] InjectBridgeCodeNow: persistent script registered — marking ready");
                     return;
@@ -1225,6 +1230,7 @@ namespace Normero.Core.Infrastructure.Bridge
                     if (!IsCurrentGeneration(injectGen))
                         return;
 
+                    DrainDeferredInboundMessages();
                     await ProcessPendingResponsesAsync();
                 });
 
@@ -1267,6 +1273,19 @@ namespace Normero.Core.Infrastructure.Bridge
             PanelLogger.LogToBridgeConnectionLog("Watchdog triggered ForceInjectBridgeFallback — Eto DocumentLoaded never fired", "Watchdog", "WARN");
 
             InjectBridgeCodeNow();
+        }
+
+        /// <summary>Handles inbound messages that were deferred while the bridge was not ready.</summary>
+        private void DrainDeferredInboundMessages()
+        {
+            List<BridgeMessage> deferred;
+            lock (_pendingInboundLock)
+            {
+                deferred = new List<BridgeMessage>(_pendingInboundMessages);
+                _pendingInboundMessages.Clear();
+            }
+            foreach (var msg in deferred)
+                _ = ScheduleMessageHandlingAsync(msg);
         }
 
         /// <summary>
@@ -3965,11 +3984,30 @@ namespace Normero.Core.Infrastructure.Bridge
                 return false;
             }
 
-            // Fast-fail: WebView2 not ready yet (early resize/events before init completes)
+            // No CoreWebView2 (URL-only mode or before host object setup): run through the Eto WebView
             if (coreWebView2Snapshot == null)
             {
-                PanelLogger.LogWarn("RhinoBridge: ExecuteScriptDirect skipped — CoreWebView2 not yet initialized (script dropped)");
-                return false;
+                var etoTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                {
+                    try
+                    {
+                        var view = _webView;
+                        if (view == null || view.IsDisposed)
+                        {
+                            etoTcs.TrySetResult(false);
+                            return;
+                        }
+                        var etoResult = view.ExecuteScript(script);
+                        etoTcs.TrySetResult(string.IsNullOrWhiteSpace(etoResult) || etoResult.Contains("true") || etoResult == "null");
+                    }
+                    catch (Exception ex)
+                    {
+                        PanelLogger.LogWarn($"RhinoBridge: ExecuteScriptDirect (Eto) failed: {ex.Message}");
+                        etoTcs.TrySetResult(false);
+                    }
+                }));
+                return await etoTcs.Task;
             }
             
             // RunContinuationsAsynchronously keeps the awaiting caller from resuming inline on the
