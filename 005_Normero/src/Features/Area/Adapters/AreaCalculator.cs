@@ -31,6 +31,8 @@ namespace Normero.Features.Area.Adapters
         // Cleared by ResetSceneUpload() together with _sceneUploadAttempted.
         private static List<Mesh> _extractedMeshCache = null;
         private static string _extractedMeshCacheKey = null;
+        // Incremented by ResetSceneUpload; an upload started under an older value is dropped.
+        private static int _sceneGeneration = 0;
 
         /// <summary>
         /// Circuit breaker — if an OptiX ray cast for roof coverage fails,
@@ -103,12 +105,14 @@ namespace Normero.Features.Area.Adapters
             // ResetSceneUpload clears it.
             if (_sceneUploadAttempted) return;
 
+            int generation;
             lock (_sceneUploadLock)
             {
                 if (_sceneUploadAttempted) return;
                 // Set before any work so concurrent callers return at once; a failed or skipped
                 // upload is not retried until ResetSceneUpload.
                 _sceneUploadAttempted = true;
+                generation = _sceneGeneration;
             }
 
             System.Threading.Tasks.Task.Run(async () =>
@@ -236,6 +240,7 @@ namespace Normero.Features.Area.Adapters
 
                         lock (_sceneUploadLock)
                         {
+                            if (generation != _sceneGeneration) return;
                             _extractedMeshCache = extractedMeshes;
                             _extractedMeshCacheKey = newCacheKey;
                         }
@@ -259,7 +264,13 @@ namespace Normero.Features.Area.Adapters
                     bool success;
                     try
                     {
-                        success = sceneManager.UploadMeshes(extractedMeshes);
+                        // Held under the lock so ResetSceneUpload cannot dispose these meshes
+                        // mid-upload; an upload from before the last reset is dropped.
+                        lock (_sceneUploadLock)
+                        {
+                            if (generation != _sceneGeneration) return;
+                            success = sceneManager.UploadMeshes(extractedMeshes);
+                        }
                     }
                     finally
                     {
@@ -307,6 +318,7 @@ namespace Normero.Features.Area.Adapters
             lock (_sceneUploadLock)
             {
                 _sceneUploadAttempted = false;
+                _sceneGeneration++;
                 // Resetting the GPU scene and the cache under the same lock keeps a new upload
                 // from reusing meshes that belong to the old scene.
                 OptiXSceneManager.Instance.ResetScene();
