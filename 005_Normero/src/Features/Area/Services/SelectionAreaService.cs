@@ -384,6 +384,12 @@ namespace Normero.Features.Area.Services
                     return;
                 }
                 
+                // Any run started earlier is now out of date, whatever this selection turns out to be
+                lock (_calculationLock)
+                {
+                    _currentCalculationCts?.Cancel();
+                }
+                
                 // Safety check for very large selections (can block Rhino for a long time)
                 if (count > AreaCalculationConfig.MaxSelectionSize)
                 {
