@@ -280,7 +280,7 @@ namespace Normero.Features.Semantic.Clustering
             // Solve for eigenvalues using the characteristic polynomial
             double q = p1 / 3.0;
             double p2q = p2 - p1 * p1 / 3.0;
-            double r = (2 * p1 * p1 * p1 - 9 * p1 * p2 + 27 * p3) / 27.0;
+            double r = -(2 * p1 * p1 * p1 - 9 * p1 * p2 + 27 * p3) / 27.0;
 
             // Use depressed cubic: lambda = q + 2*sqrt(-p2q/3) * cos((acos(-r/(2*(-p2q/3)^(3/2))) + k*2pi)/3)
             double em;
