@@ -168,10 +168,10 @@ namespace Normero.Features.Semantic.Graph
             {
                 // HIGH CONFIDENCE: Bounding boxes overlap
                 double overlapVolume = ComputeBoundingBoxOverlap(bbox1, bbox2);
-                // Boxes that only touch have zero overlap volume, so they return null here and do
-                // not fall through to the proximity rule below.
-                if (overlapVolume <= 0)
-                    return null; // No actual geometric overlap
+                // Boxes that only touch, or flat boxes, have zero overlap volume; without the
+                // precise check they count as contact with the default weight.
+                if (overlapVolume <= 0 && !config.UsePreciseOverlap)
+                    return 0.5f; // Touching faces or flat objects
 
                 // Check for precise geometric overlap if configured
                 if (config.UsePreciseOverlap)
@@ -238,20 +238,19 @@ namespace Normero.Features.Semantic.Graph
 
                 // Convert surfaces/polysurfaces to meshes if necessary
                 Mesh mesh1 = geom1 as Mesh;
-                if (mesh1 == null && geom1 is Brep brep1)
+                if (mesh1 == null && (geom1 as Brep ?? Brep.TryConvertBrep(geom1)) is Brep brep1)
                 {
-                    // Only the first mesh of a multi-face Brep is used, so contact on any other
-                    // face is not seen.
-                    mesh1 = Mesh.CreateFromBrep(brep1, MeshingParameters.FastRenderMesh)?.FirstOrDefault();
+                    // The meshes of all Brep faces are joined, so contact on any face is seen.
+                    mesh1 = JoinMeshes(Mesh.CreateFromBrep(brep1, MeshingParameters.FastRenderMesh));
                 }
                 
                 Mesh mesh2 = geom2 as Mesh;
-                if (mesh2 == null && geom2 is Brep brep2)
+                if (mesh2 == null && (geom2 as Brep ?? Brep.TryConvertBrep(geom2)) is Brep brep2)
                 {
-                    mesh2 = Mesh.CreateFromBrep(brep2, MeshingParameters.FastRenderMesh)?.FirstOrDefault();
+                    mesh2 = JoinMeshes(Mesh.CreateFromBrep(brep2, MeshingParameters.FastRenderMesh));
                 }
 
-                // Geometry that is neither a Mesh nor a Brep, such as an extrusion, is not meshed
+                // Geometry that is neither a Mesh nor convertible to a Brep is not meshed
                 // here and yields null.
                 if (mesh1 == null || mesh2 == null)
                     return null;
@@ -383,13 +382,17 @@ namespace Normero.Features.Semantic.Graph
                     if (distanceX > 0 || distanceY > 0)
                     {
                         // Only strictly positive gaps count; a gap of 0.15 gives a weight of 0.5.
-                        // Boxes that overlap on both axes return null.
+                        // Boxes with no gap on either axis, such as a shared wall, get 1.0.
                         double minDistance = Math.Min(distanceX > 0 ? distanceX : double.MaxValue,
                             distanceY > 0 ? distanceY : double.MaxValue);
                         if (minDistance < double.MaxValue)
                         {
                             return (float)(1.0 - (minDistance / PartyWallThreshold));
                         }
+                    }
+                    else
+                    {
+                        return 1.0f; // No gap on either axis: shared wall
                     }
                 }
             }
@@ -509,6 +512,22 @@ namespace Normero.Features.Semantic.Graph
             // treats a volume of 0 or less as "very small".
             var size = bbox.Max - bbox.Min;
             return size.X * size.Y * size.Z;
+        }
+
+        /// <summary>
+        /// Joins the given meshes into one mesh, or returns null when there are none.
+        /// </summary>
+        private static Mesh JoinMeshes(Mesh[] meshes)
+        {
+            if (meshes == null || meshes.Length == 0)
+                return null;
+            var joined = new Mesh();
+            foreach (var mesh in meshes)
+            {
+                if (mesh != null)
+                    joined.Append(mesh);
+            }
+            return joined;
         }
     }
 }
