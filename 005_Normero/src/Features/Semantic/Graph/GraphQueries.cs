@@ -156,12 +156,13 @@ namespace Normero.Features.Semantic.Graph
         #region Cluster Queries
 
         /// <summary>
-        /// These indexes are shared by all graphs; a query on another graph that happens to have
-        /// the same Version would reuse the wrong index.
+        /// These indexes are shared by all graphs; they are rebuilt when a query comes from a
+        /// different graph than the one last indexed.
         /// </summary>
         private static Dictionary<int, List<Guid>> _clusterIndex;
         private static Dictionary<Guid, List<Guid>> _spaceIndex;
         private static int _indexedVersion;
+        private static WeakReference<SpatialGraph> _indexedGraph;
 
         public static void InvalidateIndexes()
         {
@@ -173,9 +174,11 @@ namespace Normero.Features.Semantic.Graph
 
         private static void EnsureIndexes(SpatialGraph graph)
         {
-            // A rebuild happens only when the graph's Version changes, so edits that do not bump
-            // Version leave the indexes stale.
-            if (_clusterIndex != null && _spaceIndex != null && _indexedVersion == graph.Version)
+            // A rebuild happens only when the graph or its Version changes, so edits that do not
+            // bump Version leave the indexes stale.
+            if (_clusterIndex != null && _spaceIndex != null && _indexedVersion == graph.Version
+                && _indexedGraph != null && _indexedGraph.TryGetTarget(out var indexed)
+                && ReferenceEquals(indexed, graph))
                 return;
 
             _clusterIndex = new Dictionary<int, List<Guid>>();
@@ -205,6 +208,7 @@ namespace Normero.Features.Semantic.Graph
             }
 
             _indexedVersion = graph.Version;
+            _indexedGraph = new WeakReference<SpatialGraph>(graph);
         }
 
         /// <summary>
