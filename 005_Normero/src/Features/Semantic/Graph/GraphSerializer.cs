@@ -133,6 +133,18 @@ namespace Normero.Features.Semantic.Graph
             {
                 return null;
             }
+            catch (KeyNotFoundException)
+            {
+                return null;
+            }
+            catch (System.FormatException)
+            {
+                return null;
+            }
+            catch (System.InvalidOperationException)
+            {
+                return null;
+            }
         }
 
         /// <summary>
