@@ -520,7 +520,8 @@ namespace Normero.Features.Semantic.Handlers
                     var crv = curve.GetBoundingBox(true);
                     // The bounding-box test is a cheap early rejection before the exact
                     // containment check on the curve.
-                    if (!crv.Contains(breptPoint)) continue;
+                    if (breptPoint.X < crv.Min.X || breptPoint.X > crv.Max.X ||
+                        breptPoint.Y < crv.Min.Y || breptPoint.Y > crv.Max.Y) continue;
 
                     var cr = curve.Contains(breptPoint, plane, tolerance);
                     if (cr != PointContainment.Inside && cr != PointContainment.Coincident) continue;
