@@ -104,7 +104,7 @@ namespace Normero.Features.Semantic.Handlers
         }
 
         /// <summary>
-        /// Makes the request the complete set of group tags: tagged objects missing from it lose
+        /// Makes the request the complete set of group tags: tagged 3D objects missing from it lose
         /// their tag, and listed objects get exactly the listed names.
         /// </summary>
         public Task<SetGeometryGroupsResponse> HandleSetGeometryGroupsAsync(SetGeometryGroupsRequest request)
@@ -175,7 +175,7 @@ namespace Normero.Features.Semantic.Handlers
                         // pass.
                         assignments.Remove(rhinoObject.Id);
                     }
-                    else
+                    else if (rhinoObject.Geometry != null && Is3DGeometry(rhinoObject.Geometry))
                     {
                         // Setting the value to null removes the key.
                         rhinoObject.Attributes.SetUserString(GroupKey, null);
