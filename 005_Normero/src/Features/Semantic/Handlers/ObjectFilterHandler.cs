@@ -154,7 +154,7 @@ namespace Normero.Features.Semantic.Handlers
                     if (string.IsNullOrEmpty(attributeValue) || !filter.MinValue.HasValue || !filter.MaxValue.HasValue) return false;
                     // Invariant culture, so "1.5" parses the same on every machine and "1,5" does
                     // not read as 1.5.
-                    if (!double.TryParse(attributeValue, System.Globalization.NumberStyles.Any,
+                    if (!double.TryParse(attributeValue, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out double numValue))
                         return false;
                     // Bounds are inclusive: with 2 and 5, both 2 and 5 match.
