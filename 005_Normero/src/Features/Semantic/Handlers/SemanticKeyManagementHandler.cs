@@ -2195,11 +2195,12 @@ namespace Normero.Features.Semantic.Handlers
                     var centroid = new Point3d((bb.Min.X + bb.Max.X) / 2, (bb.Min.Y + bb.Max.Y) / 2, 0);
 
                     // Check if centroid (ignoring Z) is within plot bounding box and inside the plot curve
-                    if (bbox.Contains(centroid, false))
+                    var testPoint = new Point3d(centroid.X, centroid.Y, bbox.Min.Z);
+                    if (bbox.Contains(testPoint, false))
                     {
                         // Points on the boundary or outside the plot are excluded. Only Inside
                         // counts.
-                        if (plotCurve.Contains(centroid, worldXY, tol) == PointContainment.Inside)
+                        if (plotCurve.Contains(testPoint, worldXY, tol) == PointContainment.Inside)
                         {
                             // The footprint is the bounding box area in plan, so a 10 by 20 box
                             // counts as 200 even if the building is L-shaped or rotated.
