@@ -557,7 +557,11 @@ namespace Normero.Features.Semantic.Services
                 }
                 if (curve is LineCurve) return true;
 
-                // For any other curve type only three samples are taken, start, end and the middle
+                // Any other curve that has the form of a polyline, such as a degree-1 NURBS curve,
+                // is accepted as well.
+                if (curve.IsPolyline()) return true;
+
+                // For any remaining curve only three samples are taken, start, end and the middle
                 // of the parameter domain; the curve passes when the middle point lies within the
                 // tolerance of the start-to-end line.
                 var domain = curve.Domain;
