@@ -63,9 +63,9 @@ namespace Normero.Features.Semantic.Services
             cancellationToken.ThrowIfCancellationRequested();
             PanelLogger.LogInfo($"GraphModelService: Building graph from {objects.Count} objects");
             
-            // The new graph is published before edges exist, so GetGraph during a build can return
-            // a partially built graph.
-            _graph = new SpatialGraph();
+            // The new graph is built locally and published only once complete, so GetGraph during a
+            // build returns the previous graph.
+            var graph = new SpatialGraph();
             
             // Create nodes from scene objects
             foreach (var record in objects.Values)
@@ -80,13 +80,13 @@ namespace Normero.Features.Semantic.Services
                     ClusterId = record.ClusterId,
                     SpaceId = record.SpaceId
                 };
-                _graph.AddNode(node);
+                graph.AddNode(node);
             }
 
             cancellationToken.ThrowIfCancellationRequested();
             
             // Build spatial index for optimization
-            _graph.BuildSpatialIndex();
+            graph.BuildSpatialIndex();
             
             // Convert to list for index-based access (required for spatially optimized path)
             var objectsList = objects.Values.ToList();
@@ -127,13 +127,13 @@ namespace Normero.Features.Semantic.Services
                     }
                     
                     var record1 = objectsList[i];
-                    var node1 = _graph.GetNode(record1.ObjectId);
+                    var node1 = graph.GetNode(record1.ObjectId);
                     // Only skips when the record's ObjectId never became a node, e.g. when a
                     // record's ObjectId differs from its dictionary key.
                     if (node1 == null) continue;
                     
                     // Get neighbors within max edge distance using spatial index
-                    var nearbyNodes = _graph.GetNeighborsWithin(node1, config.MaxEdgeDistance);
+                    var nearbyNodes = graph.GetNeighborsWithin(node1, config.MaxEdgeDistance);
                     
                     foreach (var nearbyNode in nearbyNodes)
                     {
@@ -159,7 +159,7 @@ namespace Normero.Features.Semantic.Services
                         var edge = _edgeDetector.DetectEdge(record1, record2, config);
                         if (edge != null)
                         {
-                            _graph.AddEdge(edge);
+                            graph.AddEdge(edge);
                             edgeCount++;
                         }
                     }
@@ -203,7 +203,7 @@ namespace Normero.Features.Semantic.Services
                         var edge = _edgeDetector.DetectEdge(record1, record2, config);
                         if (edge != null)
                         {
-                            _graph.AddEdge(edge);
+                            graph.AddEdge(edge);
                             edgeCount++;
                         }
                     }
@@ -214,9 +214,9 @@ namespace Normero.Features.Semantic.Services
             cancellationToken.ThrowIfCancellationRequested();
             
             // Runs only after all edges exist, because the counts depend on the complete edge set.
-            foreach (var node in _graph.GetAllNodes())
+            foreach (var node in graph.GetAllNodes())
             {
-                var edges = _graph.GetEdges(node.ObjectId);
+                var edges = graph.GetEdges(node.ObjectId);
                 node.Metadata["neighborCount"] = edges.Count.ToString();
                 // An edge can carry several weight types, so one edge may count toward both the
                 // contact and the functional counts.
@@ -228,15 +228,16 @@ namespace Normero.Features.Semantic.Services
             cancellationToken.ThrowIfCancellationRequested();
             // Called after the metadata pass; ordering relative to the counts is kept in case the
             // weights read them.
-            AttentionWeights.ComputeAttentionWeights(_graph);
+            AttentionWeights.ComputeAttentionWeights(graph);
             
             // H2: Clean up memory after graph construction
             objectsList.Clear();
             // Local collections only; the graph returned keeps its own nodes and edges.
             edgesAdded.Clear();
 
-            PanelLogger.LogInfo($"GraphModelService: Graph built with {_graph.NodeCount} nodes and {edgeCount} edges");
-            return _graph;
+            _graph = graph;
+            PanelLogger.LogInfo($"GraphModelService: Graph built with {graph.NodeCount} nodes and {edgeCount} edges");
+            return graph;
         }
 
         /// <summary>
