@@ -222,7 +222,10 @@ namespace Normero.Features.Semantic.Services
                 }
                 
                 // Update cache
-                _cachedFeatures = results;
+                foreach (var kvp in results)
+                {
+                    _cachedFeatures[kvp.Key] = kvp.Value;
+                }
                 
                 // Update individual object records
                 foreach (var kvp in results)
@@ -381,8 +384,8 @@ namespace Normero.Features.Semantic.Services
             // Compute features for affected objects only
             if (affectedObjects.Count > 0)
             {
-                // ComputeContextFeatures replaces the cache with only this subset before the merge
-                // below, so features of unaffected objects are lost from the cache.
+                // ComputeContextFeatures merges this subset into the cache, so features of
+                // unaffected objects stay cached.
                 var newFeatures = ComputeContextFeatures(affectedObjects, raysPerObject);
                 
                 // Update cache
