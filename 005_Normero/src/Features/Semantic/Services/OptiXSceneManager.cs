@@ -217,7 +217,7 @@ namespace Normero.Features.Semantic.Services
             }
 
             // Surface - convert to mesh
-            if (geometry is Surface surface)
+            if (geometry is Surface surface && !(geometry is Extrusion))
             {
                 var meshingParams = MeshingParameters.Default;
                 Mesh surfaceMesh = Mesh.CreateFromSurface(surface, meshingParams);
