@@ -263,7 +263,7 @@ using Normero.Features.Semantic.Core;
             }
 
             // Apply object-level override
-            var objectOverride = ReadThermalPropertiesFromObject(rhinoObject);
+            var objectOverride = ReadThermalPropertiesFromObject(rhinoObject, resolved);
             if (objectOverride != null)
             {
                 resolved = ApplyThermalOverride(resolved, objectOverride);
@@ -319,12 +319,13 @@ using Normero.Features.Semantic.Core;
 
         private void ApplyLADtoTauDerivation(RadiativePropertySet radiative, AirflowPropertySet airflow)
         {
-            // Zero or negative LAD gives zero transmittance. Tau_SW is left as it was here.
+            // Zero or negative LAD gives full transmittance, with Tau_SW clamped by Rho_SW.
             if (airflow.LAD <= 0)
             {
-                // No leaf area: zero transmittance
-                radiative.Tau_Dir = 0.0;
-                radiative.Tau_Dif = 0.0;
+                // No leaf area: full transmittance
+                radiative.Tau_Dir = 1.0;
+                radiative.Tau_Dif = 1.0;
+                radiative.Tau_SW = Math.Max(0.0, 1.0 - radiative.Rho_SW);
                 return;
             }
 
@@ -631,17 +632,16 @@ using Normero.Features.Semantic.Core;
             bool hasOverride = false;
             var result4 = new RadiativePropertySet();
             var albedoStr = rhinoObject.Attributes.GetUserString("mirono:radiation.albedo_sw");
-            // These legacy keys parse with the current culture, not InvariantCulture as the preset
-            // parsers do.
-            if (!string.IsNullOrEmpty(albedoStr) && double.TryParse(albedoStr, out double albedo)) { result4.Rho_SW = albedo; hasOverride = true; }
+            // These legacy keys parse with InvariantCulture, as the preset parsers do.
+            if (!string.IsNullOrEmpty(albedoStr) && double.TryParse(albedoStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double albedo)) { result4.Rho_SW = albedo; hasOverride = true; }
             var emissStr = rhinoObject.Attributes.GetUserString("mirono:radiation.emissivity_lw");
-            if (!string.IsNullOrEmpty(emissStr) && double.TryParse(emissStr, out double emiss)) { result4.Epsilon_LW = emiss; hasOverride = true; }
+            if (!string.IsNullOrEmpty(emissStr) && double.TryParse(emissStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double emiss)) { result4.Epsilon_LW = emiss; hasOverride = true; }
             var tranmStr = rhinoObject.Attributes.GetUserString("mirono:radiation.transmittance_sw");
-            if (!string.IsNullOrEmpty(tranmStr) && double.TryParse(tranmStr, out double tranm)) { result4.Tau_SW = tranm; hasOverride = true; }
+            if (!string.IsNullOrEmpty(tranmStr) && double.TryParse(tranmStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double tranm)) { result4.Tau_SW = tranm; hasOverride = true; }
             var taudir = rhinoObject.Attributes.GetUserString("mirono:radiation.tau_dir");
-            if (!string.IsNullOrEmpty(taudir) && double.TryParse(taudir, out double tDir)) { result4.Tau_Dir = tDir; hasOverride = true; }
+            if (!string.IsNullOrEmpty(taudir) && double.TryParse(taudir, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDir)) { result4.Tau_Dir = tDir; hasOverride = true; }
             var taudif = rhinoObject.Attributes.GetUserString("mirono:radiation.tau_dif");
-            if (!string.IsNullOrEmpty(taudif) && double.TryParse(taudif, out double tDif)) { result4.Tau_Dif = tDif; hasOverride = true; }
+            if (!string.IsNullOrEmpty(taudif) && double.TryParse(taudif, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDif)) { result4.Tau_Dif = tDif; hasOverride = true; }
             // Null means no override, so the caller keeps the merged lower scopes.
             return hasOverride ? result4 : null;
         }
@@ -719,7 +719,7 @@ using Normero.Features.Semantic.Core;
                 props.RoughnessPreset = roughnessPreset;
                 hasOverride = true;
             }
-            if (!string.IsNullOrEmpty(ladStr) && double.TryParse(ladStr, out double lad))
+            if (!string.IsNullOrEmpty(ladStr) && double.TryParse(ladStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double lad))
             {
                 props.LAD = lad;
                 hasOverride = true;
@@ -728,7 +728,7 @@ using Normero.Features.Semantic.Core;
             return hasOverride ? props : null;
         }
 
-        private ThermalPropertySet ReadThermalPropertiesFromObject(Rhino.DocObjects.RhinoObject rhinoObject)
+        private ThermalPropertySet ReadThermalPropertiesFromObject(Rhino.DocObjects.RhinoObject rhinoObject, ThermalPropertySet baseProps)
         {
             // 1) Physics pack: climate:radiation or climate:material (k_thermal, rho_cp, h_conv, thickness)
             var radBlob = rhinoObject.Attributes.GetUserString(MironoSemanticsSchema.GetCategoryBlobKey("climate", "radiation"));
@@ -786,15 +786,16 @@ using Normero.Features.Semantic.Core;
             // 3) Fallback: legacy explicit provider key + offset
             var provider = rhinoObject.Attributes.GetUserString("mirono:thermal.provider");
             var offset = rhinoObject.Attributes.GetUserString("mirono:thermal.category_offset_k");
-            // A provider key with no offset still returns an empty set. That set then replaces
-            // conductivity, capacity, h_conv and thickness with its own defaults.
+            // A provider key with no offset still returns a set. It starts from the lower scopes,
+            // so their conductivity, capacity, h_conv and thickness are kept.
             if (string.IsNullOrEmpty(provider) && string.IsNullOrEmpty(offset))
             {
                 return null;
             }
 
-            var th = new ThermalPropertySet();
-            if (!string.IsNullOrEmpty(offset) && double.TryParse(offset, out double offVal))
+            var th = baseProps.Clone();
+            th.ProviderType = TemperatureProviderType.CategoryOffset;
+            if (!string.IsNullOrEmpty(offset) && double.TryParse(offset, NumberStyles.Float, CultureInfo.InvariantCulture, out double offVal))
                 th.CategoryOffset_K = offVal;
             return th;
         }
@@ -851,10 +852,11 @@ using Normero.Features.Semantic.Core;
             if (override_.ScatteringModel != ScatteringModel.LambertianOpaque) result.ScatteringModel = override_.ScatteringModel;
             if (Math.Abs(override_.Tau_Dir) > 0.001) result.Tau_Dir = override_.Tau_Dir;
             if (Math.Abs(override_.Tau_Dif) > 0.001) result.Tau_Dif = override_.Tau_Dif;
-            // DeriveFromLAD and LAD_ExtinctionCoeff are always copied, so any override object,
-            // even one that sets nothing else, replaces both of them in the result.
-            result.DeriveFromLAD = override_.DeriveFromLAD;
-            result.LAD_ExtinctionCoeff = override_.LAD_ExtinctionCoeff;
+            // DeriveFromLAD and LAD_ExtinctionCoeff are taken only when they differ from the
+            // values of a blank set.
+            var blank = new RadiativePropertySet();
+            if (override_.DeriveFromLAD != blank.DeriveFromLAD) result.DeriveFromLAD = override_.DeriveFromLAD;
+            if (Math.Abs(override_.LAD_ExtinctionCoeff - blank.LAD_ExtinctionCoeff) > 0.001) result.LAD_ExtinctionCoeff = override_.LAD_ExtinctionCoeff;
 
             return result;
         }
@@ -889,8 +891,8 @@ using Normero.Features.Semantic.Core;
             var result = baseProps.Clone();
 
             // Every field here is copied except CategoryOffset_K (only when not near zero) and
-            // UserFieldKey (only when not null). The legacy provider/offset path creates a set
-            // with no conductivity or capacity values, so it still replaces those fields.
+            // UserFieldKey (only when not null). The legacy provider/offset path starts its set
+            // from the lower scopes, so it keeps their conductivity and capacity values.
             result.ProviderType = override_.ProviderType;
             if (Math.Abs(override_.CategoryOffset_K) > 0.001) result.CategoryOffset_K = override_.CategoryOffset_K;
             if (override_.UserFieldKey != null) result.UserFieldKey = override_.UserFieldKey;
