@@ -662,7 +662,7 @@ namespace Normero.Features.Semantic.Services
         private void BuildSpatialIndex()
         {
             // Create new STRtree (not thread-safe to modify existing tree)
-            _spatialIndex = new STRtree<SceneObjectRecord>();
+            var spatialIndex = new STRtree<SceneObjectRecord>();
 
             lock (_indexLock)
             {
@@ -671,15 +671,13 @@ namespace Normero.Features.Semantic.Services
                     // Insert using bounding box coordinates as envelope
                     // Note: NetTopologySuite Envelope uses (minX, maxX, minY, maxY) order
                     var envelope = new Envelope(record.BoundingBox.Min.X, record.BoundingBox.Max.X, record.BoundingBox.Min.Y, record.BoundingBox.Max.Y);
-                    _spatialIndex.Insert(envelope, record);
+                    spatialIndex.Insert(envelope, record);
                 }
-            }
 
-            // Build the tree
-            _spatialIndex.Build();
+                // Build the tree
+                spatialIndex.Build();
 
-            lock (_indexLock)
-            {
+                _spatialIndex = spatialIndex;
                 _isIndexBuilt = true;
                 PanelLogger.LogInfo($"SceneIndexService: Spatial index built with {_objectIndex.Count} objects");
             }
