@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Semantic.Services;
 using Rhino;
@@ -197,9 +198,11 @@ namespace Normero.Features.Semantic.Services
                 if (obj != null)
                 {
                     var userFieldValue = obj.Attributes.GetUserString(thermal.UserFieldKey);
-                    // Parsed with the current culture, so "21,5" and "21.5" parse differently
-                    // depending on the machine locale; the value is read as Celsius.
-                    if (!string.IsNullOrEmpty(userFieldValue) && double.TryParse(userFieldValue, out double temp_C))
+                    // Parsed with the invariant culture first, then the current culture as a
+                    // fallback; the value is read as Celsius.
+                    if (!string.IsNullOrEmpty(userFieldValue) &&
+                        (double.TryParse(userFieldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double temp_C) ||
+                         double.TryParse(userFieldValue, NumberStyles.Float, CultureInfo.CurrentCulture, out temp_C)))
                     {
                         // Convert from Celsius to Kelvin
                         double temp_K = temp_C + 273.15;
