@@ -26,7 +26,7 @@ internal static class FrontageDetector {
 		// Curved boundaries are flattened with a segment tolerance of five times the model
 		// tolerance, so one arc becomes several frontage segments.
 		if (!plotBoundary.TryGetPolyline(out boundaryPolyline)) {
-			plotBoundary.ToPolyline(0, 0, tolerance * 5.0, 0, 0, 0, 0, 0, true)
+			plotBoundary.ToPolyline(0, 0, 0, 0, 0, tolerance * 5.0, 0, 0, true)
 				?.TryGetPolyline(out boundaryPolyline);
 		}
 
@@ -100,7 +100,7 @@ internal static class FrontageDetector {
 			// Converte boundary em polyline
 			Polyline boundaryPolyline = null;
 			if (!plotBoundary.TryGetPolyline(out boundaryPolyline)) {
-				plotBoundary.ToPolyline(0, 0, tolerance * 5.0, 0, 0, 0, 0, 0, true)
+				plotBoundary.ToPolyline(0, 0, 0, 0, 0, tolerance * 5.0, 0, 0, true)
 					?.TryGetPolyline(out boundaryPolyline);
 			}
 
@@ -222,7 +222,7 @@ internal static class FrontageDetector {
 	public static bool LotHasFrontage(Curve lot, List<LineCurve> frontageEdges, double tol, double unitScale) {
 		Polyline lotPolyline = null;
 		if (!lot.TryGetPolyline(out lotPolyline)) {
-			lot.ToPolyline(0, 0, tol * 5.0, 0, 0, 0, 0, 0, true)
+			lot.ToPolyline(0, 0, 0, 0, 0, tol * 5.0, 0, 0, true)
 				?.TryGetPolyline(out lotPolyline);
 		}
 
