@@ -53,9 +53,9 @@ namespace Normero.Features.Systems.Core.Subdividers
             }
 
             var cutLines = new List<LineCurve>();
-            // Cut lines run past the parcel on both sides by its full depth range plus ten model
-            // units, so they always cross the boundary.
-            double extent = totalRange + 10 * request.UnitScale;
+            // Cut lines run past the parcel on both sides by its full depth range, its bounding
+            // box diagonal and ten model units, so they always cross the boundary.
+            double extent = totalRange + bb.Diagonal.Length + 10 * request.UnitScale;
 
             var centroid = AreaMassProperties.Compute(boundary)?.Centroid ?? bb.Center;
 
@@ -120,7 +120,7 @@ namespace Normero.Features.Systems.Core.Subdividers
                 var bestPos = (low + high) / 2;
 
                 var curveCentroid = AreaMassProperties.Compute(currentCurve)?.Centroid ?? Point3d.Origin;
-                var extent = maxProj - minProj + 10 * unitScale;
+                var extent = maxProj - minProj + boundary.GetBoundingBox(true).Diagonal.Length + 10 * unitScale;
 
                 // Bisection runs for at most 30 steps. It stops early once the piece is within
                 // 0.1% of the whole parcel area of the target. Otherwise the last midpoint is
