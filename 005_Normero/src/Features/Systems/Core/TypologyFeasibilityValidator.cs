@@ -56,7 +56,7 @@ namespace Normero.Features.Systems.Core
 
             if (input.Shape == "L" || input.Shape == "LShape" || input.Shape == "U")
             {
-                double apt = input.AptWidth ?? (14.0 * unitScale);
+                double apt = (input.AptWidth ?? 14.0) * unitScale;
                 double twoApt = 2 * apt;
                 // Without a front edge, the shorter bounding box side stands in for the frontage.
                 double frontage = input.FrontEdge != null ? input.FrontEdge.GetLength() : minDim;
@@ -79,8 +79,7 @@ namespace Normero.Features.Systems.Core
                 if (minDim < minWidthForRibbons)
                     reasons.Add($"Villa: plot too narrow ({minDim / unitScale:F1}m < {minWidthForRibbons / unitScale:F1}m for 2 ribbons minimum)");
 
-                // A given AptWidth is multiplied by unitScale here, unlike in the L/U branch,
-                // where it is used unscaled.
+                // A given AptWidth is multiplied by unitScale here, as in the L/U branch.
                 var apt = (input.AptWidth ?? 5.0) * unitScale;
                 double minVilla = 3 * apt;
                 double effectiveLength = maxDim - input.SetbackFront - input.SetbackRear;
