@@ -463,7 +463,7 @@ namespace Normero.Features.Systems.Handlers
                                             // HandleGetPlotMetricsAsync reads these back by
                                             // stripping the 5-character prefix. A null value is
                                             // stored as "".
-                                            obj.Attributes.SetUserString($"plot:{kvp.Key}", kvp.Value?.ToString() ?? "");
+                                            obj.Attributes.SetUserString($"plot:{kvp.Key}", Convert.ToString(kvp.Value, CultureInfo.InvariantCulture) ?? "");
                                         }
 
                                         // Commit changes to object attributes
