@@ -1041,6 +1041,14 @@ public class PlotDivisionSystem : ISystem
             if (!isPreview)
             {
                 Rhino.RhinoApp.WriteLine("PlotDivisionSystem: GatherContexts - cleanup start");
+                foreach (var oldPlotId in FindObjectsByPreset("urban", "plots", "2d"))
+                {
+                    var oldData = SemanticContext.Instance.GetPresetData(oldPlotId, "urban", "2d");
+                    if (oldData?.Meta?.GeneratedBy?.System != "plot_division" || oldData.Params == null) continue;
+                    if (doc.Objects.FindId(oldPlotId)?.Geometry is Curve oldCurve &&
+                        AreaMassProperties.Compute(oldCurve) is AreaMassProperties oldAmp)
+                        _parameterCache[oldPlotId] = (oldAmp.Centroid, oldData.Params);
+                }
                 CleanupGeneratedObjects(doc);
                 _dependencyGraph.ClearAll();
 
@@ -1764,7 +1772,7 @@ public class PlotDivisionSystem : ISystem
 
                     // Containment is tested using the generated piece's centroid inside the manual
                     // plot. A manual plot that does not contain that centroid is subtracted only
-                    // when the curves cross more than twice.
+                    // when the curves cross at least twice.
                     if (containment == PointContainment.Inside)
                     {
                         // Manual plot is INSIDE - use PlanarBoolean to subtract it
@@ -1780,7 +1788,7 @@ public class PlotDivisionSystem : ISystem
                     {
                         // Check for intersection - crossing plot
                         var intersects = Rhino.Geometry.Intersect.Intersection.CurveCurve(cp, manualPlot, tolerance, tolerance);
-                        if (intersects.Count > 2)
+                        if (intersects.Count >= 2)
                         {
                             var diffRes = Curve.CreateBooleanDifference(cp, manualPlot, tolerance);
                             if (diffRes != null && diffRes.Length > 0)
@@ -1943,10 +1951,16 @@ public class PlotDivisionSystem : ISystem
             // it is 1000² = 1,000,000, so the 50 m² default becomes 50,000,000 doc units².
             var baseUnitSq = unitScale * unitScale; // 1.0 for m, ~0.0001 for mm
 
-            // Default min area is 50m2
+            // Default min area is the system min_plot_area, else 50m2
             double minAreaDoc = 50.0 * baseUnitSq;
+            if (_parameters.TryGetValue("min_plot_area", out var sysAreaStr) &&
+                double.TryParse(sysAreaStr, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var sysArea))
+            {
+                minAreaDoc = sysArea * baseUnitSq;
+            }
 
-            // A per-superplot min_plot_area replaces the 50 m² default here, even when it is zero
+            // A per-superplot min_plot_area replaces the default here, even when it is zero
             // or negative. A value of zero or less keeps every plot. This is a second filter,
             // separate from ctx.MinPlotArea used during extraction.
             if (SemanticContext.Instance.GetPresetData(result.SuperplotId, "urban", "2d")?.Params.TryGetValue("min_plot_area", out var spArea) == true)
