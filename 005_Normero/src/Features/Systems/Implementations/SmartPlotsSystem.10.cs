@@ -130,6 +130,15 @@ namespace Normero.Features.Systems.Implementations
             for (int i = 0; i < ctx.RoadIds.Count; i++)
                 curveById[ctx.RoadIds[i]] = ctx.RoadCurves[i];
 
+            // Replaces a road's outer curb on the right (or left) of the direction in which the
+            // road leaves the node: the right of travel when the road starts there, else its left.
+            void SetCurb(Guid rid, bool isAtStart, bool right, Curve curve)
+            {
+                var roadLanes = lanesByRoad[rid];
+                if (right == isAtStart) { roadLanes.Last().RightEdge?.Dispose(); roadLanes.Last().RightEdge = curve; }
+                else { roadLanes.First().LeftEdge?.Dispose(); roadLanes.First().LeftEdge = curve; }
+            }
+
             foreach (var node in graph.Nodes)
             {
                 if (node.Kind == RoadTopologyGraph.NodeKind.DeadEnd) continue;
@@ -159,9 +168,14 @@ namespace Normero.Features.Systems.Implementations
                         isAtStart = dStart < dEnd;
                         tangent = GetRoadTangentAtNode(roadCurve, node.Position);
                     }
+                    // Left and right are taken along the direction leaving the node.
+                    if (!isAtStart) (leftEdge, rightEdge) = (rightEdge, leftEdge);
                     edges.Add((rid, leftEdge, rightEdge, isAtStart, tangent));
                 }
                 if (edges.Count < 2) continue;
+                // Roads are ordered clockwise round the node by the direction leaving it, so each
+                // road's right curb faces the next road's left curb.
+                edges = edges.OrderByDescending(ed => Math.Atan2(-ed.roadTangentInward.Y, -ed.roadTangentInward.X)).ToList();
 
                 for (int i = 0; i < edges.Count; i++)
                 {
@@ -172,8 +186,7 @@ namespace Normero.Features.Systems.Implementations
                     Rhino.Geometry.Vector3d tangentA = edgeA.roadTangentInward;
 
                     // Each road is paired with the next in the list, wrapping round, so road A's
-                    // right curb faces road B's left curb. This assumes the connected road IDs are
-                    // ordered round the node.
+                    // right curb faces road B's left curb.
                     var edgeB = edges[(i + 1) % edges.Count];
                     Guid roadIdB = edgeB.roadId;
                     Curve leftB = edgeB.left;
@@ -224,13 +237,10 @@ namespace Normero.Features.Systems.Implementations
                                     Curve kept = isAtStartA ? splitA[1] : splitA[0];
                                     if (kept.IsValid)
                                     {
-                                        var lanesA = lanesByRoad[roadIdA];
-                                        var outer = lanesA.Last();
                                         // The replaced edge curve is disposed before being
                                         // overwritten, so each lane owns exactly one curve per
                                         // side.
-                                        outer.RightEdge?.Dispose();
-                                        outer.RightEdge = kept;
+                                        SetCurb(roadIdA, isAtStartA, true, kept);
                                     }
                                 }
                             }
@@ -247,10 +257,7 @@ namespace Normero.Features.Systems.Implementations
                                     Curve kept = isAtStartB ? splitB[1] : splitB[0];
                                     if (kept.IsValid)
                                     {
-                                        var lanesB = lanesByRoad[roadIdB];
-                                        var outer = lanesB.First();
-                                        outer.LeftEdge?.Dispose();
-                                        outer.LeftEdge = kept;
+                                        SetCurb(roadIdB, isAtStartB, false, kept);
                                     }
                                 }
                             }
@@ -260,8 +267,10 @@ namespace Normero.Features.Systems.Implementations
                     }
 
                     // ── Non-collinear: standard fillet cap ──
-                    double splitT1 = isAtStartA ? rightA.Domain.Min : rightA.Domain.Max;
-                    double splitT2 = isAtStartB ? leftB.Domain.Min : leftB.Domain.Max;
+                    // The fillet keeps the part of each curb holding its base point, so the base
+                    // points are the curb ends away from the junction.
+                    double splitT1 = isAtStartA ? rightA.Domain.Max : rightA.Domain.Min;
+                    double splitT2 = isAtStartB ? leftB.Domain.Max : leftB.Domain.Min;
 
                     double radius = defaultRad;
                     var presetResult = SemanticContext.Instance
@@ -284,30 +293,29 @@ namespace Normero.Features.Systems.Implementations
                         Curve[] arcs = Curve.CreateFilletCurves(
                             rightA, new Point3d(rightA.PointAt(splitT1)),
                             leftB, new Point3d(leftB.PointAt(splitT2)),
-                            radius, true, true, false, tolerance,
+                            radius, false, true, false, tolerance,
                             RhinoMath.ToRadians(1.0));
 
                         if (arcs == null || arcs.Length == 0) continue;
 
                         // Only with at least three pieces are index 0 and index 2 treated as the
-                        // two trimmed curbs; other results are ignored.
+                        // two trimmed curbs; the arc between them is added as a curb line of its
+                        // own. Other results are ignored.
                         if (arcs.Length >= 3)
                         {
-                            var lanesA = lanesByRoad[roadIdA];
-                            var lanesB = lanesByRoad[roadIdB];
-                            var outerA = lanesA.Last();
-                            var outerB = lanesB.First();
+                            var outerA = lanesByRoad[roadIdA].Last();
+
+                            if (arcs[1] != null && arcs[1].IsValid)
+                                lanes.Add(new SmartPlotsConduit.RoadLaneDisplayItem { RoadId = roadIdA, LaneTypeId = outerA.LaneTypeId, LeftEdge = arcs[1], FillColor = outerA.FillColor });
 
                             if (arcs[0] != null && arcs[0].IsValid)
                             {
-                                outerA.RightEdge?.Dispose();
-                                outerA.RightEdge = arcs[0];
+                                SetCurb(roadIdA, isAtStartA, true, arcs[0]);
                             }
 
                             if (arcs[2] != null && arcs[2].IsValid)
                             {
-                                outerB.LeftEdge?.Dispose();
-                                outerB.LeftEdge = arcs[2];
+                                SetCurb(roadIdB, isAtStartB, false, arcs[2]);
                             }
                         }
                     }
@@ -391,12 +399,10 @@ namespace Normero.Features.Systems.Implementations
                     var center = new Point3d(pos.X, pos.Y, plane.OriginZ);
 
                     Vector3d tangent = plane.XAxis;
-                    // The tangent is taken from whichever of the two roads appears first in the
-                    // context list.
+                    // The tangent is taken from road A, matching the sign chosen below.
                     for (int i = 0; i < ctx.RoadIds.Count; i++)
                     {
-                        if (ctx.RoadIds[i] == node.ConnectedRoadIds[0] ||
-                            ctx.RoadIds[i] == (node.ConnectedRoadIds.Count > 1 ? node.ConnectedRoadIds[1] : Guid.Empty))
+                        if (ctx.RoadIds[i] == idA)
                         {
                             tangent = GetRoadTangentAtNode(ctx.RoadCurves[i], pos);
                             break;
