@@ -100,7 +100,7 @@ namespace Normero.Features.Systems.Implementations
                 double area = (bbox.Max.X - bbox.Min.X) * (bbox.Max.Y - bbox.Min.Y);
                 // A missing or unparsable floor height becomes 0, and later consumers take 0 to
                 // mean the default.
-                double.TryParse(obj.Attributes.GetUserString("mirono:floor_height") ?? "", out double floorHeight);
+                double.TryParse(obj.Attributes.GetUserString("mirono:floor_height") ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out double floorHeight);
                 docBreps.Add((obj.Id, center, area, height, floorHeight));
             }
         }
