@@ -239,9 +239,10 @@ namespace Normero.Features.Systems.Implementations
                 PanelLogger.LogInfo($"SmartPlotsSystem: Total ExecuteIncrementalAsync took {swTotal.ElapsedMilliseconds}ms, Mode={OutputMode}, PreviewCount={_previewPlotCount}, DocCount={_generatedObjectIds.Count}");
                 LogPlots($"ExecuteIncrementalAsync DONE: {swTotal.ElapsedMilliseconds}ms total, Preview={_previewPlotCount}, Doc={_generatedObjectIds.Count}", "Execute", "done");
 
-                // When pending ids exist they are rerun incrementally, otherwise a full rerun is
-                // started if one was requested. Both run only if the system is still enabled.
-                if (rerunIds != null && rerunIds.Count > 0 && IsEnabled)
+                // When pending ids exist and no full rerun was requested they are rerun
+                // incrementally, otherwise a full rerun is started if one was requested. Both
+                // run only if the system is still enabled.
+                if (rerunIds != null && rerunIds.Count > 0 && !fullRerun && IsEnabled)
                 {
                     PanelLogger.LogInfo($"SmartPlotsSystem: Re-running with {rerunIds.Count} deferred changes");
                     // The rerun is started on the thread pool without awaiting, so this call
