@@ -375,9 +375,14 @@ public partial class SmartPlotsSystem : ISystem
                     _debounceTimer = null;
                 }
 
-                // An empty set reaching this point is not processed, even when it was scheduled on
-                // purpose to clear stale plots.
-                if (toProcess.Count > 0)
+                // An empty set reaching this point is still processed while superplots were
+                // previously processed, so stale plots can be cleared.
+                bool hasPreviouslyProcessed;
+                lock (_stateLock)
+                {
+                    hasPreviouslyProcessed = _lastProcessedSuperplotIds.Count > 0;
+                }
+                if (toProcess.Count > 0 || hasPreviouslyProcessed)
                 {
                     PanelLogger.LogDebug($"SmartPlotsSystem: Debounce fired - processing {toProcess.Count} superplots");
                     // Runs off the timer thread and is not awaited; errors are left to
