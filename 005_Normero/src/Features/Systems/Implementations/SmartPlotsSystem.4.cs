@@ -437,9 +437,16 @@ namespace Normero.Features.Systems.Implementations
                     tolerance,
                     ctx.UnitScale,
                     ctx.RoadOffsets);
-                // Every plot gets the smallest half width of all roads. After access roads are
-                // added this minimum is zero.
-                item.NearestRoadHalfWidth = ctx.RoadOffsets.Count > 0 ? ctx.RoadOffsets.Min() : 0;
+                // Every plot gets the half width of the road closest to it. Access roads added
+                // above count with a zero width.
+                item.NearestRoadHalfWidth = 0;
+                double nearestRoadDist = double.MaxValue;
+                for (int rk = 0; rk < ctx.RoadCurves.Count && rk < ctx.RoadOffsets.Count; rk++)
+                {
+                    if (ctx.RoadCurves[rk] == null || !plot.ClosestPoints(ctx.RoadCurves[rk], out var onPlot, out var onRoad)) continue;
+                    var roadDist = onPlot.DistanceTo(onRoad);
+                    if (roadDist < nearestRoadDist) { nearestRoadDist = roadDist; item.NearestRoadHalfWidth = ctx.RoadOffsets[rk]; }
+                }
 
                 result.Plots.Add(item);
             }
@@ -586,9 +593,9 @@ namespace Normero.Features.Systems.Implementations
                             continue;
 
                         var events = Intersection.CurveCurve(piece, baked, tolerance, tolerance);
-                        // Two or fewer intersection events are treated as no overlap, so a piece
-                        // that crosses a baked plot's edge only twice is kept whole.
-                        if (events.Count > 2)
+                        // Fewer than two intersection events are treated as no overlap, so a piece
+                        // that only touches a baked plot's edge is kept whole.
+                        if (events.Count >= 2)
                         {
                             var diff = Curve.CreateBooleanDifference(piece, baked, tolerance);
                             if (diff != null)
