@@ -74,12 +74,14 @@ namespace Normero.Features.Systems.Implementations
                             var diff = Curve.CreateBooleanDifference(piece, manual, tolerance);
                             // Only closed results with an area above 10 square model units
                             // survive. This removes slivers left by the boolean at shared edges,
-                            // and it also removes small legitimate remnants.
+                            // and it also removes small legitimate remnants. A hole curve (one
+                            // lying inside another result curve) is the manual outline itself.
                             if (diff != null && diff.Length > 0)
                             {
                                 nextPieces.AddRange(
                                     diff.Where(c => c.IsClosed &&
-                                        (AreaMassProperties.Compute(c)?.Area ?? 0) > 10));
+                                        (AreaMassProperties.Compute(c)?.Area ?? 0) > 10 &&
+                                        !diff.Any(o => o != c && o.Contains(c.PointAtStart, containmentPlane, tolerance) == PointContainment.Inside)));
                             }
                         }
                         else if (generatedInManual == PointContainment.Inside)
@@ -88,13 +90,15 @@ namespace Normero.Features.Systems.Implementations
                             PanelLogger.LogDebug($"SubtractManualPlots: Manual plot is inside generated plot, subtracting");
                             // If the manual plot sits wholly inside the piece, the difference can
                             // come back as the outer boundary alone or as several curves. Every
-                            // closed curve above the area floor is kept.
+                            // closed curve above the area floor is kept, except a hole curve that
+                            // lies inside another result curve.
                             var diff = Curve.CreateBooleanDifference(piece, manual, tolerance);
                             if (diff != null && diff.Length > 0)
                             {
                                 nextPieces.AddRange(
                                     diff.Where(c => c.IsClosed &&
-                                        (AreaMassProperties.Compute(c)?.Area ?? 0) > 10));
+                                        (AreaMassProperties.Compute(c)?.Area ?? 0) > 10 &&
+                                        !diff.Any(o => o != c && o.Contains(c.PointAtStart, containmentPlane, tolerance) == PointContainment.Inside)));
                             }
                             else
                             {
