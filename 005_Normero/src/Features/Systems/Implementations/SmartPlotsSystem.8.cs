@@ -264,9 +264,9 @@ public partial class SmartPlotsSystem : ISystem
             // example, 4.5 gives 4.
             var units = Math.Max(1, (int)avgLevels);
 
-            // The plot area in model units is compared with thresholds that read as square metres.
+            // The plot area is converted to square metres before it is compared with the thresholds.
             // For example, 600 with FAR 2 gives "U".
-            var shape = SelectAutoShape(plotArea, far);
+            var shape = SelectAutoShape(plotArea / (modelUnitScale * modelUnitScale), far);
 
             var presetValue = new SemanticPreset
             {
