@@ -305,7 +305,7 @@ namespace Normero.Features.Systems.Visualization
                     {
                         // Errors from any one curve are swallowed, so one bad curve cannot stop
                         // the others from counting toward the view bounds.
-                        e.BoundingBox.Union(item.Geometry.GetBoundingBox(true));
+                        e.IncludeBoundingBox(item.Geometry.GetBoundingBox(true));
                     }
                     catch
                     {
@@ -320,7 +320,7 @@ namespace Normero.Features.Systems.Visualization
                 {
                     try
                     {
-                        e.BoundingBox.Union(line.GetBoundingBox(true));
+                        e.IncludeBoundingBox(line.GetBoundingBox(true));
                     }
                     catch
                     {
