@@ -421,7 +421,7 @@ namespace Normero.Features.Systems.Visualization
             lock (_dataLock) { bbox = _cachedBBox; }
             if (bbox.IsValid)
             {
-                e.BoundingBox.Union(bbox);
+                e.IncludeBoundingBox(bbox);
             }
         }
 
@@ -435,25 +435,25 @@ namespace Normero.Features.Systems.Visualization
             Line[] edgeLines;
             lock (_dataLock)
             {
-                // Only references are copied out under the lock. Writers dispose a replaced mesh
-                // while holding this lock, so a draw already in progress can still be using it.
+                // Drawing happens while the lock is held. Writers dispose a replaced mesh only
+                // while holding this lock, so a mesh cannot be disposed in the middle of a draw.
                 if (_blocks.Count == 0) return;
                 genMesh = _combinedGenMesh;
                 manualMesh = _combinedManualMesh;
                 edgeLines = _combinedEdgeLines;
-            }
 
-            if (genMesh != null)
-            {
-                e.Display.DrawMeshShaded(genMesh, GenMaterial);
-            }
-            if (manualMesh != null)
-            {
-                e.Display.DrawMeshShaded(manualMesh, ManualMaterial);
-            }
-            if (edgeLines.Length > 0)
-            {
-                e.Display.DrawLines(edgeLines, BlockEdgeColor, BlockEdgeThickness);
+                if (genMesh != null)
+                {
+                    e.Display.DrawMeshShaded(genMesh, GenMaterial);
+                }
+                if (manualMesh != null)
+                {
+                    e.Display.DrawMeshShaded(manualMesh, ManualMaterial);
+                }
+                if (edgeLines.Length > 0)
+                {
+                    e.Display.DrawLines(edgeLines, BlockEdgeColor, BlockEdgeThickness);
+                }
             }
         }
 
