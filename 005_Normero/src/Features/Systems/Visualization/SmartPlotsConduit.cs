@@ -773,10 +773,11 @@ public class SmartPlotsConduit : DisplayConduit
 			for (int i = 0; i <= count; i++)
 			{
 				double offset = minPerp + i * scale;
-				var lineOrigin = new Point3d(perp.X * offset, perp.Y * offset, z);
-				// Each test line reaches maxDist + 1 both ways from its origin. That is meant to
-				// cross the whole lane box, but it is measured from a point on the perpendicular
-				// axis through the world origin.
+				double along = (min.X + max.X) * 0.5 * lineDir.X + (min.Y + max.Y) * 0.5 * lineDir.Y;
+				var lineOrigin = new Point3d(perp.X * offset + lineDir.X * along, perp.Y * offset + lineDir.Y * along, z);
+				// Each test line reaches maxDist + 1 both ways from its origin, which sits level
+				// with the lane box centre along the hatch direction, so it crosses the whole
+				// lane box.
 				var lineStart = lineOrigin + lineDir * (maxDist + 1);
 				var lineEnd = lineOrigin - lineDir * (maxDist + 1);
 				var testLine = new LineCurve(lineStart, lineEnd);
