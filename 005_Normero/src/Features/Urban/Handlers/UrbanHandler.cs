@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -208,9 +209,9 @@ namespace Normero.Features.Urban.Handlers
                 if (val is double d) return d;
                 if (val is float f) return f;
                 if (val is int i) return i;
-                // Parsing uses the current culture, so "12.5" may fail and give 0 under a
-                // comma-decimal locale.
-                if (double.TryParse(val.ToString(), out var pd)) return pd;
+                // Parsing uses the invariant culture, so "12.5" reads the same under any
+                // locale.
+                if (double.TryParse(Convert.ToString(val, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var pd)) return pd;
             }
             return 0;
         }
