@@ -283,7 +283,7 @@ namespace Normero.Features.Urban.Services
             }
 
             // Generate cache key based on input parameters
-            var cacheKey = GetBlockCacheKey(plot);
+            var cacheKey = $"{GetBlockCacheKey(plot)}_{unitScale}";
 
             // LRU Cache with locking (Priority #12 - Memory Leak Mitigation)
             lock (_cacheLock)
@@ -451,9 +451,12 @@ namespace Normero.Features.Urban.Services
                 $"{typology.VillaSubType}_{typology.ColumnOffset}_{typology.GroundFloorScale}_" +
                 $"{typology.SetbackSideLeft}_{typology.SetbackSideRight}";
 
-            // The key does not contain the front edge or unitScale, so plots with the same
-            // boundary and typology share an entry even when those differ.
-            return $"{boundaryHash}_{typologyString}";
+            // The key contains the front edge; the caller appends unitScale, so plots with the
+            // same boundary and typology but a different front edge or scale get separate entries.
+            var frontEdgeHash = plot.FrontEdge != null
+                ? Normero.Features.Systems.Core.GeometryHasher.ComputeHash(plot.FrontEdge, DEFAULT_TOLERANCE).ToString()
+                : "none";
+            return $"{boundaryHash}_{frontEdgeHash}_{typologyString}";
         }
 
         /// <summary>
@@ -1288,10 +1291,10 @@ namespace Normero.Features.Urban.Services
             // Ensure obbLen > obbWid — swap if needed so X is always the long axis
             if (obbWid > obbLen)
             {
-                // Swapping X and Y flips the handedness of the plane, which mirrors the ribbon
-                // layout but keeps X on the long axis. The bounding box has to be recomputed in
+                // The old Y becomes X and the negated old X becomes Y, which rotates the plane
+                // by 90° and keeps its normal pointing up. The bounding box has to be recomputed in
                 // the new frame before the centre is read from it.
-                obbPlane = new Plane(obbPlane.Origin, obbPlane.YAxis, obbPlane.XAxis);
+                obbPlane = new Plane(obbPlane.Origin, obbPlane.YAxis, -obbPlane.XAxis);
                 obbBB = footprintCurve.GetBoundingBox(obbPlane);
                 (obbLen, obbWid) = (obbWid, obbLen);
             }
