@@ -134,7 +134,7 @@ public class UrbanMetricsService
     private int EstimateCornerCount(Curve curve, double tolerance = 0.01)
     {
         var polyline = curve.ToPolyline(tolerance, tolerance, tolerance, 1000.0);
-        return polyline != null ? polyline.PointCount : 0;
+        return polyline != null ? (polyline.IsClosed ? polyline.PointCount - 1 : polyline.PointCount) : 0;
     }
 
     private double CalculateProximityFrontage(Curve boundary, List<Curve> roads,
