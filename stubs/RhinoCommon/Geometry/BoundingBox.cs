@@ -25,6 +25,8 @@ namespace Rhino.Geometry
         public bool Equals(Interval other) => T0 == other.T0 && T1 == other.T1;
         public override bool Equals(object? obj) => obj is Interval i && Equals(i);
         public override int GetHashCode() => HashCode.Combine(T0, T1);
+        public static bool operator ==(Interval a, Interval b) => a.Equals(b);
+        public static bool operator !=(Interval a, Interval b) => !a.Equals(b);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
     }
 

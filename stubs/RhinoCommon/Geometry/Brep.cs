@@ -538,6 +538,10 @@ namespace Rhino.Geometry
         }
 
         public override ObjectType ObjectType => ObjectType.Brep;
+
+        /// <summary>The geometry as a Brep: a Brep itself, a surface or extrusion converted; else null.</summary>
+        public static Brep TryConvertBrep(GeometryBase geometry) => geometry as Brep ?? (geometry as Surface)?.ToBrep();
+
         public BrepFaceList Faces { get; }
         public BrepEdgeList Edges => new BrepEdgeList(EdgeList());
         public BrepVertexList Vertices => new BrepVertexList(VertexList());

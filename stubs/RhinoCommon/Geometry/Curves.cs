@@ -222,7 +222,7 @@ namespace Rhino.Geometry
             return V.All(p => line.DistanceTo(p, false) <= tolerance);
         }
 
-        internal bool IsPolyline() => IsPolylineShaped && V.Count >= 2;
+        public bool IsPolyline() => IsPolylineShaped && V.Count >= 2;
 
         public bool TryGetPolyline(out Polyline polyline)
         {

@@ -35,6 +35,14 @@ namespace Rhino.Geometry
             return any;
         }
 
+        /// <summary>For each needle, the indices of its amount nearest points of the hay, nearest first.</summary>
+        public static IEnumerable<int[]> Point3dKNeighbors(IEnumerable<Point3d> hayPoints, IEnumerable<Point3d> needlePoints, int amount)
+        {
+            var hay = hayPoints.ToList();
+            foreach (var needle in needlePoints)
+                yield return Enumerable.Range(0, hay.Count).OrderBy(i => hay[i].DistanceTo(needle)).Take(amount).ToArray();
+        }
+
         public void Dispose() { }
     }
 }
