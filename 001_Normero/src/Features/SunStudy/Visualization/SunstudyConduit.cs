@@ -312,7 +312,7 @@ namespace Normero.Features.SunStudy.Visualization
                     {
                         // Only valid meshes widen the view bounds. Without this, the display could
                         // clip the overlay geometry.
-                        e.BoundingBox.Union(mesh.GetBoundingBox(false));
+                        e.IncludeBoundingBox(mesh.GetBoundingBox(false));
                     }
                 }
             }
