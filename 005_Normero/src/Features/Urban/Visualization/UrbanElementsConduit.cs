@@ -231,25 +231,25 @@ namespace Normero.Features.Urban.Visualization
                 {
                     // Enlarging the box with all cached geometry keeps it from being clipped when
                     // it lies outside existing objects.
-                    e.BoundingBox.Union(road.Curve.GetBoundingBox(true));
+                    e.IncludeBoundingBox(road.Curve.GetBoundingBox(true));
                 }
                 
                 foreach (var arrow in _relationshipArrows)
                 {
-                    e.BoundingBox.Union(arrow.Line.BoundingBox);
+                    e.IncludeBoundingBox(arrow.Line.BoundingBox);
                 }
 
                 foreach (var frontages in _frontageDisplayCache.Values)
                 {
                     foreach (var f in frontages)
                     {
-                        e.BoundingBox.Union(f.Curve.GetBoundingBox(true));
+                        e.IncludeBoundingBox(f.Curve.GetBoundingBox(true));
                     }
                 }
                 
                 foreach (var p in _previewPlots)
                 {
-                    e.BoundingBox.Union(p.GetBoundingBox(true));
+                    e.IncludeBoundingBox(p.GetBoundingBox(true));
                 }
             }
         }
