@@ -1239,14 +1239,14 @@ public class SmartPlotsConduit : DisplayConduit
 		{
 			if (plot.Geometry is not null && plot.Geometry.IsValid)
 			{
-				try { e.BoundingBox.Union(plot.Geometry.GetBoundingBox(true)); } catch { }
+				try { e.IncludeBoundingBox(plot.Geometry.GetBoundingBox(true)); } catch { }
 			}
 		}
 		foreach (var l in lines)
 		{
 			if (l is not null && l.IsValid)
 			{
-				try { e.BoundingBox.Union(l.GetBoundingBox(true)); } catch { }
+				try { e.IncludeBoundingBox(l.GetBoundingBox(true)); } catch { }
 			}
 		}
 		foreach (var lane in lanes)
@@ -1254,9 +1254,9 @@ public class SmartPlotsConduit : DisplayConduit
 			try
 			{
 				if (lane.LeftEdge is not null && lane.LeftEdge.IsValid)
-					e.BoundingBox.Union(lane.LeftEdge.GetBoundingBox(true));
+					e.IncludeBoundingBox(lane.LeftEdge.GetBoundingBox(true));
 				if (lane.RightEdge is not null && lane.RightEdge.IsValid)
-					e.BoundingBox.Union(lane.RightEdge.GetBoundingBox(true));
+					e.IncludeBoundingBox(lane.RightEdge.GetBoundingBox(true));
 			}
 			catch { }
 		}
