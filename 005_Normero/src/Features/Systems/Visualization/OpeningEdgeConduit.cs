@@ -125,7 +125,7 @@ public class OpeningEdgeConduit : Rhino.Display.DisplayConduit
 
                 var bbox = edge.GetBoundingBox(accurate: true);
                 if (bbox.IsValid)
-                    e.BoundingBox.Union(bbox);
+                    e.IncludeBoundingBox(bbox);
             }
         }
         catch (Exception ex)
