@@ -156,7 +156,7 @@ namespace Normero.Features.Semantic.Visualization
                     {
                         foreach (var mesh in entry.Meshes)
                         {
-                            e.BoundingBox.Union(mesh.GetBoundingBox(true));
+                            e.IncludeBoundingBox(mesh.GetBoundingBox(true));
                         }
                     }
                 }
