@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using Azure.Data.Tables;
 using Normero.Core.Observability;
 using Normero.Tests.Support;
+using Rhino.Geometry;
+using Rhino.Runtime;
 using Xunit;
 
 namespace Normero.Tests.Jobs;
@@ -278,6 +280,12 @@ public class ServicesJobsTests(HostFixture host)
         var casePath = Path.Combine(AppContext.BaseDirectory, "Data", "cfd-case");
         var noCase = await host.Request("cloudcfd-loadresults", new { casePath = Path.Combine(host.Home, "no-case") });
         Assert.StartsWith("Cannot find polyMesh directory", Str(noCase, "error"));
+
+        // An L-shaped plaza is a trimmed face: 9 of the 36 points of the 2 m grid over its box lie in the missing corner.
+        var l = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 5, 0), new Point3d(5, 5, 0), new Point3d(5, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) });
+        var plaza = HostStandIn.Invoke(() => host.Doc.Objects.AddBrep(Brep.CreatePlanarBreps(l, 0.01)[0], null));
+        try { Assert.Equal(27, (await host.Request("cloudcfd-setprobe", new { objectIds = new[] { plaza.ToString() } }))!["probeCount"]!.GetValue<int>()); }
+        finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
 
         var ground = host.Doc.Objects.First(o => o.Name == "Ground");
         var probe = await host.Request("cloudcfd-setprobe", new { objectIds = new[] { ground.Id.ToString() } });
