@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Normero.Core.Domain.Climate;
 using Normero.Features.Acoustics.Models;
 using Normero.Features.Acoustics.Services;
@@ -78,6 +81,22 @@ public class FlowRulesTests
         Assert.Equal(new[] { 1, 2, 3, 4, 4 }, Comfort("lawson1978", speeds, _ => 5.0));
         // The hourly wind scales the field: at twice the reference wind, 2 m/s becomes 4 and 5 becomes 10.
         Assert.Equal(new[] { 0, 3, 4, 4, 4 }, Comfort("lawson2001", speeds, _ => 10.0));
+    }
+
+    [Fact]
+    public void CfdRoughnessWrittenForTheSolver()
+    {
+        // The solver reads "0.03" on a machine that writes decimal commas too.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var pipeline = new CfdPipeline();
+            pipeline.ApplyUiOverrides(null, null, null, null, 0.03);
+            var minZ = JsonNode.Parse(JsonSerializer.Serialize(pipeline.Cfg))!["solution"]!["boundary_conditions"]!["MinZ"]!;
+            Assert.Equal("{value uniform 0.03;}", minZ["overrides"]!["nut"]!.ToString());
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Theory]
