@@ -159,7 +159,7 @@ public partial class SmartPlotsSystem : ISystem
                         var pBbox = pCurve.GetBoundingBox(true);
                         // The bounding-box test is a cheap filter before the exact containment
                         // check; curves that are not planar never count as covering.
-                        if (pBbox.Contains(center))
+                        if (pBbox.Contains(new Point3d(center.X, center.Y, pBbox.Min.Z)))
                         {
                             // Check if center is inside the plot footprint
                             if (pCurve.TryGetPlane(out var plane))
