@@ -124,8 +124,8 @@ namespace Normero.Features.Systems.Core
                     // fall inside the small lot's box, inflated by five tolerances to bridge gaps
                     // between shared edges.
                     if (!(smallBox.Contains(box.Min) || smallBox.Contains(box.Max) ||
-                          smallBox.Contains(new Point3d(box.Min.X, box.Max.Y, 0)) ||
-                          smallBox.Contains(new Point3d(box.Max.X, box.Min.Y, 0))))
+                          smallBox.Contains(new Point3d(box.Min.X, box.Max.Y, box.Min.Z)) ||
+                          smallBox.Contains(new Point3d(box.Max.X, box.Min.Y, box.Min.Z))))
                         continue;
 
                     var ca = AreaMassProperties.Compute(result[smallestIdx])?.Centroid ?? smallBox.Center;
