@@ -138,7 +138,7 @@ public class SemanticRulesTests
         var upper = Box(0, 0, 3, 10, 10, 6, "building");
         var stack = detector.DetectEdge(lower, upper, config)!;
         Assert.Equal(1f, stack.EdgeWeights[EdgeType.VerticalStack]);
-        Assert.False(stack.EdgeWeights.ContainsKey(EdgeType.PhysicalContact)); // touching faces hold no volume
+        Assert.Equal(0.5f, stack.EdgeWeights[EdgeType.PhysicalContact]); // touching faces are in contact
         Assert.Equal(3, stack.VerticalOffset, 6);
 
         var neighbour = Box(10.1, 0, 0, 20, 10, 3, "building"); // 10 cm party-wall gap
