@@ -143,6 +143,8 @@ public class SemanticRulesTests
 
         var neighbour = Box(10.1, 0, 0, 20, 10, 3, "building"); // 10 cm party-wall gap
         Assert.Equal(1 - 0.1 / 0.3, detector.DetectEdge(lower, neighbour, config)!.EdgeWeights[EdgeType.FunctionalRelation], 3);
+        var wall = Box(10, 0, 0, 20, 10, 3, "building"); // shares a wall exactly
+        Assert.Equal(1f, detector.DetectEdge(lower, wall, config)!.EdgeWeights[EdgeType.FunctionalRelation]);
 
         var plot = Box(-5, -5, 0, 15, 15, 0, "plot");
         Assert.Equal(1 - 1.5 / 50, detector.DetectEdge(lower, plot, config)!.EdgeWeights[EdgeType.FunctionalRelation], 3);
