@@ -77,6 +77,18 @@ public class SemanticRulesTests
     }
 
     [Fact]
+    public void RansacRefitGivesThePlaneNormal()
+    {
+        // Points on the tilted plane z = x/2 + y/4, spread unevenly in x and y.
+        var points = Enumerable.Range(0, 36).Select(i => Rec(i % 9, i / 9, (i % 9) / 2.0 + (i / 9) / 4.0, 0)).ToArray();
+        var normal = new Vector3d(-0.5, -0.25, 1);
+        normal.Unitize();
+        var planes = new RANSACPlaneDetection().DetectPlanes(Set(points), new ClusterConfig());
+        Assert.NotEmpty(planes);
+        Assert.All(planes, p => Assert.Equal(1, Math.Abs(p.Normal * normal), 6));
+    }
+
+    [Fact]
     public void CrfRelabelsByNeighboursAndRescuesNoise()
     {
         var core = new[] { Rec(0, 0), Rec(1, 0), Rec(0, 1), Rec(1, 1) };
