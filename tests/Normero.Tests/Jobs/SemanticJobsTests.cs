@@ -193,6 +193,9 @@ public class SemanticJobsTests(HostFixture host)
     public async Task J12_GeometryGroups() => await KeepingUserStrings(async () =>
     {
         await host.SignIn();
+        // The site outline is a curve, which the page never reads, so its tag must outlive every set.
+        var site = host.Doc.Objects.FindId(Guid.Parse(Id("Site")));
+        HostStandIn.Invoke(() => site.Attributes.SetUserString("mirono:group", "Outline"));
         var set = await R("setgeometrygroups", new
         {
             groups = new[]
@@ -209,6 +212,7 @@ public class SemanticJobsTests(HostFixture host)
         // An empty set clears every group.
         await R("setgeometrygroups", new { groups = Array.Empty<object>() });
         Assert.Empty((await R("getgeometrygroups"))!["groups"]!.AsArray());
+        Assert.Equal("Outline", site.Attributes.GetUserString("mirono:group"));
     });
 
     [Fact]
