@@ -301,6 +301,19 @@ public class SemanticJobsTests(HostFixture host)
         Assert.Equal(9600, D(stored["totalLandArea"]));
         Assert.Equal("No object IDs provided", (await R("computecluster", new { objectIds = Array.Empty<string>() }))!["error"]!.ToString());
 
+        // Plot 1 and Pavilion D drawn 5 m up: the pavilion still counts once, through the plot.
+        void Lift(double dz) => HostStandIn.Invoke(() => { foreach (var n in new[] { "Plot 1", "Pavilion D" }) host.Doc.Objects.Transform(Guid.Parse(Id(n)), Rhino.Geometry.Transform.Translation(0, 0, dz), true); });
+        Lift(5);
+        try
+        {
+            Assert.True(Ok(await R("applypreset", new { objectIds = new[] { Id("Plot 1") }, category = "urban", subCategory = "2d", presetId = "plots" })));
+            Flush();
+            var lifted = (await R("computecluster", new { objectIds = new[] { Id("Site") } }))!["clusters"]![0]!;
+            Assert.Equal(300, D(lifted["totalGfa"]));
+            Assert.Equal(100 / 4400.0, D(lifted["avgCoverage"]), 0.001);
+        }
+        finally { Lift(-5); }
+
         var roads = await R("getroadmetrics");
         var road = roads!["roads"]![0]!;
         Assert.Equal(200, D(road["length"]));
