@@ -1032,7 +1032,7 @@ namespace Normero.Features.Climate.Handlers
                         foreach (var m in meshes) meshToColor.Append(m);
                     }
                 }
-                else if (obj.Geometry is Surface surf)
+                else if (obj.Geometry is Surface surf && !(obj.Geometry is Extrusion))
                 {
                     meshToColor = Mesh.CreateFromSurface(surf, MeshingParameters.FastRenderMesh);
                 }
@@ -1089,7 +1089,7 @@ namespace Normero.Features.Climate.Handlers
                     var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
                     if (meshes != null && meshes.Length > 0) { meshToColor = new Mesh(); foreach (var m in meshes) meshToColor.Append(m); }
                 }
-                else if (obj.Geometry is Surface surf)
+                else if (obj.Geometry is Surface surf && !(obj.Geometry is Extrusion))
                     meshToColor = Mesh.CreateFromSurface(surf, MeshingParameters.FastRenderMesh);
                 else if (obj.Geometry is Extrusion ext)
                 {
