@@ -65,7 +65,7 @@ public static class PlotMetricsCalculator
             // A curve that is not already a polyline is approximated with a 0.01 m chord
             // tolerance, scaled to model units.
             if (plotBoundary.TryGetPolyline(out Polyline boundaryPolyline) == false)
-                plotBoundary.ToPolyline(0, 0, 0.01 * unitScale, 0, 0, 0, 0, 0, true)?.TryGetPolyline(out boundaryPolyline);
+                plotBoundary.ToPolyline(0, 0, 0, 0, 0, 0.01 * unitScale, 0, 0, true)?.TryGetPolyline(out boundaryPolyline);
 
             if (boundaryPolyline != null && boundaryPolyline.Count >= 3)
             {
