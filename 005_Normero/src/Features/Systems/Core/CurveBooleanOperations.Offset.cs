@@ -89,7 +89,7 @@ namespace Normero.Features.Systems.Core
                     PanelLogger.LogDebug("BufferOpenCenterline: Tier 2 failed — trying Tier 3 (ToPolyline)");
                     // The polyline keeps chord deviation within 5x tol. All other limits are 0
                     // (unbounded) and the points stay on the curve.
-                    var polyline = road.ToPolyline(0, 0, tol * 5.0, 0, 0, 0, 0, 0, true);
+                    var polyline = road.ToPolyline(0, 0, 0, 0, 0, tol * 5.0, 0, 0, true);
                     if (polyline != null)
                     {
                         var posPoly = polyline.Offset(plane, d, tol, corner);
