@@ -257,7 +257,7 @@ internal static class OrientationAnalyzer {
 		Polyline polyline = null;
 
 		if (!boundary.TryGetPolyline(out polyline)) {
-			boundary.ToPolyline(0, 0, Math.Max(tol, 0.01), 0, 0, 0, 0, 0, true)
+			boundary.ToPolyline(0, 0, 0, 0, 0, Math.Max(tol, 0.01), 0, 0, true)
 				?.TryGetPolyline(out polyline);
 		}
 
