@@ -749,9 +749,9 @@ namespace Normero.Features.Systems.Core
                     Polyline pl = null;
                     if (!lot.TryGetPolyline(out pl))
                     {
-                        // Non-polyline lots are approximated with a max segment length of 5 * tol.
+                        // Non-polyline lots are approximated within a tolerance of 5 * tol.
                         // If that fails, the lot counts as lacking frontage.
-                        pl = lot.ToPolyline(0,0,tol*5,0,0,0,0,0,true)?.TryGetPolyline(out var p) == true ? p : null;
+                        pl = lot.ToPolyline(0,0,0,0,0,tol*5,0,0,true)?.TryGetPolyline(out var p) == true ? p : null;
                     }
                     
                     if (pl != null)
