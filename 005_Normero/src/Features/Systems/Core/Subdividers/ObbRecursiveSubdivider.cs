@@ -94,7 +94,7 @@ namespace Normero.Features.Systems.Core.Subdividers
 
             var centroid = AreaMassProperties.Compute(piece)?.Centroid ?? piece.GetBoundingBox(true).Center;
             double centroidProj = SubdivisionGeometryUtils.ProjectPoint(centroid, axis);
-            double extent = maxProj - minProj + 10 * unitScale;
+            double extent = maxProj - minProj + piece.GetBoundingBox(true).Diagonal.Length + 10 * unitScale;
             double target = totalArea * fraction;
 
             LineCurve MakeCut(double pos)
