@@ -41,6 +41,18 @@ public class PlotsRulesTests
             Assert.Equal(0, box.Min.Y, 3);
         }
 
+        // 30 m along the road and 100 m deep: two lots side by side, each the full depth.
+        if (strategy != "auto")
+        {
+            var deep = SubdivisionAlgorithms.Subdivide(new SubdivisionAlgorithms.SubdivisionRequest
+            {
+                PlotBoundary = Rect(0, 0, 30, 100), RoadCurves = { Road(-10, -4, 40, -4) }, RoadHalfWidths = { 3 },
+                TargetDivisions = 1, MinLotWidth = 12, MaxAspectRatio = 8, PreferredStrategy = strategy,
+            });
+            Assert.Equal(2, deep.Lots.Count);
+            Assert.All(deep.Lots, l => Assert.Equal(1500, Area(l), 1.0));
+        }
+
         // Narrower than two minimum widths in every direction: the plot stays whole.
         var narrow = SubdivisionAlgorithms.Subdivide(new SubdivisionAlgorithms.SubdivisionRequest
         {
