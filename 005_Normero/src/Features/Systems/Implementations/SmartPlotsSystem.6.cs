@@ -258,7 +258,7 @@ public partial class SmartPlotsSystem : ISystem
 							var metricsDict = computedMatch.ToDictionary();
 							foreach (var kvp in metricsDict)
 							{
-								rhObj.Attributes.SetUserString($"plot:{kvp.Key}", kvp.Value?.ToString() ?? "");
+								rhObj.Attributes.SetUserString($"plot:{kvp.Key}", Convert.ToString(kvp.Value, System.Globalization.CultureInfo.InvariantCulture) ?? "");
 							}
 							rhObj.CommitChanges();
 						}
@@ -457,7 +457,7 @@ public partial class SmartPlotsSystem : ISystem
 					foreach (var kv in dict)
 					{
 						rObj.Attributes.SetUserString($"plot:{kv.Key}",
-							kv.Value?.ToString() ?? "");
+							Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture) ?? "");
 					}
 					rObj.CommitChanges();
 					updatedCount++;
