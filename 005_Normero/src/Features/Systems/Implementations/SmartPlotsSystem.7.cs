@@ -474,7 +474,7 @@ public partial class SmartPlotsSystem : ISystem
                     // marked as modified.
                     void SetAttrIfChanged(string key, object? value)
                     {
-                        var text = value?.ToString() ?? "";
+                        var text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
                         if (rhinoObj.Attributes.GetUserString(key) != text)
                             rhinoObj.Attributes.SetUserString(key, text);
                     }
