@@ -206,7 +206,7 @@ namespace Normero.Features.Systems.Implementations
                 {
                     // A null metric value is written as an empty string, so the key is still
                     // present.
-                    obj.Attributes.SetUserString("plot:" + key, value?.ToString() ?? "");
+                    obj.Attributes.SetUserString("plot:" + key, Convert.ToString(value, CultureInfo.InvariantCulture) ?? "");
                 }
                 // The attribute changes apply to the document only once they are committed.
                 obj.CommitChanges();
