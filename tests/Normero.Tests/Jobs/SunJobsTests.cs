@@ -131,6 +131,10 @@ public class SunJobsTests(HostFixture host)
             // Rays from inside the tower all meet its walls; from the open plot most escape.
             Assert.Equal((8, 8), (tower.TotalRayCount, tower.OccludedRayCount));
             Assert.True(plot.VisibilityScore > 0.5, $"plot visibility {plot.VisibilityScore}");
+
+            // A later run for the plot alone keeps the tower's features cached.
+            Assert.True(Ok(await R("runoptixanalysis", new { objectIds = new[] { Id("Plot 1") }, raysPerObject = 8 })));
+            Assert.Same(tower, OptiXContextService.Instance.GetCachedFeatures(new Guid(Id("Tower A"))));
         }
         finally { await Cleanup(probe); }
     }
