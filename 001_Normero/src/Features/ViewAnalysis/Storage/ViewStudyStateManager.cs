@@ -461,7 +461,7 @@ namespace Normero.Features.ViewAnalysis.Storage
     /// <summary>
     /// Persist the current config + cached results to the given RhinoDoc's
     /// UserData so the next save/reopen rehydrates cleanly. Called on
-    /// RhinoDoc.EndSaveDocument. When there is no cached
+    /// RhinoDoc.BeginSaveDocument. When there is no cached
     /// data the snapshot UserData is cleared instead.
     /// </summary>
     public void SaveToDoc(Rhino.RhinoDoc doc)
