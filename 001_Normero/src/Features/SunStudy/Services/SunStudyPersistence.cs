@@ -33,7 +33,7 @@ namespace Normero.Features.SunStudy.Services
     ///
     /// Plugin-instance scope: <see cref="SunStudyDocEventsService"/> wires
     /// doc-open / doc-save events and feeds the manager. Hydration runs on
-    /// <c>RhinoDoc.EndOpenDocument</c>; embed runs on <c>RhinoDoc.EndSaveDocument</c>.
+    /// <c>RhinoDoc.EndOpenDocument</c>; embed runs on <c>RhinoDoc.BeginSaveDocument</c>.
     /// </summary>
     public static class SunStudyPersistence
     {
