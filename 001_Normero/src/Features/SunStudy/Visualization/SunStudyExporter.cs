@@ -143,8 +143,8 @@ namespace Normero.Features.SunStudy.Visualization
                 for (int i = 0; i < result.SunPositions.Count; i++)
                 {
                     SunPosition sun = result.SunPositions[i];
-                    writer.WriteLine($"{i},{sun.DateTime:yyyy-MM-dd HH:mm:ss},{sun.Azimuth:F6},{sun.Elevation:F6}," +
-                                   $"{sun.Direction.X:F6},{sun.Direction.Y:F6},{sun.Direction.Z:F6},{sun.IsDaytime}");
+                    writer.WriteLine(FormattableString.Invariant($"{i},{sun.DateTime:yyyy-MM-dd HH:mm:ss},{sun.Azimuth:F6},{sun.Elevation:F6},") +
+                                   FormattableString.Invariant($"{sun.Direction.X:F6},{sun.Direction.Y:F6},{sun.Direction.Z:F6},{sun.IsDaytime}"));
                 }
             }
         }
