@@ -144,10 +144,13 @@ namespace Normero.Features.SunStudy.Services
         public DiffResult? ComputeDiff()
         {
             AnalysisSnapshot? s1, s2;
-            // Only the references are taken under the lock; the diff runs outside it, so a
-            // concurrent Store or Merge replaces a slot but does not change the snapshots being
-            // read here.
-            lock (_lock) { s1 = _slot1; s2 = _slot2; }
+            // The Surfaces dictionaries are copied under the lock; the diff runs outside it, so a
+            // concurrent Store or Merge does not change the snapshots being read here.
+            lock (_lock)
+            {
+                s1 = _slot1 == null ? null : new AnalysisSnapshot { Surfaces = new Dictionary<Guid, SurfaceSnapshotData>(_slot1.Surfaces) };
+                s2 = _slot2 == null ? null : new AnalysisSnapshot { Surfaces = new Dictionary<Guid, SurfaceSnapshotData>(_slot2.Surfaces) };
+            }
             if (s1 == null || s2 == null) return null;
 
             var diffSurfaces = new Dictionary<Guid, DiffSurfaceData>();
