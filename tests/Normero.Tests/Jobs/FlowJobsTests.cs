@@ -3,6 +3,7 @@ using Normero.Core.Domain.Climate;
 using Normero.Features.Acoustics.Visualization;
 using Normero.Features.Climate.Services;
 using Normero.Features.Climate.Storage;
+using Normero.Features.ViewAnalysis.Services;
 using Normero.Features.Wind.Interop;
 using Normero.Tests.Support;
 using Rhino.Geometry;
@@ -122,8 +123,9 @@ public class FlowJobsTests(HostFixture host)
             Assert.True(behind < 1 && clear > 20, $"Tower A blocks the view: behind {behind:F1}%, clear {clear:F1}%");
             Assert.True((await host.Request("updateviewstudyclamp", new { clampMin = 0, clampMax = 100 }))!["success"]!.GetValue<bool>());
 
-            // Persistence: the last results are written into the document when it is saved.
-            HostStandIn.SaveDocument(host.Doc, host.Doc.Path);
+            // Persistence: the last results are written into the document before the file is written.
+            await host.Request("clearpersistedviewstudy");
+            Assert.NotNull(host.Save(host.Doc.Path, ViewStudyPersistence.Slot1Key));
             Assert.True((await host.Request("getpersistedviewstudy"))!["hasSlot1"]!.GetValue<bool>());
             await host.Request("clearpersistedviewstudy");
             Assert.False((await host.Request("getpersistedviewstudy"))!["hasSlot1"]!.GetValue<bool>());

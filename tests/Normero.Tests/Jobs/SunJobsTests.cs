@@ -169,8 +169,9 @@ public class SunJobsTests(HostFixture host)
             Assert.Equal(hours[..3], live[..3]);
             Assert.True(Ok(await R("disablelivesunstudy")));
 
-            // Saving the document embeds slot 1; clearing removes it.
-            HostStandIn.SaveDocument(host.Doc, Path.Combine(host.Home, "sun.3dm"));
+            // Saving the document embeds slot 1 before the file is written; clearing removes it.
+            Assert.True(Ok(await R("clearpersistedsunstudy")));
+            Assert.NotNull(host.Save(Path.Combine(host.Home, "sun.3dm"), SunStudyPersistence.Slot1Key));
             Assert.NotNull(host.Doc.Strings.GetValue(SunStudyPersistence.Slot1Key));
             Assert.Equal("1 surface, 6 points, High tier", (string?)(await R("getpersistedsunstudy"))!["slot1Summary"]);
             Assert.True(Ok(await R("clearpersistedsunstudy")));

@@ -67,6 +67,17 @@ public sealed class HostFixture : IDisposable
         return response["payload"];
     }
 
+    /// <summary>Saves the document; returns the string under the key as the file gets it, when the BeginSaveDocument handlers have run.</summary>
+    public string? Save(string path, string key)
+    {
+        string? written = null;
+        EventHandler<DocumentSaveEventArgs> write = (_, e) => written = e.Document.Strings.GetValue(key);
+        RhinoDoc.BeginSaveDocument += write;
+        try { Rhino.Runtime.HostStandIn.SaveDocument(Doc, path); }
+        finally { RhinoDoc.BeginSaveDocument -= write; }
+        return written;
+    }
+
     /// <summary>Runs a Rhino command script and returns what it wrote.</summary>
     public string RunScript(string script)
     {
