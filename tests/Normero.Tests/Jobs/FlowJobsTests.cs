@@ -97,7 +97,7 @@ public class FlowJobsTests(HostFixture host)
     {
         observerObjectIds = new[] { plaza.ToString() }, targetObjectIds = new[] { Id("Block C").ToString() },
         obstacleObjectIds = withTower ? new[] { Id("Tower A").ToString() } : new string[0],
-        config = new { targetSpacing = 5.0, targetSamplesPerSurface = 40 },
+        config = new { targetSpacing = 5.0, targetSamplesPerSurface = 40, cptedLowerHeight = 1.2 },
     };
 
     /// <summary>Visibility of Block C from plaza points behind Tower A (x 38..47) and clear of it (x below 8).</summary>
@@ -122,6 +122,7 @@ public class FlowJobsTests(HostFixture host)
             var (behind, clear) = Split(run["results"]![0]!);
             Assert.True(behind < 1 && clear > 20, $"Tower A blocks the view: behind {behind:F1}%, clear {clear:F1}%");
             Assert.True((await host.Request("updateviewstudyclamp", new { clampMin = 0, clampMax = 100 }))!["success"]!.GetValue<bool>());
+            Assert.Equal(1.2f, (await host.Request("getviewstudystate"))!["config"]!["cptedLowerHeight"]!.GetValue<float>());
 
             // Persistence: the last results are written into the document before the file is written.
             await host.Request("clearpersistedviewstudy");
@@ -148,6 +149,16 @@ public class FlowJobsTests(HostFixture host)
                 await Until(async () => await LiveBehind() > 20, "the live view study to see past the moved tower");
             }
             finally { Move(Id("Tower A"), new Vector3d(-300, 0, 0)); }
+            // Deleting Tower A opens the view; undoing the delete re-runs the study and blocks it again.
+            var tower = host.Doc.Objects.FindId(Id("Tower A"));
+            await Until(async () => await LiveBehind() < 1, "the live view study behind the moved-back tower");
+            HostStandIn.Invoke(() => host.Doc.Objects.Delete(tower, true));
+            try
+            {
+                await Until(async () => await LiveBehind() > 20, "the live view study past the deleted tower");
+            }
+            finally { HostStandIn.Invoke(() => host.Doc.Objects.Undelete(tower)); }
+            await Until(async () => await LiveBehind() < 1, "the live view study behind the undeleted tower");
             Assert.False((await host.Request("disableliveviewstudy"))!["isLiveMode"]!.GetValue<bool>());
         }
         finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
