@@ -44,13 +44,12 @@ namespace Rhino.Geometry
         }
 
         /// <summary>
-        /// The curve of constant parameter, as the project's callers read it (GridGenerator,
-        /// ViewGridGenerator, AcousticsHandler): direction 1 runs along u at v = constant, direction 0
-        /// along v at u = constant.
+        /// The curve of constant parameter, as RhinoCommon documents it: direction 0 runs along u at
+        /// v = constant (its point at t is srf(t, c)), direction 1 along v at u = constant (srf(c, t)).
         /// </summary>
         public virtual Curve IsoCurve(int direction, double constantParameter)
         {
-            var along = 1 - direction;
+            var along = direction;
             var prm = IsoParameters(along);
             var pts = prm.Select(t => along == 0 ? PointAt(t, constantParameter) : PointAt(constantParameter, t)).ToList();
             if (pts.Count < 2) return null;
