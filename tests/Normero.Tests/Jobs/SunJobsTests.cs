@@ -306,6 +306,19 @@ public class SunJobsTests(HostFixture host)
             double Green(double y) => Enumerable.Range(0, tower.Vertices.Count).Where(i => Math.Abs(tower.Vertices[i].Y - y) < 0.01).Average(i => tower.VertexColors[i].G);
             Assert.True(Green(30) < Green(50), $"{Green(30)} {Green(50)}");
 
+            // A closed polysurface: every face is studied and coloured, not only the first.
+            var pavilion = Heatmap(host.RunScript("MironoSunStudy \"Pavilion D\" 52.37 4.9 2 0"));
+            var bounds = pavilion.GetBoundingBox(true);
+            Assert.True(pavilion.Faces.Count > 0 && bounds.Min.DistanceTo(new Point3d(160, 115, 0)) < 0.01
+                && bounds.Max.DistanceTo(new Point3d(170, 125, 9)) < 0.01, $"{pavilion.Faces.Count} {bounds.Min} {bounds.Max}");
+
+            // An L-shaped planar face: its trim's missing corner gets no points.
+            var ell = Brep.CreatePlanarBreps(new PolylineCurve(new[] { new Point3d(150, 130, 0), new Point3d(170, 130, 0), new Point3d(170, 135, 0),
+                new Point3d(155, 135, 0), new Point3d(155, 145, 0), new Point3d(150, 145, 0), new Point3d(150, 130, 0) }), 0.001)[0];
+            heatmaps.Add(Add("SunL", ell));
+            var ellMap = Heatmap(host.RunScript("MironoSunStudy SunL 52.37 4.9 2 0"));
+            Assert.True(ellMap.Faces.Count > 0 && ellMap.Vertices.All(p => p.X < 155.01 || p.Y < 135.01), string.Join(' ', ellMap.Vertices));
+
             Assert.DoesNotContain("analysis complete", host.RunScript("MironoSunStudy Site"));
         }
         finally { HostStandIn.Invoke(() => { foreach (var id in heatmaps.Append(probe)) host.Doc.Objects.Delete(id, true); }); }
