@@ -145,6 +145,18 @@ public class SunRulesTests
         Assert.Equal(6, sparse.Count);
         var dense = GridGenerator.InterpolateSparseToDense(sparse.Select(p => (float)(p.Position.X + 2 * p.Position.Y)).ToArray(), 2, u, v);
         Assert.All(grid, p => Assert.Equal(p.Position.X + 2 * p.Position.Y, dense[p.Index], 3));
+
+        // A triangle's heatmap, clipped at its trim: each vertex carries the linear field at its
+        // own place, and the clipped edge vertices lie on the trim (x + 2y = 20), not beyond it.
+        var triangle = Brep.CreatePlanarBreps(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) }), 0.001)[0].Faces[0];
+        var tg = GridGenerator.GenerateSpacingGridTrimAwareWithEdgeT(triangle, 3, out var tu, out var tv, out var edgeT, out var centre);
+        var (heat, values) = HeatmapPresets.BuildWithVertexValues(tg.Select(p => p.Position).ToList(), null, tu, tv,
+            tg.Select(p => (float)(p.Position.X + 2 * p.Position.Y)).ToArray(), HeatmapPresets.Sun, null, null,
+            validMask: tg.Select(p => p.IsValid).ToList(), edgeBoundaryT: edgeT, cellCentreValid: centre);
+        Assert.Equal(heat!.Vertices.Count, values!.Length);
+        Assert.All(Enumerable.Range(0, values.Length), i => Assert.Equal(heat.Vertices[i].X + 2 * heat.Vertices[i].Y, values[i], 2));
+        Assert.All(Enumerable.Range(tg.Count(p => p.IsValid), heat.Vertices.Count - tg.Count(p => p.IsValid)),
+            i => Assert.Equal(20, heat.Vertices[i].X + 2 * heat.Vertices[i].Y, 2));
     }
 
     [Fact]
