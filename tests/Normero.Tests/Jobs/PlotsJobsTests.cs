@@ -325,6 +325,10 @@ public class PlotsJobsTests(HostFixture host)
             Assert.InRange(D(surface["maxHours"]), 11.5, 12.5);
             Assert.InRange(D(surface["minHours"]), 2, 8);
             Assert.Equal((1, 6), (report["data"]!["aggregate"]!["totalSurfaces"]!.GetValue<int>(), report["data"]!["aggregate"]!["totalPoints"]!.GetValue<int>()));
+            // No ids: every analysed surface is reported, the probe among them.
+            var all = await R("getreportdata", new { type = "sunlight" });
+            Assert.True(Ok(all), all?.ToJsonString());
+            Assert.Contains("Report probe", all!["data"]!["surfaces"]!.AsArray().Select(s => (string?)s!["objectName"]));
         }
         finally
         {
