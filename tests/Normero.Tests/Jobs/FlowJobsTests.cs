@@ -65,6 +65,14 @@ public class FlowJobsTests(HostFixture host)
             Assert.True((await host.Request("run_acoustics", new { config = new { }, targetSpacing = 10.0 }))!["success"]!.GetValue<bool>());
             Assert.True(Level(100, 75) > Level(100, 100) + 3 && Level(100, 100) > 40, "noise falls with distance from the road");
             Assert.True(Level(42, 20) < openBehind - 10, $"Tower A shields {Level(42, 20):F1} vs {openBehind:F1} dB");
+            // Receivers on a 100 x 20 m plaza at 10 m spacing: 11 along it, 3 across.
+            var plaza = AddPlaza(100, 55, 200, 75);
+            try
+            {
+                Assert.True((await host.Request("run_acoustics", new { config = new { }, targetSpacing = 10.0, surfaceObjectIds = new[] { plaza.ToString() } }))!["success"]!.GetValue<bool>());
+                Assert.Equal((11, 3), (NoiseMapConduit.Instance!.NX, NoiseMapConduit.Instance.NY));
+            }
+            finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
             Assert.True((await host.Request("clear_acoustics"))!["success"]!.GetValue<bool>());
             Assert.Null(NoiseMapConduit.Instance);
         }
@@ -117,6 +125,9 @@ public class FlowJobsTests(HostFixture host)
         try
         {
             Assert.Equal("No observer surfaces provided.", (await host.Request("runviewstudy", new { targetObjectIds = new[] { Id("Block C").ToString() }, config = new { } }))!["error"]!.ToString());
+            // By sample count: 40 observers over the 100 x 20 m plaza, 14 along it and 3 across.
+            var bySamples = (await host.Request("runviewstudy", new { observerObjectIds = new[] { plaza.ToString() }, targetObjectIds = new[] { Id("Block C").ToString() }, config = new { targetSpacing = 0.0, observerSamplesPerSurface = 40 } }))!["results"]![0]!;
+            Assert.Equal((14, 3), (bySamples["gridU"]!.GetValue<int>(), bySamples["gridV"]!.GetValue<int>()));
             var run = await host.Request("runviewstudy", ViewRun(plaza, true));
             Assert.True(run!["success"]!.GetValue<bool>(), run.ToJsonString());
             var (behind, clear) = Split(run["results"]![0]!);
