@@ -131,7 +131,11 @@ namespace Rhino.DocObjects.Tables
                 _byId[objectId] = replacement;
             }
             old.IsDeleted = true;
+            // As in Rhino outside undo and redo, the replace event is followed by a delete event for
+            // the old object and an add event for the new one.
             _doc.OnReplaceRhinoObject(old, replacement);
+            _doc.OnDeleteRhinoObject(old);
+            _doc.OnAddRhinoObject(replacement);
             return true;
         }
 
