@@ -309,7 +309,7 @@ namespace Normero.Core.Observability
         {
             var obj = new System.Collections.Generic.Dictionary<string, object?>
             {
-                ["ts"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                ["ts"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                 ["kind"] = "crash",
                 ["source"] = source,
                 ["fault"] = ex.GetType().FullName,
