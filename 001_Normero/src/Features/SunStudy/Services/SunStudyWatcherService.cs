@@ -52,6 +52,7 @@ namespace Normero.Features.SunStudy.Services
         // Tracked geometry
         private readonly Dictionary<Guid, BoundingBox> _monitoredObstacles = new Dictionary<Guid, BoundingBox>();
         private readonly Dictionary<Guid, BoundingBox> _analysisSurfaces = new Dictionary<Guid, BoundingBox>();
+        private readonly HashSet<Guid> _removedSurfaces = new HashSet<Guid>();
         private readonly object _timerLock = new object();
         private float _invalidationRadius = 200f;
         private readonly HashSet<Guid> _pendingInvalidations = new HashSet<Guid>();
@@ -174,6 +175,7 @@ namespace Normero.Features.SunStudy.Services
                 // Clear state
                 _monitoredObstacles.Clear();
                 _analysisSurfaces.Clear();
+                _removedSurfaces.Clear();
                 _pendingInvalidations.Clear();
                 _sceneGroupNames.Clear();
                 _surfaceGroupNames.Clear();
@@ -301,6 +303,18 @@ namespace Normero.Features.SunStudy.Services
             if (!box.IsValid)
                 return;
 
+            // A replace deletes and re-adds the same ID, so a surface coming back (or undeleted) is
+            // an analysis surface again.
+            lock (_lock)
+            {
+                if (_removedSurfaces.Remove(id)) _analysisSurfaces[id] = box;
+            }
+            if (_analysisSurfaces.ContainsKey(id))
+            {
+                HandleObjectChanged(id, box);
+                return;
+            }
+
             // Check if the new object is inside the invalidation radius of any monitored surface
             var inflatedBox = new BoundingBox(box.Min, box.Max);
             // The new object counts as relevant if it lies within the radius of any surface.
@@ -355,9 +369,9 @@ namespace Normero.Features.SunStudy.Services
             lock (_lock)
             {
                 _monitoredObstacles.Remove(id);
-                // A deleted analysis surface is dropped from tracking, but it may already have
-                // been queued for reanalysis by the call above.
-                _analysisSurfaces.Remove(id);
+                // A deleted analysis surface is dropped from tracking until the same ID is added or
+                // undeleted again, but it may already have been queued for reanalysis by the call above.
+                if (_analysisSurfaces.Remove(id)) _removedSurfaces.Add(id);
             }
         }
         /// <summary>
