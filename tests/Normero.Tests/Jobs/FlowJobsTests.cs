@@ -5,6 +5,7 @@ using Normero.Features.Climate.Services;
 using Normero.Features.Climate.Storage;
 using Normero.Features.ViewAnalysis.Services;
 using Normero.Features.Wind.Interop;
+using Normero.Features.Wind.Visualization;
 using Normero.Tests.Support;
 using Rhino.Geometry;
 using Rhino.Runtime;
@@ -256,22 +257,32 @@ public class FlowJobsTests(HostFixture host)
         var line = await host.Request("getwindstreamline", new { seedX = 2, seedY = 10, seedZ = 1, maxPoints = 40, stepSize = 0.5 });
         Assert.True(line!["x"]![39]!.GetValue<float>() > line["x"]![0]!.GetValue<float>() + 5, "wind from the west carries the streamline east");
         Assert.True((await host.Request("showwindvisualization", new { mode = "comfort" }))!["success"]!.GetValue<bool>());
+        // Inspecting the upsampled heatmap over the tower reads the tower's class (-1), not an unrelated cell's.
+        var inspected = WindVisualizationManager.GetConduit()!.Inspect(new Line(new Point3d(42.5, 40, 500), new Point3d(42.5, 40, -500)))!.Value.Value;
+        Assert.True(inspected < 0, inspected.ToString());
         Assert.True((await host.Request("hidewindvisualization"))!["success"]!.GetValue<bool>());
 
-        // The watcher re-runs the live simulation when a building moves: lifting Tower A frees its cells.
-        Move(Id("Tower A"), new Vector3d(0, 0, 200));
+        // The watcher re-runs the live simulation when a building moves: lifting Tower A frees its cells,
+        // and moving it back, a second edit of the same building, fills them again.
+        async Task<bool> TowerFree(bool free)
+        {
+            var c = await host.Request("getwindcomfort", new { });
+            return c!["success"]!.GetValue<bool>() && (c["comfortClassification"]![Cell(42.5, 40, c["nx"]!.GetValue<int>())]!.GetValue<int>() >= 0) == free;
+        }
+        var lift = new Vector3d(0, 0, 200);
+        var mark = host.Output.Length;
+        Move(Id("Tower A"), lift);
         try
         {
-            await Until(async () =>
-            {
-                var c = await host.Request("getwindcomfort", new { });
-                return c!["success"]!.GetValue<bool>() && c["comfortClassification"]![Cell(42.5, 40, c["nx"]!.GetValue<int>())]!.GetValue<int>() >= 0;
-            }, "the live wind run after Tower A moved");
+            await Until(async () => await TowerFree(true) && host.Output[mark..].Contains("\"isRunning\":false"), "the live wind run after Tower A moved");
+            Move(Id("Tower A"), -lift);
+            lift = Vector3d.Zero;
+            await Until(() => TowerFree(false), "the live wind run after Tower A moved back");
         }
         finally
         {
             Assert.True((await host.Request("disablelivewind"))!["success"]!.GetValue<bool>());
-            Move(Id("Tower A"), new Vector3d(0, 0, -200));
+            if (lift.Z != 0) Move(Id("Tower A"), -lift);
         }
         Assert.False((await host.Request("getwindlivestate"))!["isLiveMode"]!.GetValue<bool>());
         await host.Request("resetwindsimulation");
