@@ -22,12 +22,21 @@ public class ObservabilityTests : IDisposable
 
     private static JsonElement Parse(string line) => JsonDocument.Parse(line).RootElement;
 
+    private sealed class SlowToWrite
+    {
+        public override string ToString() { Thread.Sleep(300); return "s"; }
+    }
+
     [Fact]
     public async Task FileSink_WritesSignalLineWithDeclaredNames()
     {
         var path = Path.Combine(_root, "main.jsonl");
         Runtime.Initialize(SessionContext.Current, new FileSink(path), emitEnabled: true);
-        Runtime.Emit(Signals.Log(LogLevel.WARN, "test.comp", "hello", op: "op1", attrs: new Dictionary<string, object> { ["n"] = 3 }));
+        Runtime.Emit(Signals.Log(LogLevel.WARN, "test.comp", "hello", op: "op1", attrs: new Dictionary<string, object> { ["n"] = 3, ["slow"] = new SlowToWrite() }));
+        // A flush returns once the queued line is on disk, even when writing it takes a while.
+        await Runtime.FlushAsync(TimeSpan.FromSeconds(3));
+        using (var shared = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            Assert.Contains("hello", shared.ReadToEnd());
         await Runtime.ShutdownAsync(TimeSpan.FromSeconds(3));
         Runtime.SetSink(NullSink.Instance);
 
@@ -63,6 +72,10 @@ public class ObservabilityTests : IDisposable
         Assert.Equal("crash", json.GetProperty("kind").GetString());
         Assert.False(json.TryGetProperty("module", out _));
         Assert.Equal(0, json.GetProperty("preceding_signals").GetInt32());
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");   // Thai Buddhist calendar
+        try { Assert.StartsWith("2026-06-21T", Parse(SignalSerializer.ToJsonLine(sig with { TimestampUtc = new DateTime(2026, 6, 21, 0, 0, 0, DateTimeKind.Utc) })).GetProperty("ts").GetString()); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         var bad = sig with { Payload = "text" };
         Assert.Throws<InvalidOperationException>(() => SignalSerializer.ToJsonLine(bad));
@@ -151,15 +164,19 @@ public class ObservabilityTests : IDisposable
         try
         {
             Instruments.CommandInvocations.Add(2, new KeyValuePair<string, object?>("command", "ping"));
+            Instruments.Meter.CreateGauge<double>("test.gauge").Record(5);
         }
         finally
         {
             MetricListener.Uninstall();
         }
-        var m = Assert.IsType<MetricPayload>(Assert.Single(h.OfKind(SignalKind.Metric)).Payload);
+        var metrics = h.OfKind(SignalKind.Metric).Select(s => Assert.IsType<MetricPayload>(s.Payload)).ToArray();
+        Assert.Equal(2, metrics.Length);
+        var m = metrics[0];
         Assert.Equal(2, m.Value);
         Assert.Equal(MetricType.Counter, m.Type);
         Assert.Equal("ping", m.Attrs!["command"]);
+        Assert.Equal(MetricType.Gauge, metrics[1].Type);
     }
 
     [Fact]
@@ -196,7 +213,7 @@ public class ObservabilityTests : IDisposable
     [Fact]
     public void DirtyExitSynthesizer_TurnsSessionWithoutExitIntoCrashOnce()
     {
-        var dirty = Session("s1", """{"sessionId":"s1","userHash":"u","build":"b","exitCode":null}""");
+        var dirty = Session("s1", """{"sessionId":"s1","userHash":"u","build":"b","consent":{"telemetry":true},"exitCode":null}""");
         Session("s2", """{"sessionId":"s2","exitCode":0}""");
         var killed = Session("s3", """{"sessionId":"s3"}""");
         File.WriteAllText(Path.Combine(killed, LauncherKillMarker.KillFlagFile), "");
@@ -209,6 +226,8 @@ public class ObservabilityTests : IDisposable
         Assert.Equal("DirtyExit", line.GetProperty("fault").GetString());
         Assert.Equal("LauncherKilled", Parse(File.ReadAllText(Path.Combine(killed, "main.jsonl"))).GetProperty("fault").GetString());
         Assert.False(File.Exists(Path.Combine(roots, "cur", "main.jsonl")));
+        // The rewritten session.json keeps nested values as JSON, not as text.
+        Assert.True(Parse(File.ReadAllText(Path.Combine(dirty, "session.json"))).GetProperty("consent").GetProperty("telemetry").GetBoolean());
 
         Assert.Equal(0, DirtyExitSynthesizer.ScanAndSynthesize(roots, "cur"));
     }
