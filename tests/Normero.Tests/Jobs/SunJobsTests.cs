@@ -167,6 +167,13 @@ public class SunJobsTests(HostFixture host)
             var live = Hours((await Event(mark, "sunstudy-results", p => Hours(p["results"]![0]!)[4] < 10))["results"]![0]!);
             Assert.All(live[3..], h => Assert.InRange(h, 2, 9));
             Assert.Equal(hours[..3], live[..3]);
+            // Each of two edits of the analysis surface itself re-runs the study.
+            foreach (var z in new[] { 0.02, 0.03 })
+            {
+                mark = host.Output.Length;
+                HostStandIn.Invoke(() => host.Doc.Objects.Replace(probe, Triangles(z, 40, 58, 44, 58, 42, 62, 178, 8, 182, 8, 180, 12)));
+                await Event(mark, "sunstudy-results", p => true);
+            }
             Assert.True(Ok(await R("disablelivesunstudy")));
 
             // Saving the document embeds slot 1 before the file is written; clearing removes it.
