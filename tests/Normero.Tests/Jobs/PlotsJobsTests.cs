@@ -57,6 +57,12 @@ public class PlotsJobsTests(HostFixture host)
     private double[] PlotAreas() => HostStandIn.Invoke(() => Plots()
         .Select(id => Math.Round(AreaMassProperties.Compute((Curve)host.Doc.Objects.FindId(id)!.Geometry)!.Area)).Order().ToArray());
 
+    /// <summary>The areas of the plots in the preview.</summary>
+    private static double[] PreviewAreas() => SmartPlotsConduit.Instance.GetAllPlots()
+        .Select(p => Math.Round(AreaMassProperties.Compute(p.Geometry)!.Area)).Order().ToArray();
+
+    private Guid Road(double x0, double y0, double x1, double y1) => Add("Road", new PolylineCurve(new[] { new Point3d(x0, y0, 0), new Point3d(x1, y1, 0) }));
+
     private async Task<JsonNode> Until(Func<Task<JsonNode?>> poll, Func<JsonNode, bool> done)
     {
         for (var i = 0; i < 240; i++)
@@ -106,6 +112,33 @@ public class PlotsJobsTests(HostFixture host)
         Assert.Equal("Plot division system is not enabled", (string?)(await R("bakeplots"))!["error"]);
         Assert.Equal("System not found: plots", (string?)(await R("system_update", new { systemId = "plots", enabled = true }))!["error"]);
         await using var scene = await SmartPlots();
+
+        // A manual plot round Plot 1's centre shows once, not a second time as a piece of Plot 1.
+        var manual = Add("Manual plot", Rect(130, 97.5, 20, 20));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { manual.ToString() }, category = "urban", subCategory = "2d", presetId = "plots" })));
+        Assert.True(Ok(await R("system_refresh", new { systemId = "plot_division" })));
+        await Until(() => R("system_list"), _ => PreviewAreas().Contains(400));
+        Assert.Single(PreviewAreas(), a => a == 400);
+
+        // A T of 7 m roads in a third superplot: a 3 m curb return in each corner by the branch,
+        // and the curbs there end where the returns start.
+        var ids = HostStandIn.Invoke(() => host.Doc.Objects.Select(o => o.Id).ToHashSet());
+        var tee = new[] { Road(290, 50, 350, 50), Road(350, 50, 350, 110), Road(350, 50, 410, 50) };
+        Assert.True(Ok(await R("applypreset", new { objectIds = tee, category = "urban", subCategory = "2d", presetId = "roads" })));
+        var plot3 = Add("Plot 3", Rect(300, 0, 100, 100));
+        Assert.True(Ok(await R("applypreset", new { objectIds = new[] { plot3 }, category = "urban", subCategory = "2d", presetId = "superplots" })));
+        await Until(() => R("system_list"), _ => PreviewAreas().Length > 4);
+        var unbaked = HostStandIn.Invoke(() => host.Doc.Objects.Select(o => o.Id).ToHashSet());
+        Assert.True(Ok(await R("bakeroads")));
+        Assert.Equal(new[] { 4.71, 4.71, 53.5, 53.5, 53.5, 53.5, 60, 60 }, HostStandIn.Invoke(() => host.Doc.Objects
+            .Where(o => !unbaked.Contains(o.Id) && o.Geometry is Curve c && c.PointAtStart.X > 280 && c.PointAtEnd.X > 280)
+            .Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 2)).Order().ToArray()));
+        HostStandIn.Invoke(() =>
+        {
+            foreach (var id in host.Doc.Objects.Select(o => o.Id).Where(id => !ids.Contains(id)).Append(manual).ToList())
+                host.Doc.Objects.Delete(id, true);
+        });
+        await Until(() => R("system_list"), _ => PreviewAreas().SequenceEqual(new double[] { 2260, 2660, 4400 }));
 
         var system = (await R("system_list"))!["systems"]![0]!;
         Assert.Equal(("plot_division", true), ((string)system["id"]!, system["enabled"]!.GetValue<bool>()));
