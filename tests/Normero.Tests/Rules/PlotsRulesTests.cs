@@ -74,6 +74,7 @@ public class PlotsRulesTests
         Assert.Equal(60, mid.Frontage, 3.0);
         Assert.Equal(SolarOrientation.East, mid.Orientation);
         Assert.Equal(2, mid.AspectRatio, 3);
+        Assert.Equal(4, mid.CornerCount);
 
         var corner = metrics.Calculate(plot, new[] { south, west }, Array.Empty<Guid>(), roadHalfWidths: new[] { 4.0, 4.0 });
         Assert.Equal(PlotPosition.Corner, corner.Position);
