@@ -1780,8 +1780,10 @@ public class PlotDivisionSystem : ISystem
                         if (diffRes != null && diffRes.Length > 0)
                         {
                             // Closed pieces of 10.0 square document units or less are dropped. If
-                            // every piece is dropped, the generated plot disappears.
-                            nextPlots.AddRange(diffRes.Where(c => c.IsClosed && (AreaMassProperties.Compute(c)?.Area ?? 0) > 10.0));
+                            // every piece is dropped, the generated plot disappears. A hole curve
+                            // (one lying inside another result curve) is the manual outline itself.
+                            nextPlots.AddRange(diffRes.Where(c => c.IsClosed && (AreaMassProperties.Compute(c)?.Area ?? 0) > 10.0 &&
+                                !diffRes.Any(o => o != c && o.Contains(c.PointAtStart, containmentPlane, tolerance) == PointContainment.Inside)));
                         }
                     }
                     else
