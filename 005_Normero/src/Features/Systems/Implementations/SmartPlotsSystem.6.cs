@@ -348,7 +348,7 @@ public partial class SmartPlotsSystem : ISystem
 					else
 					{
 						double footprint = (bbox.Max.X - bbox.Min.X) * (bbox.Max.Y - bbox.Min.Y);
-						double.TryParse(rhObj.Attributes.GetUserString("mirono:floor_height") ?? "", out var floorH);
+						double.TryParse(rhObj.Attributes.GetUserString("mirono:floor_height") ?? "", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var floorH);
 						manualBrepInfos.Add((rhObj.Id, centroid, footprint, height, floorH));
 					}
 				}
