@@ -2207,7 +2207,7 @@ namespace Normero.Features.Semantic.Handlers
                             double footprintArea = (bb.Max.X - bb.Min.X) * (bb.Max.Y - bb.Min.Y);
                             
                             // Store floor_height if it exists
-                            double.TryParse(obj.Attributes.GetUserString("mirono:floor_height") ?? "", out double floorHeight);
+                            double.TryParse(obj.Attributes.GetUserString("mirono:floor_height") ?? "", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double floorHeight);
                             
                             manualBreps.Add(new ManualBrepInfo 
                             { 
