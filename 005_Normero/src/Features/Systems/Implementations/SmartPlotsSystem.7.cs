@@ -367,7 +367,7 @@ public partial class SmartPlotsSystem : ISystem
                     totalLandArea += plotArea;
                     clusterCountInCluster++;
 
-                    string shape = SelectAutoShape(plotArea, far);
+                    string shape = SelectAutoShape(plotArea / (unitScale * unitScale), far);
 
                     var plotSemantics = new PresetData
                     {
