@@ -204,8 +204,8 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
                     // Last resort: compute from geometry area + farTarget auto-heuristic
                     var area = AreaMassProperties.Compute(plot.Geometry)?.Area ?? 0;
                     // Without a shape or preset, the shape is chosen from plot area and the FAR
-                    // target, with 1.5 as the default target. The area is in model units.
-                    var shape = SelectAutoShape(area, defaultFarTarget ?? 1.5);
+                    // target, with 1.5 as the default target. The area is converted to square metres.
+                    var shape = SelectAutoShape(area / (blockUnitScale * blockUnitScale), defaultFarTarget ?? 1.5);
                     plotTypology = BuildDefaultTypology(
                         shape, defaultAptWidth, defaultLevels, defaultPlotCoverage,
                         defaultSetbackFront, defaultSetbackSide, defaultSetbackRear,
