@@ -121,6 +121,13 @@ public class SemanticJobsTests(HostFixture host)
             Assert.Equal("Paris", synced!["placeName"]!.ToString());
             Assert.Equal(2.3522, D(synced["longitude"]), 4);
             Assert.Equal(0.2, D(synced["timezone"]));
+            // A document saved where the decimal separator is a comma.
+            host.Doc.Strings.SetString("Rhino.Location.Latitude", "48,856600");
+            Assert.Equal(48.8566, D((await R("synclocationfromrhino"))!["latitude"]), 4);
+            // A document without a location: the default, also for later readers.
+            foreach (var k in new[] { "Latitude", "Longitude" }) host.Doc.Strings.Delete("Rhino.Location." + k);
+            await R("synclocationfromrhino");
+            Assert.Equal("Copenhagen, Denmark", (await R("getlocation"))!["placeName"]!.ToString());
             // (0, 0) counts as never set: the default comes back.
             await R("setlocation", new { latitude = 0, longitude = 0, syncToRhino = false });
             Assert.Equal("Copenhagen, Denmark", (await R("getlocation"))!["placeName"]!.ToString());
