@@ -80,6 +80,14 @@ public class ServicesJobsTests(HostFixture host)
         {
             await host.SignIn();
         }
+
+        // The session lapses while two commands wait: both go through once the page signs in again.
+        var lapsed = await host.Request("validateToken", new { token = (await HostFixture.Token(("expires_in", "-60")))["id_token"]!.ToString() });
+        Assert.True(Ok(lapsed), lapsed?.ToJsonString());
+        var waiting = new[] { host.Request("getDocStatus"), host.Request("getDocStatus") };
+        await Task.Delay(1000);
+        await host.SignIn();
+        foreach (var status in await Task.WhenAll(waiting)) Assert.True(status?["name"] != null, status?.ToJsonString());
     }
 
     [Fact]
