@@ -87,6 +87,11 @@ public class SemanticJobsTests(HostFixture host)
             await R("requestareaupdate");
             var capped = await Event(mark, "selection:area:updated", p => p["errorMessage"] != null);
             Assert.Contains("Limit: 1", capped["errorMessage"]!.ToString());
+            // So does a selection made in Rhino over the cap.
+            mark = host.Output.Length;
+            HostStandIn.Invoke(() => host.Doc.Objects.UnselectAll());
+            await R("setrhinoselection", new { objectIds = new[] { Id("Tower A"), Id("Block B") } });
+            await Event(mark, "selection:area:updated", p => p["errorMessage"]?.ToString().EndsWith("Area calculation skipped.") == true);
         }
         finally
         {
