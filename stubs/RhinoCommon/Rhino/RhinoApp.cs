@@ -179,7 +179,8 @@ namespace Rhino
 
         internal static void Join(TimeSpan timeout)
         {
-            var t = _thread;
+            Thread? t;
+            lock (Gate) t = _thread;
             if (t != null && !IsCurrent) t.Join(timeout);
         }
 
