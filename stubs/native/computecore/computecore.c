@@ -1,6 +1,6 @@
 /*
  * Stand-in for ComputeCore.dll, the Nord2000 / CNOSSOS-EU sound propagation kernel imported by
- * 002_Normero/src/Features/Acoustics/Core/NativeMethods.cs (called by AcousticsHandler).
+ * src/Normero/Features/Acoustics/Core/NativeMethods.cs (called by AcousticsHandler).
  *
  * A propagation kernel would outgrow its caller, so this is the plainest engineering form of each
  * term the snapshot carries, per source-receiver pair and per one-third-octave band (27 bands,

@@ -1,6 +1,6 @@
 /*
  * Stand-in for LBWind.dll, the CUDA D3Q19 lattice-Boltzmann wind solver imported by
- * 001_Normero/src/Features/Wind/Interop/LBWindNative.cs (driven by WindSimulationHandler).
+ * src/Normero/Features/Wind/Interop/LBWindNative.cs (driven by WindSimulationHandler).
  *
  * A CFD kernel would outgrow its callers, so this is a plain wind field computed from the inputs,
  * exporting the functions of LBWindNative that the code calls:

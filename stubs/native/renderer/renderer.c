@@ -1,6 +1,6 @@
 /*
  * Stand-in for Renderer.dll, the GPU ray tracer (OptiX/CUDA) imported by
- * 005_Normero/src/Features/Semantic/Interop/OptiXNative.cs.
+ * src/Normero/Features/Semantic/Interop/OptiXNative.cs.
  *
  * A GPU renderer would outgrow its callers, so this is a plain CPU version: it keeps the triangles
  * uploaded by RT_SetScene in a bounding-volume hierarchy and answers every query with
