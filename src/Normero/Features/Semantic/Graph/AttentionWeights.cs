@@ -4,7 +4,7 @@ namespace Normero.Features.Semantic.Graph
 {
     /// <summary>
     /// Attention weights for graph attention networks
-    /// Simplified implementation for Phase 3
+    /// Simplified implementation
     /// </summary>
     public class AttentionWeights
     {
@@ -77,7 +77,7 @@ namespace Normero.Features.Semantic.Graph
         public static void ComputeLearnedAttentionWeights(SpatialGraph graph, object? model = null)
         {
             // In a full implementation, this would use a trained GAT model
-            // For Phase 3, we use rule-based attention weights
+            // Here, we use rule-based attention weights
             
             ComputeAttentionWeights(graph);
         }

@@ -9,7 +9,7 @@ namespace Normero.Features.Semantic.Graph
 {
     /// <summary>
     /// Detects spatial relationships (edges) between objects.
-    /// Updated for Phase 5: geometric edge refinement with precise overlap and semantic adjacency.
+    /// Includes geometric edge refinement with precise overlap and semantic adjacency.
     /// </summary>
     public class EdgeDetector
     {
@@ -144,7 +144,7 @@ namespace Normero.Features.Semantic.Graph
 
         /// <summary>
         /// Detects physical contact between two objects.
-        /// Phase 5: Enhanced with strict spatial validation and precise overlap checks.
+        /// Enhanced with strict spatial validation and precise overlap checks.
         /// </summary>
         private float? DetectPhysicalContact(SceneObjectRecord obj1, SceneObjectRecord obj2, GraphConfig config)
         {
@@ -212,7 +212,7 @@ namespace Normero.Features.Semantic.Graph
 
         /// <summary>
         /// Checks for precise geometric overlap using RhinoCommon Mesh-Mesh intersection.
-        /// Phase 5: Uses true mesh intersection instead of bounding box approximation.
+        /// Uses true mesh intersection instead of bounding box approximation.
         /// </summary>
         private float? CheckPreciseOverlap(
             SceneObjectRecord obj1,
@@ -337,7 +337,7 @@ namespace Normero.Features.Semantic.Graph
         }
 
         /// <summary>
-        /// Phase 5: Detects functional relations between objects based on semantic adjacency rules.
+        /// Detects functional relations between objects based on semantic adjacency rules.
         /// Examples: road -> plot (frontage access), building -> building (party wall).
         /// </summary>
         private float? DetectFunctionalRelation(SceneObjectRecord obj1, SceneObjectRecord obj2, GraphConfig config)
@@ -401,7 +401,7 @@ namespace Normero.Features.Semantic.Graph
         }
 
         /// <summary>
-        /// Phase 5: Detects line-of-sight visibility between two objects using OptiX ray tracing.
+        /// Detects line-of-sight visibility between two objects using OptiX ray tracing.
         /// </summary>
         private float? DetectVisualLineOfSight(SceneObjectRecord obj1, SceneObjectRecord obj2)
         {
@@ -455,7 +455,7 @@ namespace Normero.Features.Semantic.Graph
         }
         
         /// <summary>
-        /// Phase 5: Computes geometric features for edge (shared boundaries, overlaps, offsets).
+        /// Computes geometric features for edge (shared boundaries, overlaps, offsets).
         /// Uses bounding box math for approximations.
         /// </summary>
         private void ComputeGeometricFeatures(GraphEdge edge, SceneObjectRecord obj1, SceneObjectRecord obj2)

@@ -42,17 +42,17 @@ namespace Normero.Features.Semantic.Graph
         public Vector3d Direction { get; set; }
 
         /// <summary>
-        /// Phase 5: Shared boundary length - characterizes party walls and edges alignment.
+        /// Shared boundary length - characterizes party walls and edges alignment.
         /// </summary>
         public double SharedBoundaryLength { get; set; } = 0.0;
 
         /// <summary>
-        /// Phase 5: Overlap area in the XY plane - characterizes footprint intersection.
+        /// Overlap area in the XY plane - characterizes footprint intersection.
         /// </summary>
         public double OverlapArea { get; set; } = 0.0;
 
         /// <summary>
-        /// Phase 5: Relative vertical offset/load path access (Z_target - Z_source).
+        /// Relative vertical offset/load path access (Z_target - Z_source).
         /// </summary>
         public double VerticalOffset { get; set; } = 0.0;
 

@@ -8,7 +8,7 @@ namespace Normero.Features.Semantic.Services
 {
     /// <summary>
     /// Provider that returns ambient temperature for all surfaces.
-    /// Task 6.3: Implementation with single constant temperature.
+    /// Implementation with single constant temperature.
     /// </summary>
     public class AmbientTemperatureProvider : ISurfaceTemperatureProvider
     {
@@ -49,7 +49,7 @@ namespace Normero.Features.Semantic.Services
 
     /// <summary>
     /// Provider that uses category-based offsets with optional diurnal modulation.
-    /// Task 6.3: Implementation with ThermalPropertySet CategoryOffset_K.
+    /// Implementation with ThermalPropertySet CategoryOffset_K.
     /// </summary>
     public class CategoryOffsetProvider : ISurfaceTemperatureProvider
     {
@@ -153,7 +153,7 @@ namespace Normero.Features.Semantic.Services
 
     /// <summary>
     /// Provider that reads surface temperature from user field (UserString).
-    /// Task 6.3: Implementation reading ThermalPropertySet.UserFieldKey.
+    /// Implementation reading ThermalPropertySet.UserFieldKey.
     /// </summary>
     public class UserFieldProvider : ISurfaceTemperatureProvider
     {
@@ -220,7 +220,7 @@ namespace Normero.Features.Semantic.Services
 
     /// <summary>
     /// Provider that uses simplified energy balance calculation.
-    /// Task 6.3: Placeholder implementation.
+    /// Placeholder implementation.
     /// </summary>
     public class EnergyBalanceProvider : ISurfaceTemperatureProvider
     {
