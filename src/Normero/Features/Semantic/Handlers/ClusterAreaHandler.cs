@@ -132,9 +132,9 @@ namespace Normero.Features.Semantic.Handlers
             double tolerance, SemanticKeyManagementService keyService)
         {
             // The 1 m threshold is converted into model units. In a millimetre model, for example,
-            // minBreptHeight becomes 1000.
-            var bltUnitsResult = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
-            double minBreptHeight = 1.0 * bltUnitsResult;
+            // minBrepHeight becomes 1000.
+            var unitScale = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+            double minBrepHeight = 1.0 * unitScale;
 
             // 1. Check if any conduit plots are inside boundary
             var conduit = SmartPlotsConduit.Instance;
@@ -199,15 +199,15 @@ namespace Normero.Features.Semantic.Handlers
                 var bb = brep.GetBoundingBox(true);
                 // Solids lower than 1 m are ignored, so flat slabs or site pieces never trigger
                 // plot generation.
-                if (bb.Max.Z - bb.Min.Z < minBreptHeight) continue;
+                if (bb.Max.Z - bb.Min.Z < minBrepHeight) continue;
 
                 var rMinX = bb.Min.X; var rMaxX = bb.Max.X;
                 var rMinY = bb.Min.Y; var rMaxY = bb.Max.Y;
                 // The test point is the XY centre of the bounding box at Z = 0, so the building's
                 // height has no effect on containment.
-                var breptPoint = new Point3d((rMinX + rMaxX) / 2.0, (rMinY + rMaxY) / 2.0, 0);
+                var brepPoint = new Point3d((rMinX + rMaxX) / 2.0, (rMinY + rMaxY) / 2.0, 0);
 
-                if (IsInsideBoundary(breptPoint, boundary, plane, tolerance))
+                if (IsInsideBoundary(brepPoint, boundary, plane, tolerance))
                 {
                     hasGeneratedBlocksInside = true;
                     break;
@@ -490,8 +490,8 @@ namespace Normero.Features.Semantic.Handlers
             var units = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
             // This is the same 1 m height filter used in TryAutoGeneratePlotsAsync, so both passes
             // agree on what counts as a building.
-            const double minBreptHeight = 1.0; // meters
-            double minBrepHeight = minBreptHeight * units;
+            const double minBrepHeightMeters = 1.0; // meters
+            double minBrepHeight = minBrepHeightMeters * units;
             double orphanGfa = 0;
             int orphanCount = 0;
 
@@ -506,9 +506,9 @@ namespace Normero.Features.Semantic.Handlers
 
                 var minX = bb.Min.X; var maxX = bb.Max.X;
                 var minY = bb.Min.Y; var maxY = bb.Max.Y;
-                var breptPoint = new Point3d((minX + maxX) / 2.0, (minY + maxY) / 2.0, 0);
+                var brepPoint = new Point3d((minX + maxX) / 2.0, (minY + maxY) / 2.0, 0);
 
-                if (!IsInside(breptPoint)) continue;
+                if (!IsInside(brepPoint)) continue;
 
                 bool alreadyCounted = false;
                 foreach (var obj2 in doc.Objects.GetObjectList(ObjectType.Curve))
@@ -520,10 +520,10 @@ namespace Normero.Features.Semantic.Handlers
                     var crv = curve.GetBoundingBox(true);
                     // The bounding-box test is a cheap early rejection before the exact
                     // containment check on the curve.
-                    if (breptPoint.X < crv.Min.X || breptPoint.X > crv.Max.X ||
-                        breptPoint.Y < crv.Min.Y || breptPoint.Y > crv.Max.Y) continue;
+                    if (brepPoint.X < crv.Min.X || brepPoint.X > crv.Max.X ||
+                        brepPoint.Y < crv.Min.Y || brepPoint.Y > crv.Max.Y) continue;
 
-                    var cr = curve.Contains(breptPoint, plane, tolerance);
+                    var cr = curve.Contains(brepPoint, plane, tolerance);
                     if (cr != PointContainment.Inside && cr != PointContainment.Coincident) continue;
 
                     var uStrings = obj2.Attributes.GetUserStrings();
@@ -555,17 +555,17 @@ namespace Normero.Features.Semantic.Handlers
                 }
                 else
                 {
-                    double breptHeight = bb.Max.Z - bb.Min.Z;
+                    double brepHeight = bb.Max.Z - bb.Min.Z;
                     // The footprint is the bounding-box rectangle, so irregular or rotated
                     // buildings are overestimated.
-                    double breptFootprint = (maxX - minX) * (maxY - minY);
+                    double brepFootprint = (maxX - minX) * (maxY - minY);
                     double.TryParse(rhObj.Attributes.GetUserString("mirono:floor_height") ?? "",
                         NumberStyles.Any, CultureInfo.InvariantCulture, out double fh);
                     if (fh <= 0) fh = 3.0 * units;
                     // At least one floor is always counted. For example, 2 m of height with a 3 m
                     // floor height rounds to 0 and is raised to 1.
-                    int floors = Math.Max(1, (int)Math.Round(breptHeight / fh));
-                    orphanGfa += breptFootprint * floors;
+                    int floors = Math.Max(1, (int)Math.Round(brepHeight / fh));
+                    orphanGfa += brepFootprint * floors;
                 }
                 orphanCount++;
             }
