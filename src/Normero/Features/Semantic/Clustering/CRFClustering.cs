@@ -298,7 +298,7 @@ namespace Normero.Features.Semantic.Clustering
                 double semanticSimilarity = SemanticSimilarity.Compute(obj, neighbor, config);
 
                 // OptiX visibility feature refinement
-                double opticsiScore = 0;
+                double optixScore = 0;
                 // Requires more than one ray on both sides; objects without OptiX data get no
                 // visibility term rather than a penalty.
                 if (obj.OptiXFeatures != null && neighbor.OptiXFeatures != null &&
@@ -312,7 +312,7 @@ namespace Normero.Features.Semantic.Clustering
                     // Example with spatial weight 1 and semantic weight 1: height difference 1 and
                     // visibility difference 0.2 give 0.3*0.5 + 0.2*0.8 = 0.31. If visibility
                     // differs by more than 1 this term turns negative.
-                    opticsiScore = (config.CrfSpatialWeight * 0.3) * (1.0 / (1.0 + heightDiffOptiX)) +
+                    optixScore = (config.CrfSpatialWeight * 0.3) * (1.0 / (1.0 + heightDiffOptiX)) +
                                   (config.CrfSemanticWeight * 0.2) * (1.0 - visibilityDiff);
                 }
 
@@ -329,7 +329,7 @@ namespace Normero.Features.Semantic.Clustering
                 double pairScore =
                     config.CrfSpatialWeight * spatialSimilarity +
                     config.CrfSemanticWeight * semanticSimilarity +
-                    opticsiScore +
+                    optixScore +
                     planeBonus;
 
                 if (!clusterScores.ContainsKey(neighborCluster))

@@ -336,11 +336,11 @@ using Normero.Features.Semantic.Core;
 
             // Example: k = 0.5 and LAD = 2.0 give exp(-1.0) ≈ 0.368 for Tau_Dir. Tau_Dif is then
             // min(1, 0.589) = 0.589.
-            double tauDirto = Math.Exp(-extinctionCoeff * airflow.LAD * thickness);
-            radiative.Tau_Dir = tauDirto;
+            double tauDir = Math.Exp(-extinctionCoeff * airflow.LAD * thickness);
+            radiative.Tau_Dir = tauDir;
 
             // Diffuse transmittance typically higher than direct for dense canopy
-            radiative.Tau_Dif = Math.Min(1.0, tauDirto * 1.6); // Heuristic: diffuse = 1.6x direct
+            radiative.Tau_Dif = Math.Min(1.0, tauDir * 1.6); // Heuristic: diffuse = 1.6x direct
 
             // Also update Tau_SW for consistency
             radiative.Tau_SW = Math.Min(radiative.Tau_Dir, Math.Max(0.0, 1.0 - radiative.Rho_SW));
@@ -630,20 +630,20 @@ using Normero.Features.Semantic.Core;
 
             // 4) Fallback: read from custom user string keys (mirono:radiation.*)
             bool hasOverride = false;
-            var result4 = new RadiativePropertySet();
+            var props = new RadiativePropertySet();
             var albedoStr = rhinoObject.Attributes.GetUserString("mirono:radiation.albedo_sw");
             // These legacy keys parse with InvariantCulture, as the preset parsers do.
-            if (!string.IsNullOrEmpty(albedoStr) && double.TryParse(albedoStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double albedo)) { result4.Rho_SW = albedo; hasOverride = true; }
+            if (!string.IsNullOrEmpty(albedoStr) && double.TryParse(albedoStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double albedo)) { props.Rho_SW = albedo; hasOverride = true; }
             var emissStr = rhinoObject.Attributes.GetUserString("mirono:radiation.emissivity_lw");
-            if (!string.IsNullOrEmpty(emissStr) && double.TryParse(emissStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double emiss)) { result4.Epsilon_LW = emiss; hasOverride = true; }
+            if (!string.IsNullOrEmpty(emissStr) && double.TryParse(emissStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double emiss)) { props.Epsilon_LW = emiss; hasOverride = true; }
             var tranmStr = rhinoObject.Attributes.GetUserString("mirono:radiation.transmittance_sw");
-            if (!string.IsNullOrEmpty(tranmStr) && double.TryParse(tranmStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double tranm)) { result4.Tau_SW = tranm; hasOverride = true; }
+            if (!string.IsNullOrEmpty(tranmStr) && double.TryParse(tranmStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double tranm)) { props.Tau_SW = tranm; hasOverride = true; }
             var taudir = rhinoObject.Attributes.GetUserString("mirono:radiation.tau_dir");
-            if (!string.IsNullOrEmpty(taudir) && double.TryParse(taudir, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDir)) { result4.Tau_Dir = tDir; hasOverride = true; }
+            if (!string.IsNullOrEmpty(taudir) && double.TryParse(taudir, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDir)) { props.Tau_Dir = tDir; hasOverride = true; }
             var taudif = rhinoObject.Attributes.GetUserString("mirono:radiation.tau_dif");
-            if (!string.IsNullOrEmpty(taudif) && double.TryParse(taudif, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDif)) { result4.Tau_Dif = tDif; hasOverride = true; }
+            if (!string.IsNullOrEmpty(taudif) && double.TryParse(taudif, NumberStyles.Float, CultureInfo.InvariantCulture, out double tDif)) { props.Tau_Dif = tDif; hasOverride = true; }
             // Null means no override, so the caller keeps the merged lower scopes.
-            return hasOverride ? result4 : null;
+            return hasOverride ? props : null;
         }
 
         private AirflowPropertySet ReadAirflowPropertiesFromObject(Rhino.DocObjects.RhinoObject rhinoObject)
