@@ -265,9 +265,9 @@ namespace Normero.Features.Semantic.Handlers
             var typologyCounts = new Dictionary<string, (int Count, double Gfa, double Area)>();
 
             // ---- Local helper: containment check ----
-            bool IsInside(Point3d cvt)
+            bool IsInside(Point3d pt)
             {
-                var r = boundary.Contains(cvt, plane, tolerance);
+                var r = boundary.Contains(pt, plane, tolerance);
                 // Points on the boundary count as inside. A plot that shares an edge with the
                 // cluster is therefore included, and it can be included in two adjacent clusters.
                 return r == PointContainment.Inside || r == PointContainment.Coincident;
