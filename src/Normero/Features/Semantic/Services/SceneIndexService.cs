@@ -632,8 +632,7 @@ namespace Normero.Features.Semantic.Services
                         if (brep.IsSolid)
                         {
                             var mass = VolumeMassProperties.Compute(brep);
-                            Double? bres = mass?.Volume;
-                            return bres;
+                            return mass?.Volume;
                         }
 
                         break;
