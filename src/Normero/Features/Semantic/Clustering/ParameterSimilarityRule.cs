@@ -59,7 +59,7 @@ namespace Normero.Features.Semantic.Clustering
                             // Deserialized values may arrive as doubles, ints or other objects, so
                             // text is parsed as a last resort in invariant culture.
                             if (val is double d) return d;
-                            if (val is int i) return (double)i;
+                            if (val is int i) return i;
                             if (double.TryParse(val.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedVal)) return parsedVal;
                         }
                     } 
