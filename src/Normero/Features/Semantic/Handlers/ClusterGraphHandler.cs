@@ -908,8 +908,8 @@ namespace Normero.Features.Semantic.Handlers
             // Use golden-angle (137.508°) distribution for maximum hue spread
             var hue = (index * 137.508) % 360.0;
             var saturation = 0.7;
-            var value = 0.5;
-            return HslToRgb(hue, saturation, value);
+            var lightness = 0.5;
+            return HslToRgb(hue, saturation, lightness);
         }
 
         /// <summary>
