@@ -418,13 +418,13 @@ namespace Normero.Features.Systems.Implementations
                 // Pass subdivision lines for incremental creation
                 SmartPlotsConduit.Instance.SetSubdivisionLines(res.SuperplotId, res.SubdivisionLines.Count > 0 ? res.SubdivisionLines : null);
 
-                // Pass road lanes for 3D visualization (Step 1: axis + block gap rects)
+                // Pass road lanes for 3D visualization (axis + block gap rects)
                 if (res.RoadLanes.Count > 0)
                     SmartPlotsConduit.Instance.SetRoadLanes(res.SuperplotId, res.RoadLanes);
                 else
                     SmartPlotsConduit.Instance.ClearRoadLanes(res.SuperplotId);
 
-                // Pass junction patches for 3D visualization (Step 2: intersection blocks projecting road edges)
+                // Pass junction patches for 3D visualization (intersection blocks projecting road edges)
                 if (res.JunctionPatches.Count > 0)
                     SmartPlotsConduit.Instance.SetJunctionPatches(res.SuperplotId, res.JunctionPatches);
                 else

@@ -88,7 +88,7 @@ public partial class SmartPlotsSystem : ISystem
         var roadIds = FindObjectsByPreset("urban", "roads", "2d").ToList();
         PanelLogger.LogInfo($"SmartPlotsSystem: Found {roadIds.Count} roads in document");
 
-        // Phase 3: Cache road metadata once (cross-section HALF-WIDTH, geoHash, typeHash)
+        // Cache road metadata once (cross-section HALF-WIDTH, geoHash, typeHash)
         // IMPORTANT: Tool Road Line is the CENTERLINE, but Superplots avoidance expects EDGE offsets.
         // So we cache HALF-WIDTH (width/2) in meters so the center-line can be buffered correctly.
         Dictionary<Guid, (string geoHash, string typeHash, double halfWidth)> roadMeta = new();
@@ -240,7 +240,7 @@ public partial class SmartPlotsSystem : ISystem
                 _roadVariationZones.Remove(roadId);
             }
 
-            // Phase 3: Store in cache for instant retrieval on next iteration
+            // Store in cache for instant retrieval on next iteration
             lock (_roadMetadataLock)
             {
                 _cachedRoadMetadata[roadId] = (geoHash, typeHash, widthHalfMetersDefault);
@@ -361,7 +361,7 @@ public partial class SmartPlotsSystem : ISystem
 
                         if (intersects)
                         {
-                            // --- Phase 4: Generate Variation Zone Split for this road (if it has variation zones) ---
+                            // --- Generate Variation Zone Split for this road (if it has variation zones) ---
                             bool variationZoneSplitApplied = false;
                             
                             // Check if this road has more than one variation zone
@@ -617,7 +617,7 @@ public partial class SmartPlotsSystem : ISystem
                 context.MaxPlotArea = perSpMaxAreaVal * modelScale * modelScale;
             }
 
-            // --- Phase 2 & Remeasure: Bake information & Check for existing plots ---
+            // --- Bake information & Check for existing plots ---
             context.BakedPlotCurves = GetBakedPlotsInSuperplotSafe(doc, superplotId);
             // Every gathered context is marked for regeneration, whatever baked plots exist.
             context.NeedsRegen = true;

@@ -24,18 +24,18 @@ namespace Normero.Features.Urban.Services
         private static BlockGeneratorService _instance;
 
         // =====================================================================
-        // LRU CACHE WITH MAX SIZE (Priority #12 - Memory Leak Mitigation)
+        // LRU CACHE WITH MAX SIZE
         // =====================================================================
         private const int MAX_CACHE_SIZE = 1000;
 
         // =====================================================================
-        // PARALLEL PROCESSING CONFIG (Priority #9)
+        // PARALLEL PROCESSING CONFIG
         // =====================================================================
         private const int BATCH_SIZE = 50;
         private const double COVERAGE_TOLERANCE = 0.05; // 5% tolerance for footprint validation
 
         // =====================================================================
-        // COORDINATE SYSTEM CONFIG (Phase 3.4)
+        // COORDINATE SYSTEM CONFIG
         // =====================================================================
         // Default tolerance in case we can't get it from Rhino
         private const double DEFAULT_TOLERANCE = 0.01;
@@ -158,7 +158,7 @@ namespace Normero.Features.Urban.Services
 
         /// <summary>
         /// Generate blocks for a batch of plots using parallel processing.
-        /// Phase 9 (v5.10): Uses System.Threading.Tasks.Parallel.ForEach for multi-core usage.
+        /// Uses System.Threading.Tasks.Parallel.ForEach for multi-core usage.
         /// </summary>
         private async Task<List<BlockGenerationResult>> GenerateBatchAsync(
             List<PlotWithTypology> plots,
@@ -175,7 +175,7 @@ namespace Normero.Features.Urban.Services
             int processedCount = startIndex;
             int lastReportedPercentage = 0;
 
-            // Phase 9 (v5.10): Use Parallel.ForEach with MaxDegreeOfParallelism
+            // Use Parallel.ForEach with MaxDegreeOfParallelism
             await Task.Run(() =>
             {
                 try
@@ -285,7 +285,7 @@ namespace Normero.Features.Urban.Services
             // Generate cache key based on input parameters
             var cacheKey = $"{GetBlockCacheKey(plot)}_{unitScale}";
 
-            // LRU Cache with locking (Priority #12 - Memory Leak Mitigation)
+            // LRU Cache with locking
             lock (_cacheLock)
             {
                 if (_blockCache.TryGetValue(cacheKey, out var cached))
@@ -905,7 +905,7 @@ namespace Normero.Features.Urban.Services
                 }
             }
 
-            // Phase 3.14: Directly split boundary into arms (NOT by junction points)
+            // Directly split boundary into arms (NOT by junction points)
             // U-curve (wings): all segments except opening
             var uSegments = new List<Curve>();
             for (int i = 0; i < points.Length; i++)
@@ -1350,7 +1350,7 @@ namespace Normero.Features.Urban.Services
                 return (result, $"Villa: effective length too short ({effectiveLen / unitScale:F1}m < {minEffectiveLen / unitScale:F1}m after setbacks)");
             }
 
-            // DYNAMIC ADAPTATION (v5.10): ribbon lengths scale with the available length
+            // DYNAMIC ADAPTATION: ribbon lengths scale with the available length
             // Ground ribbons: 70%–100% of the effective length
             double ribbonGroundMin = effectiveLen * 0.7;
             double ribbonGroundMax = effectiveLen;
@@ -1938,7 +1938,7 @@ namespace Normero.Features.Urban.Services
         }
 
         /// <summary>
-        /// Clear all cached blocks (Priority #12 - Memory Leak Mitigation).
+        /// Clear all cached blocks.
         /// </summary>
         public void ClearCache()
         {
@@ -1970,7 +1970,7 @@ namespace Normero.Features.Urban.Services
         }
 
         /// <summary>
-        /// Phase 3.14: Compute PCA-oriented plane aligned with plot's principal curve direction.
+        /// Compute PCA-oriented plane aligned with plot's principal curve direction.
         /// This keeps arm extensions aligned with the plot's main axis, not world X-axis.
         /// </summary>
         private Plane ComputePCAOrientedPlane(Curve footprint, double tolerance)
