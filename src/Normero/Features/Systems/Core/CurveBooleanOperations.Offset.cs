@@ -71,7 +71,7 @@ namespace Normero.Features.Systems.Core
                 if (pos == null || neg == null)
                 {
                     PanelLogger.LogDebug($"BufferOpenCenterline: Tier 1 offset failed (len={road.GetLength():F1}m, d={d:F2}m) — trying Tier 2 (Simplify)");
-                    var roadSimp = (Curve)road.DuplicateCurve();
+                    var roadSimp = road.DuplicateCurve();
                     // Simplify works on a duplicate so the caller's curve is never modified. The
                     // angle tolerance is 1 degree.
                     roadSimp.Simplify(CurveSimplifyOptions.All, tol, RhinoMath.ToRadians(1.0));

@@ -779,8 +779,8 @@ namespace Normero.Features.Systems.Core
             // Each lot above or below targetN costs 0.5, scaled by the strictness factor. At
             // Strictness 0.5 that factor is 0.15, giving 0.075 per lot.
             double countPenalty = Math.Abs(lots.Count - targetN) * 0.5;
-            double frontageFail = lots.Count > 0 ? (double)frontagePassFail / (double)lots.Count : 0.0;
-            double violationFail = lots.Count > 0 ? ((double)widthOkCount / (double)lots.Count) * (1.0 + maxMinWidthViolation) : 0.0;
+            double frontageFail = lots.Count > 0 ? (double)frontagePassFail / lots.Count : 0.0;
+            double violationFail = lots.Count > 0 ? ((double)widthOkCount / lots.Count) * (1.0 + maxMinWidthViolation) : 0.0;
             // This is the share of plot area not covered by lots, and it is weighted three times
             // below. Overlaps that exceed the total clamp to 0.
             double areaLossFail = totalArea > 0 ? Math.Max(0.0, 1.0 - (totalLotArea / totalArea)) : 0.0;

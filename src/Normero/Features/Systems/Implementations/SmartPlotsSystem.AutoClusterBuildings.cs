@@ -329,7 +329,7 @@ public partial class SmartPlotsSystem : ISystem
 
                     compArea += area;
                     compGfa += area * units;
-                    sumHeight += (double)units;
+                    sumHeight += units;
                 }
 
                 if (compBounds.IsValid)

@@ -479,12 +479,12 @@ namespace Normero.Features.Urban.Services
                 tolerance);
 
             if (footprintCurve == null)
-                return (result, (string)null);
+                return (result, null);
 
             var footprintArea = AreaMassProperties.Compute(footprintCurve)?.Area ?? 0;
             if (footprintArea <= 0)
             {
-                return (result, (string)null);
+                return (result, null);
             }
 
             var rnd = new Random(plot.Typology.Seed);
@@ -524,7 +524,7 @@ namespace Normero.Features.Urban.Services
             double desiredAptWidth = (plot.Typology.MinAptWidth + plot.Typology.MaxAptWidth) / 2;
             if (plot.Typology.AptWidth.HasValue)
             {
-                desiredAptWidth = (double)plot.Typology.AptWidth.Value;
+                desiredAptWidth = plot.Typology.AptWidth.Value;
             }
 
             // Number of pieces from the longer of the two segments divided by the apartment width.
@@ -591,7 +591,7 @@ namespace Normero.Features.Urban.Services
 
             // If every piece is filtered out, an empty list is returned with no reason, and since
             // Simple ends the chain, the plot fails.
-            return (splitBlocks.Count > 0 ? splitBlocks : result, (string)null);
+            return (splitBlocks.Count > 0 ? splitBlocks : result, null);
         }
 
         /// <summary>
@@ -609,11 +609,11 @@ namespace Normero.Features.Urban.Services
                 tolerance);
 
             if (footprintCurve == null)
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
 
             var segments = footprintCurve.DuplicateSegments();
             if (segments == null || segments.Length < 4)
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
 
             // Find opening edge — explicit or PCA-oriented
             int openingIndex;
@@ -662,7 +662,7 @@ namespace Normero.Features.Urban.Services
             var uCurves = Curve.JoinCurves(uSegments, tolerance);
             if (uCurves == null || uCurves.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
             var uCurve = uCurves[0];
 
@@ -675,7 +675,7 @@ namespace Normero.Features.Urban.Services
 
             if (offsetCurves == null || offsetCurves.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var backArmCurve = offsetCurves[0];
@@ -683,7 +683,7 @@ namespace Normero.Features.Urban.Services
             // Validate back arm geometry — must be shorter than the arm curve
             if (backArmCurve.GetLength() >= uCurve.GetLength())
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             // Connect curves to close the L
@@ -712,7 +712,7 @@ namespace Normero.Features.Urban.Services
 
             if (combined == null || combined.Length == 0 || !combined[0].IsClosed)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var lShapeCurve = combined[0];
@@ -720,14 +720,14 @@ namespace Normero.Features.Urban.Services
 
             if (brepList == null || brepList.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var rnd = new Random(plot.Typology.Seed);
             double desiredAptWidth = (plot.Typology.MinAptWidth + plot.Typology.MaxAptWidth) / 2;
             if (plot.Typology.AptWidth.HasValue)
             {
-                desiredAptWidth = (double)plot.Typology.AptWidth.Value;
+                desiredAptWidth = plot.Typology.AptWidth.Value;
             }
 
             double uLength = backArmCurve.GetLength();
@@ -836,7 +836,7 @@ namespace Normero.Features.Urban.Services
 
                     if (blocks.Count > 0)
                     {
-                        return (blocks, (string)null);
+                        return (blocks, null);
                     }
                 }
             }
@@ -871,13 +871,13 @@ namespace Normero.Features.Urban.Services
                 tolerance);
 
             if (footprintCurve == null)
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
 
             // These are segments, not points. The U needs at least 3 of them; the L requires 4
             // because it removes two.
             var points = footprintCurve.DuplicateSegments();
             if (points == null || points.Length < 3)
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
 
             // Find opening edge — explicit or PCA-oriented
             int openingIndex;
@@ -918,7 +918,7 @@ namespace Normero.Features.Urban.Services
             var uCurves = Curve.JoinCurves(uSegments, tolerance);
             if (uCurves == null || uCurves.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
             var uCurve = uCurves[0];
 
@@ -929,7 +929,7 @@ namespace Normero.Features.Urban.Services
 
             if (offsetCurves == null || offsetCurves.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var backArmCurve = offsetCurves[0];
@@ -937,7 +937,7 @@ namespace Normero.Features.Urban.Services
             // Validate back arm geometry — must be shorter than the U-curve
             if (backArmCurve.GetLength() >= uCurve.GetLength())
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             // Connect curves to close the U-shape at both ends
@@ -963,7 +963,7 @@ namespace Normero.Features.Urban.Services
 
             if (combined == null || combined.Length == 0 || !combined[0].IsClosed)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var uShapeCurve = combined[0];
@@ -971,14 +971,14 @@ namespace Normero.Features.Urban.Services
 
             if (brepList == null || brepList.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var rnd = new Random(plot.Typology.Seed);
             double desiredAptWidth = (plot.Typology.MinAptWidth + plot.Typology.MaxAptWidth) / 2;
             if (plot.Typology.AptWidth.HasValue)
             {
-                desiredAptWidth = (double)plot.Typology.AptWidth.Value;
+                desiredAptWidth = plot.Typology.AptWidth.Value;
             }
 
             double uLength = backArmCurve.GetLength();
@@ -1045,7 +1045,7 @@ namespace Normero.Features.Urban.Services
 
                     if (blocks.Count > 0)
                     {
-                        return (blocks, (string)null);
+                        return (blocks, null);
                     }
                 }
             }
@@ -1080,7 +1080,7 @@ namespace Normero.Features.Urban.Services
                 tolerance);
 
             if (footprintCurve == null)
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
 
             // Offset the setback-applied footprint inward to get the courtyard void boundary.
             double innerOffset = plot.Typology.AptWidth ?? plot.Typology.SetbackSide;
@@ -1089,7 +1089,7 @@ namespace Normero.Features.Urban.Services
 
             if (offset1 == null || offset1.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var outerBoundary = offset1[0];
@@ -1097,7 +1097,7 @@ namespace Normero.Features.Urban.Services
             // Ensure closed curve
             if (!outerBoundary.IsClosed)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             // Give the inner curve the opposite winding of the footprint
@@ -1116,7 +1116,7 @@ namespace Normero.Features.Urban.Services
 
             if (outerPlanar == null || outerPlanar.Length == 0)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             // Split the ring radially using points divided along the inner curve
@@ -1130,7 +1130,7 @@ namespace Normero.Features.Urban.Services
 
             if (innerParameters == null || innerParameters.Length < 2)
             {
-                return (new List<BlockBrep>(), (string)null);
+                return (new List<BlockBrep>(), null);
             }
 
             var splitCurvesList = new List<Curve>();
@@ -1194,7 +1194,7 @@ namespace Normero.Features.Urban.Services
 
                     if (blocks.Count > 0)
                     {
-                        return (blocks, (string)null);
+                        return (blocks, null);
                     }
                 }
             }
@@ -1212,7 +1212,7 @@ namespace Normero.Features.Urban.Services
             }
 
             // An empty result with no reason lets the cascade in GenerateBlock move on to U.
-            return (new List<BlockBrep>(), (string)null);
+            return (new List<BlockBrep>(), null);
         }
 
         /// <summary>
@@ -1271,11 +1271,11 @@ namespace Normero.Features.Urban.Services
                 tolerance);
 
             if (footprintCurve == null)
-                return (result, (string)null);
+                return (result, null);
 
             var footprint2 = AreaMassProperties.Compute(footprintCurve)?.Area ?? 0;
             if (footprint2 <= 0)
-                return (result, (string)null);
+                return (result, null);
 
             var rnd = new Random(plot.Typology.Seed);
 
