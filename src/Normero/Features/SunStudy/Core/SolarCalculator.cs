@@ -53,20 +53,18 @@ namespace Normero.Features.SunStudy.Core
 
                         // Equation of time (minutes)
                         double u = Math.Tan(DegToRad(epsilon / 2)) * Math.Tan(DegToRad(epsilon / 2));
-                        // ha here is the equation of time in minutes, not an hour angle.
-                        double ha = 4 * RadToDeg(u * Math.Sin(2 * DegToRad(L0)) - 2 * e * Math.Sin(DegToRad(M)) +
+                        double eqTime = 4 * RadToDeg(u * Math.Sin(2 * DegToRad(L0)) - 2 * e * Math.Sin(DegToRad(M)) +
                                                  4 * e * u * Math.Sin(DegToRad(M)) * Math.Cos(2 * DegToRad(L0)) -
                                                  0.5 * u * u * Math.Sin(4 * DegToRad(L0)) -
                                                  1.25 * e * e * Math.Sin(2 * DegToRad(M)));
 
                         // True solar time (minutes)
-                        double lat = (utc.Hour * 60 + utc.Minute + utc.Second / 60.0 + ha + 4 * longitude) % 1440;
-                        // lat here holds true solar time in minutes, folded into the range [0,
-                        // 1440).
-                        if (lat < 0) lat += 1440;
+                        double trueSolarTime = (utc.Hour * 60 + utc.Minute + utc.Second / 60.0 + eqTime + 4 * longitude) % 1440;
+                        // Folded into the range [0, 1440).
+                        if (trueSolarTime < 0) trueSolarTime += 1440;
 
                         // Hour angle
-                        double hourAngle = (lat / 4 < 0) ? (lat / 4 + 180.0) : (lat / 4 - 180.0);
+                        double hourAngle = (trueSolarTime / 4 < 0) ? (trueSolarTime / 4 + 180.0) : (trueSolarTime / 4 - 180.0);
 
                         // Altitude
                         double sinAlt = Math.Sin(DegToRad(latitude)) * Math.Sin(DegToRad(delta)) +
