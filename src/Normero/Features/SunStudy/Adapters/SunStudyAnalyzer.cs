@@ -661,7 +661,7 @@ namespace Normero.Features.SunStudy.Adapters
 
             var startTime = DateTime.Now;
             var results = new Dictionary<Guid, AnalysisResult>();
-            var surfacesToAnalyze = new List<(Guid id, List<GridGenerator.GridPoint> sparseGrid, int uInt, int vInt, List<GridGenerator.GridPoint> denseGrid)>();
+            var surfacesToAnalyze = new List<(Guid id, List<GridGenerator.GridPoint> sparseGrid, int denseU, int denseV, List<GridGenerator.GridPoint> denseGrid)>();
             bool anySkyDomeCacheHit = false;
             // Samples are reported only when the sky dome path is enabled; otherwise telemetry
             // omits the field.
@@ -807,14 +807,14 @@ namespace Normero.Features.SunStudy.Adapters
                 // Build results, interpolating sparse to dense where needed
                 for (int i = 0; i < surfacesToAnalyze.Count; i++)
                 {
-                    var (id, _, uInt, vInt, dense) = surfacesToAnalyze[i];
+                    var (id, _, denseU, denseV, dense) = surfacesToAnalyze[i];
                     var h = allHours[i];
                     
                     // Interpolate sparse results to dense grid
-                    if (config.UseSparseGrid && config.SparseGridFactor > 1 && uInt > 0)
+                    if (config.UseSparseGrid && config.SparseGridFactor > 1 && denseU > 0)
                     {
                         h = GridGenerator.InterpolateSparseToDense(
-                            h, config.SparseGridFactor, uInt, vInt);
+                            h, config.SparseGridFactor, denseU, denseV);
                     }
 
                     // The dense grid is always stored as GridPoints, so after interpolation the
@@ -829,8 +829,8 @@ namespace Normero.Features.SunStudy.Adapters
                         GridPoints     = work,
                         SunlightHours  = h,
                         SunPositions   = sunPositions.Where(p => p.IsDaytime).ToList(),
-                        GridU          = uInt,
-                        GridV          = vInt,
+                        GridU          = denseU,
+                        GridV          = denseV,
                         WorkMesh       = partnerWorkMesh,
                         EdgeBoundaryT  = edgeTs2 != null ? (IReadOnlyDictionary<(int u,int v), float>)edgeTs2 : null,
                         CellCentreValid = ccv
@@ -1318,12 +1318,12 @@ namespace Normero.Features.SunStudy.Adapters
             var (dome, _) = GetOrAddSkyDome(surface.Id, sampleCount, grid, denseU, denseV);
 
             // Step 3: Determine location — from config first, then fallback to defaults
-            Normero.Features.Area.Storage.LocationState lstateForOptions = new Normero.Features.Area.Storage.LocationState();
+            Normero.Features.Area.Storage.LocationState defaultLocation = new Normero.Features.Area.Storage.LocationState();
             // Each coordinate falls back on its own to a default LocationState value only when
             // config.Location is null.
-            double lat = config.Location?.Latitude ?? lstateForOptions.Latitude;
-            double lon = config.Location?.Longitude ?? lstateForOptions.Longitude;
-            double tz = config.Location?.Timezone ?? lstateForOptions.Timezone;
+            double lat = config.Location?.Latitude ?? defaultLocation.Latitude;
+            double lon = config.Location?.Longitude ?? defaultLocation.Longitude;
+            double tz = config.Location?.Timezone ?? defaultLocation.Timezone;
 
             // Step 4: Move CPU-heavy work off the UI thread.
             var hourlyResult = await System.Threading.Tasks.Task.Run(() =>

@@ -40,7 +40,7 @@ namespace Normero.Features.SunStudy.Core
                 float[] hitDist = new float[pointCount];
                 // Each sample direction is sent as one launch of one ray per point, so the total
                 // launch count equals SampleCount.
-                OptiXWrapper.ContextRayCast(origins, tiledDirs, 1, DistanceCapuset, hitDist);
+                OptiXWrapper.ContextRayCast(origins, tiledDirs, 1, RayDistanceCap, hitDist);
 
                 for (int p = 0; p < pointCount; p++)
                 {
@@ -48,12 +48,12 @@ namespace Normero.Features.SunStudy.Core
                         _visibilityCache[p] = new float[_sampleCount];
                     // A point is visible in a direction when its ray misses (negative distance)
                     // or reaches the 10000 cap; any nearer hit counts as fully blocked.
-                    _visibilityCache[p][sample] = hitDist[p] < 0 || hitDist[p] >= DistanceCapuset ? 1f : 0f;
+                    _visibilityCache[p][sample] = hitDist[p] < 0 || hitDist[p] >= RayDistanceCap ? 1f : 0f;
                 }
             }
         }
 
-        private const float DistanceCapuset = 10000f;
+        private const float RayDistanceCap = 10000f;
 
         /// <summary>Evaluate sun exposure (hours) at all grid points for a sun position path</summary>
         public float[] EvaluateSunPath(List<SunPosition> sunPositions, float minutesPerStep)

@@ -72,14 +72,14 @@ namespace Normero.Features.Viewport.Handlers
                             }
                         }
                     }
-                    catch (Exception zx)
+                    catch (Exception captureEx)
                     {
                         // Z-buffer capture failed: log it and return Success=false so the
                         // client falls back to Depth Anything.
-                        PanelLogger.LogWarn($"DepthPassHandler: ZBufferCapture failed ({zx.Message}); use Depth Anything from UI as fallback.");
+                        PanelLogger.LogWarn($"DepthPassHandler: ZBufferCapture failed ({captureEx.Message}); use Depth Anything from UI as fallback.");
                         // Z-buffer errors are logged as a warning rather than an error, and return
                         // Success=false like any other failure.
-                        tcs.SetResult(new GetDepthPassResponse { Success = false, Error = zx.Message });
+                        tcs.SetResult(new GetDepthPassResponse { Success = false, Error = captureEx.Message });
                         return;
                     }
                 }
