@@ -667,11 +667,11 @@ namespace Normero.Features.SunStudy.Handlers
                                     if (centreValid.Count > 0)
                                         cellCentreValids[objId] = centreValid;
 
-                                    int c3inv = grid.Count(p => !p.IsValid);
-                                    int c3ok = grid.Count - c3inv;
-                                    var c3Log = $"GRID id={objId.ToString()[..8]} TrimAware u={px} v={py} total={grid.Count} valid={c3ok} invalid={c3inv} edgeT={edgeT.Count} cellCentre={centreValid.Count} spacing={density:F2}m";
-                                    RhinoApp.WriteLine("[SUN-GRID] " + c3Log);
-                                    PanelLogger.LogToSunStudyLog(c3Log, "Grid", "trimaware");
+                                    int invalidCount = grid.Count(p => !p.IsValid);
+                                    int validCount = grid.Count - invalidCount;
+                                    var gridLog = $"GRID id={objId.ToString()[..8]} TrimAware u={px} v={py} total={grid.Count} valid={validCount} invalid={invalidCount} edgeT={edgeT.Count} cellCentre={centreValid.Count} spacing={density:F2}m";
+                                    RhinoApp.WriteLine("[SUN-GRID] " + gridLog);
+                                    PanelLogger.LogToSunStudyLog(gridLog, "Grid", "trimaware");
                                 }
                                 else
                                 {
@@ -1675,9 +1675,9 @@ namespace Normero.Features.SunStudy.Handlers
                         // because only the affected surfaces were reanalysed.
                         _snapshotManager.MergeResult(mergedSurfaces);
                     }
-                    catch (Exception merge3Ex)
+                    catch (Exception mergeEx)
                     {
-                        PanelLogger.LogWarn("[SNAPSHOT] Live snapshot merge failed: " + merge3Ex.Message);
+                        PanelLogger.LogWarn("[SNAPSHOT] Live snapshot merge failed: " + mergeEx.Message);
                     }
 
                     var liveResults = new List<SunStudyResult>();
