@@ -1114,7 +1114,7 @@ namespace Normero.Features.SunStudy.Handlers
                 // After a CUDA fault (-9 OPTIX_ERROR_CUDA_ERROR) force an OptiX shutdown
                 // so the next run starts from a clean context.
                 if (ex is Normero.Features.Semantic.Interop.OptiXException oex
-                    && (int)oex.Result == -9)
+                    && oex.Result == RenderResult.CUDAError)
                 {
                     PanelLogger.LogError("[SUN-STUDY] CUDA context faulted — forcing OptiX shutdown for recovery on next run.");
                     try
@@ -1713,7 +1713,7 @@ namespace Normero.Features.SunStudy.Handlers
                     }
                 }
             }
-            catch (Normero.Features.Semantic.Interop.OptiXException oex) when ((int)oex.Result == -9)
+            catch (Normero.Features.Semantic.Interop.OptiXException oex) when (oex.Result == RenderResult.CUDAError)
             {
                 // CUDA fault during live reanalysis — force shutdown so the
                 // next attempt triggered by the watcher recovers.
@@ -1927,7 +1927,7 @@ namespace Normero.Features.SunStudy.Handlers
                 PanelLogger.LogError($"SunStudyHandler: Error analyzing object {objectId}: {ex.Message}");
                 
                 // If we got a CUDA or OptiX error, try to recover
-                if (ex is OptiXException oex && ((int)oex.Result == -9))
+                if (ex is OptiXException oex && (oex.Result == RenderResult.CUDAError))
                 {
                     PanelLogger.LogError("[SUN-STUDY] CUDA context faulted — forcing OptiX shutdown for recovery on next run.");
                     try
