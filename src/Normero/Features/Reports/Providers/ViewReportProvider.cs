@@ -111,7 +111,7 @@ namespace Normero.Features.Reports.Providers
                     {
                         TargetId = targetId,
                         TargetName = firstObs.TargetName,
-                        AverageVisibilityPercentage = (float)targetVisibilities.Average(t => t.VisibilityPercentage),
+                        AverageVisibilityPercentage = targetVisibilities.Average(t => t.VisibilityPercentage),
                         TotalObserverCount = filteredResults.Count,
                         ObserversWithVisibilityCount = targetVisibilities.Count(t => t.VisibilityPercentage > 0),
                         CommonObstructingObjectIds = targetVisibilities.SelectMany(t => t.ObstructingObjectIds)

@@ -766,8 +766,8 @@ namespace Normero.Features.SunStudy.Adapters
                         GridU = denseU,
                         GridV = denseV,
                         WorkMesh = partnerWorkMesh,
-                        EdgeBoundaryT = edgeTs != null ? (IReadOnlyDictionary<(int u, int v), float>)edgeTs : null,
-                        CellCentreValid = aCcv ?? null
+                        EdgeBoundaryT = edgeTs,
+                        CellCentreValid = aCcv
                     };
                     continue;
                 }
@@ -832,7 +832,7 @@ namespace Normero.Features.SunStudy.Adapters
                         GridU          = denseU,
                         GridV          = denseV,
                         WorkMesh       = partnerWorkMesh,
-                        EdgeBoundaryT  = edgeTs2 != null ? (IReadOnlyDictionary<(int u,int v), float>)edgeTs2 : null,
+                        EdgeBoundaryT  = edgeTs2,
                         CellCentreValid = ccv
                     };
                 }

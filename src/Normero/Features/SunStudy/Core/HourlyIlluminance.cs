@@ -377,7 +377,7 @@ namespace Normero.Features.SunStudy.Core
                     // so the fraction can exceed 1.
                     if (result.PerPointPerHour[pt, h] >= targetLux) count++;
                 }
-                per[pt] = (float)count / (float)denominator;
+                per[pt] = (float)count / denominator;
             }
             return per;
         }

@@ -604,8 +604,8 @@ namespace Normero.Features.SunStudy.Handlers
                 // Example: 500 daytime positions and 2 surfaces give 50,000,000 / 500 / 2 = 50,000
                 // points each. With 100 positions and 1 surface the quotient is 500,000, so the
                 // 200,000 ceiling applies.
-                int maxGridCells = (int)Math.Min((long)((50_000_000L / daytimeSunCount) / validSurfaces),
-                                                  (long)(200_000));
+                int maxGridCells = (int)Math.Min((50_000_000L / daytimeSunCount) / validSurfaces,
+                                                  200_000);
 
                 var sw = Stopwatch.StartNew();
                 foreach (var (objId, name, geom, route) in workItems)
@@ -615,7 +615,7 @@ namespace Normero.Features.SunStudy.Handlers
                         var sw2 = Stopwatch.StartNew();
 
                         // Check grid cache first
-                        var cacheKey = (objId, (double)config.TargetSpacing, config.GridResolutionU);
+                        var cacheKey = (objId, config.TargetSpacing, config.GridResolutionU);
                         // A cache hit also requires the same route. If the geometry's route
                         // changed under the same key (object id, spacing, resolution), the grid is
                         // regenerated and the entry is overwritten below.
@@ -875,7 +875,7 @@ namespace Normero.Features.SunStudy.Handlers
                     }
 
                     // Empty value sets report 0 instead of float.MinValue / float.MaxValue.
-                    float avgHours = allHourValues.Count > 0 ? (float)allHourValues.Average() : 0f;
+                    float avgHours = allHourValues.Count > 0 ? allHourValues.Average() : 0f;
                     if (allHourValues.Count == 0) surfaceMax = 0f;
                     if (allHourValues.Count == 0) surfaceMin = 0f;
 

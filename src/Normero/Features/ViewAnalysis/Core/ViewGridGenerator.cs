@@ -253,7 +253,7 @@ namespace Normero.Features.ViewAnalysis.Core
             {
                 // Points are evenly spread by arc length from 0 to 1, so the real gap is at most
                 // the spacing.
-                double t = (double)i / (double)(n - 1);
+                double t = (double)i / (n - 1);
                 var pt = curve.PointAtNormalizedLength(t);
                 // Path observers are always lifted along world Z, not along a curve normal.
                 var normal = Vector3d.ZAxis;
