@@ -819,14 +819,12 @@ namespace Normero.Features.SunStudy.Adapters
 
                     // The dense grid is always stored as GridPoints, so after interpolation the
                     // hours and points have the same length.
-                    var work = dense;
-                    
                     edgeBoundaryTs.TryGetValue(id, out var edgeTs2);
                     Mesh partnerWorkMesh = workMeshes.TryGetValue(id, out var m2) ? m2 : null;
                     cellCentreValids.TryGetValue(id, out var ccv);
                     results[id] = new AnalysisResult
                     {
-                        GridPoints     = work,
+                        GridPoints     = dense,
                         SunlightHours  = h,
                         SunPositions   = sunPositions.Where(p => p.IsDaytime).ToList(),
                         GridU          = denseU,

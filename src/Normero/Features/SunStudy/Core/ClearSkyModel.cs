@@ -86,9 +86,7 @@ public static class ClearSkyModel {
         double k = 0.15 * Math.Max(1.0, turbidity);
         // For example, turbidity 2.5 gives k = 0.375; at an air mass of 1 that transmits about 69%
         // of E₀.
-        double dni = e0 * Math.Exp(-k * am);
-
-        return dni;
+        return e0 * Math.Exp(-k * am);
     }
 
     /// <summary>
