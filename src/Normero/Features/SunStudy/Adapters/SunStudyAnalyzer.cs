@@ -819,7 +819,7 @@ namespace Normero.Features.SunStudy.Adapters
 
                     // The dense grid is always stored as GridPoints, so after interpolation the
                     // hours and points have the same length.
-                    edgeBoundaryTs.TryGetValue(id, out var edgeTs2);
+                    edgeBoundaryTs.TryGetValue(id, out var edgeTs);
                     Mesh partnerWorkMesh = workMeshes.TryGetValue(id, out var m2) ? m2 : null;
                     cellCentreValids.TryGetValue(id, out var ccv);
                     results[id] = new AnalysisResult
@@ -830,7 +830,7 @@ namespace Normero.Features.SunStudy.Adapters
                         GridU          = denseU,
                         GridV          = denseV,
                         WorkMesh       = partnerWorkMesh,
-                        EdgeBoundaryT  = edgeTs2,
+                        EdgeBoundaryT  = edgeTs,
                         CellCentreValid = ccv
                     };
                 }

@@ -451,7 +451,7 @@ namespace Normero.Features.ViewAnalysis.Visualization
                                         // ── Inspect puntos en centroides de caras ───────────────
                                         // Solo si hay valores y pocas caras
                                         if (HeatmapInspectConduit.IsInspectActiveFor("view")
-                                            && _meshValues.TryGetValue(kvp.Key, out var _vvals)
+                                            && _meshValues.TryGetValue(kvp.Key, out _)
                                             && coloredMesh.Faces.Count <= EdgeVertexLimit
                                             && coloredMesh.Faces.Count > 0)
                                         {
