@@ -5,19 +5,19 @@ using static Normero.Core.Domain.Climate.EPWReader;
 namespace Normero.Features.SunStudy.Core
 {
     /// <summary>
-    /// Phase 1 Stage 4b — annual hourly illuminance engine.
+    /// Annual hourly illuminance engine.
     ///
     /// Evaluates illuminance at every grid point × every hour of a year
     /// (8760 h) by combining:
     ///     - a precomputed <see cref="SkyDomeVisibility"/> (SD per hemisphere
     ///       sample excluding blocker geometry),
     ///     - per-hour sun position (SP) computed by the caller, and
-    ///     - a sky source (Stage 4a synthetic <see cref="DiffuseSkyModel"/>
-    ///       fallback, or Stage 4b <see cref="EPWReader"/> driven rows).
+    ///     - a sky source (synthetic <see cref="DiffuseSkyModel"/>
+    ///       fallback, or <see cref="EPWReader"/> driven rows).
     ///
     /// Domain stays pure: callers do all I/O (EPW file discovery, OptiX
     /// availability checks, UI). The only SDK dependencies are
-    /// <c>Rhino.Geometry</c> value types (already used across Phase 1 for
+    /// <c>Rhino.Geometry</c> value types (already used for
     /// ray directions and grid points).
     /// </summary>
     public static class HourlyIlluminance

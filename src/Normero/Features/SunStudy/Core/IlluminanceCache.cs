@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Normero.Features.SunStudy.Core
 {
     /// <summary>
-    /// Phase 1 Stage 4b (Task D) — in-memory store for hourly illuminance
+    /// In-memory store for hourly illuminance
     /// results (<see cref="HourlyIlluminance.HourlyIlluminanceResult"/>) keyed by the
     /// calc-surface's <c>RhinoObject.Id</c> (a <see cref="Guid"/>).
     ///

@@ -1,7 +1,7 @@
 namespace Normero.Features.SunStudy.Core
 {
     /// <summary>
-    /// Phase 1 Stage 4b.0 — luminous efficacy constants used to convert
+    /// Luminous efficacy constants used to convert
     /// radiant irradiance into illuminance (lux).
     ///
     /// Values:

@@ -158,7 +158,7 @@ namespace Normero.Features.SunStudy.Core
 
         /// <summary>Return the direction vector at the given sample index.
         /// This is the authoritative definition of sample i → direction —
-        /// consumers that need per-sample contributions (Stage 4a cosine-weighted diffuse)
+        /// consumers that need per-sample contributions (cosine-weighted diffuse)
         /// should use this rather than re-generating the fibonacci hemisphere.</summary>
         public Vector3d GetSampleDirection(int i)
         {

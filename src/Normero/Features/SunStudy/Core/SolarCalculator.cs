@@ -158,7 +158,7 @@ namespace Normero.Features.SunStudy.Core
                 internal static double RadToDeg(double radians) => radians * 180.0 / Math.PI;
 
         /// <summary>
-        /// Phase 1 Stage 4b.* — high-precision wrapper around
+        /// High-precision wrapper around
         /// <see cref="SolarCalculatorSpa"/>. The existing
         /// <see cref="Calculate"/> remains the hot-path calculation; this
         /// entry is for final KPI exports or per-hour annual passes.

@@ -32,19 +32,19 @@ namespace Normero.Features.SunStudy.Core
         public SunStudyResult SummaryResult { get; set; } = new();
 
         /// <summary>
-        /// Phase 3.1.0 (LIR-020c-v4 dim 7/8) — routing strategy applied during ray-cast.
+        /// Routing strategy applied during ray-cast.
         /// </summary>
         public int Route { get; set; }
 
         /// <summary>
-        /// Phase 3.1.0 (LIR-020c-v4 dim 7) — per-(sampleIdx, edgeIdx) projected T of the
+        /// Per-(sampleIdx, edgeIdx) projected T of the
         /// boundary ray. Null when boundary sampling was disabled or produced no samples
         /// on this surface.
         /// </summary>
         public Dictionary<(int SampleIdx, int EdgeIdx), float>? EdgeBoundaryT { get; set; }
 
         /// <summary>
-        /// Phase 3.1.0 (LIR-020c-v4 dim 8) — per-cell-centre hit-validity dict.
+        /// Per-cell-centre hit-validity dict.
         /// True when the cell-centre ray returned a valid face-hit on the surface; false
         /// when it missed.
         /// </summary>
