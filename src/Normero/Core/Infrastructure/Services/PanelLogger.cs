@@ -1078,8 +1078,8 @@ namespace Normero.Core.Infrastructure.Services
                     try
                     {
                         if (!Directory.Exists(sessionPath)) Directory.CreateDirectory(sessionPath);
-                        string sessionLuk = Path.Combine(sessionPath, "diagnostics.log");
-                        using (var fileStream = new FileStream(sessionLuk, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                        string sessionLogPath = Path.Combine(sessionPath, "diagnostics.log");
+                        using (var fileStream = new FileStream(sessionLogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                         using (var writer = new StreamWriter(fileStream))
                         {
                             writer.WriteLine(fullLine);

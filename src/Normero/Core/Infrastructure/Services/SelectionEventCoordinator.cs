@@ -1167,12 +1167,12 @@ public class SelectionEventCoordinator : ISelectionCoordinator
                         if (result.FloorArea + result.FacadeArea + result.RoofArea <= 0.0001)
                         {
                             // Empty result — fall back to the scalar area split evenly.
-                            var rustScalar = AreaCalculator.ComputeArea(item.Geometry);
-                            if (rustScalar.HasValue && rustScalar.Value > 0)
+                            var scalarArea = AreaCalculator.ComputeArea(item.Geometry);
+                            if (scalarArea.HasValue && scalarArea.Value > 0)
                             {
-                                result.FloorArea = rustScalar.Value / 3.0;
-                                result.FacadeArea = rustScalar.Value / 3.0;
-                                result.RoofArea = rustScalar.Value / 3.0;
+                                result.FloorArea = scalarArea.Value / 3.0;
+                                result.FacadeArea = scalarArea.Value / 3.0;
+                                result.RoofArea = scalarArea.Value / 3.0;
                             }
                         }
                         
