@@ -89,7 +89,7 @@ namespace Normero.Core.Infrastructure.Bridge
 
             // Sending happens on the host's interface thread; a snapshot of any size costs one
             // marshalled call.
-            Rhino.RhinoApp.InvokeOnUiThread((Action)(() =>
+            Rhino.RhinoApp.InvokeOnUiThread(() =>
             {
                 foreach (var kvp in snapshot)
                 {
@@ -102,7 +102,7 @@ namespace Normero.Core.Infrastructure.Bridge
                 {
                     PanelLogger.LogDebug($"BridgeSendQueue: Drained {snapshot.Count} events in one batch: [{string.Join(", ", snapshot.Keys)}]");
                 }
-            }));
+            });
         }
 
         public void Dispose()

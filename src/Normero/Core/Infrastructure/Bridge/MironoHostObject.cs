@@ -71,9 +71,7 @@ namespace Normero.Core.Infrastructure.Bridge
                 if (IsOffUiThreadCommand(command))
                 {
                     PanelLogger.LogDebug($"[HostObject] Running {command} off UI thread (auth/config)");
-                    // The cast assumes HandleAsync returns Task<object>. Any other type throws
-                    // InvalidCastException, which is caught below.
-                    result = await (Task<object>)_router.HandleAsync(command, payload);
+                    result = await _router.HandleAsync(command, payload);
                 }
                 else if (Rhino.RhinoApp.InvokeRequired)
                 {
@@ -82,7 +80,7 @@ namespace Normero.Core.Infrastructure.Bridge
                 }
                 else
                 {
-                    result = await (Task<object>)_router.HandleAsync(command, payload);
+                    result = await _router.HandleAsync(command, payload);
                 }
 
                 var duration = (DateTime.Now - startTime).TotalMilliseconds;
@@ -199,7 +197,7 @@ namespace Normero.Core.Infrastructure.Bridge
                 {
                     try
                     {
-                        var result = await (Task<object>)_router.HandleAsync(command, payload);
+                        var result = await _router.HandleAsync(command, payload);
                         tcs.TrySetResult(result);
                     }
                     catch (Exception ex)

@@ -538,7 +538,7 @@ namespace Normero.Core.Infrastructure.Bridge
                             return;
 
                         // Must be on UI thread for WebView2 COM interop
-                        Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                        Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
                         {
                             if (!IsCurrentGeneration(docLoadedGen) || docLoadedCt.IsCancellationRequested)
                                 return;
@@ -693,7 +693,7 @@ namespace Normero.Core.Infrastructure.Bridge
                                     }
 
                                     // Dispatch to UI thread to ensure Eto/WPF access is safe
-                                    Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                                    Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
                                     {
                                         if (!IsCurrentGeneration(capturedGen) || capturedCt.IsCancellationRequested)
                                             return;
@@ -1945,20 +1945,19 @@ namespace Normero.Core.Infrastructure.Bridge
             try
             {
                 _isProcessingDocumentLoading = true;
-                var eventArgs = e as EventArgs;
-                if (eventArgs == null)
+                if (e == null)
                 {
                     return;
                 }
 
                 // Try both Url and Uri property names
-                System.Reflection.PropertyInfo? urlProp = eventArgs.GetType().GetProperty("Url")
-                                                          ?? eventArgs.GetType().GetProperty("Uri");
+                System.Reflection.PropertyInfo? urlProp = e.GetType().GetProperty("Url")
+                                                          ?? e.GetType().GetProperty("Uri");
                 if (urlProp == null)
                 {
                     return;
                 }
-                var urlValue = urlProp.GetValue(eventArgs);
+                var urlValue = urlProp.GetValue(e);
                 if (urlValue == null)
                 {
                     return;
@@ -1976,10 +1975,10 @@ namespace Normero.Core.Infrastructure.Bridge
                 if (uri.StartsWith("http://rhino-internal-command/balamessage~", StringComparison.OrdinalIgnoreCase))
                 {
                     // Prevent actual navigation - cancel this navigation
-                    var cancelProp = eventArgs.GetType().GetProperty("Cancel");
+                    var cancelProp = e.GetType().GetProperty("Cancel");
                     if (cancelProp != null && cancelProp.CanWrite)
                     {
-                        cancelProp.SetValue(eventArgs, true);
+                        cancelProp.SetValue(e, true);
                         PanelLogger.LogInfo("RhinoBridge: DocumentLoading - Cancelled mirono message navigation");
                     }
 
@@ -2413,7 +2412,7 @@ namespace Normero.Core.Infrastructure.Bridge
 
             // Otherwise, marshal to UI thread
             var tcs = new TaskCompletionSource<object>();
-            Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+            Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
             {
                 try
                 {
@@ -2907,7 +2906,7 @@ namespace Normero.Core.Infrastructure.Bridge
                             // When called off the UI thread, the post is only scheduled, so
                             // sendSucceeded becomes true before the post runs. A failure inside
                             // the callback is only logged and never queued for retry.
-                            Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() => 
+                            Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() => 
                             {
                                 try 
                                 {
@@ -3515,7 +3514,7 @@ namespace Normero.Core.Infrastructure.Bridge
                                     // ignoring request time.
                                     PanelLogger.LogToBridgeConnectionLog($"UI is ready after {i * 250}ms at {currentUrl}, navigating to app", "LoadPage", "INIT");
                                     
-                                    Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                                    Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
                                     {
                                         if (_webView != null)
                                         {
@@ -3536,7 +3535,7 @@ namespace Normero.Core.Infrastructure.Bridge
                                         if (stillNotReady)
                                         {
                                             PanelLogger.LogWarn("[RhinoBridge] Watchdog: bridge not ready 5s after navigation — triggering ForceInjectBridgeFallback");
-                                            Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() => ForceInjectBridgeFallback()));
+                                            Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() => ForceInjectBridgeFallback()));
                                         }
                                     });
 
@@ -3857,7 +3856,7 @@ namespace Normero.Core.Infrastructure.Bridge
                 _bridgeCodeInjected = false; // Reset flag to allow re-injection
 
                 // Re-inject on UI thread
-                Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
                 {
                     try
                     {
@@ -3988,7 +3987,7 @@ namespace Normero.Core.Infrastructure.Bridge
             if (coreWebView2Snapshot == null)
             {
                 var etoTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() =>
+                Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
                 {
                     try
                     {
@@ -4017,7 +4016,7 @@ namespace Normero.Core.Infrastructure.Bridge
             try
             {
                 // Use ExecuteScriptAsync for non-blocking execution from thread pool
-                Rhino.RhinoApp.InvokeOnUiThread((System.Delegate)new System.Action(() => 
+                Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() => 
                 {
                     // SAFELY get reference under lock
                     Microsoft.Web.WebView2.Core.CoreWebView2? core;
@@ -4064,7 +4063,7 @@ namespace Normero.Core.Infrastructure.Bridge
                                 }
                                 else
                                 {
-                                    var resultStr = t.Result as string;
+                                    var resultStr = t.Result;
                                     // "null" result from WebView2 ExecuteScriptAsync = script executed
                                     // but returned undefined/null in JS context (benign for fire-and-forget).
                                     // Only "false" explicitly means the script ran but reported failure.
