@@ -60,7 +60,7 @@ public class MironoDiagnosticAreaCommand : Command
                     doc,
                     selected.Id,
                     tolerance,
-                    (ContextFeatures?)null,
+                    null,
                     forceDebugMode: true);
 
                 writer.WriteLine("--- AREAS ---");

@@ -979,7 +979,7 @@ namespace Normero.Core.Geometry
 
             // When the underlying surface is unavailable, the face itself is used; Domain on a
             // BrepFace gives the same parameter space.
-            Surface? srf = face.UnderlyingSurface() ?? (Surface)face;
+            Surface? srf = face.UnderlyingSurface() ?? face;
             Interval uD = srf.Domain(0), vD = srf.Domain(1);
             double uLen = uD.Length, vLen = vD.Length;
             if (uLen <= 0 || vLen <= 0) return true;

@@ -534,11 +534,11 @@ namespace Normero.Core.Infrastructure.Services
             // the UI-thread callback and hold up the Rhino UI.
             var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>(
                 System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 try { action(); tcs.SetResult(true); }
                 catch (Exception ex) { tcs.SetException(ex); }
-            }));
+            });
             return tcs.Task;
         }
 
@@ -656,7 +656,7 @@ namespace Normero.Core.Infrastructure.Services
                         {
                             // Meta is written after ApplyPreset, so this key holds the caller's
                             // metadata even if the preset wrote one too.
-                            var rhinoObj = doc.Objects.FindId(newId) as RhinoObject;
+                            var rhinoObj = doc.Objects.FindId(newId);
                             if (rhinoObj != null)
                             {
                                 var metaJson = System.Text.Json.JsonSerializer.Serialize(item.Semantics.Meta);

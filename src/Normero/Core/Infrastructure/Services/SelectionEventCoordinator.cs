@@ -404,7 +404,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
         if (!_isEnabled) return;
         
         // A missing document is reported as serial 0.
-        var docSerial = (uint)(e.Document?.RuntimeSerialNumber ?? 0);
+        var docSerial = e.Document?.RuntimeSerialNumber ?? 0;
         
         // Notify UI about document change
         var message = new { documentId = docSerial, changedAt = DateTime.UtcNow };
@@ -794,7 +794,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
                             // because each consumer disposes what it receives.
                             var dup = obj.Geometry.Duplicate();
                             return (dup != null && dup.IsValid)
-                                ? (Geometry: (GeometryBase)dup, ObjectId: obj.Id)
+                                ? (Geometry: dup, ObjectId: obj.Id)
                                 : ((GeometryBase, Guid))default;
                         }
                         catch
