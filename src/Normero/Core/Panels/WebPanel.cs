@@ -170,11 +170,11 @@ namespace Normero.Core.Panels
                     // treating the panel as unready.
                     _stateManager = new PanelStateManager();
                     _stateManager.MarkInitialized();
-                    PanelLogger.LogInfo("WebPanel: StateManager created and marked as initialized", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: StateManager created and marked as initialized", null);
                 }
                 catch (Exception stateEx)
                 {
-                    PanelLogger.LogError($"WebPanel: ERROR creating PanelStateManager: {stateEx.Message}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: ERROR creating PanelStateManager: {stateEx.Message}", null);
                     // A failure to create the state manager, bridge or router is rethrown to the
                     // outer catch, which replaces Content with an error label. The panel cannot
                     // route commands without them.
@@ -189,7 +189,7 @@ namespace Normero.Core.Panels
                 }
                 catch (Exception scEx)
                 {
-                    PanelLogger.LogWarn($"WebPanel: ERROR creating ServiceCoordinator: {scEx.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: ERROR creating ServiceCoordinator: {scEx.Message}", null);
                 }
 
                 try
@@ -206,13 +206,13 @@ namespace Normero.Core.Panels
                         else
                         {
                             _bridge = s_sharedBridge;
-                            PanelLogger.LogInfo("WebPanel: Using shared RhinoBridge (single WebView across panel instances)", (string?)null);
+                            PanelLogger.LogInfo("WebPanel: Using shared RhinoBridge (single WebView across panel instances)", null);
                         }
                     }
                 }
                 catch (Exception bridgeEx)
                 {
-                    PanelLogger.LogError($"WebPanel: ERROR creating RhinoBridge: {bridgeEx.Message}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: ERROR creating RhinoBridge: {bridgeEx.Message}", null);
                     throw;
                 }
 
@@ -222,7 +222,7 @@ namespace Normero.Core.Panels
                 }
                 catch (Exception routerEx)
                 {
-                    PanelLogger.LogError($"WebPanel: ERROR creating CommandRouter: {routerEx.Message}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: ERROR creating CommandRouter: {routerEx.Message}", null);
                     throw;
                 }
 
@@ -233,31 +233,31 @@ namespace Normero.Core.Panels
                     // and their failures are logged but do not stop the constructor.
                     SelectionEventCoordinator.Initialize(_bridge, _stateManager);
                     ServiceLocator.SelectionCoordinator = SelectionEventCoordinator.Instance;
-                    PanelLogger.LogInfo("WebPanel: SelectionEventCoordinator initialized", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: SelectionEventCoordinator initialized", null);
                 }
                 catch (Exception coordEx)
                 {
-                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SelectionEventCoordinator: {coordEx.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SelectionEventCoordinator: {coordEx.Message}", null);
                 }
 
                 try
                 {
                     SelectionKeySyncService.Instance.Init(_bridge, _stateManager);
-                    PanelLogger.LogInfo("WebPanel: SelectionKeySyncService initialized", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: SelectionKeySyncService initialized", null);
                 }
                 catch (Exception syncEx)
                 {
-                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SelectionKeySyncService: {syncEx.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SelectionKeySyncService: {syncEx.Message}", null);
                 }
 
                 try
                 {
                     SceneWatcherService.Initialize(_bridge);
-                    PanelLogger.LogInfo("WebPanel: SceneWatcherService initialized", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: SceneWatcherService initialized", null);
                 }
                 catch (Exception watcherEx)
                 {
-                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SceneWatcherService: {watcherEx.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: ERROR initializing SceneWatcherService: {watcherEx.Message}", null);
                 }
 
                 // PanelInitializationService requires IBridge + IPanelStateManager (all local, no static deps)
@@ -267,7 +267,7 @@ namespace Normero.Core.Panels
                 }
                 catch (Exception initSvcEx)
                 {
-                    PanelLogger.LogWarn($"WebPanel: ERROR creating PanelInitializationService: {initSvcEx.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: ERROR creating PanelInitializationService: {initSvcEx.Message}", null);
                 }
 
                 // The WebViewReady handler is attached before the background init and before the
@@ -286,7 +286,7 @@ namespace Normero.Core.Panels
                 }
                 catch (Exception bridgeStateEx)
                 {
-                    PanelLogger.LogError($"WebPanel: ERROR setting state manager on bridge: {bridgeStateEx.Message}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: ERROR setting state manager on bridge: {bridgeStateEx.Message}", null);
                 }
 
                 // === 2. Fire-and-forget handler instantiation and registration on a background thread ===
@@ -295,7 +295,7 @@ namespace Normero.Core.Panels
                 // Handler construction runs off the UI thread so the constructor returns quickly.
                 // The task is kept so the debounced show can wait for it.
                 _handlersInitTask = Task.Run(() => InitHandlersBackground(bridgeForInit, stateForInit));
-                PanelLogger.LogInfo("WebPanel: Constructor completed — handler init running in background", (string?)null);
+                PanelLogger.LogInfo("WebPanel: Constructor completed — handler init running in background", null);
 
                 // === Subscribe to Shown event to reinitialize WebView when panel docks ===
                 Shown += OnPanelShownDebounced;
@@ -306,7 +306,7 @@ namespace Normero.Core.Panels
                 {
                     try
                     {
-                        PanelLogger.LogInfo("WebPanel: UnLoad event - disabling services (panel may be reshown)", (string?)null);
+                        PanelLogger.LogInfo("WebPanel: UnLoad event - disabling services (panel may be reshown)", null);
 
                         // Disposing the pending timer stops a queued show from running after
                         // unload. Resetting _isInitializing under the same lock lets the next show
@@ -329,29 +329,29 @@ namespace Normero.Core.Panels
                         }
                         catch (Exception svcEx)
                         {
-                            PanelLogger.LogError($"WebPanel: Error disabling services: {svcEx.Message}", (string?)null);
+                            PanelLogger.LogError($"WebPanel: Error disabling services: {svcEx.Message}", null);
                         }
 
-                        PanelLogger.LogInfo("WebPanel: Services disabled, panel remains ready for reshow", (string?)null);
+                        PanelLogger.LogInfo("WebPanel: Services disabled, panel remains ready for reshow", null);
                         PanelLogger.Flush();
                     }
                     catch (Exception ex)
                     {
-                        PanelLogger.LogError($"WebPanel: Error during UnLoad cleanup: {ex.Message}", (string?)null);
+                        PanelLogger.LogError($"WebPanel: Error during UnLoad cleanup: {ex.Message}", null);
                         PanelLogger.Flush();
                     }
                 };
 
-                PanelLogger.LogInfo("WebPanel: Constructor completed", (string?)null);
+                PanelLogger.LogInfo("WebPanel: Constructor completed", null);
             }
             catch (Exception ex)
             {
                 // The constructor never throws out to Rhino. Any failure ends in an error label
                 // with the exception message.
-                PanelLogger.LogError($"WebPanel: ERROR in constructor: {ex.Message}", (string?)null);
+                PanelLogger.LogError($"WebPanel: ERROR in constructor: {ex.Message}", null);
                 if (ex.StackTrace != null)
                 {
-                    PanelLogger.LogError($"WebPanel: Stack trace: {ex.StackTrace}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: Stack trace: {ex.StackTrace}", null);
                 }
                 
                 // Show error in UI
@@ -382,7 +382,7 @@ namespace Normero.Core.Panels
                 // the same global command names.
                 if (s_handlersRegistered)
                 {
-                    PanelLogger.LogInfo("WebPanel[bg]: Handlers already registered by a previous instance — skipping", (string?)null);
+                    PanelLogger.LogInfo("WebPanel[bg]: Handlers already registered by a previous instance — skipping", null);
                     return;
                 }
                 // From this point this instance owns the router namespace. The flag goes back to
@@ -396,75 +396,75 @@ namespace Normero.Core.Panels
             // that subscribes events to a dead panel.
             if (_isDisposed)
             {
-                PanelLogger.LogInfo("WebPanel[bg]: Panel disposed before handler init — skipping", (string?)null);
+                PanelLogger.LogInfo("WebPanel[bg]: Panel disposed before handler init — skipping", null);
                 return;
             }
 
             // The constructor may already have built a PanelInitializationService. This replaces
             // it with one built from the same bridge and state captured at construction.
             try { _initializationService = new PanelInitializationService(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: PanelInitializationService: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: PanelInitializationService: {ex.Message}", null); }
 
             // Each handler gets its own try block, so one failing constructor leaves only that
             // field null. RegisterHandlers then skips that handler's commands and keeps the rest.
             try { _authenticationHandler = new AuthenticationHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AuthenticationHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AuthenticationHandler: {ex.Message}", null); }
 
             try { _rateLimitHandler = new RateLimitHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: RateLimitHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: RateLimitHandler: {ex.Message}", null); }
 
             try { _areaHandler = new AreaHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AreaHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AreaHandler: {ex.Message}", null); }
 
             try { _locationHandler = new LocationHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: LocationHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: LocationHandler: {ex.Message}", null); }
 
             try { _optiXHandler = new OptiXSceneAnalysisHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: OptiXSceneAnalysisHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: OptiXSceneAnalysisHandler: {ex.Message}", null); }
 
             try { _optiXDiagnosticsHandler = new OptiXDiagnosticsHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: OptiXDiagnosticsHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: OptiXDiagnosticsHandler: {ex.Message}", null); }
 
             try { _semanticKeyHandler = new SemanticKeyManagementHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SemanticKeyManagementHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SemanticKeyManagementHandler: {ex.Message}", null); }
 
             try { _sceneObjectsHandler = new SceneObjectsHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SceneObjectsHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SceneObjectsHandler: {ex.Message}", null); }
 
             try { _objectFilterHandler = new ObjectFilterHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ObjectFilterHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ObjectFilterHandler: {ex.Message}", null); }
 
             try { _geometryGroupHandler = new GeometryGroupHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: GeometryGroupHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: GeometryGroupHandler: {ex.Message}", null); }
 
             try { _clusteringHandler = new ClusteringHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusteringHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusteringHandler: {ex.Message}", null); }
 
             try { _clusterGraphHandler = ClusterGraphHandler.Instance; }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusterGraphHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusterGraphHandler: {ex.Message}", null); }
 
             try { _clusterAreaHandler = new ClusterAreaHandler(); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusterAreaHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ClusterAreaHandler: {ex.Message}", null); }
 
             try { _sunStudyHandler = new SunStudyHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SunStudyHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SunStudyHandler: {ex.Message}", null); }
 
             try { _acousticsHandler = new AcousticsHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AcousticsHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: AcousticsHandler: {ex.Message}", null); }
 
             try { _viewStudyHandler = new Features.ViewAnalysis.Handlers.ViewStudyHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ViewStudyHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ViewStudyHandler: {ex.Message}", null); }
 
             try { _windHandler = new WindSimulationHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: WindSimulationHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: WindSimulationHandler: {ex.Message}", null); }
 
             // The urban temperature handler is built with a null argument, not with the bridge and
             // state the other handlers receive.
             try { _urbanTemperatureHandler = new Features.Climate.Handlers.UrbanTemperatureHandler(null); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: UrbanTemperatureHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: UrbanTemperatureHandler: {ex.Message}", null); }
 
             try { _epwDownloadHandler = new EPWDownloadHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: EPWDownloadHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: EPWDownloadHandler: {ex.Message}", null); }
 
             try
             {
@@ -474,16 +474,16 @@ namespace Normero.Core.Panels
                 // already assigned, so the systems commands are still registered.
                 SystemsOrchestrator.Instance.Initialize(new Features.Systems.Core.ISystem[] { new Features.Systems.Implementations.SmartPlotsSystem() });
             }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SystemsHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SystemsHandler: {ex.Message}", null); }
 
             try { _generateBlocksHandler = new Normero.Features.Systems.Handlers.GenerateBlocksHandler(); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: GenerateBlocksHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: GenerateBlocksHandler: {ex.Message}", null); }
 
             try { _reportHandler = new ReportHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ReportHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ReportHandler: {ex.Message}", null); }
 
             try { _viewportHandler = new ViewportHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ViewportHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: ViewportHandler: {ex.Message}", null); }
 
             try
             {
@@ -504,16 +504,16 @@ namespace Normero.Core.Panels
                 if (viewInspectable != null)
                     Features.Viewport.Visualization.HeatmapInspectConduit.RegisterProvider(viewInspectable);
             }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: HeatmapInspectHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: HeatmapInspectHandler: {ex.Message}", null); }
 
             try { _blockInspectHandler = new BlockInspectHandler(); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: BlockInspectHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: BlockInspectHandler: {ex.Message}", null); }
 
             try { _setPlotColorModeHandler = new SetPlotColorModeHandler(); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SetPlotColorModeHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SetPlotColorModeHandler: {ex.Message}", null); }
 
             try { _semanticMaskHandler = new SemanticMaskHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SemanticMaskHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: SemanticMaskHandler: {ex.Message}", null); }
 
             try
             {
@@ -523,20 +523,20 @@ namespace Normero.Core.Panels
                 _lineartHandler = new LineartHandler(bridge);
                 _depthPassHandler = new DepthPassHandler(bridge);
             }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: control image handlers: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: control image handlers: {ex.Message}", null); }
 
             try { _heatmapCaptureHandler = new HeatmapCaptureHandler(bridge); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: HeatmapCaptureHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: HeatmapCaptureHandler: {ex.Message}", null); }
 
             try { _evolutionHandler = new EvolutionHandler(); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: EvolutionHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: EvolutionHandler: {ex.Message}", null); }
 
             try { _cloudCfdHandler = new CloudCfdHandler(bridge, state); }
-            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: CloudCfdHandler: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogWarn($"WebPanel[bg]: CloudCfdHandler: {ex.Message}", null); }
 
             // Register all handler commands on the router
             try { RegisterHandlers(); }
-            catch (Exception ex) { PanelLogger.LogError($"WebPanel[bg]: RegisterHandlers: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogError($"WebPanel[bg]: RegisterHandlers: {ex.Message}", null); }
 
             // Set router on bridge
             try
@@ -546,12 +546,12 @@ namespace Normero.Core.Panels
                 if (bridge is RhinoBridge rb && _router != null)
                 {
                     rb.SetTypedRouter(_router);
-                    PanelLogger.LogInfo("WebPanel[bg]: Command router configured", (string?)null);
+                    PanelLogger.LogInfo("WebPanel[bg]: Command router configured", null);
                 }
             }
-            catch (Exception ex) { PanelLogger.LogError($"WebPanel[bg]: SetTypedRouter: {ex.Message}", (string?)null); }
+            catch (Exception ex) { PanelLogger.LogError($"WebPanel[bg]: SetTypedRouter: {ex.Message}", null); }
 
-            PanelLogger.LogInfo("WebPanel[bg]: Handler init complete", (string?)null);
+            PanelLogger.LogInfo("WebPanel[bg]: Handler init complete", null);
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace Normero.Core.Panels
                 _router.Register<GetApiKeyRequest, GetApiKeyResponse>("getApiKey", _authenticationHandler.HandleGetApiKeyAsync);
                 _router.Register<GetAuthInitStatusRequest, GetAuthInitStatusResponse>("getAuthInitStatus", _authenticationHandler.HandleGetAuthInitStatusAsync);
                 _router.Register<GetAuthConfigRequest, GetAuthConfigResponse>("getAuthConfig", _authenticationHandler.HandleGetAuthConfigAsync);
-                PanelLogger.LogInfo("WebPanel: AuthenticationHandler commands registered (validateToken, logout, getAuthStatus, getAccessToken, getApiKey, getAuthInitStatus, getAuthConfig)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: AuthenticationHandler commands registered (validateToken, logout, getAuthStatus, getAccessToken, getApiKey, getAuthInitStatus, getAuthConfig)", null);
             }
 
             // Register rate limit handler commands
@@ -582,7 +582,7 @@ namespace Normero.Core.Panels
                 _router.Register<RateLimitHandler.CheckRateLimitRequest, RateLimitHandler.CheckRateLimitResponse>("checkRateLimit", _rateLimitHandler.HandleCheckRateLimitAsync);
                 _router.Register<RateLimitHandler.RecordTokenUsageRequest, RateLimitHandler.RecordTokenUsageResponse>("recordTokenUsage", _rateLimitHandler.HandleRecordTokenUsageAsync);
                 _router.Register<RateLimitHandler.GetUserLimitsRequest, RateLimitHandler.GetUserLimitsResponse>("getUserLimits", _rateLimitHandler.HandleGetUserLimitsAsync);
-                PanelLogger.LogInfo("WebPanel: RateLimitHandler commands registered (checkRateLimit, recordTokenUsage, getUserLimits)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: RateLimitHandler commands registered (checkRateLimit, recordTokenUsage, getUserLimits)", null);
 
                 // Invalidate rate limit cache command
                 // Drops the cache only — the next downstream API call will
@@ -672,11 +672,11 @@ namespace Normero.Core.Panels
                     "setlocation", _locationHandler.HandleSetLocationAsync);
                 _router.Register<LocationHandler.SyncLocationFromRhinoRequest, LocationHandler.SyncLocationFromRhinoResponse>(
                     "synclocationfromrhino", _locationHandler.HandleSyncLocationFromRhinoAsync);
-                PanelLogger.LogInfo("WebPanel: LocationHandler commands registered", (string)null);
+                PanelLogger.LogInfo("WebPanel: LocationHandler commands registered", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: LocationHandler is null, skipping command registration.", (string)null);
+                PanelLogger.LogWarn("WebPanel: LocationHandler is null, skipping command registration.", null);
             }
 
             // The download-folder commands use static handler methods, so they are registered on
@@ -689,16 +689,16 @@ namespace Normero.Core.Panels
                     "saveimagefile", Features.Location.Handlers.DownloadFolderHandler.HandleSaveImageFileAsync);
                 _router.Register<Features.Location.Handlers.DownloadFolderHandler.GetDefaultDownloadPathRequest, Features.Location.Handlers.DownloadFolderHandler.GetDefaultDownloadPathResponse>(
                     "getdefaultdownloadpath", Features.Location.Handlers.DownloadFolderHandler.HandleGetDefaultDownloadPathAsync);
-                PanelLogger.LogInfo("WebPanel: DownloadFolderHandler commands registered (getdownloadfolder, choosedownloadfolder, saveimagefile, getdefaultdownloadpath)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: DownloadFolderHandler commands registered (getdownloadfolder, choosedownloadfolder, saveimagefile, getdefaultdownloadpath)", null);
 
             // Register version command BEFORE conditional check
             // This command doesn't depend on SemanticKeyManagementHandler and should always be available
             _router.Register<EmptyRequest, GetVersionResponse>("getVersion", HandleGetVersionAsync);
-            PanelLogger.LogInfo("WebPanel: getVersion command registered", (string?)null);
+            PanelLogger.LogInfo("WebPanel: getVersion command registered", null);
 
             // Register Yak package info command - does network call in handler, not in UI
             _router.Register<EmptyRequest, YakPackageInfoResponse>("getYakPackageInfo", HandleGetYakPackageInfoAsync);
-            PanelLogger.LogInfo("WebPanel: getYakPackageInfo command registered", (string?)null);
+            PanelLogger.LogInfo("WebPanel: getYakPackageInfo command registered", null);
 
             // === Auto-update + close-document prompt commands ===
             _router.Register<GetUpdateStatusRequest, GetUpdateStatusResponse>("getUpdateStatus",
@@ -732,29 +732,29 @@ namespace Normero.Core.Panels
                         req?.Version, path, req?.SaveBehavior));
             });
 
-            PanelLogger.LogInfo("WebPanel: auto-update commands registered (getUpdateStatus, snoozeUpdate, getDocStatus, installUpdate)", (string?)null);
+            PanelLogger.LogInfo("WebPanel: auto-update commands registered (getUpdateStatus, snoozeUpdate, getDocStatus, installUpdate)", null);
 
             // Register OptiX handler command
             if (_optiXHandler != null)
             {
                 _router.Register<RunOptiXAnalysisRequest, RunOptiXAnalysisResponse>("runoptixanalysis", _optiXHandler.HandleRunOptiXAnalysisAsync);
                 _router.Register<EmptyRequest, CheckOptiXResponse>("checkoptix", _optiXHandler.HandleCheckOptiXAsync);
-                PanelLogger.LogInfo("WebPanel: OptiXSceneAnalysisHandler commands registered (runoptixanalysis, checkoptix)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: OptiXSceneAnalysisHandler commands registered (runoptixanalysis, checkoptix)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: OptiXSceneAnalysisHandler is null, skipping command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: OptiXSceneAnalysisHandler is null, skipping command registration.", null);
             }
             
             // Register OptiX diagnostics command (read-only introspection)
             if (_optiXDiagnosticsHandler != null)
             {
                 _router.Register<EmptyRequest, OptiXDiagnosticsResponse>("optixdiagnostics", _optiXDiagnosticsHandler.HandleOptiXDiagnosticsAsync);
-                PanelLogger.LogInfo("WebPanel: OptiXDiagnosticsHandler command registered (optixdiagnostics)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: OptiXDiagnosticsHandler command registered (optixdiagnostics)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: OptiXDiagnosticsHandler is null, skipping command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: OptiXDiagnosticsHandler is null, skipping command registration.", null);
             }
             
             // Register semantic key management handler commands
@@ -780,7 +780,7 @@ namespace Normero.Core.Panels
                     _router.Register<ComputeClusterRequest, ComputeClusterResponse>("computecluster", _clusterAreaHandler.HandleComputeClusterAsync);
                     _router.Register<GetClusterDataRequest, GetClusterDataResponse>("getclusterdata", _clusterAreaHandler.HandleGetClusterDataAsync);
                     _router.Register<GetRoadMetricsRequest, GetRoadMetricsResponse>("getroadmetrics", _clusterAreaHandler.HandleGetRoadMetricsAsync);
-                    PanelLogger.LogInfo("WebPanel: ClusterAreaHandler commands registered (computecluster, getclusterdata, getroadmetrics)", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: ClusterAreaHandler commands registered (computecluster, getclusterdata, getroadmetrics)", null);
                 }
                 // The response type here is plain object, so whatever the handler returns is
                 // passed to the UI without a typed contract.
@@ -789,11 +789,11 @@ namespace Normero.Core.Panels
                 _router.Register<SaveSemanticPresetsRequest, SaveSemanticPresetsResponse>("savesemanticpresets", _semanticKeyHandler.HandleSaveSemanticPresetsAsync);
                 _router.Register<SaveSemanticDataRequest, SaveSemanticDataResponse>("savesemanticdata", _semanticKeyHandler.HandleSaveSemanticDataAsync);
                 _router.Register<AppendCoreKeysRequest, AppendCoreKeysResponse>("appendcorekeys", _semanticKeyHandler.HandleAppendCoreKeysAsync);
-                PanelLogger.LogInfo("WebPanel: SemanticKeyManagementHandler commands registered (including preset registry and compound semantickeys)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SemanticKeyManagementHandler commands registered (including preset registry and compound semantickeys)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: SemanticKeyManagementHandler is null, skipping command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: SemanticKeyManagementHandler is null, skipping command registration.", null);
             }
 
             // Register scene objects handler commands
@@ -803,11 +803,11 @@ namespace Normero.Core.Panels
                 _router.Register<SceneObjectsHandler.SelectObjectsRequest, SceneObjectsHandler.SelectObjectsResponse>("selectobjects", _sceneObjectsHandler.HandleSelectObjectsAsync);
                 _router.Register<SceneObjectsHandler.SetRhinoSelectionRequest, SceneObjectsHandler.SetRhinoSelectionResponse>("setrhinoselection", _sceneObjectsHandler.HandleSetRhinoSelectionAsync);
                 _router.Register<SceneObjectsHandler.GetSelectionRequest, SceneObjectsHandler.GetSelectionResponse>("getselection", _sceneObjectsHandler.HandleGetSelectionAsync);
-                PanelLogger.LogInfo("WebPanel: SceneObjectsHandler commands registered (getallsceneobjects, selectobjects, setrhinoselection, getselection)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SceneObjectsHandler commands registered (getallsceneobjects, selectobjects, setrhinoselection, getselection)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: SceneObjectsHandler is null, skipping command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: SceneObjectsHandler is null, skipping command registration.", null);
             }
 
             // Register attribute-based object filter handler (getobjectsbyattribute)
@@ -815,11 +815,11 @@ namespace Normero.Core.Panels
             {
                 _router.Register<ObjectFilterHandler.GetObjectsByAttributeRequest, ObjectFilterHandler.GetObjectsByAttributeResponse>(
                     "getobjectsbyattribute", _objectFilterHandler.HandleGetObjectsByAttributeAsync);
-                PanelLogger.LogInfo("WebPanel: ObjectFilterHandler command registered (getobjectsbyattribute)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ObjectFilterHandler command registered (getobjectsbyattribute)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: ObjectFilterHandler is null, skipping getobjectsbyattribute registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: ObjectFilterHandler is null, skipping getobjectsbyattribute registration.", null);
             }
 
             // Register geometry group handler commands
@@ -827,11 +827,11 @@ namespace Normero.Core.Panels
             {
                 _router.Register<GeometryGroupHandler.GetGeometryGroupsRequest, GeometryGroupHandler.GetGeometryGroupsResponse>("getgeometrygroups", _geometryGroupHandler.HandleGetGeometryGroupsAsync);
                 _router.Register<GeometryGroupHandler.SetGeometryGroupsRequest, GeometryGroupHandler.SetGeometryGroupsResponse>("setgeometrygroups", _geometryGroupHandler.HandleSetGeometryGroupsAsync);
-                PanelLogger.LogInfo("WebPanel: GeometryGroupHandler commands registered (getgeometrygroups, setgeometrygroups)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: GeometryGroupHandler commands registered (getgeometrygroups, setgeometrygroups)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: GeometryGroupHandler is null, skipping group commands registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: GeometryGroupHandler is null, skipping group commands registration.", null);
             }
 
             // Register clustering handler commands
@@ -840,11 +840,11 @@ namespace Normero.Core.Panels
                 _router.Register<ClusteringHandler.RunClusteringRequest, ClusteringHandler.RunClusteringResponse>("runclustering", _clusteringHandler.HandleRunClusteringAsync);
                 _router.Register<ClusteringHandler.GetClusteringConfigRequest, ClusteringHandler.GetClusteringConfigResponse>("getclusteringconfig", _clusteringHandler.HandleGetClusteringConfigAsync);
                 _router.Register<ClusteringHandler.SetClusteringConfigRequest, ClusteringHandler.SetClusteringConfigResponse>("setclusteringconfig", _clusteringHandler.HandleSetClusteringConfigAsync);
-                PanelLogger.LogInfo("WebPanel: ClusteringHandler commands registered", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ClusteringHandler commands registered", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: ClusteringHandler is null, skipping command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: ClusteringHandler is null, skipping command registration.", null);
             }
 
             // Register cluster graph handler commands
@@ -852,11 +852,11 @@ namespace Normero.Core.Panels
             {
                 _router.Register<ClusterGraphHandler.ClusterGraphRequest, ClusterGraphHandler.ClusterGraphResponse>(
                     "clustergraph", _clusterGraphHandler.HandleClusterGraphAsync);
-                PanelLogger.LogInfo("WebPanel: ClusterGraphHandler commands registered (stub implementation)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ClusterGraphHandler commands registered (stub implementation)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: ClusterGraphHandler not initialized, skipping cluster/graph command registration", (string?)null);
+                PanelLogger.LogWarn("WebPanel: ClusterGraphHandler not initialized, skipping cluster/graph command registration", null);
             }
 
             // Register SunStudy handler commands
@@ -911,7 +911,7 @@ namespace Normero.Core.Panels
                     "getpersistedsunstudy", _sunStudyHandler.HandleGetPersistedSunStudyAsync);
                 _router.Register<ClearPersistedSunStudyRequest, ClearPersistedSunStudyResponse>(
                     "clearpersistedsunstudy", _sunStudyHandler.HandleClearPersistedSunStudyAsync);
-                PanelLogger.LogInfo("WebPanel: SunStudyHandler commands registered", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SunStudyHandler commands registered", null);
             }
 
             // Register Acoustics handler commands
@@ -927,7 +927,7 @@ namespace Normero.Core.Panels
                     "get_acoustic_sources", _acousticsHandler.HandleGetAcousticSourcesAsync);
                 _router.Register<ClearAcousticsRequest, ClearAcousticsResponse>(
                     "clear_acoustics", _acousticsHandler.HandleClearAcousticsAsync);
-                PanelLogger.LogInfo("WebPanel: AcousticsHandler commands registered (run_acoustics, run_acoustics_episode, get_acoustic_sources, clear_acoustics)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: AcousticsHandler commands registered (run_acoustics, run_acoustics_episode, get_acoustic_sources, clear_acoustics)", null);
             }
 
             // Register View Study handler commands
@@ -959,11 +959,11 @@ namespace Normero.Core.Panels
                     "getpersistedviewstudy", _viewStudyHandler.HandleGetPersistedViewStudyAsync);
                 _router.Register<Features.ViewAnalysis.Handlers.ClearPersistedViewStudyRequest, Features.ViewAnalysis.Handlers.ClearPersistedViewStudyResponse>(
                     "clearpersistedviewstudy", _viewStudyHandler.HandleClearPersistedViewStudyAsync);
-                PanelLogger.LogInfo("WebPanel: ViewStudyHandler commands registered (runviewstudy, enableliveviewstudy, disableliveviewstudy, updateliveviewstudy, getviewstudystate, updateviewstudyclamp, viewcapturesnapshot, viewshowsnapshot, viewcomputediff, viewresetsnapshots, viewgetsnapshotstate, getpersistedviewstudy, clearpersistedviewstudy)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ViewStudyHandler commands registered (runviewstudy, enableliveviewstudy, disableliveviewstudy, updateliveviewstudy, getviewstudystate, updateviewstudyclamp, viewcapturesnapshot, viewshowsnapshot, viewcomputediff, viewresetsnapshots, viewgetsnapshotstate, getpersistedviewstudy, clearpersistedviewstudy)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: ViewStudyHandler is null, skipping view study command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: ViewStudyHandler is null, skipping view study command registration.", null);
             }
 
             // Register Wind handler commands
@@ -1003,11 +1003,11 @@ namespace Normero.Core.Panels
                     "togglewinddomainboundary", _windHandler.HandleToggleWindDomainBoundaryAsync);
                 _router.Register<WindSimulationHandler.GetWindLiveStateRequest, WindSimulationHandler.GetWindLiveStateResponse>(
                     "getwindlivestate", _windHandler.HandleGetWindLiveStateAsync);
-                PanelLogger.LogInfo("WebPanel: WindSimulationHandler commands registered", (string?)null);
+                PanelLogger.LogInfo("WebPanel: WindSimulationHandler commands registered", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: WindSimulationHandler is null, skipping wind command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: WindSimulationHandler is null, skipping wind command registration.", null);
             }
 
             // Register UrbanTemperatureHandler command
@@ -1031,11 +1031,11 @@ namespace Normero.Core.Panels
                 _router.Register<Normero.Features.Climate.Contracts.UpdateLiveUrbanTemperatureRequest, Normero.Features.Climate.Contracts.UpdateLiveUrbanTemperatureResponse>(
                     "updateliveurbantemperature", _urbanTemperatureHandler.HandleUpdateLiveUrbanTemperatureAsync);
 
-                PanelLogger.LogInfo("WebPanel: UrbanTemperatureHandler commands registered (runurbantemperature, geturbantemperaturestate, seturbantemperaturevizmode, enableliveurbantemperature, disableliveurbantemperature, updateliveurbantemperature)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: UrbanTemperatureHandler commands registered (runurbantemperature, geturbantemperaturestate, seturbantemperaturevizmode, enableliveurbantemperature, disableliveurbantemperature, updateliveurbantemperature)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: UrbanTemperatureHandler is null, skipping urban temperature command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: UrbanTemperatureHandler is null, skipping urban temperature command registration.", null);
             }
 
             // Register EPW Download handler commands
@@ -1053,11 +1053,11 @@ namespace Normero.Core.Panels
                 _router.Register<GetEPWCachedPathRequest, GetEPWCachedPathResponse>(
                     "getepwcachedpath", _epwDownloadHandler.HandleGetEPWCachedPathAsync);
 
-                PanelLogger.LogInfo("WebPanel: EPWDownloadHandler commands registered (downloadepw, getepwinfo, getepwviz, getepwcachedpath)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: EPWDownloadHandler commands registered (downloadepw, getepwinfo, getepwviz, getepwcachedpath)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: EPWDownloadHandler is null, skipping EPW download command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: EPWDownloadHandler is null, skipping EPW download command registration.", null);
             }
             
             // Register systems handler commands
@@ -1104,11 +1104,11 @@ namespace Normero.Core.Panels
                 _router.Register<SystemsHandler.SetConduitLineTypesRequest, SystemsHandler.SetConduitLineTypesResponse>(
                     "setconduitlinetypes", _systemsHandler.HandleSetConduitLineTypesAsync);
 
-                PanelLogger.LogInfo("WebPanel: SystemsHandler commands registered (system_update, system_list, system_refresh, bakeplots, bakeroads, clearplotpreview, bakeblocks, getplotmetrics, computeplotmetrics, createplotsfromgeo, autoclusterbuildings, getconduitlinetypes, setconduitlinetypes)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SystemsHandler commands registered (system_update, system_list, system_refresh, bakeplots, bakeroads, clearplotpreview, bakeblocks, getplotmetrics, computeplotmetrics, createplotsfromgeo, autoclusterbuildings, getconduitlinetypes, setconduitlinetypes)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: SystemsHandler is null, skipping systems command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: SystemsHandler is null, skipping systems command registration.", null);
             }
 
             // Register GenerateBlocksHandler
@@ -1120,11 +1120,11 @@ namespace Normero.Core.Panels
                 _router.Register<SuggestAllocationRequest, SuggestAllocationResponse>(
                     "suggestallocation", _generateBlocksHandler.HandleSuggestAllocationAsync);
 
-                PanelLogger.LogInfo("WebPanel: GenerateBlocksHandler command registered (generateblocks, suggestallocation)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: GenerateBlocksHandler command registered (generateblocks, suggestallocation)", null);
             }
             else
             {
-                PanelLogger.LogWarn("WebPanel: GenerateBlocksHandler is null, skipping generateblocks command registration.", (string?)null);
+                PanelLogger.LogWarn("WebPanel: GenerateBlocksHandler is null, skipping generateblocks command registration.", null);
             }
 
             // Register UrbanHandler commands
@@ -1136,14 +1136,14 @@ namespace Normero.Core.Panels
                 "plot_division_preview", Features.Urban.Handlers.UrbanHandler.HandlePlotDivisionPreviewAsync);
             _router.Register<EmptyRequest, List<Guid>>(
                 "detect_blocks", Features.Urban.Handlers.UrbanHandler.HandleDetectBlocksAsync);
-            PanelLogger.LogInfo("WebPanel: UrbanHandler commands registered (toggle_urban_viz, get_urban_metrics, plot_division_preview, detect_blocks)", (string?)null);
+            PanelLogger.LogInfo("WebPanel: UrbanHandler commands registered (toggle_urban_viz, get_urban_metrics, plot_division_preview, detect_blocks)", null);
             
             // Register ReportHandler command
             if (_reportHandler != null)
             {
                 _router.Register<GetReportDataRequest, GetReportDataResponse>(
                     "getreportdata", _reportHandler.HandleGetReportDataAsync);
-                PanelLogger.LogInfo("WebPanel: ReportHandler commands registered (getreportdata)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ReportHandler commands registered (getreportdata)", null);
             }
             
             // Register ViewportHandler command
@@ -1151,7 +1151,7 @@ namespace Normero.Core.Panels
             {
                 _router.Register<ViewportHandler.GetViewportCaptureRequest, ViewportHandler.GetViewportCaptureResponse>(
                     "getviewportcapture", _viewportHandler.HandleGetViewportCaptureAsync);
-                PanelLogger.LogInfo("WebPanel: ViewportHandler commands registered (getviewportcapture)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: ViewportHandler commands registered (getviewportcapture)", null);
             }
             
             // Register HeatmapInspectHandler command
@@ -1159,7 +1159,7 @@ namespace Normero.Core.Panels
             {
                 _router.Register<HeatmapInspectHandler.SetHeatmapInspectRequest, HeatmapInspectHandler.SetHeatmapInspectResponse>(
                     "setheatmapinspect", _heatmapInspectHandler.HandleSetHeatmapInspectAsync);
-                PanelLogger.LogInfo("WebPanel: HeatmapInspectHandler commands registered (setheatmapinspect)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: HeatmapInspectHandler commands registered (setheatmapinspect)", null);
             }
             
             // Register BlockInspectHandler command
@@ -1167,7 +1167,7 @@ namespace Normero.Core.Panels
             {
                 _router.Register<BlockInspectHandler.SetBlockInspectRequest, BlockInspectHandler.SetBlockInspectResponse>(
                     "setblockinspect", _blockInspectHandler.HandleSetBlockInspectAsync);
-                PanelLogger.LogInfo("WebPanel: BlockInspectHandler commands registered (setblockinspect)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: BlockInspectHandler commands registered (setblockinspect)", null);
             }
             
             // Register SetPlotColorModeHandler command
@@ -1175,7 +1175,7 @@ namespace Normero.Core.Panels
             {
                 _router.Register<SetPlotColorModeHandler.SetPlotColorModeRequest, SetPlotColorModeHandler.SetPlotColorModeResponse>(
                     "setplotcolormode", _setPlotColorModeHandler.HandleSetPlotColorModeAsync);
-                PanelLogger.LogInfo("WebPanel: SetPlotColorModeHandler commands registered (setplotcolormode)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SetPlotColorModeHandler commands registered (setplotcolormode)", null);
             }
             
             // Register SemanticMaskHandler command
@@ -1183,28 +1183,28 @@ namespace Normero.Core.Panels
             {
                 _router.Register<SemanticMaskHandler.GetSemanticMaskRequest, SemanticMaskHandler.GetSemanticMaskResponse>(
                     "getsemanticmask", _semanticMaskHandler.HandleGetSemanticMaskAsync);
-                PanelLogger.LogInfo("WebPanel: SemanticMaskHandler commands registered (getsemanticmask)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: SemanticMaskHandler commands registered (getsemanticmask)", null);
             }
 
             if (_cannyEdgeHandler != null)
             {
                 _router.Register<CannyEdgeHandler.GetCannyEdgeRequest, CannyEdgeHandler.GetCannyEdgeResponse>(
                     "getcannyedge", _cannyEdgeHandler.HandleGetCannyEdgeAsync);
-                PanelLogger.LogInfo("WebPanel: CannyEdgeHandler registered (getcannyedge)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: CannyEdgeHandler registered (getcannyedge)", null);
             }
 
             if (_lineartHandler != null)
             {
                 _router.Register<LineartHandler.GetLineartRequest, LineartHandler.GetLineartResponse>(
                     "getlineart", _lineartHandler.HandleGetLineartAsync);
-                PanelLogger.LogInfo("WebPanel: LineartHandler registered (getlineart)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: LineartHandler registered (getlineart)", null);
             }
 
             if (_depthPassHandler != null)
             {
                 _router.Register<DepthPassHandler.GetDepthPassRequest, DepthPassHandler.GetDepthPassResponse>(
                     "getdepthpass", _depthPassHandler.HandleGetDepthPassAsync);
-                PanelLogger.LogInfo("WebPanel: DepthPassHandler registered (getdepthpass)", (string?)null);
+                PanelLogger.LogInfo("WebPanel: DepthPassHandler registered (getdepthpass)", null);
             }
 
             // Register HeatmapCaptureHandler command
@@ -1212,7 +1212,7 @@ namespace Normero.Core.Panels
             {
                 _router.Register<HeatmapCaptureHandler.GetHeatmapVisualizationRequest, HeatmapCaptureHandler.GetHeatmapVisualizationResponse>(
                     "getheatmapvisualization", _heatmapCaptureHandler.HandleGetHeatmapVisualizationAsync);
-                PanelLogger.LogInfo("WebPanel: HeatmapCaptureHandler registered (getheatmapvisualization)", (string)null);
+                PanelLogger.LogInfo("WebPanel: HeatmapCaptureHandler registered (getheatmapvisualization)", null);
             }
 
             // Register EvolutionHandler commands
@@ -1226,7 +1226,7 @@ namespace Normero.Core.Panels
                     "getevolutionprogress", _evolutionHandler.HandleGetEvolutionProgressAsync);
                 _router.Register<GetTopPlansRequest, GetTopPlansResponse>(
                     "gettopplans", _evolutionHandler.HandleGetTopPlansAsync);
-                PanelLogger.LogInfo("WebPanel: EvolutionHandler commands registered (startevolution, stopevolution, getevolutionprogress, gettopplans)", (string)null);
+                PanelLogger.LogInfo("WebPanel: EvolutionHandler commands registered (startevolution, stopevolution, getevolutionprogress, gettopplans)", null);
             }
 
             // Register CloudCFD handler commands
@@ -1264,7 +1264,7 @@ namespace Normero.Core.Panels
                     "cloudcfd-listprojects", _cloudCfdHandler.HandleListProjectsAsync);
                 _router.Register<CloudCfdListTasksRequest, CloudCfdListTasksResponse>(
                     "cloudcfd-listtasks", _cloudCfdHandler.HandleListTasksAsync);
-                PanelLogger.LogInfo("WebPanel: CloudCfdHandler commands registered", (string?)null);
+                PanelLogger.LogInfo("WebPanel: CloudCfdHandler commands registered", null);
             }
         }
 
@@ -1318,7 +1318,7 @@ namespace Normero.Core.Panels
             // Check if panel is disposed before attempting operations
             if (_isDisposed)
             {
-                PanelLogger.LogInfo("WebPanel: OnPanelShown called on disposed panel, aborting", (string?)null);
+                PanelLogger.LogInfo("WebPanel: OnPanelShown called on disposed panel, aborting", null);
                 return;
             }
             
@@ -1330,7 +1330,7 @@ namespace Normero.Core.Panels
                 // always clears it.
                 if (_isInitializing)
                 {
-                    PanelLogger.LogInfo("WebPanel: Initialization already in progress, skipping", (string?)null);
+                    PanelLogger.LogInfo("WebPanel: Initialization already in progress, skipping", null);
                     return;
                 }
                 _isInitializing = true;
@@ -1338,7 +1338,7 @@ namespace Normero.Core.Panels
 
             try
             {
-                PanelLogger.LogInfo("WebPanel: Panel shown - checking WebView state", (string?)null);
+                PanelLogger.LogInfo("WebPanel: Panel shown - checking WebView state", null);
 
                 if (_bridge is RhinoBridge rhinoBridge)
                 {
@@ -1347,7 +1347,7 @@ namespace Normero.Core.Panels
 
                     if (currentWebView == null)
                     {
-                        PanelLogger.LogInfo("WebPanel: WebView is null, needs initialization", (string?)null);
+                        PanelLogger.LogInfo("WebPanel: WebView is null, needs initialization", null);
                         needsInitialization = true;
                     }
                     else
@@ -1356,7 +1356,7 @@ namespace Normero.Core.Panels
                         // This handles the case where panel is undocked/floating - WebView exists but widget instance changed
                         if (!_isWebViewInitialized)
                         {
-                            PanelLogger.LogInfo("WebPanel: WebView exists but not marked as initialized - attempting to adopt existing instance", (string?)null);
+                            PanelLogger.LogInfo("WebPanel: WebView exists but not marked as initialized - attempting to adopt existing instance", null);
                             
                             // Check if WebView is disposed - if so, we need to reinitialize
                             try
@@ -1365,7 +1365,7 @@ namespace Normero.Core.Panels
                                 // That is caught below and treated the same as a dead WebView.
                                 if (currentWebView.IsDisposed)
                                 {
-                                    PanelLogger.LogWarn("WebPanel: Existing WebView is disposed, reinitializing", (string?)null);
+                                    PanelLogger.LogWarn("WebPanel: Existing WebView is disposed, reinitializing", null);
                                     needsInitialization = true;
                                 }
                                 else
@@ -1384,7 +1384,7 @@ namespace Normero.Core.Panels
                                     // Empty URL means the dev server changed port - we should still adopt and reload
                                     if (!string.IsNullOrWhiteSpace(urlEarly) && urlEarlyNormalized != expectedEarlyNormalized)
                                     {
-                                        PanelLogger.LogInfo($"WebPanel: Existing WebView URL mismatch (current: {urlEarly}, expected: {expectedEarly}), reinitializing", (string?)null);
+                                        PanelLogger.LogInfo($"WebPanel: Existing WebView URL mismatch (current: {urlEarly}, expected: {expectedEarly}), reinitializing", null);
                                         needsInitialization = true;
                                     }
                                     else
@@ -1409,12 +1409,12 @@ namespace Normero.Core.Panels
                                                 Content = currentWebView;
                                                 s_ownerOfSharedWebView = this;
                                             }
-                                            PanelLogger.LogInfo("WebPanel: Content updated to existing WebView (adopted existing instance)", (string?)null);
+                                            PanelLogger.LogInfo("WebPanel: Content updated to existing WebView (adopted existing instance)", null);
                                         }
                                         
                                         // Mark as initialized and enable services
                                         _isWebViewInitialized = true;
-                                        PanelLogger.LogInfo("WebPanel: WebView marked as initialized (adopted existing instance)", (string?)null);
+                                        PanelLogger.LogInfo("WebPanel: WebView marked as initialized (adopted existing instance)", null);
                                         
                                         // Sync state and services
                                         try
@@ -1422,12 +1422,12 @@ namespace Normero.Core.Panels
                                             if (_stateManager is PanelStateManager psm2 && !psm2.IsInitialized)
                                             {
                                                 psm2.MarkInitialized();
-                                                PanelLogger.LogInfo("WebPanel: StateManager marked as initialized (adopted path)", (string?)null);
+                                                PanelLogger.LogInfo("WebPanel: StateManager marked as initialized (adopted path)", null);
                                             }
                                             
                                             _serviceCoordinator?.EnableAll();
                                             Features.Systems.Visualization.OpeningEdgeConduit.SetEnabled(true);
-                                            PanelLogger.LogInfo("WebPanel: Services enabled after adoption", (string?)null);
+                                            PanelLogger.LogInfo("WebPanel: Services enabled after adoption", null);
                                             // A successful adoption returns here and skips every
                                             // initialization path. Services are re-enabled because
                                             // UnLoad may have disabled them.
@@ -1435,7 +1435,7 @@ namespace Normero.Core.Panels
                                         }
                                         catch (Exception stateEx)
                                         {
-                                            PanelLogger.LogError($"WebPanel: Error syncing state after adoption: {stateEx.Message}", (string?)null);
+                                            PanelLogger.LogError($"WebPanel: Error syncing state after adoption: {stateEx.Message}", null);
                                             // Returning even after an error is deliberate here:
                                             // the WebView is already Content, and reinitializing
                                             // would replace a working view.
@@ -1446,12 +1446,12 @@ namespace Normero.Core.Panels
                             }
                             catch (System.ObjectDisposedException)
                             {
-                                PanelLogger.LogWarn("WebPanel: Existing WebView disposed during adoption, reinitializing", (string?)null);
+                                PanelLogger.LogWarn("WebPanel: Existing WebView disposed during adoption, reinitializing", null);
                                 needsInitialization = true;
                             }
                             catch (Exception adoptEx)
                             {
-                                PanelLogger.LogWarn($"WebPanel: Error adopting existing WebView: {adoptEx.Message}, reinitializing", (string?)null);
+                                PanelLogger.LogWarn($"WebPanel: Error adopting existing WebView: {adoptEx.Message}, reinitializing", null);
                                 needsInitialization = true;
                             }
                         }
@@ -1469,7 +1469,7 @@ namespace Normero.Core.Panels
                                 // Empty URL means the dev server changed port dynamically - we should still show the panel
                                 if (!string.IsNullOrWhiteSpace(currentUrl) && normalizedCurrent != normalizedExpected)
                                 {
-                                    PanelLogger.LogInfo($"WebPanel: WebView URL mismatch (current: {currentUrl}, expected: {expectedUrl}), needs reinitialization", (string?)null);
+                                    PanelLogger.LogInfo($"WebPanel: WebView URL mismatch (current: {currentUrl}, expected: {expectedUrl}), needs reinitialization", null);
                                     needsInitialization = true;
                                 }
                                 else
@@ -1477,11 +1477,11 @@ namespace Normero.Core.Panels
                                     // URL is correct OR empty (dev server will trigger reinit when ready)
                                     if (string.IsNullOrWhiteSpace(currentUrl))
                                     {
-                                        PanelLogger.LogInfo("WebPanel: WebView URL still loading (empty), keeping existing instance", (string?)null);
+                                        PanelLogger.LogInfo("WebPanel: WebView URL still loading (empty), keeping existing instance", null);
                                     }
                                     else
                                     {
-                                        PanelLogger.LogInfo("WebPanel: WebView already initialized with correct URL, skipping reinitialization", (string?)null);
+                                        PanelLogger.LogInfo("WebPanel: WebView already initialized with correct URL, skipping reinitialization", null);
                                     }
                                     // Only update Content if it's different
                                     try
@@ -1500,12 +1500,12 @@ namespace Normero.Core.Panels
                                             Content = currentWebView;
                                             s_ownerOfSharedWebView = this;
                                         }
-                                        PanelLogger.LogInfo("WebPanel: Content updated to existing WebView", (string?)null);
+                                        PanelLogger.LogInfo("WebPanel: Content updated to existing WebView", null);
                                         }
                                     }
                                     catch (System.ObjectDisposedException)
                                     {
-                                        PanelLogger.LogWarn("WebPanel: Content assignment failed - panel being disposed, forcing reinitialization", (string?)null);
+                                        PanelLogger.LogWarn("WebPanel: Content assignment failed - panel being disposed, forcing reinitialization", null);
                                         // If this panel is being disposed while taking the
                                         // WebView, needsInitialization falls through to the full
                                         // init path below.
@@ -1519,12 +1519,12 @@ namespace Normero.Core.Panels
                                         if (_stateManager is PanelStateManager psm && !psm.IsInitialized)
                                         {
                                             psm.MarkInitialized();
-                                            PanelLogger.LogInfo("WebPanel: StateManager marked as initialized", (string?)null);
+                                            PanelLogger.LogInfo("WebPanel: StateManager marked as initialized", null);
                                         }
                                     }
                                     catch (Exception stateEx)
                                     {
-                                        PanelLogger.LogError($"WebPanel: Error marking StateManager as initialized: {stateEx.Message}", (string?)null);
+                                        PanelLogger.LogError($"WebPanel: Error marking StateManager as initialized: {stateEx.Message}", null);
                                     }
                                     
                                     // Re-enable services when panel is reshown after docking
@@ -1535,11 +1535,11 @@ namespace Normero.Core.Panels
                                         // every reshow has to enable them again here.
                                         _serviceCoordinator?.EnableAll();
                                         Features.Systems.Visualization.OpeningEdgeConduit.SetEnabled(true);
-                                        PanelLogger.LogInfo("WebPanel: Services re-enabled after panel reshown", (string?)null);
+                                        PanelLogger.LogInfo("WebPanel: Services re-enabled after panel reshown", null);
                                     }
                                     catch (Exception svcEx)
                                     {
-                                        PanelLogger.LogError($"WebPanel: Error re-enabling services: {svcEx.Message}", (string?)null);
+                                        PanelLogger.LogError($"WebPanel: Error re-enabling services: {svcEx.Message}", null);
                                     }
                                     
                                     // If needsInitialization was set to true, fall through to reinitialize
@@ -1552,7 +1552,7 @@ namespace Normero.Core.Panels
                             }
                             catch (Exception urlEx)
                             {
-                                PanelLogger.LogWarn($"WebPanel: Error checking WebView URL: {urlEx.Message}, will reinitialize", (string?)null);
+                                PanelLogger.LogWarn($"WebPanel: Error checking WebView URL: {urlEx.Message}, will reinitialize", null);
                                 needsInitialization = true;
                             }
                         }
@@ -1576,7 +1576,7 @@ namespace Normero.Core.Panels
 
                                 if (bridgeWebViewDead)
                                 {
-                                    PanelLogger.LogWarn("WebPanel: Bridge already initialized but WebView is dead — clearing bridge for fresh init", (string?)null);
+                                    PanelLogger.LogWarn("WebPanel: Bridge already initialized but WebView is dead — clearing bridge for fresh init", null);
                                     rhinoBridge.ClearWebViewAfterPanelDisposed();
                                     s_initializationStarted = false;
                                     lock (s_handlersLock) { s_handlersRegistered = false; }
@@ -1588,7 +1588,7 @@ namespace Normero.Core.Panels
                             // second Initialize call on the shared bridge.
                             if (rhinoBridge.WebView != null && !rhinoBridge.WebView.IsDisposed && (rhinoBridge.IsReady || s_initializationStarted))
                             {
-                                PanelLogger.LogInfo("WebPanel: Shared bridge already has initialized WebView from another panel instance - adopting it", (string?)null);
+                                PanelLogger.LogInfo("WebPanel: Shared bridge already has initialized WebView from another panel instance - adopting it", null);
                                 try
                                 {
                                     // Release previous owner's Content so Eto doesn't complain
@@ -1608,12 +1608,12 @@ namespace Normero.Core.Panels
                                     }
                                     _serviceCoordinator?.EnableAll();
                                     Features.Systems.Visualization.OpeningEdgeConduit.SetEnabled(true);
-                                    PanelLogger.LogInfo("WebPanel: Successfully adopted shared WebView from another panel instance", (string?)null);
+                                    PanelLogger.LogInfo("WebPanel: Successfully adopted shared WebView from another panel instance", null);
                                     return; // Adopted successfully, no need to reinitialize
                                 }
                                 catch (System.ObjectDisposedException)
                                 {
-                                    PanelLogger.LogWarn("WebPanel: Shared WebView disposed during adoption — clearing bridge for fresh init", (string?)null);
+                                    PanelLogger.LogWarn("WebPanel: Shared WebView disposed during adoption — clearing bridge for fresh init", null);
                                     rhinoBridge.ClearWebViewAfterPanelDisposed();
                                     s_initializationStarted = false;
                                     lock (s_handlersLock) { s_handlersRegistered = false; }
@@ -1625,7 +1625,7 @@ namespace Normero.Core.Panels
                             s_initializationStarted = true;
                         }
 
-                        PanelLogger.LogInfo("WebPanel: Initializing WebView", (string?)null);
+                        PanelLogger.LogInfo("WebPanel: Initializing WebView", null);
                         // Wait for the UI server to start so the port is known
                         try
                         {
@@ -1635,7 +1635,7 @@ namespace Normero.Core.Panels
                         }
                         catch { /* proceed with fallback to default port */ }
                         var port = UIServerManager.Instance.Port;
-                        PanelLogger.LogInfo($"WebPanel: Using port {port} for WebView initialization", (string?)null);
+                        PanelLogger.LogInfo($"WebPanel: Using port {port} for WebView initialization", null);
                         // Initialize returns the WebView before the page is ready, so services are
                         // not enabled here.
                         var webView = rhinoBridge.Initialize(port);
@@ -1644,14 +1644,14 @@ namespace Normero.Core.Panels
                             // Defensive check: Panel may have been disposed between Initialize() call and Content assignment
                             if (_isDisposed)
                             {
-                                PanelLogger.LogWarn("WebPanel: Panel disposed during WebView initialization, aborting Content assignment", (string?)null);
+                                PanelLogger.LogWarn("WebPanel: Panel disposed during WebView initialization, aborting Content assignment", null);
                                 // WebView was created but panel is disposed - clear the bridge so the next panel can use a fresh one
                                 try
                                 {
                                     rhinoBridge.ClearWebViewAfterPanelDisposed();
                                     return;
                                 }
-                                catch (Exception clearEx) { PanelLogger.LogWarn($"WebPanel: ClearWebViewAfterPanelDisposed failed: {clearEx.Message}", (string?)null); }
+                                catch (Exception clearEx) { PanelLogger.LogWarn($"WebPanel: ClearWebViewAfterPanelDisposed failed: {clearEx.Message}", null); }
                                 return;
                             }
                             
@@ -1668,21 +1668,21 @@ namespace Normero.Core.Panels
                                     // Re-check disposed state right before assignment (race condition guard)
                                     if (_isDisposed)
                                     {
-                                        PanelLogger.LogWarn("WebPanel: Panel disposed during lock, aborting Content assignment", (string?)null);
+                                        PanelLogger.LogWarn("WebPanel: Panel disposed during lock, aborting Content assignment", null);
                                         return;
                                     }
                                     Content = webView;
                                     s_ownerOfSharedWebView = this;
                                 }
                                 _isWebViewInitialized = true;
-                                PanelLogger.LogInfo("WebPanel: WebPanel initialization complete (URL set in Initialize)", (string?)null);
+                                PanelLogger.LogInfo("WebPanel: WebPanel initialization complete (URL set in Initialize)", null);
                             }
                             catch (System.ObjectDisposedException objEx)
                             {
                                 // Panel was disposed between the check and assignment - clear bridge for next panel
-                                PanelLogger.LogError($"WebPanel: ObjectDisposedException setting Content - panel disposed during initialization: {objEx.Message}", (string?)null);
+                                PanelLogger.LogError($"WebPanel: ObjectDisposedException setting Content - panel disposed during initialization: {objEx.Message}", null);
                                 try { rhinoBridge.ClearWebViewAfterPanelDisposed(); return; }
-                                catch (Exception clearEx) { PanelLogger.LogWarn($"WebPanel: ClearWebViewAfterPanelDisposed failed: {clearEx.Message}", (string?)null); }
+                                catch (Exception clearEx) { PanelLogger.LogWarn($"WebPanel: ClearWebViewAfterPanelDisposed failed: {clearEx.Message}", null); }
                                 return;
                             }
                             
@@ -1690,20 +1690,20 @@ namespace Normero.Core.Panels
                             if (!_stateManager.IsInitialized)
                             {
                                 _stateManager.MarkInitialized();
-                                PanelLogger.LogInfo("WebPanel: StateManager marked as initialized (OnPanelShown fallback)", (string?)null);
+                                PanelLogger.LogInfo("WebPanel: StateManager marked as initialized (OnPanelShown fallback)", null);
                             }
                             
                             // Do NOT enable services immediately after Initialize()
                             // Initialize() returns early without waiting for WebView to be ready
                             // Services will be enabled when WebViewReady event fires or by fallback timeout
-                            PanelLogger.LogInfo("WebPanel: WebView initialized, services will enable when WebView ready", (string?)null);
+                            PanelLogger.LogInfo("WebPanel: WebView initialized, services will enable when WebView ready", null);
                             
                             // Set up fallback that enables services if the WebViewReady event is missed
                             SetupWebViewReadyFallback();
                         }
                         else
                         {
-                            PanelLogger.LogError("WebPanel: Initialize() returned null WebView", (string?)null);
+                            PanelLogger.LogError("WebPanel: Initialize() returned null WebView", null);
                             // When Initialize returns null, the panel stays marked uninitialized,
                             // so the next show tries again.
                             Content = new Label
@@ -1718,15 +1718,15 @@ namespace Normero.Core.Panels
                 }
                 else
                 {
-                    PanelLogger.LogError("WebPanel: Bridge is not RhinoBridge type", (string?)null);
+                    PanelLogger.LogError("WebPanel: Bridge is not RhinoBridge type", null);
                 }
             }
             catch (Exception ex)
             {
-                PanelLogger.LogError($"WebPanel: Error in OnPanelShown: {ex.Message}", (string?)null);
+                PanelLogger.LogError($"WebPanel: Error in OnPanelShown: {ex.Message}", null);
                 if (ex.StackTrace != null)
                 {
-                    PanelLogger.LogError($"WebPanel: Stack trace: {ex.StackTrace}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: Stack trace: {ex.StackTrace}", null);
                 }
             }
             finally
@@ -1747,14 +1747,14 @@ namespace Normero.Core.Panels
         {
             try
             {
-                PanelLogger.LogInfo("WebPanel: WebView ready, enabling services", (string?)null);
+                PanelLogger.LogInfo("WebPanel: WebView ready, enabling services", null);
                 _serviceCoordinator?.EnableAll();
                 Features.Systems.Visualization.OpeningEdgeConduit.SetEnabled(true);
-                PanelLogger.LogInfo("WebPanel: Services enabled after WebView ready", (string?)null);
+                PanelLogger.LogInfo("WebPanel: Services enabled after WebView ready", null);
             }
             catch (Exception ex)
             {
-                PanelLogger.LogError($"WebPanel: Error enabling services on WebView ready: {ex.Message}", (string?)null);
+                PanelLogger.LogError($"WebPanel: Error enabling services on WebView ready: {ex.Message}", null);
             }
         }
 
@@ -1769,7 +1769,7 @@ namespace Normero.Core.Panels
                 {
                     if (_bridge is RhinoBridge rb && rb.IsReady && !_stateManager.IsWebViewReady)
                     {
-                        PanelLogger.LogWarn("WebPanel: WebView ready event was missed - enabling services via fallback", (string?)null);
+                        PanelLogger.LogWarn("WebPanel: WebView ready event was missed - enabling services via fallback", null);
                         // The state is marked ready before the UI-thread call, so a late real
                         // event and this fallback both see the flag already set.
                         _stateManager.MarkWebViewReady();
@@ -1780,13 +1780,13 @@ namespace Normero.Core.Panels
                         {
                             _serviceCoordinator?.EnableAll();
                             Features.Systems.Visualization.OpeningEdgeConduit.SetEnabled(true);
-                            PanelLogger.LogInfo("WebPanel: Services enabled via fallback timeout", (string?)null);
+                            PanelLogger.LogInfo("WebPanel: Services enabled via fallback timeout", null);
                         }));
                     }
                 }
                 catch (Exception ex)
                 {
-                    PanelLogger.LogError($"WebPanel: Error in WebViewReady fallback: {ex.Message}", (string?)null);
+                    PanelLogger.LogError($"WebPanel: Error in WebViewReady fallback: {ex.Message}", null);
                 }
             }, TaskContinuationOptions.ExecuteSynchronously);
         }
@@ -1849,7 +1849,7 @@ namespace Normero.Core.Panels
                 }
                 catch (Exception ex)
                 {
-                    PanelLogger.LogWarn($"WebPanel: getYakPackageInfo failed: {ex.Message}", (string?)null);
+                    PanelLogger.LogWarn($"WebPanel: getYakPackageInfo failed: {ex.Message}", null);
                     return new YakPackageInfoResponse { Success = false, Error = ex.Message };
                 }
             }
