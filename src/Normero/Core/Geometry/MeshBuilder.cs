@@ -1242,8 +1242,8 @@ namespace Normero.Core.Geometry
             float? fixedMax = null,
             string? colorInterpolation = null,
             NormalizationMode normMode = NormalizationMode.Linear,
-            float normGamma = 0.5f,
-            float normSymLogThreshold = 1f)
+            float normGamma = ValueNormalizer.DefaultGamma,
+            float normSymLogThreshold = ValueNormalizer.DefaultSymLogThreshold)
         {
             if (values == null)
             {
@@ -1327,8 +1327,8 @@ namespace Normero.Core.Geometry
             float? fixedMax = null,
             string? colorInterpolation = null,
             NormalizationMode normMode = NormalizationMode.Linear,
-            float normGamma = 0.5f,
-            float normSymLogThreshold = 1f)
+            float normGamma = ValueNormalizer.DefaultGamma,
+            float normSymLogThreshold = ValueNormalizer.DefaultSymLogThreshold)
         {
             if (values == null) throw new ArgumentNullException(nameof(values));
             var expanded = ExpandValuesForGeneratedVertices(values);
@@ -1410,8 +1410,8 @@ namespace Normero.Core.Geometry
             float? fixedMax = null,
             string? colorInterpolation = null,
             NormalizationMode normMode = NormalizationMode.Linear,
-            float normGamma = 0.5f,
-            float normSymLogThreshold = 1f)
+            float normGamma = ValueNormalizer.DefaultGamma,
+            float normSymLogThreshold = ValueNormalizer.DefaultSymLogThreshold)
         {
             // Returns an empty result for null or empty input, instead of throwing as the instance
             // methods do.

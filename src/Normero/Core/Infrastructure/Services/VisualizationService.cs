@@ -243,7 +243,7 @@ public class VisualizationService : IVisualizationService
             _pendingDeletions.Add(e.ObjectId);
             _deletionDebounceTimer?.Dispose();
             // Period -1 makes the timer one-shot; it callbacks on a thread-pool thread.
-            _deletionDebounceTimer = new Timer(FlushPendingDeletions, null, DeletionDebounceMs, -1);
+            _deletionDebounceTimer = new Timer(FlushPendingDeletions, null, DeletionDebounceMs, Timeout.Infinite);
         }
     }
     private void FlushPendingDeletions(object state)
