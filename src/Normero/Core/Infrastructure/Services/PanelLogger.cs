@@ -323,8 +323,7 @@ namespace Normero.Core.Infrastructure.Services
             EmitSignal(level, context.Component ?? DeriveComponentFromMessage(message), message,
                        context.Operation, context.Phase, context.DurationMs);
 
-            bool emitLegacy = config.ObservabilityEmitLegacyLogEntry;
-            if (!emitLegacy)
+            if (!config.ObservabilityEmitLegacyLogEntry)
             {
                 return;
             }

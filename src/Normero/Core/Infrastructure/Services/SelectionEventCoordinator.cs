@@ -249,8 +249,7 @@ public class SelectionEventCoordinator : ISelectionCoordinator
     {
         if (e?.RhinoObject == null || !_isEnabled) return;
         
-        var objectId = e.RhinoObject.Id;
-        AreaCacheService.Instance.Remove(objectId);
+        AreaCacheService.Instance.Remove(e.RhinoObject.Id);
         
         // If the modified object is selected, force a snapshot refresh
         // This handles: material assignment on selected object, attribute changes

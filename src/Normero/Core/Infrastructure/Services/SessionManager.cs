@@ -539,8 +539,7 @@ namespace Normero.Core.Infrastructure.Services
                 var ring = new RingSink(2048);
                 var sink = new CompositeSink(fileSink, ring);
 
-                var emitNew = LogConfig.Instance.ObservabilityEmitNewSignals;
-                Runtime.Initialize(ctx, sink, emitEnabled: emitNew);
+                Runtime.Initialize(ctx, sink, emitEnabled: LogConfig.Instance.ObservabilityEmitNewSignals);
                 Runtime.SetRingSink(ring);
             }
             catch { }
@@ -577,8 +576,7 @@ namespace Normero.Core.Infrastructure.Services
 
             try
             {
-                var asm = System.Reflection.Assembly.GetExecutingAssembly();
-                return asm.GetName().Version?.ToString() ?? "0.0.0";
+                return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
             }
             catch
             {

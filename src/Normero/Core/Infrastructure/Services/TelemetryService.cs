@@ -305,8 +305,7 @@ namespace Normero.Core.Infrastructure.Services
             {
                 // Running on the pool avoids deadlocking a captured UI context. After 2 s the wait
                 // gives up and the flush carries on in the background.
-                var task = Task.Run(() => FlushAsync());
-                task.Wait(TimeSpan.FromSeconds(2));
+                Task.Run(() => FlushAsync()).Wait(TimeSpan.FromSeconds(2));
             }
             catch (Exception ex)
             {
