@@ -492,7 +492,7 @@ namespace Normero.Features.Acoustics.Handlers
                 // rail curves contribute two per curve point.
                 PanelLogger.LogToAcousticsLog($"Source discovery complete: {sources.Count} point sources total", "RunAcoustics", "Sources");
                 
-                // Phase 1: Diagnostic logging for CNOSSOS-EU road sources
+                // Diagnostic logging for CNOSSOS-EU road sources
                 if (cnossosRoadCount > 0)
                 {
                     PanelLogger.LogToAcousticsLog($"✓ CNOSSOS-EU ACTIVE: {cnossosRoadCount} road/rail curves using EU Directive 2015/996 traffic noise emission model. Dual-height sources: rolling@h=0.01m + propulsion@h=0.30m (CNOSSOS §2.3.1). Total source points: {sources.Count}", "RunAcoustics", "CNOSSOS");
@@ -792,7 +792,7 @@ namespace Normero.Features.Acoustics.Handlers
                     
                     var pObstacles = GCHandle.Alloc(nativeObstacles, GCHandleType.Pinned);
             
-                    // Terrain profile structures (Phase 2)
+                    // Terrain profile structures
                     TerrainProfileNative[] nativeProfiles = null;
                     List<GCHandle> profileHandles = null;
                     GCHandle pProfiles = default; // Initialize for null case
@@ -817,7 +817,7 @@ namespace Normero.Features.Acoustics.Handlers
                     PanelLogger.LogToAcousticsLog($"Weather: GHI={weather.GlobalHorizontalIrradiance:F1}W/m², adjusted LinLogB={config.LinLogB + (weather.GlobalHorizontalIrradiance/1000.0 * -0.05):F4}", "RunAcoustics", "NativePrep");
                     
                     // Build Meteo data for statistical modeling (6 CNOSSOS-EU classes: D/E/F downwind/upwind)
-                    // Phase 1: True statistical concatenation per CNOSSOS-EU Annex I — all 6 classes active
+                    // True statistical concatenation per CNOSSOS-EU Annex I — all 6 classes active
                     MeteoDataNative[] meteoData = null;
                     GCHandle pMeteo = default; 
                     if (config.UseMeteoStatistics)
@@ -882,7 +882,7 @@ namespace Normero.Features.Acoustics.Handlers
                             NumProfiles = useTerrainProfiles && nativeProfiles != null ? nativeProfiles.Length : 0,
                             Profiles = useTerrainProfiles && pProfiles.IsAllocated ? pProfiles.AddrOfPinnedObject() : IntPtr.Zero,
                             UseTerrainProfiles = useTerrainProfiles,
-                            // Meteorology (Phase 1: Full CNOSSOS-EU 6-class statistical modeling)
+                            // Meteorology (Full CNOSSOS-EU 6-class statistical modeling)
                             NumMeteo = meteoData?.Length ?? 0,
                             MeteoClasses = pMeteo.IsAllocated ? pMeteo.AddrOfPinnedObject() : IntPtr.Zero
                         };
@@ -1203,7 +1203,7 @@ namespace Normero.Features.Acoustics.Handlers
             PanelLogger.LogToAcousticsLog($"UpdateMap: points={points.Count}, levels={levels.Length}, grid={nx}x{ny}, MinDb={conduit.MinDb}, MaxDb={conduit.MaxDb}", "Visualize", "UpdateMap");
             conduit.UpdateMap(points.ToArray(), levels, nx, ny);
             
-            // P1-2: Register disable action so other systems can kill this conduit
+            // Register disable action so other systems can kill this conduit
             SimulationVisualExclusion.Register("sound", () => conduit.SafeDisable());
             SimulationVisualExclusion.OnActivating("sound");
             conduit.Enabled = true;

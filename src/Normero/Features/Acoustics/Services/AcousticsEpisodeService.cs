@@ -9,7 +9,7 @@ namespace Normero.Features.Acoustics.Services
 {
     /// <summary>
     /// Orchestrates a 24-hour simulation reflecting dynamic meteorology.
-    /// Refines the "Episode Statistics" feature (F35).
+    /// Refines the "Episode Statistics" feature.
     /// </summary>
     public class AcousticsEpisodeService
     {

@@ -26,7 +26,7 @@ namespace Normero.Features.Acoustics.Services
         }
 
         /// <summary>
-        /// Phase 4.1: Slices a Rhino Curve into a series of AcousticSource points.
+        /// Slices a Rhino Curve into a series of AcousticSource points.
         /// </summary>
         public List<AcousticSource> DiscretizeCurve(Curve curve, double maxSegmentLength = 2.0)
         {

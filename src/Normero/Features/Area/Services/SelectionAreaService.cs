@@ -464,7 +464,7 @@ namespace Normero.Features.Area.Services
                 }
                 
                 // Calculate area on background thread (safe, after UI thread extraction)
-                // Phase 3: Session caching - Check cache first
+                // Session caching - Check cache first
                 var cacheKey = CreateCacheKey(geometryData.Select(g => g.id).ToList());
                 AreaBreakdown? cachedBreakdown = null;
                 lock (_cacheLock)
@@ -571,7 +571,7 @@ namespace Normero.Features.Area.Services
                                 
                                 AreaBreakdown objectBreakdown = null;
                                 
-                                // Phase 3.1: Per-Object Area Cache - check before calculation
+                                // Per-Object Area Cache - check before calculation
                                 if (AreaCalculationConfig.EnablePerObjectCache)
                                 {
                                     objectBreakdown = AreaCacheService.Instance.GetValidEntry(objectId, geometry);
@@ -669,7 +669,7 @@ namespace Normero.Features.Area.Services
                         
                         PanelLogger.LogInfo($"SelectionAreaService: [CALCULATE] Context-aware calculation complete - Count: {count}, Floor: {aggregatedBreakdown.FloorArea:F2}, Facade: {aggregatedBreakdown.FacadeArea:F2}, Roof: {aggregatedBreakdown.RoofArea:F2}, Levels: {aggregatedBreakdown.LevelCount}");
                         
-                        // Phase 3: Cache the result before sending update
+                        // Cache the result before sending update
                         lock (_cacheLock)
                         {
                             // Limit cache size to prevent unbounded growth

@@ -147,7 +147,7 @@ public class DecodedPlanDto
     public int TargetDivisions { get; set; }
     public double MinLotWidth { get; set; }
     /// <summary>
-    /// Dominant geometric strategy for the 2D subdivision (match design sprint).
+    /// Dominant geometric strategy for the 2D subdivision.
     /// Serialized as a string to keep the JS bridge language-agnostic.
     /// </summary>
     public string SubdivisionStrategy { get; set; } = "auto";

@@ -24,30 +24,30 @@ namespace Normero.Features.Wind.Visualization
         private float[]? _heatmapValues; // velocity magnitudes per mesh vertex
         private readonly object _lock = new object();
 
-        // ---- Arrow geometry (Phase 4b) ----
+        // ---- Arrow geometry ----
         private List<Line> _arrows = new();
         private List<Color> _arrowColors = new();
         public float ArrowScale { get; set; } = 1.0f;
         public int ArrowThickness { get; set; } = 2;
         public Color ArrowColor { get; set; } = Color.FromArgb(180, 40, 40, 40);
 
-        // ---- Streamlines (Phase 4b) ----
+        // ---- Streamlines ----
         private List<Polyline> _streamlines = new();
         public int StreamlineThickness { get; set; } = 2;
         public Color StreamlineColor { get; set; } = Color.FromArgb(200, 0, 100, 200);
         private List<List<Color>> _streamlineColors = new();
 
-        // ---- Particle traces (Phase 4b) ----
+        // ---- Particle traces ----
         private List<Point3d> _particlePoints = new();
         private List<Color> _particleColors = new();
         private List<Line> _particleTrails = new();
         private List<Color> _trailColors = new();
         private PointCloud? _cachedParticleCloud;
 
-        // ---- Additional slice rendering (Phase 4b) ----
+        // ---- Additional slice rendering ----
         private List<(Mesh mesh, float height)> _additionalSlices = new();
 
-        // ---- Domain boundary (Phase 4b) ----
+        // ---- Domain boundary ----
         private bool _showDomainBox;
         private Box _domainBox = Box.Empty;
         public Color DomainBoxColor { get; set; } = Color.FromArgb(140, 100, 180, 255);
@@ -443,7 +443,7 @@ namespace Normero.Features.Wind.Visualization
                 palette: HeatmapPresets.WindComfort);
         }
 
-        // ---- Phase 4b: Arrow rendering ----
+        // ---- Arrow rendering ----
 
         /// <summary>
         /// Set velocity arrows from a 2D slice of wind vectors.
@@ -518,7 +518,7 @@ namespace Normero.Features.Wind.Visualization
             }
         }
 
-        // ---- Phase 4b: Streamline rendering ----
+        // ---- Streamline rendering ----
 
         /// <summary>
         /// Set streamlines from pre-computed 3D polylines.
@@ -592,7 +592,7 @@ namespace Normero.Features.Wind.Visualization
             }
         }
 
-        // ---- Phase 4b: Additional slices ----
+        // ---- Additional slices ----
 
         /// <summary>
         /// Add an additional heatmap slice at a specific height.
@@ -626,7 +626,7 @@ namespace Normero.Features.Wind.Visualization
             }
         }
 
-        // ---- Phase 4b: Particle rendering ----
+        // ---- Particle rendering ----
 
         /// <summary>
         /// Update particle positions and speeds for trace rendering.
