@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace Normero.Core.Observability
 {
-    // v3 ch11 synthesizer — follow-up 11b: .wer marker, adoptace native crashů.
+    // synthesizer — .wer marker, adoptace native crashů.
     public static class DirtyExitSynthesizer
     {
         /// <returns>Počet session, u nichž byl dopsán synthetic crash line.</returns>

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Normero.Core.Observability
 {
-    // v3 ch11 §1.5 — follow-up 11b: detekce GPU / driver hangu v Eto/Direct2D paintu (D2D DeviceLost).
+    // detekce GPU / driver hangu v Eto/Direct2D paintu (D2D DeviceLost).
     public static class GpuHangWatchdog
     {
         /// <summary>

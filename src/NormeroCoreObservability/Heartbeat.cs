@@ -18,7 +18,7 @@ namespace Normero.Core.Observability
         private static int _ticks;
         private static DateTime _startUtc;
 
-        // v3 ch09 §3: 30 s je explicitně zvolený default — dostatečně často pro post-mortem
+        // 30 s je explicitně zvolený default — dostatečně často pro post-mortem
         // ("aplikace visí? naposledy heartbeat 5 s před pádem") a dost řídké, aby nebyl hluk
         // v noise level. Start je idempotent — opakované Start by jinak založilo víc
         // paralelních časovačů.

@@ -1,7 +1,7 @@
 namespace Normero.Core.Observability
 {
     /// <summary>
-    /// Marker for methods / types on hot paths. v3 ch09 §3 + PII a hot path:
+    /// Marker for methods / types on hot paths. PII a hot path:
     ///
     /// * Logger musí zachytit summary (count, ms), ne per-item content.
     /// * Span-per-item na hot path = PII leak + noise; místo toho <c>Diag.Histogram</c> nebo

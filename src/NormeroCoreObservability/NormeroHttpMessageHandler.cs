@@ -33,7 +33,7 @@ namespace Normero.Core.Observability
             if (activity is null)
                 return;
 
-            // v3 parita s C++: bez W3C ID nemá smysl posílat header (zbytečný šum).
+            // parita s C++: bez W3C ID nemá smysl posílat header (zbytečný šum).
             if (activity.IdFormat != ActivityIdFormat.W3C)
                 return;
 
@@ -46,7 +46,7 @@ namespace Normero.Core.Observability
                 if (traceparent is null)
                     return;
 
-                // TryAddWithoutValidation — bez HttpHeaders UTF-8 guardu (H11 analogie).
+                // TryAddWithoutValidation — bez HttpHeaders UTF-8 guardu.
                 if (!request.Headers.Contains(TraceparentHeader))
                     request.Headers.TryAddWithoutValidation(TraceparentHeader, traceparent);
 
