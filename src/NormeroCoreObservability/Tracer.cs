@@ -19,7 +19,7 @@ public static class Tracer
     /// <see cref="TraceSampler"/>.
     /// </summary>
     public static readonly ActivitySource Source = new(
-        "Normero",
+        SourceName,
         typeof(Tracer).Assembly.GetName().Version?.ToString() ?? "0.0.0");
 
     /// <summary>
