@@ -118,7 +118,7 @@ namespace Normero.Features.Climate.Handlers
                     uint pid = scene.PatchIds[i];
                     // The uint is widened to long before the comparison, so large ids still
                     // compare by value against the int counter.
-                    if ((long)pid >= patchCount) patchCount = (int)pid + 1;
+                    if (pid >= patchCount) patchCount = (int)pid + 1;
                 }
                 // An empty scene still gets one patch, so the material and radiation arrays sized
                 // from patchCount are never zero-length.

@@ -161,7 +161,7 @@ namespace Normero.Features.Wind.Core
                 Ny = config.Ny,
                 Nz = config.Nz,
                 PhysDx = config.PhysDx,
-                TotalCells = (long)config.Nx * (long)config.Ny * (long)config.Nz,
+                TotalCells = (long)config.Nx * config.Ny * config.Nz,
                 MemoryMB = Normero.Features.Wind.Interop.LBWindNative.LBW_EstimateMemoryMB(config.Nx, config.Ny, config.Nz),
                 WindSpeedMps = config.WindSpeedMps,
                 WindDirectionDeg = config.WindDirectionDeg,

@@ -663,7 +663,7 @@ namespace Normero.Features.Wind.Handlers {
                 metrics.LastStepTimeMs = finalStepMs;
                 metrics.AvgGLUPs = batchCount > 0 ? glupsSum / batchCount : 0f;
                 metrics.TotalDurationMs = sw.ElapsedMilliseconds;
-                metrics.TotalLatticeUpdates = metrics.TotalCells * (long)finalStep;
+                metrics.TotalLatticeUpdates = metrics.TotalCells * finalStep;
                 metrics.Cancelled = ct.IsCancellationRequested;
                 metrics.Converged = converged;
                 metrics.ConvergedAtBatch = convergedAtBatch;
@@ -907,7 +907,7 @@ namespace Normero.Features.Wind.Handlers {
                 const long safetyLimit = 20_000_000L;
                 long safetyCells = (long)nx * ny * nz;
                 if (safetyCells > safetyLimit) {
-                    float safetyRescale = MathF.Cbrt((float)safetyCells / (float)safetyLimit) * 1.05f;
+                    float safetyRescale = MathF.Cbrt((float)safetyCells / safetyLimit) * 1.05f;
                     float safetyDx = _config.PhysDx * safetyRescale;
                     PanelLogger.LogToWindSimulationLog(
                         $"Safety rescale: {safetyCells} > {safetyLimit} — physDx {_config.PhysDx:F2}→{safetyDx:F2}m",
@@ -1682,7 +1682,7 @@ namespace Normero.Features.Wind.Handlers {
                             int epwPct  = (int)(((float)(scenarioDone - 1) / totalSc) * 100);
                             long epwMsElapsed = epwSw.ElapsedMilliseconds;
                             long? epwMsEst = scenarioDone > 1 && epwMsElapsed > 0
-                                ? (long)((double)(totalSc - scenarioDone + 1) / (double)(scenarioDone - 1) * epwMsElapsed)
+                                ? (long)((double)(totalSc - scenarioDone + 1) / (scenarioDone - 1) * epwMsElapsed)
                                 : null;
                             _ = _bridge.SendMessageAsync("wind-progress", new {
                                 phase = "epw",
