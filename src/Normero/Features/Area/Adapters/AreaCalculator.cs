@@ -2037,7 +2037,7 @@ namespace Normero.Features.Area.Adapters
                             dup.Dispose();
                         }
                         // A definition whose objects yield no area returns null rather than 0.
-                        return instanceTotal > 0.0 ? (double?)instanceTotal : null;
+                        return instanceTotal > 0.0 ? instanceTotal : null;
                 }
             }
             catch

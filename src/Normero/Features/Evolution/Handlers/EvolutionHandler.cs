@@ -677,10 +677,10 @@ public class EvolutionHandler
                             SubType = typo?.VillaSubType ?? systemsTargets[t].SubType,
                             Mode = "percent",
                             Value = plan.Allocations[t] * 100.0, // allocation now in 0-1 range, convert to percent
-                            Levels = typo != null ? (int?)typo.Levels : systemsTargets[t].Levels,
-                            Coverage = typo != null ? (double?)typo.PlotCoverage : systemsTargets[t].Coverage,
-                            AptWidth = typo != null ? (double?)typo.AptWidth : systemsTargets[t].AptWidth,
-                            LevelVariance = typo != null ? (int?)typo.LevelVariance : systemsTargets[t].LevelVariance,
+                            Levels = typo != null ? typo.Levels : systemsTargets[t].Levels,
+                            Coverage = typo != null ? typo.PlotCoverage : systemsTargets[t].Coverage,
+                            AptWidth = typo != null ? typo.AptWidth : systemsTargets[t].AptWidth,
+                            LevelVariance = typo != null ? typo.LevelVariance : systemsTargets[t].LevelVariance,
                             GfaPerUnit = systemsTargets[t].GfaPerUnit,
                             PlotArea = systemsTargets[t].PlotArea
                         };
