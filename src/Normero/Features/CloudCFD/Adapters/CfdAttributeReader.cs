@@ -383,7 +383,7 @@ public static class CfdAttributeReader
             Point3f v = mesh.Vertices[i];
             // Coordinates are in absolute document units reduced to float precision, which loses
             // detail far from the origin.
-            verts[i] = new[] { (float)v.X, (float)v.Y, (float)v.Z };
+            verts[i] = new[] { v.X, v.Y, v.Z };
         }
 
         int[][] faces = new int[mesh.Faces.Count][];

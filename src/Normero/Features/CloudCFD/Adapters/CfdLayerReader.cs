@@ -232,7 +232,7 @@ public static class CfdLayerReader
         for (int i = 0; i < mesh.Vertices.Count; i++)
         {
             Point3f v = mesh.Vertices[i];
-            verts[i] = new[] { (float)v.X, (float)v.Y, (float)v.Z };
+            verts[i] = new[] { v.X, v.Y, v.Z };
         }
 
         int[][] faces = new int[mesh.Faces.Count][];
