@@ -205,8 +205,8 @@ namespace Normero.Core.Observability
                     JsonValueKind.Number => prop.Value.TryGetInt64(out var l) ? (object)l : prop.Value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
-                    JsonValueKind.Null => (object?)null,
-                    JsonValueKind.Object or JsonValueKind.Array => (object)prop.Value.Clone(),
+                    JsonValueKind.Null => null,
+                    JsonValueKind.Object or JsonValueKind.Array => prop.Value.Clone(),
                     _ => null
                 };
             }
