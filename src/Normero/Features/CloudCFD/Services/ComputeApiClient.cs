@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -98,11 +99,13 @@ public sealed class ComputeApiClient : IDisposable
             try
             {
                 if (File.Exists(filePath))
-                    return File.ReadAllText(filePath).Trim();
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(File.ReadAllText(filePath).Trim()), null, DataProtectionScope.CurrentUser));
             }
             catch (Exception)
             {
-                // Ignore file access errors (e.g. Cloud storage file lock)
+                // Ignore file access errors (e.g. Cloud storage file lock), files this user cannot
+                // decrypt, and platforms without the Windows data protection API
             }
         }
         return null;
@@ -115,7 +118,9 @@ public sealed class ComputeApiClient : IDisposable
         try
         {
             var filePath = Path.Combine(appData, "Compute.txt");
-            File.WriteAllText(filePath, password);
+            // Encrypted for the current Windows user; elsewhere Protect throws and nothing is stored.
+            File.WriteAllText(filePath, Convert.ToBase64String(ProtectedData.Protect(
+                Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
         }
         catch (Exception)
         {
