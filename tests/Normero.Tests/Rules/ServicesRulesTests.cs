@@ -56,6 +56,8 @@ public class ServicesRulesTests(HostFixture host)
         Assert.Equal(new[] { 0.0, 90.0 }, data.Angles);
         Assert.Equal(new[] { 4f, 0f, 0f }, data.Utrans[0][0]);
         Assert.Equal(new[] { 0f, 2f, 0f }, data.Utrans[1][1]);
+        // The two cells are the 10 m cubes side by side along x.
+        Assert.Equal(new[] { new[] { 5f, 5f, 5f }, new[] { 15f, 5f, 5f } }, data.CellCenters);
         // Three directions are 0°, 120° and 240°: the case has only the first.
         Assert.Equal(new[] { 0.0 }, CfdFoamReader.LoadWindData(Case, maxDirections: 3).Angles);
 

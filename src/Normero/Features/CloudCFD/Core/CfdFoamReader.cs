@@ -39,11 +39,13 @@ public sealed class CfdFoamReader
         float[][] points = null!;
         int[] owners = null!;
         int[] neighbours = null!;
+        int[][] faces = null!;
 
         Parallel.Invoke(
             () => points = ParsePoints(Path.Combine(polyDir, "points")),
             () => owners = ParseIntList(Path.Combine(polyDir, "owner")),
-            () => neighbours = ParseIntList(Path.Combine(polyDir, "neighbour")));
+            () => neighbours = ParseIntList(Path.Combine(polyDir, "neighbour")),
+            () => faces = ParseFaces(Path.Combine(polyDir, "faces")));
 
         norm.Points = points;
         norm.Owners = owners;
@@ -51,7 +53,7 @@ public sealed class CfdFoamReader
         log($"  Points: {norm.Points.Length:N0}  Owners: {norm.Owners.Length:N0}  Neighbours: {norm.Neighbours.Length:N0}");
 
         log("Building cell centers...");
-        norm.CellCenters = BuildCellCenters(norm.Points, norm.Owners, norm.Neighbours);
+        norm.CellCenters = BuildCellCenters(norm.Points, faces, norm.Owners, norm.Neighbours);
         norm.NCells = norm.CellCenters.Length;
 
         var vwtRoot = FindVwtDir(rootPath)
@@ -140,30 +142,57 @@ public sealed class CfdFoamReader
         return ints.ToArray();
     }
 
-    private static float[][] BuildCellCenters(float[][] points, int[] owners, int[] neighbours)
+    /// <summary>Parse an ASCII faceList: each face is its point count followed by its point labels.</summary>
+    public static int[][] ParseFaces(string filepath)
+    {
+        var content = File.ReadAllText(filepath);
+        var startIdx = content.IndexOf("\n(", StringComparison.Ordinal);
+        if (startIdx < 0)
+            throw new FormatException($"Cannot parse: {filepath}");
+
+        var openIdx = content.IndexOf('(', startIdx) + 1;
+        var closeIdx = content.LastIndexOf(')');
+        var ints = content[openIdx..closeIdx].Replace('(', ' ').Replace(')', ' ')
+            .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+
+        var faces = new List<int[]>();
+        for (var i = 0; i < ints.Count; i += ints[i] + 1)
+            faces.Add(ints.GetRange(i + 1, ints[i]).ToArray());
+        return faces.ToArray();
+    }
+
+    private static float[][] BuildCellCenters(float[][] points, int[][] faces, int[] owners, int[] neighbours)
     {
         var nCells = owners.Max() + 1;
         if (neighbours.Length > 0)
             nCells = Math.Max(nCells, neighbours.Max() + 1);
 
-        return BuildCellCentersFromPoints(points, owners, neighbours, nCells);
+        return BuildCellCentersFromPoints(points, faces, owners, neighbours, nCells);
     }
 
-    private static float[][] BuildCellCentersFromPoints(float[][] points, int[] owners, int[] neighbours, int nCells)
+    private static float[][] BuildCellCentersFromPoints(float[][] points, int[][] faces, int[] owners, int[] neighbours, int nCells)
     {
         var centers = new float[nCells][];
         var counts = new int[nCells];
         for (var i = 0; i < nCells; i++)
             centers[i] = new float[3];
 
-        var nPoints = points.Length;
+        // Each cell center is the mean of its faces' centers (each the mean of the face's points).
+        var faceCenters = new float[faces.Length][];
+        for (var f = 0; f < faces.Length; f++)
+        {
+            faceCenters[f] = new float[3];
+            foreach (var p in faces[f])
+                for (var k = 0; k < 3; k++)
+                    faceCenters[f][k] += points[p][k] / faces[f].Length;
+        }
+
         for (var f = 0; f < owners.Length; f++)
         {
             var ownerCell = owners[f];
-            var ptIdx = f % nPoints; // approximate
-            centers[ownerCell][0] += points[ptIdx][0];
-            centers[ownerCell][1] += points[ptIdx][1];
-            centers[ownerCell][2] += points[ptIdx][2];
+            centers[ownerCell][0] += faceCenters[f][0];
+            centers[ownerCell][1] += faceCenters[f][1];
+            centers[ownerCell][2] += faceCenters[f][2];
             counts[ownerCell]++;
         }
 
@@ -172,10 +201,9 @@ public sealed class CfdFoamReader
             var nbCell = neighbours[f];
             if (nbCell < 0)
                 continue;
-            var ptIdx = f % nPoints;
-            centers[nbCell][0] += points[ptIdx][0];
-            centers[nbCell][1] += points[ptIdx][1];
-            centers[nbCell][2] += points[ptIdx][2];
+            centers[nbCell][0] += faceCenters[f][0];
+            centers[nbCell][1] += faceCenters[f][1];
+            centers[nbCell][2] += faceCenters[f][2];
             counts[nbCell]++;
         }
 
