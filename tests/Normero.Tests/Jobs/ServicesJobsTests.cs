@@ -88,6 +88,11 @@ public class ServicesJobsTests(HostFixture host)
         await Task.Delay(1000);
         await host.SignIn();
         foreach (var status in await Task.WhenAll(waiting)) Assert.True(status?["name"] != null, status?.ToJsonString());
+
+        // The token's object id, tenant and app roles reach the user.
+        var withRoles = (await host.Request("validateToken", new { token = (await HostFixture.Token(("roles", "Planner")))["id_token"]!.ToString() }))!["user"]!;
+        Assert.Equal((HostFixture.Tenant, "Planner"), (Str(withRoles, "tenantId"), withRoles["roles"]![0]?.GetValue<string>()));
+        Assert.NotEqual(HostFixture.User, Str(withRoles, "userId"));
     }
 
     [Fact]
@@ -251,6 +256,9 @@ public class ServicesJobsTests(HostFixture host)
         // The compute password comes from Key Vault with the page's vault token.
         var auth = await host.Request("cloudcfd-auth", new { username = HostFixture.User, kvToken = await VaultToken() });
         Assert.True(Ok(auth), auth?.ToJsonString());
+        // The accepted password is not kept as plain text in the profile.
+        var saved = Path.Combine(host.Home, "config", "Compute.txt");
+        Assert.False(File.Exists(saved) && File.ReadAllText(saved).Contains(await HostFixture.Secret("ComputePassword")));
 
         var config = JsonNode.Parse(Str(await host.Request("cloudcfd-config", new { configOverrides = "{\"solution\":{\"cpus\":8}}" }), "config"))!;
         Assert.Equal((HostFixture.Services, 8), (Str(config["server"], "url"), config["solution"]!["cpus"]!.GetValue<int>()));
