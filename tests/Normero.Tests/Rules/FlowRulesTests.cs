@@ -138,8 +138,9 @@ public class FlowRulesTests
         Assert.Equal(new[] { 270f, 0f }, two.Select(s => s.DirectionDeg));
         Assert.Equal(2 / 3f, two[0].FrequencyWeight, 4);
         Assert.Equal(1 / 3f, two[1].FrequencyWeight, 4);
-        var one = WindEPWExtractor.SelectSignificantSectors(Rose(), maxScenarios: 1);
+        Assert.Equal(new[] { 0.6f, 0.3f, 0.1f }, rose.Sectors.Select(s => s.FrequencyWeight));   // the rose keeps its weights for the next selection
+        var one = WindEPWExtractor.SelectSignificantSectors(rose, maxScenarios: 1);
         Assert.Equal(1f, Assert.Single(one).FrequencyWeight, 4);
-        Assert.Equal(3, WindEPWExtractor.SelectSignificantSectors(Rose(), minCoverage: 0.95f).Count);
+        Assert.Equal(3, WindEPWExtractor.SelectSignificantSectors(rose, minCoverage: 0.95f).Count);
     }
 }

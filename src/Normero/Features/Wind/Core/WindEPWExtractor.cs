@@ -67,7 +67,7 @@ namespace Normero.Features.Wind.Core
             public float RepSpeedMps { get; set; }           // Representative speed for this bin
             /// <summary>
             /// Weights are counts over qualifying hours, so they sum to 1 only before near-zero
-            /// cells are dropped and before SelectSignificantSectors renormalises them in place.
+            /// cells are dropped; SelectSignificantSectors renormalises copies, not these.
             /// </summary>
             public float FrequencyWeight { get; set; }       // Normalised frequency (all sectors sum to 1.0)
         }
@@ -268,8 +268,9 @@ namespace Normero.Features.Wind.Core
                     break;
 
                 // The sector that crosses minCoverage is kept, so coverage can go beyond the
-                // target.
-                significant.Add(sector);
+                // target. A copy is kept, so the renormalisation below leaves the rose as it was.
+                significant.Add(new WindRoseSector { DirectionDeg = sector.DirectionDeg, SpeedBinIndex = sector.SpeedBinIndex,
+                    RepSpeedMps = sector.RepSpeedMps, FrequencyWeight = sector.FrequencyWeight });
                 coverage += sector.FrequencyWeight;
 
                 if (coverage >= minCoverage)
@@ -280,8 +281,6 @@ namespace Normero.Features.Wind.Core
             float totalSelected = significant.Sum(s => s.FrequencyWeight);
             if (totalSelected > 0)
             {
-                // Mutates the shared sector objects, so the rose's own weights change too; a
-                // second call sees weights that were already normalised.
                 foreach (var s in significant)
                     s.FrequencyWeight /= totalSelected;
             }

@@ -1975,8 +1975,7 @@ namespace Normero.Features.Wind.Handlers {
                         FrequencyWeight = s.FrequencyWeight
                     }).ToList();
                 // Significant sectors are chosen to cover 80 % of the frequency, capped at
-                // MaxScenarios, which defaults to 8 when not positive. They are picked after the copy
-                // above, because the selection rescales the weights of the sectors it picks in place.
+                // MaxScenarios, which defaults to 8 when not positive.
                 var significant = WindEPWExtractor.SelectSignificantSectors(rose, request.MaxScenarios > 0 ? request.MaxScenarios : 8, 0.80f);
 
                 var sigSectors = significant.Select(s => new EpwWindRoseSector {
