@@ -235,6 +235,12 @@ public class FlowJobsTests(HostFixture host)
         var stopped = host.Request("runwindsimulation", new { });
         await Until(async () => (await host.Request("stopwindsimulation"))!["success"]!.GetValue<bool>() && stopped.IsCompleted, "the stopped run");
         Assert.True((await stopped)!["cancelled"]!.GetValue<bool>());
+        // Live wind disabled during a run stops the run before the domain is destroyed under it.
+        var mark = host.Output.Length;
+        var disabled = host.Request("runwindsimulation", new { });
+        await Until(() => Task.FromResult(host.Output[mark..].Contains("\"phase\":\"warmup\"")), "the run's first batch");
+        Assert.True((await host.Request("disablelivewind"))!["success"]!.GetValue<bool>());
+        Assert.True((await disabled)!["cancelled"]!.GetValue<bool>());
         await host.Request("setwindconfig", new { configJson = "{\"physDx\":0.5}" });   // the VRAM limit coarsens dx here
         Assert.Equal(Cells(await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings })), Cells(await host.Request("setupwindgeometry", new { buildingObjectIds = Buildings })));
         Assert.True((await host.Request("resetwindsimulation"))!["success"]!.GetValue<bool>());
@@ -285,6 +291,22 @@ public class FlowJobsTests(HostFixture host)
             if (lift.Z != 0) Move(Id("Tower A"), -lift);
         }
         Assert.False((await host.Request("getwindlivestate"))!["isLiveMode"]!.GetValue<bool>());
+        // Tower A moved during the EPW sweep: no second cycle starts and rebuilds the domain under the sweep.
+        var epw = (await host.Request("downloadepw", new { autoSelect = false, latitude = 51.5074, longitude = -0.1278 }))!["filePath"]!.ToString();
+        mark = host.Output.Length;
+        var sweep = host.Request("enablelivewind", new { buildingObjectIds = Buildings, preset = "fast", configJson = System.Text.Json.JsonSerializer.Serialize(new { epwFilePath = epw }) });
+        await Until(() => Task.FromResult(host.Output[mark..].Contains("\"phase\":\"epw\"")), "the EPW sweep");
+        Move(Id("Tower A"), lift = new Vector3d(0, 0, 200));
+        try
+        {
+            Assert.True((await sweep)!["success"]!.GetValue<bool>());
+            Assert.Equal(1, host.Output[mark..].Split("\"isRunning\":true").Length - 1);
+        }
+        finally
+        {
+            Assert.True((await host.Request("disablelivewind"))!["success"]!.GetValue<bool>());
+            Move(Id("Tower A"), -lift);
+        }
         await host.Request("resetwindsimulation");
     }
 

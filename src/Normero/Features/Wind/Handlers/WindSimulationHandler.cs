@@ -28,6 +28,8 @@ namespace Normero.Features.Wind.Handlers {
         private CancellationTokenSource? _simulationCts;
         private CancellationTokenSource? _liveCts;
         private bool _isRunning;
+        // Set for a whole live cycle, its EPW sweep included, when _isRunning is already false.
+        private bool _isLiveCycleRunning;
         private bool _isLiveMode;
         private List<string>? _liveBuildingIds;
         private List<string>? _liveResultObjectIds;
@@ -1363,17 +1365,18 @@ namespace Normero.Features.Wind.Handlers {
 
         public async Task<EnableLiveWindResponse> HandleEnableLiveWindAsync(EnableLiveWindRequest request) {
             try {
-                // If a simulation is already running (e.g. user clicked Run again mid-sim),
-                // cancel it and wait for it to exit before starting a new one.
-                if (_isRunning) {
+                // If a simulation or a live cycle's EPW sweep is already running (e.g. user clicked
+                // Run again mid-sim), cancel it and wait for it to exit before starting a new one.
+                if (_isRunning || _isLiveCycleRunning) {
                     // Waits up to 3 s for the running simulation to exit. If it is still running
                     // after that, the live cycle started below returns immediately.
                     PanelLogger.LogToWindSimulationLog(
                         "EnableLiveWind: simulation already running — cancelling before restart",
                         "EnableLiveWind", "restart");
                     _simulationCts?.Cancel();
+                    _liveCts?.Cancel();
                     var waitSw = Stopwatch.StartNew();
-                    while (_isRunning && waitSw.ElapsedMilliseconds < 3000) {
+                    while ((_isRunning || _isLiveCycleRunning) && waitSw.ElapsedMilliseconds < 3000) {
                         await Task.Delay(100);
                     }
                 }
@@ -1505,10 +1508,15 @@ namespace Normero.Features.Wind.Handlers {
         public class DisableLiveWindRequest { }
         public class DisableLiveWindResponse { public bool Success { get; set; } public string? Error { get; set; } }
 
-        public Task<DisableLiveWindResponse> HandleDisableLiveWindAsync(DisableLiveWindRequest request) {
+        public async Task<DisableLiveWindResponse> HandleDisableLiveWindAsync(DisableLiveWindRequest request) {
             try {
                 _isLiveMode = false;
                 _liveCts?.Cancel();
+                // A run or EPW sweep still stepping on the domain is stopped and waited for before
+                // the domain is destroyed below.
+                _simulationCts?.Cancel();
+                while (_isRunning || _isLiveCycleRunning)
+                    await Task.Delay(100);
                 WindWatcherService.Instance.Disable();
                 WindVisualizationManager.Disable();
 
@@ -1520,9 +1528,9 @@ namespace Normero.Features.Wind.Handlers {
                 }
 
                 PanelLogger.LogToWindSimulationLog("Live wind disabled", "DisableLiveWind", "disabled");
-                return Task.FromResult(new DisableLiveWindResponse { Success = true });
+                return new DisableLiveWindResponse { Success = true };
             } catch (Exception ex) {
-                return Task.FromResult(new DisableLiveWindResponse { Success = false, Error = ex.Message });
+                return new DisableLiveWindResponse { Success = false, Error = ex.Message };
             }
         }
 
@@ -1568,11 +1576,13 @@ namespace Normero.Features.Wind.Handlers {
         }
 
         /// <summary>
-        /// Guarded by _isRunning so overlapping geometry-change events cannot start a second run.
+        /// Guarded by _isRunning and _isLiveCycleRunning so overlapping geometry-change events
+        /// cannot start a second run, also while an earlier cycle is in its EPW sweep.
         /// </summary>
         private async Task RunLiveWindCycleAsync() {
-            // Skip when a simulation is already in progress or live mode is off.
-            if (_isRunning || !_isLiveMode) return;
+            // Skip when a simulation or another cycle is already in progress or live mode is off.
+            if (_isRunning || _isLiveCycleRunning || !_isLiveMode) return;
+            _isLiveCycleRunning = true;
             try {
                 await _bridge.SendMessageAsync("wind-analysis-state", new { isRunning = true });
 
@@ -1926,6 +1936,8 @@ namespace Normero.Features.Wind.Handlers {
             } catch (Exception ex) {
                 PanelLogger.LogError("WindSimulationHandler: Live wind cycle failed: " + ex.Message);
                 try { await _bridge.SendMessageAsync("wind-analysis-state", new { isRunning = false }); } catch { }
+            } finally {
+                _isLiveCycleRunning = false;
             }
         }
 
@@ -2012,8 +2024,8 @@ namespace Normero.Features.Wind.Handlers {
         public Task<ResetWindSimulationResponse> HandleResetWindSimulationAsync(ResetWindSimulationRequest request) {
             try {
                 // Destroying the domain mid-run would pull it from under the stepping loop, so
-                // this is refused while a run is active.
-                if (_isRunning)
+                // this is refused while a run or a live cycle (its EPW sweep included) is active.
+                if (_isRunning || _isLiveCycleRunning)
                     return Task.FromResult(new ResetWindSimulationResponse { Success = false, Error = "Cannot reset while simulation is running — stop it first" });
 
                 LBWindNative.LBW_DestroyDomain();
