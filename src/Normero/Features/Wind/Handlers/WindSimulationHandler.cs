@@ -729,7 +729,7 @@ namespace Normero.Features.Wind.Handlers {
 
                 metrics.LogToSession("WindSimulation", "complete");
 
-                _windSession!.WriteSummary(converged, false, finalStep,
+                _windSession!.WriteSummary(converged, metrics.Cancelled, finalStep,
                     metrics.MaxVelocity, metrics.MeanVelocityAtPedestrianHeight,
                     metrics.AvgGLUPs, sw.ElapsedMilliseconds);
                 _windSession.LogNative("complete", $"t={finalStep} GLUPs={finalGLUPs:F3} maxV={metrics.MaxVelocity:F2}m/s duration={sw.ElapsedMilliseconds}ms");
