@@ -323,6 +323,12 @@ public class FlowJobsTests(HostFixture host)
     {
         await host.SignIn();
         Assert.Contains("No geometry selected", (await host.Request("runurbantemperature", new { }))!["error"]!.ToString());
+        // Vegetation alone (Pavilion D as a tree) at noon, for the instant and for the day at a sensor: no surface patch, yet the run completes.
+        foreach (var scope in new[] { "single", "day" })
+        {
+            var trees = await host.Request("runurbantemperature", new { vegetationObjectIds = new[] { Id("Pavilion D").ToString() }, sensorPointsX = new[] { 170.0 }, sensorPointsY = new[] { 100.0 }, sensorPointsZ = new[] { 1.5 }, analysisTimeIso = "2026-06-21T11:00:00Z", timeScope = scope });
+            Assert.True(trees!["success"]!.GetValue<bool>(), trees.ToJsonString());
+        }
         var run = await host.Request("runurbantemperature", UrbanRun());
         Assert.True(run!["success"]!.GetValue<bool>(), run.ToJsonString());
         Assert.Equal(4, run["surfaceTemperatures_K"]!.AsArray().Count);

@@ -523,7 +523,7 @@ namespace Normero.Features.Climate.Handlers
                         {
                             // CPU cosine fallback (no OptiX)
                             var sunDir = sun.Direction;
-                            var patchNormal = patchCenters[i].Normal;
+                            var patchNormal = i < patchCenters.Count ? patchCenters[i].Normal : Vector3d.ZAxis;
                             // Surfaces facing away from the sun get zero, not a negative shortwave
                             // gain. Vector3d.Multiply is the dot product here.
                             double cosTheta = Math.Max(0.0, Vector3d.Multiply(patchNormal, sunDir));
@@ -692,7 +692,7 @@ namespace Normero.Features.Climate.Handlers
                                     // The batch fields are reused for every solver iteration of
                                     // this hour. Only the surface temperatures from tsProvider
                                     // change between iterations.
-                                    var f = batchFields[hFinal * patchCenters.Count + i];
+                                    var f = i < patchCenters.Count ? batchFields[hFinal * patchCenters.Count + i] : default;
                                     double sigma = 5.670373e-8;
                                     double ts = i < patchStates.Count ? patchStates[i].Ts_K : weather.Temperature_C + 273.15;
                                     double qSW = (f.K_dir + f.K_dif + f.K_ref) * (1.0 - rho);
