@@ -369,14 +369,18 @@ public class FlowJobsTests(HostFixture host)
             Move(Id("Tower A"), new Vector3d(-300, 0, 0));
         }
 
-        // After downloadepw the run takes the file's air temperature, humidity and wind at the same month, day and hour.
-        var epw = new EPWReader().LoadFile((await host.Request("downloadepw", new { autoSelect = false, latitude = 51.5074, longitude = -0.1278 }))!["filePath"]!.ToString());
+        // After downloadepw the run takes the file's air temperature, humidity and wind at the same month, day and hour;
+        // its weather gives the file's global horizontal irradiance (beam on the horizontal plus diffuse), not DNI + DHI.
+        var path = (await host.Request("downloadepw", new { autoSelect = false, latitude = 51.5074, longitude = -0.1278 }))!["filePath"]!.ToString();
+        var epw = new EPWReader().LoadFile(path);
         foreach (var month in new[] { 7, 1 })
         {
             var w = epw.HourlyData.First(h => h.Timestamp.Month == month && h.Timestamp.Day == 15 && h.Timestamp.Hour == 13);
             var r = await host.Request("runurbantemperature", UrbanRun(1, $"2026-{month:00}-15T13:00:00Z"));
             var utci = new ThermalComfortService().ComputeUTCI(w.DryBulbTemp_C, r!["sensorTmrt_C"]![0]!.GetValue<double>(), w.WindSpeed, w.RelativeHumidity).UTCI;
             Assert.Equal(utci, r["sensorUTCI_C"]![0]!.GetValue<double>(), 3);
+            var ghi = double.Parse(File.ReadLines(path).Select(l => l.Split(',')).First(c => c.Length > 13 && c[1] == $"{month}" && c[2] == "15" && c[3] == "14")[13], System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(MeteorologyService.Instance.GetConditions(new DateTime(2026, month, 15, 13, 0, 0)).GlobalHorizontalIrradiance, ghi - 15, ghi + 15);
         }
     }
 

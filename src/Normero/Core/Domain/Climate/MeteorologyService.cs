@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Normero.Core.Infrastructure.Services;
+using Normero.Features.SunStudy.Core;
 
 namespace Normero.Core.Domain.Climate
 {
@@ -89,7 +90,9 @@ namespace Normero.Core.Domain.Climate
                         WindDir_deg = record.WindDirection,
                         Humidity_0_1 = record.RelativeHumidity,
                         Pressure_Pa = 101325.0, // EPW typically has separate pressure column, but we can default or parse
-                        GlobalHorizontalIrradiance = record.DirectNormalIrradiance + record.DiffuseHorizontalIrradiance,
+                        // The beam falls on the horizontal by the sine of the sun's elevation at
+                        // the middle of the record's hour, at the EPW file's site.
+                        GlobalHorizontalIrradiance = record.DirectNormalIrradiance * Math.Max(0.0, SolarCalculator.Calculate(record.Timestamp.AddMinutes(30), _currentWeatherData.Latitude, _currentWeatherData.Longitude, _currentWeatherData.TimeZone).Direction.Z) + record.DiffuseHorizontalIrradiance,
                         DirectNormalIrradiance = record.DirectNormalIrradiance,
                         DiffuseHorizontalIrradiance = record.DiffuseHorizontalIrradiance
                     };
