@@ -1,8 +1,11 @@
 using System.Text.Json.Nodes;
 using Normero.Core.Domain.Climate;
+using Normero.Features.Acoustics.Services;
 using Normero.Features.Acoustics.Visualization;
 using Normero.Features.Climate.Services;
 using Normero.Features.Climate.Storage;
+using Normero.Features.Semantic.Interop;
+using Normero.Features.SunStudy.Adapters;
 using Normero.Features.ViewAnalysis.Services;
 using Normero.Features.Wind.Interop;
 using Normero.Features.Wind.Visualization;
@@ -76,6 +79,22 @@ public class FlowJobsTests(HostFixture host)
             finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
             Assert.True((await host.Request("clear_acoustics"))!["success"]!.GetValue<bool>());
             Assert.Null(NoiseMapConduit.Instance);
+
+            // The terrain profile between a source and a receiver follows ground 1500 units up (a model in millimetres)
+            // or 5 below the origin, not a flat 0.
+            foreach (var z in new[] { 1500f, -5f })
+            {
+                var hill = AddPlaza(0, 0, 200, 150);
+                Move(hill, new Vector3d(0, 0, z));
+                try
+                {
+                    if (!OptiXLifecycleManager.Instance.IsInitialized) OptiXLifecycleManager.Instance.Initialize();
+                    SunStudyAnalyzer.SetSceneFromObjects(host.Doc, new() { hill });
+                    var profile = new TerrainProfileService().ExtractProfilesBatch(new() { new Point3d(100, 70, z) }, new() { new Point3d(100, 110, z + 1.6) }, null, 5)[0];
+                    Assert.All(profile.Elevation, e => Assert.Equal(z, e, 1));
+                }
+                finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(hill, true)); }
+            }
         }
         finally { await TagMainRoad(false); }
     }

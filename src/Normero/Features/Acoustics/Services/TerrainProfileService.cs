@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Rhino.Geometry;
 using Normero.Features.Acoustics.Core;
 using Normero.Features.Semantic.Interop;
@@ -104,7 +105,9 @@ namespace Normero.Features.Acoustics.Services
                 int totalRays = totalProfiles * samplesPerProfile;
 
                 // Build ray arrays: for each profile, samplesPerProfile rays along the path.
-                // Each ray starts at z = 1000 going downward.
+                // Each ray starts just above the highest object of the document going downward,
+                // so terrain of any height and unit lies below it.
+                float top = (float)(Rhino.RhinoDoc.ActiveDoc?.Objects.Select(o => o.Geometry.GetBoundingBox(true).Max.Z).DefaultIfEmpty(0.0).Max() ?? 0.0) + 1f;
                 var rayOrigins = new OptiXNative.Float3[totalRays];
                 int rayIdx = 0;
 
@@ -127,7 +130,7 @@ namespace Normero.Features.Acoustics.Services
                             {
                                 x = x,
                                 y = y,
-                                z = 1000f  // Start high; terrain_closesthit will snap to surface
+                                z = top  // Start high; terrain_closesthit will snap to surface
                             };
                             rayIdx++;
                         }
@@ -174,9 +177,9 @@ namespace Normero.Features.Acoustics.Services
                             double t = samplesPerProfile > 1 ? (double)s / (samplesPerProfile - 1) : 0.5;
                             profile.HorizontalDist[s] = (float)(t * horizontalDist);
                             float elev = outElevations[rayIdx];
-                            // A miss comes back negative and is stored as 0. This also turns real
-                            // terrain below 0 into 0.
-                            profile.Elevation[s] = elev >= 0f ? elev : 0f;  // -1 miss → 0 (flat)
+                            // A miss comes back as -1 and is stored as 0; real terrain below 0 keeps
+                            // its height.
+                            profile.Elevation[s] = elev != -1f ? elev : 0f;  // -1 miss → 0 (flat)
                             // The same flow resistivity of 20000 is used for every sample on all
                             // three paths.
                             profile.Sigma[s] = 20000f;  // Default grassland
