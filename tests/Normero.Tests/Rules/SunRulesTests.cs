@@ -192,6 +192,11 @@ public class SunRulesTests
         manager.MergeResult(new() { [a] = Surface(a, new[] { 10f, 10f, 10f, 10f }, shift: 0.9) });
         Assert.Equal(new[] { 4f, 2f, 2f, 2f }, manager.ComputeDiff()!.Surfaces[a].DiffValues);
 
+        // A merge landing while a save still walks the active snapshot leaves that walk whole.
+        var walked = 0;
+        foreach (var _ in manager.GetSnapshot(2)!.Surfaces) { walked++; manager.MergeResult(new() { [Guid.NewGuid()] = Surface(b, new[] { 1f }) }); }
+        Assert.Equal((2, 4), (walked, manager.GetSnapshot(2)!.Surfaces.Count));
+
         manager.Reset();
         Assert.False(manager.HasSlot1 || manager.HasSlot2);
     }

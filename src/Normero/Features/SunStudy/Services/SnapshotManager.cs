@@ -70,7 +70,9 @@ namespace Normero.Features.SunStudy.Services
             {
                 // Writes go into the existing snapshot object, so anyone holding it from
                 // GetSnapshot sees the merged surfaces too; matching IDs are overwritten and other
-                // surfaces are kept.
+                // surfaces are kept. The merged surfaces go into a new dictionary that replaces the
+                // old one, so a reader still walking the old one outside the lock (SaveToDoc,
+                // GetSnapshot callers) is not changed under it.
                 var target = _activeSlot == 1 ? _slot1 : _slot2;
                 if (target == null)
                 {
@@ -85,10 +87,12 @@ namespace Normero.Features.SunStudy.Services
                 }
 
                 // Apply updates surface-by-surface
+                var merged = new Dictionary<Guid, SurfaceSnapshotData>(target.Surfaces);
                 foreach (var kvp in surfaces)
                 {
-                    target.Surfaces[kvp.Key] = kvp.Value;
+                    merged[kvp.Key] = kvp.Value;
                 }
+                target.Surfaces = merged;
 
                 // The timestamp moves forward on every merge, even when the surfaces dictionary is
                 // empty.
