@@ -194,6 +194,12 @@ public class SemanticRulesTests
         Assert.Equal(100, open.FloorArea, 6);
         Assert.Equal(0, open.RoofArea);
         Assert.Equal(100 * Math.Sqrt(2), open.FacadeArea, 6);
+
+        // A low, wide slab is a floor on the ground and a roof on an upper level.
+        var slab = new ContextFeatures { Geometric = { Height = 0.3, Area = 100 } };
+        Assert.Equal("Floor", ContextInferenceService.Instance.ClassifySemantics(slab));
+        slab.Cluster.FloorLevel = 2;
+        Assert.Equal("Roof", ContextInferenceService.Instance.ClassifySemantics(slab));
     }
 }
 

@@ -59,10 +59,11 @@ namespace Normero.Features.Semantic.Services
                     return "Wall";
                 }
                 
-                // Floor classification: Low, wide, and not vertical
+                // Floor classification: Low, wide, not vertical, and not above ground level
                 if (features.Geometric.Height < 0.5 && 
                     features.Geometric.Area > 10.0 && 
-                    !features.Geometric.IsThinVertical)
+                    !features.Geometric.IsThinVertical &&
+                    !(features.Cluster.FloorLevel > 0))
                 {
                     return "Floor";
                 }
