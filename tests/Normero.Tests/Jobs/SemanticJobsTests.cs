@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Normero.Features.Semantic.Interop;
 using Normero.Tests.Support;
 using Rhino.Runtime;
 using Xunit;
@@ -97,6 +98,28 @@ public class SemanticJobsTests(HostFixture host)
         {
             await R("setareaselectioncap", new { maxSelectionSize = 3000 });
             HostStandIn.Invoke(() => host.Doc.Objects.UnselectAll());
+        }
+
+        // A slab 3 m over a fifth of Block B's roof turns that fifth into floor, not the whole roof.
+        var blockB = Guid.Parse(Id("Block B"));
+        void Touch() => HostStandIn.Invoke(() => host.Doc.Objects.ModifyAttributes(blockB, host.Doc.Objects.FindId(blockB).Attributes.Duplicate(), true));
+        var slab = HostStandIn.Invoke(() => host.Doc.Objects.Add(Rhino.Geometry.Extrusion.Create(new Rhino.Geometry.PolylineCurve(new[]
+            { new Rhino.Geometry.Point3d(80, 25, 21), new(92, 25, 21), new(92, 45, 21), new(80, 45, 21), new(80, 25, 21) }), 3, true), null));
+        Touch();
+        // The renderer starts clean, so its rays see the slab and not a scene an earlier study left.
+        OptiXLifecycleManager.Instance.Shutdown();
+        try
+        {
+            var mark = host.Output.Length;
+            await R("setrhinoselection", new { objectIds = new[] { blockB.ToString() } });
+            await R("requestareaupdate");
+            var covered = await Event(mark, "selection:area:updated", p => p["objectCount"]?.GetValue<int>() == 1);
+            Assert.Equal((1200 + 240.0, 960.0), (D(covered["floorArea"]), D(covered["roofArea"])));
+        }
+        finally
+        {
+            HostStandIn.Invoke(() => { host.Doc.Objects.Delete(slab, true); host.Doc.Objects.UnselectAll(); });
+            Touch();
         }
 
         // The overlay switch and the highlight colours are kept in the document's strings.

@@ -459,17 +459,16 @@ namespace Normero.Features.Area.Adapters
                     try
                     {
                         // Stacking uses the same coverage check as the partial-coverage step
-                        // below, but here any IsCovered result (ratio above 0.1) moves the whole
-                        // roof to floor.
-                        isStacked = CheckRoofCoverage(objectId, geometry, breakdown.RoofArea, doc, tolerance).IsCovered;
+                        // below; only a fully covered roof (ratio above 0.95) moves whole to floor.
+                        isStacked = CheckRoofCoverage(objectId, geometry, breakdown.RoofArea, doc, tolerance).CoverageRatio > FULL_COVERAGE_THRESHOLD;
                         breakdown.StackMethod = "Geometric";
                     }
                     catch (Exception) { /* Stack check failed - continue */ }
                 }
                 
                 // The stack check above can already have moved the whole roof into floor area;
-                // this block then only runs when that check found no cover, so a roof is never
-                // converted twice.
+                // the coverage step below then only runs when the roof was not fully covered, so a
+                // roof is never converted twice.
                 if (isStacked && breakdown.RoofArea > MIN_AREA_THRESHOLD)
                 {
                     
