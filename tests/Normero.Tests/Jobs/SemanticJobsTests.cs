@@ -407,6 +407,11 @@ public class SemanticJobsTests(HostFixture host)
         // A run that finds nothing to cluster runs no scene analysis either.
         Assert.False((await R("runclustering", new { objectIds = new[] { Guid.NewGuid() } }))!["optiXAnalysisRan"]!.GetValue<bool>());
         await R("setclusteringconfig", new { config = new { } });
+
+        // Probing for the renderer while it runs leaves it running.
+        Assert.True(OptiXLifecycleManager.Instance.Initialize());
+        Assert.True(OptiXNative.IsOptiXAvailable());
+        Assert.NotEqual((int)RenderResult.NotInitialized, OptiXWrapper.ContextRayCast([new()], [new() { z = 1 }], 1, 10, null!));
     });
 
     [Fact]

@@ -292,8 +292,9 @@ namespace Normero.Features.Semantic.Interop {
             try {
                 return OptiXWrapper.ExecuteThreadSafe(() => {
                     // Probes by fully starting the engine on device 0 and shutting it down again
-                    // on success; calling this while the engine is already in use also shuts it
-                    // down.
+                    // on success; an engine already started by the lifecycle manager is available
+                    // as it is and is left running.
+                    if (OptiXLifecycleManager.Instance.IsInitialized) return true;
                     int result = RT_Init(0);
                     if (result == 0) {
                         RT_Shutdown();
