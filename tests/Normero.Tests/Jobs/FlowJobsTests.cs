@@ -217,6 +217,11 @@ public class FlowJobsTests(HostFixture host)
             await host.Request("viewresetsnapshots");
             var state = await host.Request("viewgetsnapshotstate");
             Assert.False(state!["hasSlot1"]!.GetValue<bool>() || state["hasSlot2"]!.GetValue<bool>());
+            // A merge landing while a save still walks the active slot leaves that walk whole.
+            var manager = new ViewStudySnapshotManager();
+            manager.MergeResult([new() { ObserverId = Guid.NewGuid().ToString() }]);
+            foreach (var _ in manager.GetSnapshot(1).Results) manager.MergeResult([new() { ObserverId = Guid.NewGuid().ToString() }]);
+            Assert.Equal(2, manager.GetSnapshot(1).Results.Count);
         }
         finally { HostStandIn.Invoke(() => host.Doc.Objects.Delete(plaza, true)); }
     }

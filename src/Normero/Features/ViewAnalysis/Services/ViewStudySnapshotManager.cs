@@ -104,13 +104,17 @@ namespace Normero.Features.ViewAnalysis.Services
                         _slot2 = target;
                 }
 
+                // The merged results go into a new dictionary that replaces the old one, so a
+                // reader still walking the old one outside the lock is not changed under it.
+                var merged = new Dictionary<Guid, ViewStudyResult>(target.Results);
                 foreach (var result in results)
                 {
                     // As in StoreResult, non-GUID IDs are skipped and a repeated ID overwrites the
                     // earlier entry.
                     if (Guid.TryParse(result.ObserverId, out var id))
-                        target.Results[id] = result;
+                        merged[id] = result;
                 }
+                target.Results = merged;
 
                 // The timestamp marks the latest merge, not the slot's creation.
                 target.CapturedAt = DateTime.UtcNow;
@@ -125,9 +129,9 @@ namespace Normero.Features.ViewAnalysis.Services
             {
                 // Capture does nothing while slot 1 is empty, and the active slot stays unchanged.
                 if (_slot1 == null) return false;
-                // A deep copy is needed because MergeResult writes into the active slot's Results
-                // dictionary in place. A shared instance would make the reference follow later
-                // slot 1 changes.
+                // A deep copy is needed because MergeResult replaces the active slot's Results
+                // dictionary. A shared instance would make the reference follow later slot 1
+                // changes.
                 _slot2 = DeepCopySnapshot(_slot1);
                 // Later StoreResult and MergeResult calls now write to slot 2, leaving slot 1 as
                 // it was captured.
