@@ -62,6 +62,19 @@ public class PlotsRulesTests
     }
 
     [Fact]
+    public void PlotBoundaryRoundsOnlyItsObliqueCorners()
+    {
+        // A trapezoid's two oblique corners are rounded; its two square ones stay.
+        var plot = CurveBooleanOperations.RegionizeClosedLoops(new[] { new PolylineCurve(new[]
+        {
+            new Point3d(0, 0, 0), new Point3d(40, 0, 0), new Point3d(30, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0),
+        }) }, Plane.WorldXY, 0.01).Single();
+        double Off(double x, double y) { plot.ClosestPoint(new Point3d(x, y, 0), out var t); return plot.PointAt(t).DistanceTo(new Point3d(x, y, 0)); }
+        Assert.Equal((0.0, 0.0), (Off(0, 0), Off(0, 20)));
+        Assert.True(Off(40, 0) > 0.1 && Off(30, 20) > 0.1, $"{Off(40, 0)} {Off(30, 20)}");
+    }
+
+    [Fact]
     public void FrontagePositionAndOrientation()
     {
         var metrics = new UrbanMetricsService();

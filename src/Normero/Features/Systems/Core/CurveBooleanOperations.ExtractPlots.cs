@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using Rhino;
 using Rhino.Geometry;
 using Normero.Core.Infrastructure.Services;
 
@@ -148,16 +149,20 @@ namespace Normero.Features.Systems.Core
             // example, a shortest edge of 10 gives 1.5, and one of 1 gives 0.3.
             double radius = Math.Max(Math.Min(minSeg * 0.15, 3.0), 0.3);
 
-            // Corners are processed from the highest index down, and each corner is looked up
-            // again by its closest point on the updated curve. A failed fillet is skipped without
-            // ending the pass.
+            // Corners are processed from the highest index down. Each corner's piece, between the
+            // midpoints of its two edges looked up again on the updated curve, is filleted on its
+            // own and joined back, so only the targeted corner is rounded. A failed fillet is
+            // skipped without ending the pass.
             foreach (int idx in indices.OrderByDescending(x => x))
             {
                 try
                 {
                     Point3d cornerPt = polyline[idx];
-                    if (!workingCurve.ClosestPoint(cornerPt, out double t)) continue;
-                    var filleted = Curve.CreateFilletCornersCurve(workingCurve, radius, tol, t);
+                    if (!workingCurve.ClosestPoint((polyline[(idx - 1 + n) % n] + cornerPt) * 0.5, out double t0) ||
+                        !workingCurve.ClosestPoint((cornerPt + polyline[(idx + 1) % n]) * 0.5, out double t1)) continue;
+                    var corner = Curve.CreateFilletCornersCurve(workingCurve.Trim(t0, t1), radius, tol, RhinoMath.ToRadians(1.0));
+                    var joined = corner == null ? null : Curve.JoinCurves(new[] { corner, workingCurve.Trim(t1, t0) }, tol);
+                    var filleted = joined?.Length == 1 ? joined[0] : null;
                     if (filleted != null && filleted.IsClosed) workingCurve = filleted;
                 }
                 catch { }
