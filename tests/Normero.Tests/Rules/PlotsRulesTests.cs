@@ -59,6 +59,13 @@ public class PlotsRulesTests
             PlotBoundary = Rect(0, 0, 20, 20), TargetDivisions = 5, MinLotWidth = 12, PreferredStrategy = strategy,
         });
         Assert.Single(narrow.Lots);
+
+        // Without roads a plain 100 x 30 plot is cut in three all the same, not taken for a curved one.
+        var noRoads = SubdivisionAlgorithms.Subdivide(new SubdivisionAlgorithms.SubdivisionRequest
+        {
+            PlotBoundary = Rect(0, 0, 100, 30), TargetDivisions = 2, MinLotWidth = 8, PreferredStrategy = strategy,
+        });
+        Assert.Equal(3, noRoads.Lots.Count);
     }
 
     [Fact]

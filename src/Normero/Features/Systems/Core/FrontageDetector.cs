@@ -189,7 +189,7 @@ internal static class FrontageDetector {
 		}
 
 		// Computar intervalos acumulados entre ângulos adjacentes
-		double totalSpan = 0;
+		double totalSpan = 0, minSpan = 0, maxSpan = 0;
 
 		for (int i = 1; i < angles.Count; i++) {
 			// Each step is wrapped into [-PI, PI] so that crossing the Atan2 seam at ±PI does not
@@ -206,11 +206,14 @@ internal static class FrontageDetector {
 			}
 
 			totalSpan += diff;
+			minSpan = Math.Min(minSpan, totalSpan);
+			maxSpan = Math.Max(maxSpan, totalSpan);
 		}
 
-		// A closed loop around its own centroid adds up to about 2π. The sample that would close
-		// the loop is never taken, so the final step back to the start is not included.
-		angularExtent = Math.Abs(totalSpan);
+		// A closed loop around its own centroid adds up to about 2π (more than π, as the final
+		// step back to the start, at most π, is not taken): an ordinary parcel, not curved. A
+		// crescent's angles turn out and back, and the span they cover is its angular extent.
+		angularExtent = Math.Abs(totalSpan) > Math.PI ? 0 : maxSpan - minSpan;
 
 		// Curvo se extenso angular > 45° (PI/4 radianos ~= 0.785398)
 		return angularExtent > Math.PI / 4;
