@@ -214,6 +214,22 @@ public class PlotsJobsTests(HostFixture host)
     public async Task J34_Blocks()
     {
         await using var scene = await SmartPlots();
+        // The site drawn 10 m up: the untagged Pavilion D still counts on Plot 1 when blocks are generated.
+        async Task Site(double dz, double z)
+        {
+            HostStandIn.Invoke(() => { foreach (var o in host.Doc.Objects.ToList()) host.Doc.Objects.Transform(o.Id, Transform.Translation(0, 0, dz), true); });
+            await Until(() => R("system_list"), _ => SmartPlotsConduit.Instance.GetAllPlots().Any(p => p.Geometry.GetBoundingBox(true).Min.Z == z));
+            Assert.True(Ok(await R("system_refresh", new { systemId = "plot_division" })));
+            await Until(() => R("system_list"), _ => SmartPlotsConduit.Instance.GetAllPlots().Count(p => p.Geometry.GetBoundingBox(true).Min.Z == z) == 3);
+        }
+        await Site(10, 10);
+        try
+        {
+            Assert.True(Ok(await R("generateblocks", new { seed = 7 })));
+            Assert.Equal(1, SmartPlotsConduit.Instance.GetComputeMetricsSnapshot().Values.Sum(m => m.ManualBrepCount));
+        }
+        finally { await Site(-10, 0); }
+
         var suggestion = await R("suggestallocation", new { targets = new[] { new { shape = "Simple", mode = "percent", value = 100 } } });
         Assert.Equal((3, 9320.0), (suggestion!["totalPlots"]!.GetValue<int>(), D(suggestion["totalLandArea"])));
 

@@ -584,14 +584,15 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
         for (int i = 0; i < plotsWithTypology.Count; i++)
         {
             var bbox = plotsWithTypology[i].Boundary.GetBoundingBox(true);
-            rtree.Insert(bbox, i);
+            rtree.Insert(new BoundingBox(bbox.Min.X, bbox.Min.Y, 0, bbox.Max.X, bbox.Max.Y, 0), i);
             plotsArray.Add(plotsWithTypology[i]);
         }
 
         foreach (var brep in docBreps)
         {
-            // The search uses a zero-size box at the centroid, so candidates are plots whose
-            // bounding box contains it. An exact containment test follows.
+            // The search uses a zero-size box at the centroid, taken at Z = 0, so candidates are
+            // plots whose bounding box, also taken at Z = 0, contains it in plan, whatever the
+            // plot's elevation. An exact containment test follows.
             var searchBox = new BoundingBox(brep.Centroid, brep.Centroid);
             var candidateIndices = new List<int>();
             rtree.Search(searchBox, (sender, args) => candidateIndices.Add(args.Id));
