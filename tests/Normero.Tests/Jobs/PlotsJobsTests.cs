@@ -147,6 +147,20 @@ public class PlotsJobsTests(HostFixture host)
         {
             Assert.True(Ok(await R("system_update", new { systemId = "plot_division", parameters = new { target_divisions = divisions } })));
             await Until(() => R("system_list"), r => r["systems"]![0]!["generatedCount"]!.GetValue<int>() == count);
+            if (count != 9) continue;
+            // Baked, then Plot 1's two outer lots deleted: a change to Plot 1 brings back plots in
+            // their place, Plot 1 less the middle lot it keeps (4400 - 1465 m²).
+            Assert.True(Ok(await R("bakeplots")));
+            HostStandIn.Invoke(() =>
+            {
+                var lots = Plots().Select(id => host.Doc.Objects.FindId(id)!).Where(o => o.Geometry.GetBoundingBox(true).Min.Y > 70)
+                    .OrderBy(o => o.Geometry.GetBoundingBox(true).Min.X).ToList();
+                host.Doc.Objects.Delete(lots[0].Id, true);
+                host.Doc.Objects.Delete(lots[2].Id, true);
+                var plot1 = host.Doc.Objects.First(o => o.Name == "Plot 1");
+                host.Doc.Objects.Replace(plot1.Id, ((Curve)plot1.Geometry).DuplicateCurve());
+            });
+            await Until(() => R("system_list"), _ => Math.Abs(PreviewAreas().Sum() - 2935) < 10);
         }
         Assert.True(Ok(await R("system_refresh", new { systemId = "plot_division" })));
         Assert.True((await R("plot_division_preview", new { enabled = true }))!["enabled"]!.GetValue<bool>());

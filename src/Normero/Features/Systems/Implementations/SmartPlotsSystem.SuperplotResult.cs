@@ -587,12 +587,13 @@ namespace Normero.Features.Systems.Implementations
                         // When the area cannot be computed, the centroid falls back to the world
                         // origin, so the containment test then uses that point.
                         var centroid = Rhino.Geometry.AreaMassProperties.Compute(piece)?.Centroid ?? Point3d.Origin;
+                        var events = Intersection.CurveCurve(piece, baked, tolerance, tolerance);
                         
-                        // Fast path: if internal plot's center is fully inside a previous plot, skip
-                        if (baked.Contains(centroid, containmentPlane, tolerance) == PointContainment.Inside)
+                        // A piece that does not cross a previous plot and whose center is inside it
+                        // lies within that plot: skip. One that crosses it loses only the overlap.
+                        if (events.Count < 2 && baked.Contains(centroid, containmentPlane, tolerance) == PointContainment.Inside)
                             continue;
 
-                        var events = Intersection.CurveCurve(piece, baked, tolerance, tolerance);
                         // Fewer than two intersection events are treated as no overlap, so a piece
                         // that only touches a baked plot's edge is kept whole.
                         if (events.Count >= 2)
