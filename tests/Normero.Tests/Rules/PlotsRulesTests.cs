@@ -1,6 +1,8 @@
+using System.Reflection;
 using Normero.Features.Evolution.Core;
 using Normero.Features.Semantic.Core;
 using Normero.Features.Systems.Core;
+using Normero.Features.Systems.Implementations;
 using Normero.Features.Urban.Services;
 using Rhino.Geometry;
 using Xunit;
@@ -108,6 +110,28 @@ public class PlotsRulesTests
         // Only the edge that runs along the road is frontage.
         var edges = SubdivisionAlgorithms.IdentifyFrontageEdges(plot, new List<Curve> { south }, new List<double> { 4 }, 0.01);
         Assert.Equal(60, edges.Sum(e => e.GetLength()), 3);
+    }
+
+    [Fact]
+    public void PlotDivisionCutsEachSuperplotByTheRoadExtendedToItsOwnBoundary()
+    {
+        // A dead-end road (x = 50) reaching into two superplots is extended to each one's boundary
+        // and cuts both in two. PlotDivisionSystem is not created by the program: called directly.
+        var system = new PlotDivisionSystem();
+        var ctxType = typeof(PlotDivisionSystem).GetNestedType("SuperplotContext", BindingFlags.NonPublic)!;
+        var compute = typeof(PlotDivisionSystem).GetMethod("ComputeSuperplotResult", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var road = Guid.NewGuid();
+        foreach (var y in new[] { 0.0, 60 })
+        {
+            var ctx = Activator.CreateInstance(ctxType)!;
+            var boundary = Rect(0, y, 100, 50);
+            foreach (var (name, value) in new (string, object)[] { ("SuperplotId", Guid.NewGuid()), ("Boundary", boundary),
+                ("BoundaryHash", GeometryHasher.ComputeHash(boundary, 0.01)), ("RoadCurves", new List<Curve> { Road(50, 20, 50, 90) }),
+                ("RoadOffsets", new List<double> { 3 }), ("RoadIds", new List<Guid> { road }) })
+                ctxType.GetProperty(name)!.SetValue(ctx, value);
+            var result = compute.Invoke(system, new[] { ctx, 0.01 })!;
+            Assert.Equal(2, ((System.Collections.IList)result.GetType().GetProperty("Plots")!.GetValue(result)!).Count);
+        }
     }
 
     [Fact]

@@ -60,9 +60,10 @@ public class PlotDivisionSystem : ISystem
     private readonly object _timerLock = new();
     private const int DEBOUNCE_MS = 80;
 
-    // Road buffer cache - stores buffered road curves keyed by (roadId, widthMm)
+    // Road buffer cache - stores buffered road curves keyed by (roadId, boundaryHash, widthMm):
+    // an open road is extended to the superplot's boundary before it is buffered
     // Avoids expensive Curve.OffsetCurve → RegionBoolean → ExtractPlotsFromBuffers recomputation
-    private readonly Dictionary<(Guid roadId, int widthMm), Curve> _roadBufferCache = new();
+    private readonly Dictionary<(Guid roadId, string boundaryHash, int widthMm), Curve> _roadBufferCache = new();
 
     // State tracking
     private bool _isProcessing;
@@ -1534,8 +1535,9 @@ public class PlotDivisionSystem : ISystem
                     roadCurve, ctx.Boundary, boundaryPlane, toleranceDoc);
             }
 
-            // Create cache key: (roadId, widthMm) - offset is 50% of road width for PlanarBoolean
-            var cacheKey = (roadId, (int)Math.Round(offset * 1000));
+            // Create cache key: (roadId, boundaryHash, widthMm) - offset is 50% of road width for
+            // PlanarBoolean; the boundary the road was extended to is part of the key
+            var cacheKey = (roadId, ctx.BoundaryHash, (int)Math.Round(offset * 1000));
 
             // For closed roads: we need BOTH outer buffer AND inner ring to carve the center hole
             // For open polylines: single-sided buffer suffices
@@ -1548,7 +1550,7 @@ public class PlotDivisionSystem : ISystem
                 // This keeps it apart from the outer key even when the width rounds to zero. For
                 // example, an offset of 3.5 gives an outer key of 3500 and an inner key of -3501;
                 // an offset of 0.0002 gives 0 and -1.
-                var innerCacheKey = (roadId, -(int)Math.Round(offset * 1000) - 1);
+                var innerCacheKey = (roadId, ctx.BoundaryHash, -(int)Math.Round(offset * 1000) - 1);
 
                 Curve? outerBuffer = null;
                 Curve? innerRing = null;
