@@ -247,6 +247,15 @@ public class PlotsJobsTests(HostFixture host)
         var suggestion = await R("suggestallocation", new { targets = new[] { new { shape = "Simple", mode = "percent", value = 100 } } });
         Assert.Equal((3, 9320.0), (suggestion!["totalPlots"]!.GetValue<int>(), D(suggestion["totalLandArea"])));
 
+        // The panel's height is in metres: 21 m of 3 m floors is 7 floors in a model in feet too.
+        HostStandIn.Invoke(() => host.Doc.ModelUnitSystem = Rhino.UnitSystem.Feet);
+        try
+        {
+            Assert.True(Ok(await R("generateblocks", new { seed = 7, maxHeight = 21 })));
+            Assert.Equal(7, SmartBlocksConduit.Instance.GetBlocksSnapshot().Max(b => b.TotalFloors));
+        }
+        finally { HostStandIn.Invoke(() => host.Doc.ModelUnitSystem = Rhino.UnitSystem.Meters); }
+
         var blocks = await R("generateblocks", new { seed = 7 });
         var generated = blocks!["generatedCount"]!.GetValue<int>();
         Assert.True(generated > 0, blocks.ToJsonString());

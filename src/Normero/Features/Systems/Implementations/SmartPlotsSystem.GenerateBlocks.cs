@@ -343,16 +343,16 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
         // Apply overrides from panel if provided
         if (maxHeightOverride.HasValue || minSetbackOverride.HasValue)
         {
-            // maxHeightOverride is a height, turned into levels using each plot's UnitHeight. For
-            // example, 21 with a unit height of 3 gives 7 levels. One setback override sets front,
-            // side and rear.
+            // maxHeightOverride is a height in metres, turned into levels using each plot's
+            // UnitHeight in model units. For example, 21 with a unit height of 3 gives 7 levels. One
+            // setback override, in metres, sets front, side and rear.
             plotsWithTypology = plotsWithTypology.Select(p => maxHeightOverride.HasValue || minSetbackOverride.HasValue
                 ? p with {
                     Typology = p.Typology with {
-                        MaxLevel = maxHeightOverride.HasValue ? (int)Math.Round(maxHeightOverride.Value / p.Typology.UnitHeight) : p.Typology.MaxLevel,
-                        SetbackFront = minSetbackOverride ?? p.Typology.SetbackFront,
-                        SetbackSide = minSetbackOverride ?? p.Typology.SetbackSide,
-                        SetbackRear = minSetbackOverride ?? p.Typology.SetbackRear
+                        MaxLevel = maxHeightOverride.HasValue ? (int)Math.Round(maxHeightOverride.Value * blockUnitScale / p.Typology.UnitHeight) : p.Typology.MaxLevel,
+                        SetbackFront = minSetbackOverride * blockUnitScale ?? p.Typology.SetbackFront,
+                        SetbackSide = minSetbackOverride * blockUnitScale ?? p.Typology.SetbackSide,
+                        SetbackRear = minSetbackOverride * blockUnitScale ?? p.Typology.SetbackRear
                     }
                 }
                 : p).ToList();
