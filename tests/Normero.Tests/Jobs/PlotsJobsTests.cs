@@ -190,6 +190,15 @@ public class PlotsJobsTests(HostFixture host)
         Assert.Equal(500 / 4400.0, D(plot1["gsi"]), 3);
         Assert.Equal((1 - 500 / 4400.0) / (1900 / 4400.0), D(plot1["osr"]), 2);
         Assert.All(metrics.Where(m => m != plot1), m => Assert.Equal(0, D(m["gfa"])));
+        // The site drawn 10 m up keeps its buildings on Plot 1.
+        void Lift(double dz) => HostStandIn.Invoke(() => { foreach (var o in host.Doc.Objects.ToList()) host.Doc.Objects.Transform(o.Id, Transform.Translation(0, 0, dz), true); });
+        Lift(10);
+        try
+        {
+            await R("computeplotmetrics");
+            Assert.Equal(1900, D((await R("getplotmetrics"))!["plots"]!.AsArray().Select(p => p!["metrics"]!).Single(m => D(m["site_area"]) == 4400)["gfa"]), 3);
+        }
+        finally { Lift(-10); }
 
         Assert.Equal("No plots created. Select 3D geometry in the Rhino viewport first.", (string?)(await R("createplotsfromgeo"))!["error"]);
         Assert.True(Ok(await R("setrhinoselection", new { objectIds = new[] { building.ToString() } })));

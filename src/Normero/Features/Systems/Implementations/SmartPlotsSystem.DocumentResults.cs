@@ -367,8 +367,10 @@ public partial class SmartPlotsSystem : ISystem
 		var plotBoundaryMap = new Dictionary<int, (Guid id, Curve boundary)>();
 		for (int i = 0; i < plotData.Count; i++)
 		{
+			// Taken at Z = 0, as the building centres are, so a plot drawn at any elevation
+			// matches them in plan.
 			var bbox = plotData[i].boundary.GetBoundingBox(true);
-			rtree.Insert(bbox, i);
+			rtree.Insert(new BoundingBox(bbox.Min.X, bbox.Min.Y, 0, bbox.Max.X, bbox.Max.Y, 0), i);
 			plotBoundaryMap[i] = plotData[i];
 		}
 
