@@ -262,6 +262,8 @@ public class PlotsJobsTests(HostFixture host)
         {
             Assert.True(Ok(await R("generateblocks", new { seed = 7, maxHeight = 21 })));
             Assert.Equal(7, SmartBlocksConduit.Instance.GetBlocksSnapshot().Max(b => b.TotalFloors));
+            Assert.True(Ok(await R("generateblocks", new { seed = 7, maxHeight = 21, defaultShape = "Simple", defaultUnitHeight = 3 })));
+            Assert.Equal(7, SmartBlocksConduit.Instance.GetBlocksSnapshot().Max(b => b.TotalFloors));
         }
         finally { HostStandIn.Invoke(() => host.Doc.ModelUnitSystem = Rhino.UnitSystem.Meters); }
 

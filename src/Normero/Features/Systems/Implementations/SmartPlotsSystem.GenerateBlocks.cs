@@ -194,9 +194,9 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
                 {
                     // No conduit params — build from orchestrator params
                     plotTypology = BuildDefaultTypology(
-                        defaultShape, defaultAptWidth, defaultLevels, defaultPlotCoverage,
-                        defaultSetbackFront, defaultSetbackSide, defaultSetbackRear,
-                        defaultUnitHeight, seedOverride ?? 1, defaultLevelVariance, blockUnitScale,
+                        defaultShape, defaultAptWidth * blockUnitScale, defaultLevels, defaultPlotCoverage,
+                        defaultSetbackFront * blockUnitScale, defaultSetbackSide * blockUnitScale, defaultSetbackRear * blockUnitScale,
+                        defaultUnitHeight * blockUnitScale, seedOverride ?? 1, defaultLevelVariance, blockUnitScale,
                         defaultVillaSubType, defaultColumnOffset, defaultGroundFloorScale);
                 }
                 else if (plot.Geometry != null)
@@ -207,9 +207,9 @@ public partial class SmartPlotsSystem : Normero.Features.Systems.Core.ISystem
                     // target, with 1.5 as the default target. The area is converted to square metres.
                     var shape = SelectAutoShape(area / (blockUnitScale * blockUnitScale), defaultFarTarget ?? 1.5);
                     plotTypology = BuildDefaultTypology(
-                        shape, defaultAptWidth, defaultLevels, defaultPlotCoverage,
-                        defaultSetbackFront, defaultSetbackSide, defaultSetbackRear,
-                        defaultUnitHeight, seedOverride ?? 1, defaultLevelVariance, blockUnitScale,
+                        shape, defaultAptWidth * blockUnitScale, defaultLevels, defaultPlotCoverage,
+                        defaultSetbackFront * blockUnitScale, defaultSetbackSide * blockUnitScale, defaultSetbackRear * blockUnitScale,
+                        defaultUnitHeight * blockUnitScale, seedOverride ?? 1, defaultLevelVariance, blockUnitScale,
                         defaultVillaSubType, defaultColumnOffset, defaultGroundFloorScale);
                 }
 
